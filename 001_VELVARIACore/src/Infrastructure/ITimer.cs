@@ -1,0 +1,8 @@
+namespace VELVARIA.Core.Infrastructure
+{
+    public interface ITimer
+    {
+        void Start(); // активируем таймер
+        void Stop(); // выключаем таймер
+    }
+}

@@ -1,0 +1,9 @@
+namespace VELVARIA.Core.Models
+{
+    public enum CashRegisterDocType
+    {
+        None,
+        Sales,
+        Return
+    }
+}

@@ -1,0 +1,9 @@
+namespace VELVARIA.Core.Models
+{
+    public enum DiscountApplication
+    {
+        PreviousSale,
+        SubTotal,
+        Special
+    }
+}

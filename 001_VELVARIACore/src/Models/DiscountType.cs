@@ -1,0 +1,8 @@
+namespace VELVARIA.Core.Models
+{
+    public enum DiscountType
+    {
+        Sum,
+        Percent
+    }
+}

@@ -1,0 +1,12 @@
+using System.ComponentModel;
+
+namespace VELVARIA.Core.Models
+{
+    public enum RateType
+    {
+        [Description("ПДВ")]
+        VAT,
+        [Description("Акциз")]
+        ExciseTax
+    }
+}

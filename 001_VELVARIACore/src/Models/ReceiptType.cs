@@ -1,0 +1,7 @@
+namespace VELVARIA.Core.Models
+{
+    public enum ReceiptType
+    {
+        SalesReceipt
+    }
+}

@@ -1,0 +1,7 @@
+namespace VELVARIA.Core.Models
+{
+    public enum Tables
+    {
+        Goods = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace VELVARIA.Core.Models
+{
+    public enum ZReportFilterType
+    {
+        AllZReports,
+        Specific
+    }
+}

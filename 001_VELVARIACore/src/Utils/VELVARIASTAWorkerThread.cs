@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace VELVARIA.Core.Utils
+{
+
+    public class VELVARIASTAWorkerThread : IVELVARIASTAWorkerThread
+    {
+        public VELVARIASTAWorkerThread()
+        {
+            _Actions = new List<Action>();
+            _RunWorkEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+            _FinishWorkEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+            _Stop = true;
+            _Worker = new Thread(new ParameterizedThreadStart(WorkerProc));
+            // Apartment state must be set before the thread starts; actions here can use STA-only
+            // COM objects.
+            _Worker.SetApartmentState(ApartmentState.STA);
+            _Worker.IsBackground = true;
+        }
+
+        private readonly List<Action> _Actions;
+        private readonly Thread _Worker;
+        private EventWaitHandle _RunWorkEvent;
+        private EventWaitHandle _FinishWorkEvent;
+
+        private bool _Stop;
+
+        public void RunAction(Action act)
+        {
+            // Started lazily from the first queued action.
+            STAWorkerThread.InitStart();
+            if(act != null)
+            {
+                lock (_Actions)
+                {
+                    _Actions.Add(act);
+                    _RunWorkEvent.Set();
+                }
+                // Blocks until the worker signals one finished action; with concurrent callers
+                // this may be another caller's action, as the auto-reset event carries no
+                // identity.
+                _FinishWorkEvent.WaitOne();
+            }
+        }
+        public void Start()
+        {
+            _Stop = false;
+            _Worker.Start();
+        }
+        public bool IsStarted()
+        {
+            return !_Stop;
+        }
+        public void Stop()
+        {
+            try
+            {
+                _Stop = true;
+                _RunWorkEvent.Set();
+                _Worker.Join();
+                _RunWorkEvent = null;
+            }
+            catch { }
+        }
+
+        private void WorkerProc(object p)
+        {
+            bool actexist = false;
+            Action act = null;
+            do
+            {
+                _RunWorkEvent.WaitOne();
+                // Drains all queued actions per wake, because several Sets before one WaitOne
+                // collapse into a single signal.
+                do
+                {
+                    try
+                    {
+                        lock (_Actions)
+                        {
+                            actexist = (_Actions.Count > 0);
+                            if (actexist)
+                            {
+                                act = _Actions[0];
+                                _Actions.RemoveAt(0);
+                            }
+                        }
+                        if (actexist)
+                        {
+                            act();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A throwing action is logged and still signals completion, so its caller
+                        // does not hang.
+                        Logger.LogException(ex);
+                    }
+                    finally
+                    {
+                        // Signalled only for a real action, so the final empty pass does not
+                        // release a waiting caller.
+                        if (actexist)
+                            _FinishWorkEvent.Set();
+                    }
+                } while (actexist);
+            } while (!_Stop);
+        }
+    }
+
+}

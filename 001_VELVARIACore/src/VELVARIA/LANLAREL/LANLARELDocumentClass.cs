@@ -1,0 +1,8 @@
+namespace VELVARIA.LANLAREL
+{
+    public enum LANLARELDocumentClass
+    {
+        Check = 0,
+        ZRep
+    }
+}

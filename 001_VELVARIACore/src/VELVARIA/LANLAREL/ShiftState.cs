@@ -1,0 +1,8 @@
+namespace VELVARIA.LANLAREL
+{
+    public enum ShiftState
+    {
+        Closed = 0,
+        Opened
+    }
+}

@@ -1,0 +1,26 @@
+using VELVARIA.Core.Infrastructure.Results;
+using VELVARIA.Core.Infrastructure.Results.Errors;
+using VELVARIA.Core.Models;
+using VELVARIA.Core.Models.Domain;
+using VELVARIA.Core.Models.Domain.Receipts;
+using VELVARIA.Core.Services;
+using VELVARIA.Models;
+using VELVARIA.Services.Interfaces;
+using VELVARIA.Settings;
+using VELVARIA.ViewModels;
+
+namespace VELVARIA.Facades
+{
+    /// <summary>
+    /// CanPayWithTermnial is spelled as it stands. Implementations and bindings must use the same
+    /// spelling.
+    /// </summary>
+    public interface IPaymentFacade
+    {
+        bool CanPayWithTermnial { get; }
+
+        void SetPayment(ReceiptViewModel receipt, PaymentInfo info);
+        bool ValidatePayment(PaymentInfo payment);
+        void ConfirmPayment(ReceiptViewModel receipt, PaymentStatus status);
+    }
+}

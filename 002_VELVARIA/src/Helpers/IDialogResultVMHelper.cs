@@ -1,0 +1,15 @@
+using System;
+
+
+using VELVARIA.Core.Infrastructure.Enums;
+
+namespace VELVARIA.Helpers
+{
+    /// <summary>
+    /// Lets a view model ask the window hosting it to close through RequestCloseDialog.
+    /// </summary>
+    public interface IDialogResultVMHelper
+    {
+        event EventHandler<RequestCloseDialogEventArgs> RequestCloseDialog;
+    }
+}

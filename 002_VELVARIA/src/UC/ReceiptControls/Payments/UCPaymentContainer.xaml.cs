@@ -1,0 +1,88 @@
+using VELVARIA.Core.Models;
+using VELVARIA.ViewModels;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace VELVARIA.UC.ReceiptControls.Payments
+{
+    /// <summary>
+    /// Interaction logic for UCPaymentContainer.xaml
+    /// </summary>
+    public partial class UCPaymentContainer : UserControl
+    {
+        /// <summary>
+        /// Defaults to NotFull, which SetPayment maps to no panel; the callback does not run for
+        /// this default until a different value is set.
+        /// </summary>
+        public static readonly DependencyProperty PayStateProperty =
+            DependencyProperty.Register("PayState", typeof(PaymentStatus),
+            typeof(UCPaymentContainer), new PropertyMetadata(PaymentStatus.NotFull, OnPayStateChanged));
+
+        public UCPaymentContainer()
+        {
+            InitializeComponent();
+        }
+
+        public PaymentStatus PayState
+        {
+            get { return (PaymentStatus)GetValue(PayStateProperty); }
+            set { SetValue(PayStateProperty, value); }
+        }
+
+        /// <summary>
+        /// Set this before PayState changes, because it is read only when the card or combined
+        /// panel is created.
+        /// </summary>
+        public bool IsReturn { get; set; }
+
+        /// <summary>
+        /// Every change rebuilds the payment panel, so state held in the previous panel is
+        /// discarded.
+        /// </summary>
+        private static void OnPayStateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var newState = (PaymentStatus)e.NewValue;
+            var payState = (UCPaymentContainer)d;
+            
+            payState.SetPayment(newState);
+        }
+
+        /// <summary>
+        /// Resets the receipt start info to shown, then puts a new panel for the state into
+        /// CurrentPayment.
+        /// </summary>
+        public void SetPayment(PaymentStatus state)
+        {
+            var model = DataContext as CashRegisterPaymentViewModel;
+
+            if(model != null && model.ReceiptVM != null)
+            {
+                model.ReceiptVM.ShowReceiptStartInfo = true;
+            }
+
+            switch (state)
+            {
+                case PaymentStatus.None:
+                    CurrentPayment.Content = new UCSimplePayment();
+                    break;
+                case PaymentStatus.Card:
+                    CurrentPayment.Content = new UCCardPayment(IsReturn);
+                    break;
+                case PaymentStatus.Combined:
+                    CurrentPayment.Content = new UCCombinedPayment(IsReturn);
+                    break;
+                case PaymentStatus.PrepaymentOrder:
+                    CurrentPayment.Content = new UCPrepayment();
+                    break;
+                case PaymentStatus.Cash:
+                    CurrentPayment.Content = new UCCashPayment();
+                    break;
+                // States without a panel of their own, NotFull among them, leave CurrentPayment
+                // empty.
+                default:
+                    CurrentPayment.Content = null;
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using Microsoft.Xaml.Behaviors;
+using VELVARIA.Helpers;
+using VELVARIA.Helpers.CustomDialogs;
+using VELVARIA.UC.ReceiptControls.Payments.Base;
+using VELVARIA.UC.ReceiptControls.Payments.Factories;
+using System.Windows;
+using System.Windows.Controls;
+using static VELVARIA.Core.Common;
+using static VELVARIA.Core.Models.Payment;
+
+namespace VELVARIA.UC.ReceiptControls
+{
+    /// <summary>
+    /// Панель для оформлення способів оплат аркушу КРРО
+    /// </summary>
+    public partial class UCCashRegisterPaymentPanel : UserControl
+    {
+        /// <summary>
+        /// Backing field for IsReturn, written only together with PaymentContainer.IsReturn so the
+        /// two never drift apart.
+        /// </summary>
+        private bool isReturn;
+
+        public bool IsReturn
+        {
+            get { return isReturn; }
+            // Setting this pushes return mode down to PaymentContainer, so the panel and its
+            // payment list always switch as one.
+            set { isReturn = PaymentContainer.IsReturn = value; }
+        }
+
+        public UCCashRegisterPaymentPanel()
+        {
+            InitializeComponent();
+        }
+    }
+}

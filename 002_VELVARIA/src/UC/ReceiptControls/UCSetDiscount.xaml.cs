@@ -1,0 +1,19 @@
+using Microsoft.Xaml.Behaviors;
+using VELVARIA.Helpers;
+using VELVARIA.Helpers.CustomDialogs;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace VELVARIA.UC.ReceiptControls
+{
+    public partial class UCSetDiscount : UserControl
+    {
+        /// <summary>
+        /// Builds the discount entry view from its XAML.
+        /// </summary>
+        public UCSetDiscount()
+        {
+            InitializeComponent();
+        }
+    }
+}

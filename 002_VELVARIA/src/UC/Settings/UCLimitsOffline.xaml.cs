@@ -1,0 +1,55 @@
+using VELVARIA.Core;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
+using VELVARIA.Core.Models;
+using VELVARIA.Helpers;
+using VELVARIA.Helpers.CustomControls;
+using VELVARIA.MainHelpers;
+using VELVARIA.Repository;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using static VELVARIA.Core.JSON.InformationAboutLicense;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Core.Database.Repository;
+using WpfAnimatedGif;
+using VELVARIA.UC.Cashboxes;
+using VELVARIA.Dialogs;
+using VELVARIA.ViewModels.Settings;
+
+namespace VELVARIA.UC.Settings
+{
+    /// <summary>
+    /// Interaction logic for UCLimitsOffline.xaml
+    /// </summary>
+    public partial class UCLimitsOffline : UserControl
+    {
+        public UCLimitsOffline()
+        {
+            InitializeComponent();            
+        }
+
+        #region Фільтр
+        private void FilterGo_OnFilterPropetyChanged(object arg1, List<string> listOfIndexesFullLcFc)
+        {
+            // Passes the selected indexes to the view model. Nothing happens if DataContext is
+            // another type or the command is null.
+            if (DataContext is LimitsOfflineViewModel viewModel)
+                viewModel.FilterChangedCommand?.Execute(listOfIndexesFullLcFc);
+        }
+        #endregion
+
+        private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // The cast assumes the handler is attached only to a ScrollViewer.
+            ScrollViewer scrollViewer = (ScrollViewer)sender;
+            // A positive Delta (wheel up) lowers the offset. For example, an offset of 300 with a
+            // Delta of 120 becomes 180.
+            scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
+            e.Handled = true;
+        }
+    }
+}

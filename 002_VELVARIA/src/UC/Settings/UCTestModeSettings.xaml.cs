@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using VELVARIA.Core.JSON;
+using VELVARIA.Helpers;
+using VELVARIA.MainHelpers;
+using VELVARIA.Core.Database.Repository;
+using static VELVARIA.Core.JSON.InformationAboutLicense;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Dialogs;
+using VELVARIA.Repository;
+using VELVARIA.Core.DataBaseViewDataClassesProxy;
+using VELVARIA.Core.DataBaseClasses;
+using VELVARIA.ViewModels.Settings;
+using VELVARIA.Core;
+
+namespace VELVARIA.UC.Settings
+{
+    /// <summary>
+    /// Interaction logic for UCTestModeSettings.xaml
+    /// </summary>
+    public partial class UCTestModeSettings : UserControl
+    {
+        public UCTestModeSettings()
+        {
+            InitializeComponent();
+
+        }
+        #region Фільтры
+        private void FilterGo_OnFilterPropetyChanged(object arg1, List<string> listOfIndexesFullLcFc)
+        {
+            // Passes the filter's selected indexes to the view model. Nothing happens if
+            // DataContext is another type or the command is null.
+            if (DataContext is TestModeSettingsViewModel viewModel)
+                viewModel.FilterChangedCommand?.Execute(listOfIndexesFullLcFc);
+
+        }
+        #endregion
+    }
+}

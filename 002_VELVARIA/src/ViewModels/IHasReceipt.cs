@@ -1,0 +1,7 @@
+namespace VELVARIA.ViewModels
+{
+    public interface IHasReceipt
+    {
+        ReceiptViewModel ReceiptVM { get; }
+    }
+}

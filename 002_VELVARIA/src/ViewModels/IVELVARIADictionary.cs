@@ -1,0 +1,12 @@
+namespace VELVARIA.ViewModels
+{
+    public interface IVELVARIADictionary
+    {
+        string DialogName { get; }
+        string FilterString { set; }
+        bool RecordSelected { get;  }
+        string NotSelectedText { get; }
+    }
+
+
+}

@@ -1,0 +1,8 @@
+namespace VELVARIA.ViewModels
+{
+    public enum MenuItem
+    {
+        CahsRegister,
+        OperationHistory
+    }
+}

@@ -1,0 +1,9 @@
+namespace VELVARIA.ViewModels.ReceiptViewModels
+{
+    public enum PaymentDisplayType
+    {
+        Default,
+        Card,
+        CashWithRemainder,
+    }
+}

@@ -1,0 +1,8 @@
+namespace VELVARIA.ViewModels.UtilityViewModels.Documents
+{
+    internal interface IPayableDocumentViewModel
+    {
+        string PaymentName { get; }
+        string PaymentOrderName { get; }
+    }
+}

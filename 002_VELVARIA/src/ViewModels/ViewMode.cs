@@ -1,0 +1,9 @@
+namespace VELVARIA.ViewModels
+{
+    public enum ViewMode
+    {
+        View,
+        New,
+        Edit
+    }
+}
