@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Threading;
 using System;
-using VELVARIA.Core.Utils.Cfg;
+using static VELVARIA.Core.Utils.Cfg;
 
 namespace VELVARIA.Core.DataAccess
 {

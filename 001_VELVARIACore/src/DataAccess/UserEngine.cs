@@ -2,7 +2,7 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
-using VELVARIA.Core.Utils.Cfg;
+using static VELVARIA.Core.Utils.Cfg;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using VELVARIA.Core.DataAccess;
+using VELVARIA.Core.Models;
+using Xunit;
+
+namespace VELVARIA.Tests
+{
+    public class TableMarksTests
+    {
+        [Fact]
+        public void DeleteTableMarksByTableRemovesOnlyThatTablesMarks()
+        {
+            DBConnect.ConnectionString = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            using (var connection = DBConnect.GetConnection())
+            {
+                connection.CreateTable<TableMarks>();
+                connection.Insert(new TableMarks { TableID = Tables.Goods, ID_Long = 1 });
+                connection.Insert(new TableMarks { TableID = Tables.Goods, ID_Long = 2 });
+                connection.Insert(new TableMarks { TableID = (Tables)2, ID_Long = 3 });
+            }
+
+            var deleted = new TableMarksEngine(null).DeleteTableMarksByTable(Tables.Goods);
+
+            Assert.Equal(2, deleted);
+            using (var connection = DBConnect.GetConnection())
+            {
+                Assert.Equal((Tables)2, Assert.Single(connection.Table<TableMarks>().ToList()).TableID);
+            }
+        }
+    }
+}
