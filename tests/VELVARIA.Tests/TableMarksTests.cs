@@ -6,6 +6,7 @@ using Xunit;
 
 namespace VELVARIA.Tests
 {
+    [Collection("db")]
     public class TableMarksTests
     {
         [Fact]
