@@ -169,8 +169,8 @@ namespace VELVARIA.Core.Models
 				// Cash in the drawer: cash sales minus cash returns, plus deposits, minus
 				// withdrawals. Example: sales 500, returns 50, deposit 100, withdrawal 30 gives
 				// 520. A null Payments list counts as 0.
-				var sumReal = Payments?.Where(x => x.PaymentFormID == LANLARELPaymentFormType.Cash && x.ReceiptType == LANLARELCheckDocumentSubType.CheckGoods).Sum(x => x.TotalSum);
-				var sumRet = Payments?.Where(x => x.PaymentFormID == LANLARELPaymentFormType.Cash && x.ReceiptType == LANLARELCheckDocumentSubType.CheckReturn).Sum(x => x.TotalSum);
+				var sumReal = Payments?.Where(x => x.PaymentFormID == PaymentType.Cash && x.ReceiptType == LANLARELCheckDocumentSubType.CheckGoods).Sum(x => x.TotalSum);
+				var sumRet = Payments?.Where(x => x.PaymentFormID == PaymentType.Cash && x.ReceiptType == LANLARELCheckDocumentSubType.CheckReturn).Sum(x => x.TotalSum);
 				return (sumReal ?? 0) - (sumRet ?? 0) + (ServiceInput ?? 0) - (ServiceOutput ?? 0);
 			}
 		}

@@ -146,7 +146,7 @@ namespace VELVARIA.LANLAREL
                 }
 
                 // Offline reports carry a flag and the hash of the previous document. PREVDOCHASH
-                // is written even when it is null.
+                // is left out when it is null (WriteElement writes no element for null).
                 if (Offline)
                 {
                     xml.WriteElement("OFFLINE", "true");
