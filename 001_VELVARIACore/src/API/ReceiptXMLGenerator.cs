@@ -1,6 +1,4 @@
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Properties;
-using VELVARIA.Core.Shared;
 
 namespace VELVARIA.Core.API
 {

@@ -1,12 +1,7 @@
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.DataAccess.Helpers;
 using VELVARIA.Core.DataAccess.Interfaces;
-using VELVARIA.Core.DataAccess.SQLite;
-using VELVARIA.Core.DataAccess.SQLite.Interfaces;
-using VELVARIA.Core.DataAccess.SQLite.Models;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Properties;
-using VELVARIA.Core.Shared;
 using SQLite;
 
 namespace VELVARIA.Core.DataAccess

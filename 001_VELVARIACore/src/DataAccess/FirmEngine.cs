@@ -150,7 +150,7 @@ namespace VELVARIA.Core.DataAccess
                             a,
                             ms
                         })
-                    .Where(pl => pl.a.a.r.ID == receiptID)
+                    .Where(pl => pl.a.a.a.r.ID == receiptID)
                     .Select(pl => pl.ms)
                     .FirstOrDefault();
             }

@@ -182,7 +182,7 @@ namespace VELVARIA.Core.DataAccess
                     and g.Status !=3
                     and (g.NameToSearch like ? or g.VendorCodeToSearch like ? or g.Barcode like ? )
                     and g.ArchiveDate is null
-                    {(docType == LANLARELCheckDocumentType.Kivitko? " AND g.TypeID in(1,2) " : "")}
+                    {(docType == LANLARELCheckDocumentType.Pawnshop? " AND g.TypeID in(1,2) " : "")}
                     limit 50
                     ";
 

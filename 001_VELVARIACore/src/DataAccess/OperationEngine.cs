@@ -2,6 +2,7 @@ using SQLite;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using VELVARIA.Core.DataAccess.Interfaces;
@@ -79,6 +80,16 @@ namespace VELVARIA.Core.DataAccess
         public void InsertRecord(Operation record)
         {
             cudEngine.InsertRecord(record);
+        }
+
+        public Task InsertAllRecordsAsync(List<Operation> records)
+        {
+            return cudEngine.InsertAllRecordsAsync(records);
+        }
+
+        public Task DeleteAllRecordsAsync(List<Operation> records)
+        {
+            return cudEngine.DeleteAllRecordsAsync(records);
         }
 
         public void UpdateRecord(Operation record)

@@ -1,9 +1,6 @@
 using Newtonsoft.Json;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Models.LANLAREL;
-using VELVARIA.Core.Presentation.ViewModels;
-using VELVARIA.Core.Ticket;
 using VELVARIA.Core.Utils;
 using VELVARIA.LANLAREL;
 using SQLite;
@@ -35,7 +32,7 @@ namespace VELVARIA.Core.DataAccess
                 {
                     // Lines without a goods ID keep CurGood unset. Each line with a goods ID costs
                     // one lookup.
-                    if (o.GoodsID != null) o.CurGood = goodsEngine.GetRecord((long)o.GoodsID);
+                    if (o.GoodsID != null) o.CurGood = goodsEngine.GetRecord((Guid)o.GoodsID);
                 }
                 receipt.RateSummaries = conn.Table<ReceiptRate>().Where(rr => rr.ReceiptID == receipt.ID).ToList();
                 receipt.Payments = conn.Table<ReceiptPay>().Where(p => p.ReceiptID == receipt.ID).ToList();
@@ -103,7 +100,7 @@ namespace VELVARIA.Core.DataAccess
 
                 foreach (Operation o in receipt.Sales)
                 {
-                    if (o.GoodsID != null) o.CurGood = goodsEngine.GetRecord((long)o.GoodsID);
+                    if (o.GoodsID != null) o.CurGood = goodsEngine.GetRecord((Guid)o.GoodsID);
                 }
                 receipt.RateSummaries = await conn.Table<ReceiptRate>().Where(rr => rr.ReceiptID == receipt.ID).ToListAsync();
                 receipt.Payments = await conn.Table<ReceiptPay>().Where(p => p.ReceiptID == receipt.ID).ToListAsync();

@@ -50,7 +50,7 @@ namespace VELVARIA.Core.DataAccess
                                                 join rp in db.Table<Receipt>() on r.ID equals rp.ParentReceiptID into SelectAllreceipts
                                                 from rpr in SelectAllreceipts.DefaultIfEmpty()
                                                 where (bu.FirmID == FirmID && (!filterDate || (r.OrderDate > startDate && r.OrderDate < endDate))
-                                                      && (r.Status == DocumentStatus.Fiscalised) && r.DocType == LANLARELCheckDocumentType.Check && r.DocSubType == docSubType
+                                                      && (r.Status == DocumentStatus.Fiscalised) && r.DocType == LANLARELCheckDocumentType.SaleGoods && r.DocSubType == docSubType
                                                          && (ShiftID == null || r.ShiftID == ShiftID))
                                                 select new Receipt
                                                 {

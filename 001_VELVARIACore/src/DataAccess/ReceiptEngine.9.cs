@@ -1,10 +1,8 @@
 using Newtonsoft.Json;
 using VELVARIA.Core.DataAccess.Interfaces;
-using VELVARIA.Core.Integrations;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -207,6 +205,11 @@ namespace VELVARIA.Core.DataAccess
 		public void UpdateRecord(Models.Receipt record)
 		{
 			DBConnect.Lock(() => cudEngine.UpdateRecord(record));
+		}
+
+		public void UpdateAll(IEnumerable<Models.Receipt> records)
+		{
+			DBConnect.Lock(() => cudEngine.UpdateAll(records));
 		}
 
 		public void UpdateRecordFull(Models.Receipt record)

@@ -9,7 +9,6 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using VELVARIA.LANLAREL;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 
 namespace VELVARIA.Core.DataAccess
 {

@@ -6,7 +6,6 @@ namespace VELVARIA.Core.DataAccess
     using VELVARIA.Core.Utils;
     using VELVARIA.LANLAREL;
     using SQLite;
-    using SQLiteNetExtensions.Extensions;
     using System;
     using System.Collections.Generic;
     using System.Linq;

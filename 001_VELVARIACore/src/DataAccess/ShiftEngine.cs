@@ -6,7 +6,6 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 
 namespace VELVARIA.Core.DataAccess
 {

@@ -769,7 +769,7 @@ namespace VELVARIA.Core.DataAccess
                     // discounts can offset each other in the total.
                     DiscountTotal += costContainer.TotalWithDirection;
                 }
-                if (receipt.PartPayType != PartPayType.None)
+                if (receipt.PartPayType != PartPaymentType.None)
                 {
                     bodyDiscount.LeftToPay = opr.LeftToPay;
                     bodyDiscount.AlreadyPayed = opr.AlreadyPayed;
@@ -824,10 +824,11 @@ namespace VELVARIA.Core.DataAccess
             receipt.SubjectKeyID = check.SubjectKeyID;
             if (check.PartPayType > 0)
             {
-                // Part-pay type 1 maps to the first partial payment, 2 to the second, and any
-                // other positive value to an offset. The receipt sum becomes the part-payment sum
-                // when one is given.
-                receipt.PaymentOrder = check.PartPayType == 1 ? PaymentOrder.PartPayFirst : check.PartPayType == 2 ? PaymentOrder.PartPaySecond : PaymentOrder.Offset;
+                // Part-pay type 1 maps to the prepayment share, 2 to the afterpayment share, and
+                // any other positive value to the partial-payment document, as MapReceiptToLANLARELCheck wrote
+                // them from PartPaymentType. The receipt sum becomes the part-payment sum when one
+                // is given.
+                receipt.PaymentOrder = check.PartPayType == 1 ? PaymentOrder.PartPayPrepayment : check.PartPayType == 2 ? PaymentOrder.PartPayAfterpayment : PaymentOrder.PartPayPartial;
                 receipt.PartPaySum = check.PartPaySum;
                 receipt.PartPayOrdPrePayNum = check.PartPayOrdPrePayNum;
                 receipt.Sum = check.PartPaySum ?? receipt.Sum;

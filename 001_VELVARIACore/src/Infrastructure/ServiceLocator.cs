@@ -2,9 +2,7 @@ using VELVARIA.Core.API;
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.DataAccess.Engines;
 using VELVARIA.Core.DataAccess.Interfaces;
-using VELVARIA.Core.DataAccess.Repositories;
 using VELVARIA.Core.Infrastructure.LocalStorage;
-using VELVARIA.Core.Models.Serialization.Entities.Bases;
 using VELVARIA.Core.Services;
 using VELVARIA.Core.Utils;
 

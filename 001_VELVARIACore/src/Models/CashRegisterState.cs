@@ -13,6 +13,7 @@ namespace VELVARIA.Core.Models
         WaitAnswerFromGov,
         ShowFiscalisedReceipt,
         ConfirmTerminalPayment,
-        PreviewReceipt
+        PreviewReceipt,
+        ConfirmedPayment
     }
 }

@@ -13,5 +13,13 @@ namespace VELVARIA.Core.Models
         /// Подарочные сертификаты и карты
         /// </summary>
         Certificate,
+        /// <summary>
+        /// Наличными
+        /// </summary>
+        Cash,
+        /// <summary>
+        /// Картой
+        /// </summary>
+        Card,
     }
 }

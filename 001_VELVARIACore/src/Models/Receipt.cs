@@ -959,7 +959,7 @@ namespace VELVARIA.Core.Models
 
             // A good already on the receipt, and not cancelled, gets its quantity incremented
             // instead of a new line.
-            var operation = this.Sales.Where(_ => _.CurGood.ID == unit.ID && _.CurGood.Status != DocumentStatus.Canceled).FirstOrDefault();
+            var operation = this.Sales.Where(_ => _.CurGood.ID == unit.ID && _.CurGood.Status != (int)DocumentStatus.Canceled).FirstOrDefault();
             if (operation == null)
             {
                 var p = unit.Price;

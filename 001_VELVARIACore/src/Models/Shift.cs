@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using SQLite;
-using SQLiteNetExtensions.Attributes;
 
 namespace VELVARIA.Core.Models
 {

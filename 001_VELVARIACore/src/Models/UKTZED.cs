@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using SQLite;
-using SQLiteNetExtensions.Attributes;
-using VELVARIA.Core.Api;
 
 namespace VELVARIA.Core.Models
 {

@@ -1,8 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using SQLite;
-using SQLiteNetExtensions.Attributes;
-using VELVARIA.Core.Api;
 
 namespace VELVARIA.Core.Models
 {

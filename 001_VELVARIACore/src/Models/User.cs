@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using SQLite;
-using Utils = VELVARIA.Core.Helpers.Utils;
 
 namespace VELVARIA.Core.Models
 {

@@ -1,5 +1,4 @@
 using SQLite;
-using SQLiteNetExtensions.Attributes;
 
 namespace VELVARIA.Core.Models
 {

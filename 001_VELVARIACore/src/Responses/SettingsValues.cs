@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Shared;
 using System.Collections.Generic;
 
 namespace VELVARIA.Core.Responses

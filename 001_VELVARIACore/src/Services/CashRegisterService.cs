@@ -36,7 +36,7 @@ namespace VELVARIA.Core.Services
 
             foreach (var rcp in receipts)
             {
-                if (rcp.DocType == Receipt.CheckDocumentType.Check)
+                if (rcp.DocType == LANLARELCheckDocumentType.SaleGoods)
                 {
                     switch (rcp.DocSubType)
                     {

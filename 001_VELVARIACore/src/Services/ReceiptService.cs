@@ -103,7 +103,7 @@ namespace VELVARIA.Core.Services
                 case DocumentStatus.Postponed:
                     // An unpaid receipt that is postponed has its sums reset; a paid one keeps
                     // them.
-                    if (receipt.PaymentStatus == PaymentStatus.NotPayed)
+                    if (receipt.PaymentStatus == PaymentStatus.Undefined)
                     {
                         receipt.ResetSum();
                     }

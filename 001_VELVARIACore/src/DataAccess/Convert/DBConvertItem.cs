@@ -1,7 +1,6 @@
 using VELVARIA.Core.Helpers;
 using VELVARIA.Core.DataAccess.SQLite.Models;
 using SQLite;
-using SQLiteNetExtensions.Attributes;
 using System;
 using System.Collections.Generic;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

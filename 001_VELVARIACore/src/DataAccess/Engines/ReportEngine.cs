@@ -7,7 +7,6 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Utils;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 
 namespace VELVARIA.Core.DataAccess.Engines
 {
@@ -114,7 +113,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                         {
                             // Only DOCSUBTYPE 0 and 1 are queried, so these two branches cover
                             // every row; SumReal and SumRet stay null when no matching sums exist.
-                            if (docSubType == LANLARELCheckDocumentSubType.CheckSale)
+                            if (docSubType == LANLARELCheckDocumentSubType.CheckGoods)
                                 report.SumReal = (report.SumReal ?? 0) + sum.Value;
                             else if (docSubType == LANLARELCheckDocumentSubType.CheckReturn)
                                 report.SumRet = (report.SumRet ?? 0) + sum.Value;
@@ -153,7 +152,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                         {
                             report.OrderExpCount += check.ORDERCOUNT;
                         }
-                        if (docSubType == LANLARELCheckDocumentSubType.CheckSale)
+                        if (docSubType == LANLARELCheckDocumentSubType.CheckGoods)
                         {
                             report.OrderCount += check.ORDERCOUNT;
                         }
@@ -264,7 +263,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                         else
                             findRate.SourceSum = findRate.Turnover;
 
-                        if (docSubType == LANLARELCheckDocumentSubType.CheckSale)
+                        if (docSubType == LANLARELCheckDocumentSubType.CheckGoods)
                         {
                             // Tax totals start at 0 on the first matching group so that the
                             // addition below does not yield null.

@@ -3,7 +3,6 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using VELVARIA.Core.Models;
 
 namespace VELVARIA.Core.DataAccess.Interfaces
@@ -12,5 +13,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
         List<Operation> GetRecordsByDocID(Guid DocID);
         void InsertAllRecords(List<Operation> records);
         void InsertRecord(Operation operation);
+        Task InsertAllRecordsAsync(List<Operation> records);
+        Task DeleteAllRecordsAsync(List<Operation> records);
     }
 }

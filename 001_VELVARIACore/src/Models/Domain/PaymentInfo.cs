@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VELVARIA.Core.Exceptions;
-using VELVARIA.Core.Helpers;
 using VELVARIA.Core.Utils;
 using VELVARIA.LANLAREL;
 

@@ -537,7 +537,7 @@ namespace VELVARIA.LANLAREL
                 if (check.PrePayOrderNum == null)
                     check.PrePayOrderNum = check.PartPayOrdPrePayNum;
                 if (!check.PaymentOrder.HasValue)
-                    check.PaymentOrder = check.PartPayType == 2 ? Models.PaymentOrder.Prepayment : check.PartPayType == 3 ? Models.PaymentOrder.Afterpayment : Models.PaymentOrder.Partpayment;
+                    check.PaymentOrder = check.PartPayType == 2 ? Models.PaymentOrder.Prepayment : check.PartPayType == 3 ? Models.PaymentOrder.Afterpayment : Models.PaymentOrder.PartPayPartial;
                 // Returns are excluded. For other part-payment receipts the prepayment order
                 // number stands in as the parent fiscal number when the comment block did not
                 // provide one.

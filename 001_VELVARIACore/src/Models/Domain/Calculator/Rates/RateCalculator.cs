@@ -1,4 +1,3 @@
-using VELVARIA.Core.Models.Domain.ProductItems;
 using VELVARIA.Core.Utils;
 using System;
 using System.Collections.Generic;

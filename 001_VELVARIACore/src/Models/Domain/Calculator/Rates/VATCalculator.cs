@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VELVARIA.Core.Models.Domain.ProductItems;
 using VELVARIA.Core.Utils;
 
 namespace VELVARIA.Core.Models.Domain.Calculator.Rates

@@ -45,9 +45,9 @@ namespace VELVARIA.Core.Models.Domain.CashRegister.States
                 CashRegisterState.ConfirmTerminalPayment :
                 CashRegisterState.BeforePay;
 
-            // For cash-only payments the method is reset to NotPayed, so the receipt goes back to
+            // For cash-only payments the method is reset to Undefined, so the receipt goes back to
             // preparation as if unpaid.
-            var status = isTwoStepPayed ? PaymentMethod : PaymentStatus.NotPayed;
+            var status = isTwoStepPayed ? PaymentMethod : PaymentStatus.Undefined;
             var state = new RROState(operation, DocType, status, PaymentOrder);
 
             if (isTwoStepPayed)

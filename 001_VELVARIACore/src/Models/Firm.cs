@@ -1,0 +1,35 @@
+using System;
+using Newtonsoft.Json;
+
+namespace VELVARIA.Core.Models
+{
+    /// <summary>
+    /// Фирма (плательщик налогов); ID выводится из кода ЕДРПОУ/ДРФО
+    /// </summary>
+    public class Firm : ModelWithLong
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("nameshort")]
+        public string NameShort { get; set; }
+
+        /// <summary>
+        /// Код ЕДРПОУ (8 цифр) или ДРФО
+        /// </summary>
+        [JsonProperty("edrpou")]
+        public string EDRPOU { get; set; }
+
+        /// <summary>
+        /// ИНН плательщика НДС; пустая строка, если его нет
+        /// </summary>
+        [JsonProperty("inn")]
+        public string INN { get; set; }
+
+        /// <summary>
+        /// 1 for a single-tax payer, 0 otherwise.
+        /// </summary>
+        [JsonProperty("isfiz")]
+        public int IsFiz { get; set; }
+    }
+}

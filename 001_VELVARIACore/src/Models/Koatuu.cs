@@ -1,0 +1,9 @@
+namespace VELVARIA.Core.Models
+{
+    /// <summary>
+    /// Запись классификатора КОАТУУ (адресного справочника)
+    /// </summary>
+    public class Koatuu : ModelWithGUID
+    {
+    }
+}

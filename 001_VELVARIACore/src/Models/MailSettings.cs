@@ -1,0 +1,29 @@
+using System.Security;
+using SQLite;
+
+namespace VELVARIA.Core.Models
+{
+    /// <summary>
+    /// Настройки почтового сервера фирмы для отправки чеков
+    /// </summary>
+    public class MailSettings : ModelWithGUID
+    {
+        public long FirmID { get; set; }
+
+        public string ServerAddress { get; set; }
+
+        public int ServerPort { get; set; }
+
+        public bool SSLEnabled { get; set; }
+
+        public string UserName { get; set; }
+
+        public string EmailAddress { get; set; }
+
+        /// <summary>
+        /// Kept in memory only; it is not stored in the table.
+        /// </summary>
+        [Ignore]
+        public SecureString EmailPassword { get; set; } = new SecureString();
+    }
+}
