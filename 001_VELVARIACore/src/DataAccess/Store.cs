@@ -824,10 +824,10 @@ namespace VELVARIA.Core.DataAccess
             receipt.SubjectKeyID = check.SubjectKeyID;
             if (check.PartPayType > 0)
             {
-                // Part-pay type 1 maps to the prepayment share, 2 to the afterpayment share, and
-                // any other positive value to the partial-payment document, as MapReceiptToLANLARELCheck wrote
-                // them from PartPaymentType. The receipt sum becomes the part-payment sum when one
-                // is given.
+                // Part-pay type 1 maps to the prepayment share, 2 to the afterpayment share and
+                // any other positive value to the partial-payment document, the PartPaymentType
+                // numbers MapReceiptToLANLARELCheck writes. The receipt sum becomes the part-payment
+                // sum when one is given.
                 receipt.PaymentOrder = check.PartPayType == 1 ? PaymentOrder.PartPayPrepayment : check.PartPayType == 2 ? PaymentOrder.PartPayAfterpayment : PaymentOrder.PartPayPartial;
                 receipt.PartPaySum = check.PartPaySum;
                 receipt.PartPayOrdPrePayNum = check.PartPayOrdPrePayNum;

@@ -16,6 +16,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
 
         void DeleteRecord(T record);
     }
+
     /// <summary>
     /// Asynchronous forms of the writes, for every engine: each runs the engine's own write off
     /// the calling thread.
