@@ -135,6 +135,14 @@ namespace VELVARIA.Core.Utils
             Instance.LogError(s);
         }
 
+        /// <summary>
+        /// A failure to reach an outside server (timestamp, OCSP); written as an error.
+        /// </summary>
+        public static void LogAccessError(string method, string s)
+        {
+            Instance.LogError(method, s);
+        }
+
         public static void LogWarning(string method, string s) {
             Instance.LogWarning(method, s);
         }

@@ -6,7 +6,6 @@ using System.Security.AccessControl;
 using Ninject;
 using System.Security.Cryptography;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.Logging;
 
 namespace VELVARIA.Crypt
 {
@@ -220,6 +219,11 @@ namespace VELVARIA.Crypt
 
         int Dongles_DeleteKey(UADongleId id, byte[] passwkey, byte[] passw, byte[] passwiv, string keyId);
 
+        /// <summary>
+        /// Keys on the tokens (only on those in tokens, when given) as CryptKeys XML in UTF-16.
+        /// </summary>
+        int GetCryptKeys(out byte[] keysBuf, List<UADongleId> tokens);
+
         #region Функции подписи и шифрования/расшифрования
 
         /// <summary>
@@ -358,7 +362,12 @@ namespace VELVARIA.Crypt
         USC_TS_ANSWER = 26,
         USC_TS_DIFHASH = 27,
         CRYPT_CERT_REVOKED = 101,
+        CertNotFromCentralCA = 102,         // сертификат выдан не центральным ЦСК
+        CertOCSPStatusNotExist = 103,       // нет OCSP-статуса сертификата
+        OCSPNoResponderCertFound = 104,     // не найден сертификат OCSP-сервера
+        TSPHostError = 105,                 // ни один TSP-сервер не дал метку времени
         CRYPT_ERROR_TOKEN = 106,
+        TSP_REQUEST_FAILED = 107,           // список доступных TSP-серверов исчерпан
         // ошибки ETOKEN
         ETOKEN_NOMEMORY = 0x10031,
         ETOKEN_PASSWORD_LOCKED = 0x100A4,

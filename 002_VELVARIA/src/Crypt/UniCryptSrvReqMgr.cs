@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Net.Sockets;
 
 namespace VELVARIA.Crypt
 {
@@ -18,6 +19,34 @@ namespace VELVARIA.Crypt
         {
             byte[] dummy = null; int wsr;
             return UniCryptWrapper.OCSP_Get(userId, chkcertbuf, out info, out dummy, out wsr);
+        }
+
+        public int Timestamp_MakeP(long userId, int Nmr, byte[] pInBuf, out byte[] pOutBuf, out TTSSrvErrCdBits pSrvResp,
+            out int pWSAResp, uint pTimeout)
+        {
+            return UniCryptWrapper.Timestamp_MakeP(userId, Nmr, pInBuf, out pOutBuf, out pSrvResp, out pWSAResp, pTimeout,
+                false, 0, null, out _, out _);
+        }
+
+        /// <summary>
+        /// The server counts as available when a TCP connection to its host and port opens
+        /// within TSP_TIMEOUT seconds.
+        /// </summary>
+        public bool IsTspServerAvailable(long userId, string host, int port)
+        {
+            try
+            {
+                var url = UniCryptWrapper.MakeUrl(userId, host);
+                var name = new Uri(url.Contains("://") ? url : "http://" + url).Host;
+                using (var client = new TcpClient())
+                {
+                    return client.ConnectAsync(name, port).Wait(TimeSpan.FromSeconds(UniCryptWrapper.TSP_TIMEOUT)) && client.Connected;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public int GetTSPSERVERData(int Nmr, ref string pHost, ref ushort pPort)

@@ -221,6 +221,30 @@ namespace VELVARIA.Crypt
             return res;
         }
 
+        public int GetCryptKeys(out byte[] keysBuf, List<UADongleId> tokens)
+        {
+            keysBuf = null;
+            int res = UniCryptWrapper.Dongles_EnumTokens(out UADonglesTokenInfo[] found);
+            if (res != 0)
+                return res;
+
+            var keys = new CryptKeys();
+            foreach (var token in found ?? new UADonglesTokenInfo[0])
+            {
+                var id = UADongleId.FromInfo(token);
+                if (tokens != null && !tokens.Exists(t => t.TokenSerialNumber == id.TokenSerialNumber))
+                    continue;
+                if (UniCryptWrapper.Dongles_EnumTokenKeys(id, true, out UADonglesKeyInfo[] tokenKeys) != 0 || tokenKeys == null)
+                    continue;
+                foreach (var key in tokenKeys)
+                    keys.CryptKey.Add(new CryptKey { ProviderName = id.ProviderName, SlotId = id.SlotId,
+                        TokenSerialNumber = id.TokenSerialNumber, KeyId = key.keyId, KeyLabel = key.keyLabel });
+            }
+
+            keysBuf = Encoding.Unicode.GetBytes(keys.Serialize());
+            return 0;
+        }
+
         public bool Dongles_NamedKeyExists(UADongleId id, string subjectKeyId)
         {
             return UniCryptWrapper.Dongles_NamedKeyExists(id, subjectKeyId);

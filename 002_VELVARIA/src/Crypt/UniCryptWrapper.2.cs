@@ -756,7 +756,7 @@ namespace VELVARIA.Crypt
                         if (retCode == 0)
                         {
                             byte[] outBuf2;
-                            retCode = TSPResponseCache.Get(userId, OutBuf, CertBuf, requiredOCSPTSP, numInfos, cadesSign ? TSPResponseCache.TSPMethod.CadesNew : TSPResponseCache.TSPMethod.UAExt, out outBuf2, out useOCSP_TSP);
+                            retCode = TSPResponseCache.Get(userId, OutBuf, CertBuf, requiredOCSPTSP, numInfos, cadesSign ? TSPResponseCache.TSPMethod.Signature : TSPResponseCache.TSPMethod.GovSignature, out outBuf2, out useOCSP_TSP);
                             if (retCode != 0)
                                 LogError(retCode, "помилка отримання позначки часу підписа");
                             if (retCode == 0)
@@ -776,7 +776,7 @@ namespace VELVARIA.Crypt
                                     // response embedded.
                                     if (retCode == 0 && !ocspCertificate.DisableOCSP)
                                     {
-                                        if (ocspCertificate.Status != VELVARIA.Core.OcspStatus.Good)
+                                        if (ocspCertificate.Status != OcspCertStatus.Ok)
                                             retCode = (int)CryptErrors.CertOCSPStatusNotExist;
                                         else
                                         {

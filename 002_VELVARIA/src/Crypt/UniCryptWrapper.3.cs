@@ -7,8 +7,6 @@ using System.Runtime.Remoting;
 using System.Text;
 using System.Xml;
 using VELVARIA.Core.DataAccess.Interfaces;
-using VELVARIA.Core.Entities.Concrete;
-using VELVARIA.Core.Helpers;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Utils;
 

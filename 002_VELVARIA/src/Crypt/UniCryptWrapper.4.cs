@@ -9,10 +9,7 @@ using VELVARIA.Core.Infrastructure;
 using System.Security.Cryptography;
 using System.Diagnostics;
 using VELVARIA.Core.DataAccess.Cript;
-using VELVARIA.Core.Repositories;
 using VELVARIA.Core.Services;
-using VELVARIA.Core.StartUp;
-using VELVARIA.Core.Objects.Cript;
 using VELVARIA.Core;
 using System.Security;
 
@@ -531,7 +528,7 @@ namespace VELVARIA.Crypt
             out byte[] request1, out string privateKeyId1, out byte[] request2, out string privateKeyId2
                 , bool genBoth, bool genSignOnly)
         {
-            Logger.Write(LogLevel.Debug, "UCW.CreateSimpleCertRequest, token: {0}", token);
+            Logger.Write(LogLevel.DEBUG, "UCW.CreateSimpleCertRequest, token: {0}", token);
             if(token.RemoteSlot && System.Runtime.Remoting.RemotingServices.IsObjectOutOfAppDomain(srvTokens))
             {
                 Dongles_AesEncryptPassword(srvTokens, namedTokenUser, out byte[] NamedTokenUserCrypt, out byte[] aesIv1);

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting;
-using VELVARIA.Core.Extensions;
 using VELVARIA.Core.Utils;
-using VELVARIA.CryptGlobalization;
 
 namespace VELVARIA.Crypt
 {
@@ -221,7 +219,7 @@ namespace VELVARIA.Crypt
                 // IV.
                 if (token.RemoteSlot && RemotingServices.IsObjectOutOfAppDomain(srvTokens))
                 {
-                    srvTokens.Dongles_AesEncryptPassword(Pwd, out var pwd, out var iv);
+                    Dongles_AesEncryptPassword(srvTokens, Pwd, out var pwd, out var iv);
                     return srvTokens.CadesDecrypt(InBuf, out OutBuf, out SenderCertBuf, SKBuf, token, null, pwd, iv, CertBuf);
                 }
 
@@ -1002,7 +1000,7 @@ namespace VELVARIA.Crypt
                 }
             }
 
-            LogTrace(null, "Dongles_Init");
+            LogTrace((string)null, "Dongles_Init");
             var res = UCLDongles_Init(out errProviderNum);
 
             if (RemotingServices.IsObjectOutOfAppDomain(srvTokens))
@@ -1026,7 +1024,7 @@ namespace VELVARIA.Crypt
                         return 0;
                 }
 
-                LogTrace(null, "Dongles_Term");
+                LogTrace((string)null, "Dongles_Term");
                 if (RemotingServices.IsObjectOutOfAppDomain(srvTokens))
                     srvTokens.Dongles_Term();
 
@@ -1046,7 +1044,7 @@ namespace VELVARIA.Crypt
 
             if (UCLDongles_EnumTokens == null)
                 throw new ApplicationException("UCLDongles_EnumTokens null pointer!");
-            LogTrace(null, "Dongles_EnumTokens");
+            LogTrace((string)null, "Dongles_EnumTokens");
             // Size query first; a zero count leaves tokens null before remote tokens are merged
             // in.
             res = LogIfError(TranslateError(UCLDongles_EnumTokens(null, ref count)), "Dongles_EnumTokens");
@@ -1106,7 +1104,7 @@ namespace VELVARIA.Crypt
         {
             tokenInfo = new UADonglesTokenInfo();
 
-            LogTrace(null, "Dongles_GetTokenInfo");
+            LogTrace((string)null, "Dongles_GetTokenInfo");
             // Remote slots are answered by the token service in the other AppDomain.
             if (id.RemoteSlot && RemotingServices.IsObjectOutOfAppDomain(srvTokens))
                 return srvTokens.Dongles_GetTokenInfo(id, out tokenInfo);

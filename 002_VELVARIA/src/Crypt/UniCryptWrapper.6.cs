@@ -1,4 +1,3 @@
-using VELVARIA.ScanBack;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -13,12 +12,7 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
 using System.Linq;
 using System.Windows;
-using VELVARIA.USC;
-using VELVARIA.Common.Exceptions;
-using VELVARIA.Core.ExceptionsHelper;
-using VELVARIA.Core.Logger;
 
-using VELVARIA.USC.Crypt;
 using USCBuffType = VELVARIA.Crypt.USCBuffType;
 
 namespace VELVARIA.Crypt

@@ -211,19 +211,19 @@ namespace VELVARIA.Crypt {
 				if ( lastDongleRetCode != 0) {
 					switch ((CryptTokenErrors)lastDongleRetCode) {
 						case CryptTokenErrors.CKR_DEVICE_MEMORY:
-							err = (int)valCryptCardError.DONGLE_MEMORY_OVERLOAD;
+							err = (int)CryptErrors.ETOKEN_NOMEMORY;
 							break;
 						case CryptTokenErrors.CKR_PIN_INCORRECT:
 						case CryptTokenErrors.CKR_PIN_INVALID:
 						case CryptTokenErrors.CKR_PIN_LEN_RANGE:
-							err = (int)CryptErrors.INCORRECT_PASSWRD;
+							err = (int)CryptErrors.CRYPT_BAD_PASSWORD;
 							break;
 						case CryptTokenErrors.CKR_PIN_EXPIRED:
 						case CryptTokenErrors.CKR_PIN_LOCKED:
-							err = (int)valCryptCardError.PIN_LOCKED;
+							err = (int)CryptErrors.ETOKEN_PASSWORD_LOCKED;
 							break;
 						case CryptTokenErrors.CKR_TOKEN_NOT_PRESENT:
-							err = (int)valCryptCardError.TOKEN_NOT_PRESENT;
+							err = (int)CryptErrors.ETOKEN_NOT_PRESENT;
 							break;
 					}
 				}
@@ -378,7 +378,7 @@ namespace VELVARIA.Crypt {
 				[System.Runtime.CompilerServices.CallerMemberName] string memberName = "" ) {
 			// The stack trace is built only at Trace level because capturing it is costly; the
 			// first frame (this method) is skipped and at most 10 frames are logged.
-			if((int)Logger.LogLevel >= (int)LogLevels.Trace) {
+			if((int)Logger.LogLevel >= (int)LogLevel.TRACE) {
 				StackTrace st = new StackTrace();
 				IEnumerable<string> calls = st?.ToString()?.Split( new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries )?.Skip( 1 )?.Take( 10 );
 
@@ -413,7 +413,7 @@ namespace VELVARIA.Crypt {
 		/// <param name="memberName">Name of the caller function.</param>
 		/// <returns>Return value of the function.</returns>
 		private static T LogError<T>( T error, string msg = null, [System.Runtime.CompilerServices.CallerMemberName] string memberName = "" ) {
-			if((int)Logger.LogLevel >= (int)LogLevels.Error) {
+			if((int)Logger.LogLevel >= (int)LogLevel.ERROR) {
 				// Passing true includes file and line information in the frames where symbols are
 				// available.
 				StackTrace st = new StackTrace( true );
@@ -615,27 +615,18 @@ namespace VELVARIA.Crypt {
 				} else {
 					tspUrl2 = ActiveTSPCollection.Instance.GetActive().RandomElement();
 
-					int resCreateTspReq = UCLCTX_CreateRequestTimestamp( out byte[] TSreqTemp, signature, validCMSFormat.unicryptCMS, 1, 0, 0, tspUrl2, null );
-					if( resCreateTspReq != 0 ) {
-						Logger.LogAccessError( "TspRequest", "Create Tsp request failed. Query URL: " + tspUrl2 + ". Error code: " + resCreateTspReq );
+					// The request is built from the signature and sent to the chosen server in one
+					// call; TSP_TIMEOUT bounds each server attempt, so the total wait grows with the
+					// number of servers tried.
+					HostByUrl( tspUrl2, out string tspHost, out int tspPort );
+					int res = RequestTimestamp( null, signature, null, out byte[] bufOut, out _, tspHost, tspPort, TSP_TIMEOUT );
+					if( res != 0 ) {
+						Logger.LogAccessError( "TspRequest", "Request Tsp request failed. Query URL: " + tspUrl2 + " Error code: " + res );
 						ActiveTSPCollection.Instance.GetActive().Remove( tspUrl2 );
 					} else {
-						// The request is copied into unmanaged memory because the Ext request
-						// function takes a raw pointer and length.
-						IntPtr pTSrep = Marshal.AllocHGlobal( TSreqTemp.Length );
-						Marshal.Copy( TSreqTemp, 0, pTSrep, TSreqTemp.Length );
-
-						// TSP_TIMEOUT bounds each server attempt, so the total wait grows with the
-						// number of servers tried.
-						int res = UCLCTX_RequestTimestampExt( pTSrep, TSreqTemp.Length, tspUrl2, TSP_TIMEOUT, out byte[] bufOut );
-						if( res != 0 ) {
-							Logger.LogAccessError( "TspRequest", "Request Tsp request failed. Query URL: " + tspUrl2 + " Error code: " + res );
-							ActiveTSPCollection.Instance.GetActive().Remove( tspUrl2 );
-						} else {
-							tspUrl = tspUrl2;
-							TSreq = bufOut;
-							break;
-						}
+						tspUrl = tspUrl2;
+						TSreq = bufOut;
+						break;
 					}
 				}
 			}
