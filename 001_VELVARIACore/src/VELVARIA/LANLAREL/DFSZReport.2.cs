@@ -345,10 +345,10 @@ namespace VELVARIA.LANLAREL
                 var zDateString = zOrderDate.ToString(@"dd-MM-yyyy", CultureInfo.InvariantCulture);
                 var zAction = @" ";
                 var zTime = DateTime.ParseExact(zOrderTime, @"HHmmss", CultureInfo.InvariantCulture);
-                // The date and time are rebuilt as "dd-MM-yyyy HH:mm:ss" and parsed with the
-                // current culture. If that parse fails, OrderDate keeps its previous value.
+                // The date and time are rebuilt as "dd-MM-yyyy HH:mm:ss" and parsed back in that
+                // exact form, whatever the machine's culture.
                 var zDateTimeString = zDateString + zAction + zTime.ToString(@"HH:mm:ss", CultureInfo.InvariantCulture);
-                if (DateTime.TryParse(zDateTimeString, out var zOrderTimeAb))
+                if (DateTime.TryParseExact(zDateTimeString, @"dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var zOrderTimeAb))
                 {
                     OrderDate = zOrderTimeAb;
                 }

@@ -248,9 +248,9 @@ namespace VELVARIA.LANLAREL
             var separator = " ";
             var parseT = DateTime.ParseExact(orderTime, "HHmmss", CultureInfo.InvariantCulture);
             DateTime orderDate;
-            // The date and time are reformatted as "dd-MM-yyyy HH:mm:ss" and parsed again with the
-            // current culture. If that parse fails, OrderDate keeps its default.
-            if (DateTime.TryParse(parseD + separator + parseT.ToString(format: "HH:mm:ss", provider: CultureInfo.InvariantCulture), out orderDate))
+            // The date and time are joined as "dd-MM-yyyy HH:mm:ss" and parsed back in that exact
+            // form, whatever the machine's culture.
+            if (DateTime.TryParseExact(parseD + separator + parseT.ToString(format: "HH:mm:ss", provider: CultureInfo.InvariantCulture), "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out orderDate))
                 check.OrderDate = orderDate;
             if (Int64.TryParse(XmlUtils.GetXmlNodeVal(xmlDoc, "/CHECK/CHECKHEAD/ORDERNUM"), out orderNum))
                 check.OrderNum = orderNum;
