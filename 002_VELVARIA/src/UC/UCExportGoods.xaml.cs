@@ -1,7 +1,7 @@
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Models;
 using VELVARIA.LANLAREL;
-using VELVARIA.Helpers.CustomControls.FilterBoxGroups;
+using static VELVARIA.Helpers.CustomControls.FilterBoxGroups;
 using VELVARIA.ViewModels;
 using System;
 using System.Collections.Generic;

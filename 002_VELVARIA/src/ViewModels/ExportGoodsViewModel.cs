@@ -18,7 +18,7 @@ using System.Text;
 using System.IO;
 using VELVARIA.Windows;
 using System.Threading.Tasks;
-using VELVARIA.Helpers.CustomControls.FilterBoxGroups;
+using static VELVARIA.Helpers.CustomControls.FilterBoxGroups;
 using System.Globalization;
 using CsvHelper;
 using CsvHelper.Configuration;

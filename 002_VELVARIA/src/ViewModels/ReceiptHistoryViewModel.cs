@@ -12,7 +12,7 @@ using VELVARIA.LANLAREL;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.Controllers;
-using VELVARIA.Helpers.CustomControls.FilterBox;
+using static VELVARIA.Helpers.CustomControls.FilterBox;
 using VELVARIA.Helpers.Interfaces;
 using VELVARIA.MainHelpers;
 using VELVARIA.ViewModels.UtilityViewModels;

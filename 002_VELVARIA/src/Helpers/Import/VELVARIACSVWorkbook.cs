@@ -421,6 +421,11 @@ namespace VELVARIA.Helpers.Import
             throw new NotImplementedException();
         }
 
+        public void Write(Stream stream, bool leaveOpen)
+        {
+            throw new NotSupportedException();
+        }
+
 
         #endregion
     }

@@ -116,7 +116,7 @@ namespace VELVARIA.Helpers.Import
             }
         }
 
-        public System.DateTime DateCellValue
+        public System.DateTime? DateCellValue
         {
             get
             {
@@ -290,6 +290,16 @@ namespace VELVARIA.Helpers.Import
         public void SetCellValue(bool value)
         {
             throw new System.NotImplementedException();
+        }
+
+        public void SetBlank()
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public void RemoveFormula()
+        {
+            throw new System.NotSupportedException();
         }
 
         #endregion NotImplemented

@@ -322,7 +322,7 @@ namespace VELVARIA.UC.GoodsControls
                         break;
                     }
 
-                    currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                    currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                          ? currentRecords.OrderBy(g => g.RateObj.Code).ToList() : currentRecords.OrderByDescending(g => g.RateObj.Code).ToList();
                     break;
                 case "SortName":
@@ -332,7 +332,7 @@ namespace VELVARIA.UC.GoodsControls
                             break;
                         }
 
-                        currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                        currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                                      ? currentRecords.OrderBy(g => g.RateObj.TypeName).ToList() : currentRecords.OrderByDescending(g => g.RateObj.TypeName).ToList();
                         break;
                     }
@@ -344,7 +344,7 @@ namespace VELVARIA.UC.GoodsControls
                             break;
                         }
 
-                        currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                        currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                                      ? currentRecords.OrderBy(g => g.RateObj.Amount).ToList() : currentRecords.OrderByDescending(g => g.RateObj.Amount).ToList();
                         break;
                     }
@@ -355,7 +355,7 @@ namespace VELVARIA.UC.GoodsControls
                         break;
                     }
 
-                    currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                    currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                          ? currentRecords.OrderBy(g => g.RateObj.Letter).ToList() : currentRecords.OrderByDescending(g => g.RateObj.Letter).ToList();
                     break;
             }

@@ -9,7 +9,7 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.LANLAREL;
 using VELVARIA.Helpers.Commands;
-using VELVARIA.Helpers.CustomControls.FilterBox;
+using static VELVARIA.Helpers.CustomControls.FilterBox;
 using VELVARIA.MainHelpers;
 using QRCoder;
 

@@ -2,7 +2,7 @@ using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.LANLAREL;
-using VELVARIA.Helpers.CustomControls.FilterBox;
+using static VELVARIA.Helpers.CustomControls.FilterBox;
 using VELVARIA.MainHelpers;
 using System;
 using System.Collections.Generic;

@@ -6,8 +6,8 @@ using VELVARIA.Core.Models;
 using VELVARIA.Facades;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
-using VELVARIA.Helpers.CustomControls.FilterBox;
-using VELVARIA.Helpers.CustomControls.SortButton;
+using static VELVARIA.Helpers.CustomControls.FilterBox;
+using static VELVARIA.Helpers.CustomControls.SortButton;
 using VELVARIA.ViewModels.UtilityViewModels.Documents;
 using System;
 using System.Collections.Generic;
@@ -110,70 +110,70 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.OrderDate).ToList() : toUpdate.OrderByDescending(g => g.OrderDate).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.OrderDate).ToList() : toUpdate.OrderByDescending(g => g.OrderDate).ToList();
                         }
                         break;
                     case "SortCashier":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.CashierName).ToList() : toUpdate.OrderByDescending(g => g.CashierName).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.CashierName).ToList() : toUpdate.OrderByDescending(g => g.CashierName).ToList();
                         }
                         break;
                     case "SortComment":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.Comment).ToList() : toUpdate.OrderByDescending(g => g.Comment).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.Comment).ToList() : toUpdate.OrderByDescending(g => g.Comment).ToList();
                         }
                         break;
                     case "SortDiscount":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.DiscountSum).ToList() : toUpdate.OrderByDescending(g => g.DiscountSum).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.DiscountSum).ToList() : toUpdate.OrderByDescending(g => g.DiscountSum).ToList();
                         }
                         break;
                     case "SortFiscalNumber":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.FiscalNumber).ToList() : toUpdate.OrderByDescending(g => g.FiscalNumber).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.FiscalNumber).ToList() : toUpdate.OrderByDescending(g => g.FiscalNumber).ToList();
                         }
                         break;
                     case "SortFiscalNumberRro":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.CashRegisterFiscalNumber).ToList() : toUpdate.OrderByDescending(g => g.CashRegisterFiscalNumber).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.CashRegisterFiscalNumber).ToList() : toUpdate.OrderByDescending(g => g.CashRegisterFiscalNumber).ToList();
                         }
                         break;
                     case "SortGO":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.BusinessUnitName).ToList() : toUpdate.OrderByDescending(g => g.BusinessUnitName).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.BusinessUnitName).ToList() : toUpdate.OrderByDescending(g => g.BusinessUnitName).ToList();
                         }
                         break;
                     case "SortLocalNumber":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.LocalNumber).ToList() : toUpdate.OrderByDescending(g => g.LocalNumber).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.LocalNumber).ToList() : toUpdate.OrderByDescending(g => g.LocalNumber).ToList();
                         }
                         break;
                     case "SortSum":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.Sum).ToList() : toUpdate.OrderByDescending(g => g.Sum).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.Sum).ToList() : toUpdate.OrderByDescending(g => g.Sum).ToList();
                         }
                         break;
                     case "SortTypes":
                         {
                             if (sortOption.SortState == SortState.WithoutSort)
                                 break;
-                            toUpdate = sortOption.SortState == SortState.INC ? toUpdate.OrderBy(g => g.TypeName).ToList() : toUpdate.OrderByDescending(g => g.TypeName).ToList();
+                            toUpdate = sortOption.SortState == SortState.Ascending ? toUpdate.OrderBy(g => g.TypeName).ToList() : toUpdate.OrderByDescending(g => g.TypeName).ToList();
                         }
                         break;
                 }
