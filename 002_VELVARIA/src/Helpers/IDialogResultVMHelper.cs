@@ -1,8 +1,5 @@
 using System;
 
-
-using VELVARIA.Core.Infrastructure.Enums;
-
 namespace VELVARIA.Helpers
 {
     /// <summary>

@@ -56,7 +56,7 @@ namespace VELVARIA.Helpers
                 }
 
                 var pProp = false;
-                var receiptProps = storage?.GetStorageValPrm<PrinterPropertiesModel>(printDialog.PrintQueue.FullName, ref pProp);
+                var receiptProps = storage?.GetStorageValPrm<PrinterPropertiesModel>(printDialog.PrintQueue.FullName, out pProp);
                 var element = controlToPrint as Control;
 
                 // Read before the ticket is replaced by the queue's user ticket, so a copy count

@@ -410,9 +410,9 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
             }
 
             var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
-            WindowViewModel viewModel;
+            DialogViewModelBase viewModel;
             document = document.GetCompleteViewModel();
-            var doc = new DocumentForPrintViewModel(document, isForPreview: false);
+            var doc = new DocumentForPrintViewModel(document, registeredRightnow: false);
             viewModel = doc;
             windowDialogService.ShowDialog("", viewModel);
         }
@@ -434,7 +434,7 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
                     {
                         var doc = viewModel.GetCompleteViewModel();
                         var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
-                        windowDialogService.ShowDialog("", new DocumentForPrintViewModel(doc, isForPreview: false));
+                        windowDialogService.ShowDialog("", new DocumentForPrintViewModel(doc, registeredRightnow: false));
                     }
                     break;
                 case ImageAction.Storno:
