@@ -2,6 +2,7 @@ using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers.CustomDialogs;
+using VELVARIA.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using static VELVARIA.Core.Common;
@@ -104,6 +105,8 @@ namespace VELVARIA.UC.ReceiptControls
         /// </summary>
         private void RbOutput_Checked(object sender, RoutedEventArgs e)
         {
+            // Only a choice made on the shown form changes the operation; the initial check does not.
+            if (IsLoaded && DataContext is NewTransactionViewModel vm) vm.OperType = ServiceOperationType.Output;
             txtSum.Focus();
         }
 
@@ -112,6 +115,7 @@ namespace VELVARIA.UC.ReceiptControls
         /// </summary>
         private void RbInput_Checked(object sender, RoutedEventArgs e)
         {
+            if (IsLoaded && DataContext is NewTransactionViewModel vm) vm.OperType = ServiceOperationType.Input;
             txtSum.Focus();
         }
     }

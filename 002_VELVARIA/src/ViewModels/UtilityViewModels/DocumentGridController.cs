@@ -19,7 +19,7 @@ namespace VELVARIA.ViewModels.UtilityViewModels
 {
    public enum ImageAction
     {
-        SeeDoc,
+        Print,
         Storno
     }
 public class DocumentGridController<T> : GridController<T> where T : IDocumentViewModel
@@ -430,7 +430,7 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
             IDocumentViewModel viewModel = (IDocumentViewModel)CurrentRecord;
             switch (action)
             {
-                case ImageAction.SeeDoc:
+                case ImageAction.Print:
                     {
                         var doc = viewModel.GetCompleteViewModel();
                         var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
