@@ -50,6 +50,17 @@ namespace VELVARIA.Core.DataAccess
                 using (var dbConnection = DBConnect.GetConnection())
                 {
                     goodsGroups = dbConnection.Table<GoodsGroup>().Where(g => (((isFltByFirm == 1) && g.FirmID == firmID) || g.FirmID == 0) && g.ArchiveDate == null).ToList();
+                    // The unit and rates the groups name, for the groups list
+                    var units = dbConnection.Table<UnitType>().ToList().ToDictionary(u => u.ID);
+                    var rates = dbConnection.Table<Rate>().ToList().ToDictionary(r => r.ID);
+                    foreach (var group in goodsGroups)
+                    {
+                        group.UnitInfo = units.TryGetValue(group.UnitTypeID, out var unit) ? unit : null;
+                        if (group.RateVATID.HasValue && rates.TryGetValue(group.RateVATID.Value, out var vat))
+                            group.RateVATDisplayName = vat.ToString();
+                        if (group.RateExciseID.HasValue && rates.TryGetValue(group.RateExciseID.Value, out var excise))
+                            group.RateExciseDisplayName = excise.ToString();
+                    }
                 }
             }
             return goodsGroups;

@@ -18,5 +18,23 @@ namespace VELVARIA.Core.Models
 
         [JsonProperty("address")]
         public string Address { get; set; }
+
+        [JsonProperty("code")]
+        public string Code { get; set; }
+
+        [JsonProperty("typeid")]
+        public long TypeID { get; set; }
+
+        [JsonProperty("phonenumber")]
+        public string PhoneNumber { get; set; }
+
+        [JsonProperty("email")]
+        public string Email { get; set; }
+
+        /// <summary>
+        /// Text a screen shows for the unit in a list (name and address); not stored.
+        /// </summary>
+        [SQLite.Ignore, JsonIgnore]
+        public string HelpField { get; set; }
     }
 }

@@ -28,5 +28,10 @@ namespace VELVARIA.Core.Models
         public DateTime? StartDate { get; set; }
 
         public DateTime? EndDate { get; set; }
+
+        /// <summary>
+        /// Set by UserEngine.SetUserChiefCashier; null reads as a plain cashier.
+        /// </summary>
+        public bool? ChiefCashier { get; set; }
     }
 }

@@ -30,5 +30,29 @@ namespace VELVARIA.Core.Models
         /// </summary>
         [JsonProperty("isfiz")]
         public int IsFiz { get; set; }
+
+        /// <summary>
+        /// Юридична адреса
+        /// </summary>
+        [JsonProperty("juradress")]
+        public string JurAdress { get; set; }
+
+        [JsonProperty("phonenumber")]
+        public string PhoneNumber { get; set; }
+
+        [JsonProperty("email")]
+        public string Email { get; set; }
+
+        [JsonProperty("site")]
+        public string Site { get; set; }
+
+        /// <summary>
+        /// The firm's logo as a base64 string, shown on receipts when IsShowLogo is 1.
+        /// </summary>
+        [JsonIgnore]
+        public string LogoBlob { get; set; }
+
+        [JsonIgnore]
+        public int IsShowLogo { get; set; }
     }
 }

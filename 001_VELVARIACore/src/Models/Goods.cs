@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using SQLite;
 
@@ -65,6 +66,24 @@ namespace VELVARIA.Core.Models
         [JsonIgnore]
         public string VendorCodeToSearch { get; set; }
 
+        /// <summary>
+        /// The goods' picture as a base64 string; kept locally, not sent to the server.
+        /// </summary>
+        [JsonIgnore]
+        public string ImgBlob { get; set; }
+
+        [Ignore, JsonIgnore]
+        public string ExciseStamp { get; set; }
+
+        /// <summary>
+        /// Set by the goods import for items it added (IsImp) or changed (IsMod).
+        /// </summary>
+        [Ignore, JsonIgnore]
+        public bool IsImp { get; set; }
+
+        [Ignore, JsonIgnore]
+        public bool IsMod { get; set; }
+
         [Ignore, JsonIgnore]
         public List<Rate> Rates { get; set; }
 
@@ -98,11 +117,66 @@ namespace VELVARIA.Core.Models
         [Ignore, JsonIgnore]
         public DKPPType DKPPInfo { get; set; }
 
+        [Ignore, JsonIgnore]
+        public bool IsSystem => FirmID == 0;
+
+        [Ignore, JsonIgnore]
+        public bool IsArchived => ArchiveDate != null;
+
+        [Ignore, JsonIgnore]
+        public bool HasWeight => UnitInfo?.HasWeight ?? false;
+
+        [Ignore, JsonIgnore]
+        public string GroupName => Group?.Name;
+
+        /// <summary>
+        /// 1 - товар, 2 - послуга
+        /// </summary>
+        [Ignore, JsonIgnore]
+        public string DisplayType => TypeID == 2 ? "Послуга" : "Товар";
+
+        /// <summary>
+        /// The price shown in the catalogue: Price when set, else a business unit's own price
+        /// over the shared one (unit 0), the latest first.
+        /// </summary>
+        [Ignore, JsonIgnore]
+        public Price DisplayPrice => Price ?? GoodsPrices?.OrderByDescending(p => p.BusinessUnitID != 0).ThenByDescending(p => p.BegDate).FirstOrDefault();
+
+        [Ignore, JsonIgnore]
+        public decimal? RateVATAmount => RateVAT?.Amount;
+
+        [Ignore, JsonIgnore]
+        public decimal? RateExciseAmount => RateExcise?.Amount;
+
+        [Ignore, JsonIgnore]
+        public string RateVATAmountText => RateVAT?.AmountText ?? string.Empty;
+
+        [Ignore, JsonIgnore]
+        public string RateExciseAmountText => RateExcise?.AmountText ?? string.Empty;
+
+        /// <summary>
+        /// The UKTZED code, or the DKPP number for goods without one.
+        /// </summary>
+        [Ignore, JsonIgnore]
+        public string UKTZED_DKPPCode => UKTZED?.Code ?? DKPPInfo?.Num;
+
         public void AddRate(Rate rate)
         {
             if (Rates == null)
                 Rates = new List<Rate>();
             Rates.Add(rate);
+        }
+
+        /// <summary>
+        /// Drops the goods' rates of the given type.
+        /// </summary>
+        public void RemoveRate(RateType type)
+        {
+            Rates?.RemoveAll(r => r.TypeID == type);
+            if (type == RateType.VAT)
+                RateVAT = null;
+            else if (type == RateType.ExciseTax)
+                RateExcise = null;
         }
 
         public void MakeSearchable()

@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using SQLite;
 
 namespace VELVARIA.Core.Models
 {
@@ -16,5 +17,35 @@ namespace VELVARIA.Core.Models
 
         [JsonProperty("archivedate")]
         public DateTime? ArchiveDate { get; set; }
+
+        [JsonProperty("comment")]
+        public string Comment { get; set; }
+
+        /// <summary>
+        /// Unit and default rates given to goods put into the group; null rate IDs mean none.
+        /// </summary>
+        [JsonProperty("unittypeid")]
+        public long UnitTypeID { get; set; }
+
+        [JsonProperty("ratevatid")]
+        public long? RateVATID { get; set; }
+
+        [JsonProperty("rateexciseid")]
+        public long? RateExciseID { get; set; }
+
+        [Ignore, JsonIgnore]
+        public bool IsSystemGroup => FirmID == 0;
+
+        /// <summary>
+        /// Filled by GoodsGroupEngine.GetRecords.
+        /// </summary>
+        [Ignore, JsonIgnore]
+        public UnitType UnitInfo { get; set; }
+
+        [Ignore, JsonIgnore]
+        public string RateVATDisplayName { get; set; } = string.Empty;
+
+        [Ignore, JsonIgnore]
+        public string RateExciseDisplayName { get; set; } = string.Empty;
     }
 }

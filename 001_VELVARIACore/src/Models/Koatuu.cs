@@ -5,5 +5,6 @@ namespace VELVARIA.Core.Models
     /// </summary>
     public class Koatuu : ModelWithGUID
     {
+        public string Name { get; set; }
     }
 }

@@ -25,5 +25,18 @@ namespace VELVARIA.Core.Models
         /// </summary>
         [Ignore]
         public SecureString EmailPassword { get; set; } = new SecureString();
+
+        /// <summary>
+        /// Whether the settings are filled enough to connect: a server, a port and an address.
+        /// </summary>
+        public bool WeCanUseThisSettings()
+        {
+            return !string.IsNullOrWhiteSpace(ServerAddress) && ServerPort > 0 && !string.IsNullOrWhiteSpace(EmailAddress);
+        }
+
+        public MailSettings ShallowCopy()
+        {
+            return (MailSettings)MemberwiseClone();
+        }
     }
 }

@@ -2,10 +2,10 @@ using Microsoft.Win32;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.SpecialMessages;
 using VELVARIA.Core.Utils;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.MainHelpers;
 using VELVARIA.ViewModels.Rates;
 using System;
 using System.Collections.Generic;
@@ -247,7 +247,7 @@ namespace VELVARIA.ViewModels
             // Both taxes are built from all existing rates of their type plus the rates already
             // linked to these goods, with this dialog as owner.
             var vatRates = rateEngine.GetAllExcistedRateBytType(RateType.VAT);     
-            var exciseRates = rateEngine.GetAllExcistedRateBytType(RateType.Excise);
+            var exciseRates = rateEngine.GetAllExcistedRateBytType(RateType.ExciseTax);
 
             var rateGoods = goodsEngine.GetRatesByGoodsID(GoodsID);
             

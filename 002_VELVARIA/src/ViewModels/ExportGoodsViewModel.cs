@@ -4,7 +4,6 @@ using System.Data;
 using System.Windows;
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.DataAccess.Interfaces;
-using VELVARIA.Core.DataAccess.SQL;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
@@ -16,7 +15,6 @@ using VELVARIA.ViewModels.UtilityViewModels;
 using VELVARIA.Core;
 using System.Text;
 using System.IO;
-using VELVARIA.Windows;
 using System.Threading.Tasks;
 using VELVARIA.Helpers.CustomControls.FilterBoxGroups;
 using System.Globalization;
@@ -134,7 +132,7 @@ namespace VELVARIA.ViewModels
                         {
                         // Goods without a group compare as Guid.Empty, so they pass only when an
                         // empty-GUID entry is among the selected groups.
-                        goods = goods.Where(x => selGrp.Contains(x.GoodsGroupID ?? Guid.Empty)).ToList();
+                        goods = goods.Where(x => selGrp.Contains(x.GoodsGroupID)).ToList();
                         }
 
                     // The uk-UA culture sets number formatting for the file; the delimiter is

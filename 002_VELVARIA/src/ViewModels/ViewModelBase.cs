@@ -66,7 +66,7 @@ namespace VELVARIA.ViewModels
         protected virtual void RefreshEntireViewModel() => OnPropertyChanged(string.Empty);
 
         //додає помилку з переданою назвою властивості і текстом
-        public void AddError(string propertyName, string error, bool isWarning)
+        public void AddError(string propertyName, string error, bool isWarning = false)
         {
             if (!errors.ContainsKey(propertyName))
                 errors[propertyName] = new List<string>();

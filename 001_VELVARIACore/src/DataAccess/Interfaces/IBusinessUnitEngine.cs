@@ -19,5 +19,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
         /// Finds the business unit that the given receipt belongs to.
         /// </summary>
         BusinessUnit GetBuisinesUnitByReceiptID(Guid receiptID);
+
+        void UpdateRecord(BusinessUnit record);
     }
 }

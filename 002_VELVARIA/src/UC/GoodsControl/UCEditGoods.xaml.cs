@@ -155,7 +155,7 @@ namespace VELVARIA.UC.GoodsControl
                     edGoodsName.Text = goods.Name;
                     if (goods.GoodsGroupID != null && goods.GoodsGroupID != Guid.Empty)
                     {
-                        var group = goodsGroupEngine.GetRecord(goods.GoodsGroupID.Value);
+                        var group = goodsGroupEngine.GetRecord(goods.GoodsGroupID);
                         if (group != null)
                             cmbGoodsGroup.SelectedItem = group;
                     }
@@ -344,7 +344,7 @@ namespace VELVARIA.UC.GoodsControl
         {
             if (string.IsNullOrEmpty(cmbUnitType.Text))
             {
-                goods.UnitTypeID = null;
+                goods.UnitTypeID = 0;
             }
             // The weight box follows goods.HasWeight after every unit change, so it mirrors the
             // item's state.

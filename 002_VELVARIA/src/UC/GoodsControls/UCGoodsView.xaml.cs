@@ -417,7 +417,7 @@ namespace VELVARIA.UC.GoodsControls
             goodsEngine = ServiceLocator.Get<IGoodsEngine>();
             rroEngine = ServiceLocator.Get<IRroEngine>();
             // True when any register of the current firm is in pawnshop mode.
-            IsPawnDefGoodsShow = rroEngine.GetRroByFirm(VELVARIA.LANLAREL.LANLARELApi.CurrentRegister.FirmId).Where(x => x.Mode == CashRegisterModeType.PawnShop).FirstOrDefault() != null;
+            IsPawnDefGoodsShow = rroEngine.GetRroByFirm(VELVARIA.LANLAREL.LANLARELApi.CurrentRegister.FirmId).Where(x => x.Mode == CashRegisterModeType.Pawnshop).FirstOrDefault() != null;
             RefreshGroups(InitSelectedGroup());
             RefreshGrid();
 
@@ -651,14 +651,14 @@ namespace VELVARIA.UC.GoodsControls
             Action do_actions = () =>
             {
                 //Очистим таблицу маркера
-                obj.DeleteTableMarksByTable(Tables.GOODS);
+                obj.DeleteTableMarksByTable(Tables.Goods);
                 foreach (var sgentity in selLstGoods)
                 {
                     var gdsInf = sgentity.GoodsInfo;
                     //Отметим в маркере товары, которые необходимо удалить из базы
                     lstMarks.Add(new TableMarks()
                     {
-                        TableID = Tables.GOODS,
+                        TableID = Tables.Goods,
                         ID_Guid = gdsInf.ID
                     });
 
@@ -678,7 +678,7 @@ namespace VELVARIA.UC.GoodsControls
                 goodsEnge.DeleteMarkedRecords();
 
                 //Очистим таблицу маркера
-                obj.DeleteTableMarksByTable(Tables.GOODS);
+                obj.DeleteTableMarksByTable(Tables.Goods);
             };
 
             // Large batches run behind the same wait box used by LoadFilters.
@@ -906,7 +906,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortVendor":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.VendorCode).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.VendorCode).ToList();
                     }
@@ -915,7 +915,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortName":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.Name).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.Name).ToList();
                     }
@@ -924,7 +924,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortPrice":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.DisplayPrice.Sum).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.DisplayPrice.Sum).ToList();
                     }
@@ -933,7 +933,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortType":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.DisplayType).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.DisplayType).ToList();
                     }
@@ -942,7 +942,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortUKTZEDDKPP":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.UKTZED_DKPPCode).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.UKTZED_DKPPCode).ToList();
                     }
@@ -951,7 +951,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortRateVAT":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.RateVATAmount).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.RateVATAmount).ToList();
                     }
@@ -960,7 +960,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortRateExcise":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.RateExciseAmount).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.RateExciseAmount).ToList();
                     }
@@ -969,7 +969,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortGroups":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.GroupName).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.GroupName).ToList();
                     }
@@ -977,7 +977,7 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortUnitName":
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
-                        goodsVmList = sortOpt.SortState == SortButton.SortState.InceaseSort
+                        goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
                             ? goodsVmList.OrderBy(g => g.GoodsInfo.UnitInfo.ShortName).ToList()
                             : goodsVmList.OrderByDescending(g => g.GoodsInfo.UnitInfo.ShortName).ToList();
                     }

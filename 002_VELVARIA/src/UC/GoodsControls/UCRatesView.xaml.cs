@@ -1,18 +1,14 @@
 using VELVARIA.Core;
 using VELVARIA.Core.DataAccess;
-using VELVARIA.Core.DataAccess.Common;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Infrastructure.LocalStorage;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Settings;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
-using VELVARIA.Reports;
 using VELVARIA.ViewModels;
 using VELVARIA.ViewModels.UtilityViewModels;
-using VELVARIA.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -322,7 +318,7 @@ namespace VELVARIA.UC.GoodsControls
                         break;
                     }
 
-                    currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                    currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                          ? currentRecords.OrderBy(g => g.RateObj.Code).ToList() : currentRecords.OrderByDescending(g => g.RateObj.Code).ToList();
                     break;
                 case "SortName":
@@ -332,7 +328,7 @@ namespace VELVARIA.UC.GoodsControls
                             break;
                         }
 
-                        currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                        currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                                      ? currentRecords.OrderBy(g => g.RateObj.TypeName).ToList() : currentRecords.OrderByDescending(g => g.RateObj.TypeName).ToList();
                         break;
                     }
@@ -344,7 +340,7 @@ namespace VELVARIA.UC.GoodsControls
                             break;
                         }
 
-                        currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                        currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                                      ? currentRecords.OrderBy(g => g.RateObj.Amount).ToList() : currentRecords.OrderByDescending(g => g.RateObj.Amount).ToList();
                         break;
                     }
@@ -355,7 +351,7 @@ namespace VELVARIA.UC.GoodsControls
                         break;
                     }
 
-                    currentRecords = (obj.SortState == SortButton.SortState.UpSort)
+                    currentRecords = (obj.SortState == SortButton.SortState.Ascending)
                                          ? currentRecords.OrderBy(g => g.RateObj.Letter).ToList() : currentRecords.OrderByDescending(g => g.RateObj.Letter).ToList();
                     break;
             }

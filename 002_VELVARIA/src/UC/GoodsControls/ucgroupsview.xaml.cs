@@ -296,23 +296,23 @@ namespace VELVARIA.UC.GoodsControls
                 case "SortName":
                     // WithoutSort leaves the list in the base FirmID order.
                     if (obj.SortState != SortButton.SortState.WithoutSort)
-                        objSources = obj.SortState == SortButton.SortState.Upper ? objSources.OrderBy(g => g.GroupObj.Name).ToList() : objSources.OrderByDescending(g => g.GroupObj.Name).ToList();
+                        objSources = obj.SortState == SortButton.SortState.Ascending ? objSources.OrderBy(g => g.GroupObj.Name).ToList() : objSources.OrderByDescending(g => g.GroupObj.Name).ToList();
                     break;
                 case "SortUnit":
                     if (obj.SortState != SortButton.SortState.WithoutSort)
-                        objSources = obj.SortState == SortButton.SortState.Upper ? objSources.OrderBy(g => g.GroupObj.UnitInfo).ToList() : objSources.OrderByDescending(g => g.GroupObj.UnitInfo).ToList();
+                        objSources = obj.SortState == SortButton.SortState.Ascending ? objSources.OrderBy(g => g.GroupObj.UnitInfo).ToList() : objSources.OrderByDescending(g => g.GroupObj.UnitInfo).ToList();
                     break;
                 case "SortRateVAT":
                     if (obj.SortState != SortButton.SortState.WithoutSort)
-                        objSources = obj.SortState == SortButton.SortState.Upper ? objSources.OrderBy(g => g.GroupObj.RateVATDisplayName).ToList() : objSources.OrderByDescending(g => g.GroupObj.RateVATDisplayName).ToList();
+                        objSources = obj.SortState == SortButton.SortState.Ascending ? objSources.OrderBy(g => g.GroupObj.RateVATDisplayName).ToList() : objSources.OrderByDescending(g => g.GroupObj.RateVATDisplayName).ToList();
                     break;
                 case "SortRateExcise":
                     if (obj.SortState != SortButton.SortState.WithoutSort)
-                        objSources = obj.SortState == SortButton.SortState.Upper ? objSources.OrderBy(g => g.GroupObj.RateExciseDisplayName).ToList() : objSources.OrderByDescending(g => g.GroupObj.RateExciseDisplayName).ToList();
+                        objSources = obj.SortState == SortButton.SortState.Ascending ? objSources.OrderBy(g => g.GroupObj.RateExciseDisplayName).ToList() : objSources.OrderByDescending(g => g.GroupObj.RateExciseDisplayName).ToList();
                     break;
                 case "SortComment":
                     if (obj.SortState != SortButton.SortState.WithoutSort)
-                        objSources = obj.SortState == SortButton.SortState.Upper ? objSources.OrderBy(g => g.GroupObj.Comment).ToList() : objSources.OrderByDescending(g => g.GroupObj.Comment).ToList();
+                        objSources = obj.SortState == SortButton.SortState.Ascending ? objSources.OrderBy(g => g.GroupObj.Comment).ToList() : objSources.OrderByDescending(g => g.GroupObj.Comment).ToList();
                     break;
                 default:
                     break;

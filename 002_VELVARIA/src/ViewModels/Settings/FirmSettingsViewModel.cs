@@ -2,9 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Data;
 using System.Windows.Input;
-using VELVARIA.ExtensionsLib;
 using VELVARIA.Helpers.Commands;
-using VELVARIA.Helpers.CustomControls.SortButton;
+using static VELVARIA.Helpers.CustomControls.SortButton;
 using VELVARIA.MainHelpers;
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.Infrastructure;
@@ -144,7 +143,7 @@ namespace VELVARIA.ViewModels.Settings
                 goList = goList.OrderBy(g=>g.GOName).ToList();
                 if (option.SortState != SortState.WithoutSort)
                 {
-                    goList = option.SortState == SortState.AlphabeticalSort
+                    goList = option.SortState == SortState.Ascending
                         ? goList.OrderBy(g => g.GOName).ToList()
                         : goList.OrderByDescending(g => g.GOName).ToList();
                 }
