@@ -26,6 +26,8 @@ namespace VELVARIA.UC
         public UCExportGoods()
         {
             InitializeComponent();
+            // the filter reports its picks through a plain event, hooked here
+            cmbGoodsGroups.OnFilterPropetyChanged += CmbGoodsGroups_OnFilterPropetyChanged;
         }
         
 

@@ -147,6 +147,11 @@ namespace VELVARIA.UC.GoodsControls
         public UCGoodsView()
         {
             InitializeComponent();
+            // the column filters and sort buttons report through plain events, hooked here
+            foreach (var filter in new[] { FilterVendorCode, FilterName, FilterPrice, FilterType, FilterUnitType, FilterUKTZEDDKPP, FilterRate, FilterRateAkciz, FilterGroups })
+                filter.OnFilterPropetyChanged += Filter_OnFilterPropetyChanged;
+            foreach (var sort in new[] { SortVendor, SortName, SortPrice, SortType, SortUnitName, SortUKTZEDDKPP, SortRateVAT, SortRateExcise, SortGroups })
+                sort.OnSortStateChanged += SortButton_OnSortStateChanged;
             DataContext = this;
             if (!DesignerProperties.GetIsInDesignMode(this))
             {

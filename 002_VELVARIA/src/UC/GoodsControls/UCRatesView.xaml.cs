@@ -47,6 +47,11 @@ namespace VELVARIA.UC.GoodsControls
         public UCRatesView()
         {
             InitializeComponent();
+            // the column filters and sort buttons report through plain events, hooked here
+            foreach (var filter in new[] { FilterCode, FilterName, FilterRateValue, FilterLetters })
+                filter.OnFilterPropetyChanged += Filter_OnFilterPropetyChanged;
+            foreach (var sort in new[] { SortCode, SortName, SortRateValue, SortLetter })
+                sort.OnSortStateChanged += SortButton_OnSortStateChanged;
             DataContext = this;
             // The firm is read once at construction. Changing the selected firm afterwards does
             // not affect this view.

@@ -44,6 +44,11 @@ namespace VELVARIA.UC.GoodsControls
         public UCGroupsView()
         {
             InitializeComponent();
+            // the column filters and sort buttons report through plain events, hooked here
+            foreach (var filter in new[] { FilterName, FilterUnit, FilterRateVAT, FilterRateExcise, FilterComment })
+                filter.OnFilterPropetyChanged += Filter_OnFilterPropetyChanged;
+            foreach (var sort in new[] { SortName, SortUnit, SortRateVAT, SortRateExcise, SortComment })
+                sort.OnSortStateChanged += SortButton_OnSortStateChanged;
             // The control is its own DataContext, so the grid's ItemsSource binding resolves to
             // the Records property below.
             DataContext = this;

@@ -21,7 +21,9 @@ namespace VELVARIA.UC.Settings
     {
         public UCLimitsOffline()
         {
-            InitializeComponent();            
+            InitializeComponent();
+            // the filter reports its picks through a plain event, hooked here
+            FilterGo.OnFilterPropetyChanged += FilterGo_OnFilterPropetyChanged;            
         }
 
         #region Фільтр

@@ -17,6 +17,8 @@ namespace VELVARIA.UC.Settings
         public UCTestModeSettings()
         {
             InitializeComponent();
+            // the filter reports its picks through a plain event, hooked here
+            FilterGo.OnFilterPropetyChanged += FilterGo_OnFilterPropetyChanged;
 
         }
         #region Фільтры

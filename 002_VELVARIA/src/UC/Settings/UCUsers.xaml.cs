@@ -22,7 +22,9 @@ namespace VELVARIA.UC.Settings
         #region Конструктор
         public UCUsers()
         {
-            InitializeComponent();            
+            InitializeComponent();
+            // the filter reports its picks through a plain event, hooked here
+            FilterUser.OnFilterPropetyChanged += FilterUser_OnFilterPropetyChanged;            
         }
         #endregion        
 
