@@ -16,7 +16,7 @@ using VELVARIA.Core;
 using System.Text;
 using System.IO;
 using System.Threading.Tasks;
-using VELVARIA.Helpers.CustomControls.FilterBoxGroups;
+using static VELVARIA.Helpers.CustomControls.FilterBoxGroups;
 using System.Globalization;
 using CsvHelper;
 using CsvHelper.Configuration;
