@@ -8,7 +8,7 @@ namespace VELVARIA.UC
     public partial class SynchReceiptsProto : UserControl
     {
         /// <summary>
-        /// Holds only an empty Grid and has no behaviour beyond InitializeComponent.
+        /// Hosts the synchronisation result view; no behaviour beyond InitializeComponent.
         /// </summary>
         public SynchReceiptsProto()
         {

@@ -409,6 +409,13 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
                 }
             }
 
+            // A stored report opens in its viewer (note, print, XML export).
+            if (document is ReportViewModel report)
+            {
+                report.Visualize();
+                return;
+            }
+
             var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
             DialogViewModelBase viewModel;
             document = document.GetCompleteViewModel();
