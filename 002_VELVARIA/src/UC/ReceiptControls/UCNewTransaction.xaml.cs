@@ -1,11 +1,9 @@
 using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
-using VELVARIA.Helpers.CustomDialogs;
 using VELVARIA.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
-using static VELVARIA.Core.Common;
 
 namespace VELVARIA.UC.ReceiptControls
 {

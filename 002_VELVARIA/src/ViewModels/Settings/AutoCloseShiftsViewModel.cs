@@ -219,14 +219,14 @@ namespace VELVARIA.ViewModels.Settings
             if (MainHelper.Instance.MainWindowViewModel?.FirmSelect?.SelectedFirm?.EDRPOU == "34554363" ||
                 LANLARELApi.CurrentRegister.FirmId == 34554363)
             {
-                groupedRro = rroEngine.GetRroByFirm(firms, userID, true)
+                groupedRro = rroEngine.GetRroByFirm(firms, userID, true, true)
                   .Where(t => t.BusinessUnitID == 333418 || t.BusinessUnitID == 333422)
                   .GroupBy(r => r.BusinessUnitID)
                   .ToDictionary(g => g.Key, g => g.ToList());
             }
             else
             {
-                groupedRro = rroEngine.GetRroByFirm(firms, userID, true)
+                groupedRro = rroEngine.GetRroByFirm(firms, userID, true, true)
                .GroupBy(r => r.BusinessUnitID)
                .ToDictionary(g => g.Key, g => g.ToList());
             }
