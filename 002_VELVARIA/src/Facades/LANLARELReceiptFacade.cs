@@ -63,11 +63,11 @@ namespace VELVARIA.Facades
 		/// </summary>
 		public async Task<bool> StornoReceipt(ReceiptViewModel receipt)
 		{
-			var returnReceipt = new ReceiptViewModel(LANLARELCheckDocumentType.Service, LANLARELCheckDocumentSubType.Cancellation);
+			var returnReceipt = new ReceiptViewModel(LANLARELCheckDocumentType.SaleGoods, LANLARELCheckDocumentSubType.CheckStorno);
 			returnReceipt.FillParentInfo(receipt);
 			// The cancellation receipt must be New before sending, because SendToLANLAREL refuses any
 			// other status.
-			returnReceipt.SetStatus(DocumentStatus.New, save: true);
+			returnReceipt.SetStatus(DocumentStatus.Fiscalising, save: true);
 
 			var wait = waitWindowFactory.CreateAnimatedWaitWindow("Виконується сторнування чеку...");
 
@@ -91,7 +91,7 @@ namespace VELVARIA.Facades
 			if (cashRegister == null)
 				return result;
 
-			receipt.SetStatus(DocumentStatus.Invalid, save: true);
+			receipt.SetStatus(DocumentStatus.Canceled, save: true);
 
 			// Reloads the full receipt from the service so the register invalidates the stored
 			// state rather than the view model's copy.
@@ -110,7 +110,7 @@ namespace VELVARIA.Facades
 			// Refreshing first catches a receipt already registered elsewhere; a Ready receipt is
 			// not sent twice and still reports success.
 			receiptService.RefreshReceipt(receipt.Model);
-			if (receipt.Status == DocumentStatus.Ready)
+			if (receipt.Status == DocumentStatus.Fiscalised)
 			{
 				receipt.RefreshAfterSending();
 				return true;
@@ -134,7 +134,7 @@ namespace VELVARIA.Facades
 
 			// Only withdrawals and deposits change the cash balance, so other service receipts
 			// stop after registration.
-			if (receipt.SubType != LANLARELCheckDocumentSubType.Withdrawal && receipt.SubType != LANLARELCheckDocumentSubType.Deposit)
+			if (receipt.SubType != LANLARELCheckDocumentSubType.ServiceIssue && receipt.SubType != LANLARELCheckDocumentSubType.ServiceDeposit)
 				return result;
 
 			var rro = manager.CurrentCashRegister;
@@ -164,7 +164,7 @@ namespace VELVARIA.Facades
 		/// </summary>
 		private async Task<bool> SendToLANLAREL(ReceiptViewModel receipt)
 		{
-			if (receipt.Status != DocumentStatus.New)
+			if (receipt.Status != DocumentStatus.Fiscalising)
 				return false;
 
 			string errorText = string.Empty;
@@ -182,13 +182,13 @@ namespace VELVARIA.Facades
 
 			if (res)
 			{
-				receipt.SetStatus(DocumentStatus.Ready, save: true);
+				receipt.SetStatus(DocumentStatus.Fiscalised, save: true);
 			} else if (!string.IsNullOrEmpty(errorText))
 			{
 				LANLARELMessageBox.ShowOK("Помилка під час реєстрації чека.\n" + errorText);
 				// A blocked receipt keeps its status even when registration fails.
 				if (!receipt.IsBlocked)
-					receipt.SetStatus(DocumentStatus.Error, save: true);
+					receipt.SetStatus(DocumentStatus.Preparing, save: true);
 			}
 
 			receipt.RefreshAfterSending();

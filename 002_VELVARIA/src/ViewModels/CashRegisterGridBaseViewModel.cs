@@ -58,7 +58,7 @@ namespace VELVARIA.ViewModels
 			MinusPositionCommand = new RelayCommand(MinusPosition);
 			PlusPositionCommand = new RelayCommand(PlusPosition);
 			RegisReceiptStartCommand = new RelayCommand(p => State.CanPay, ReceiptStart);
-			StartEditReceiptCommand = new RelayCommand(o => (((navigator as CashRegisterNavigator)?.Receipt?.PartPayType ?? PartPaymentType.NoDefined) == PartPaymentType.NoDefined), ReceiptEdit);
+			StartEditReceiptCommand = new RelayCommand(o => (((navigator as CashRegisterNavigator)?.Receipt?.PartPayType ?? PartPaymentType.None) == PartPaymentType.None), ReceiptEdit);
 			PlusMostGoodCommand = new RelayCommand(o => this.GridEnabled, PlusMostGood);
 			MinusMostGoodCommand = new RelayCommand(o => this.GridEnabled, MinusMostGood);
 		}
@@ -278,7 +278,7 @@ namespace VELVARIA.ViewModels
 
 				// Popular goods are loaded only for a missing receipt or one with no subtype, not
 				// for returns and other subtypes.
-				if (receipt == null || receipt?.SubType == LANLARELCheckDocumentSubType.None)
+				if (receipt == null || receipt?.SubType == LANLARELCheckDocumentSubType.CheckGoods)
 				{
 					LoadTheMostPopularGoods();
 				}
@@ -287,7 +287,7 @@ namespace VELVARIA.ViewModels
 				// A receipt that is already fiscalized or has payments opens straight on the
 				// payment panel. The excise stamp check is skipped here and turned back on
 				// afterwards.
-				if (receipt != null && (receipt.Status == DocumentStatus.OK || receipt.Status == DocumentStatus.COK || receipt.Payments.Count() > 0))
+				if (receipt != null && (receipt.Status == DocumentStatus.Fiscalised || receipt.Status == DocumentStatus.Fiscalising || receipt.Payments.Count() > 0))
 				{
 					checkExcise = false;
 					ReceiptStart();
@@ -336,7 +336,7 @@ namespace VELVARIA.ViewModels
 		{
 			// Sales positions must pass the excise stamp check before payment can start. Returns
 			// and calls with checkExcise turned off skip it.
-			if (checkExcise && receipt != null && receipt.SubType != LANLARELCheckDocumentSubType.Return && !receipt.CheckPositionsOnExciseStamp())
+			if (checkExcise && receipt != null && receipt.SubType != LANLARELCheckDocumentSubType.CheckReturn && !receipt.CheckPositionsOnExciseStamp())
 				return;
 			SearchGoodsEnabled = false;
 			OnPropertyChanged(nameof(SearchGoodsEnabled));
@@ -345,7 +345,7 @@ namespace VELVARIA.ViewModels
 			RegisterReceiptPanelVisible = true;
 			OnPropertyChanged(nameof(RegisterReceiptPanelVisible));
 
-			if (receipt != null && receipt.SubType == LANLARELCheckDocumentSubType.Return)
+			if (receipt != null && receipt.SubType == LANLARELCheckDocumentSubType.CheckReturn)
 			{
 				var returnPaymentOperation = navigator.OperationView as CashRegisterReturnPaymentOperation;
 				// For a return, the payment screen needs to know how the parent receipt was paid.

@@ -26,7 +26,7 @@ namespace VELVARIA.ViewModels
         /// <summary>
         /// Stages that Navigate must not save as the register's persisted state.
         /// </summary>
-        private CashRegisterState[] notPersistStates = new[] { CashRegisterState.PrintReceiptForm, CashRegisterState.ConfirmTerminalPayment };
+        private CashRegisterState[] notPersistStates = new[] { CashRegisterState.PreviewReceipt, CashRegisterState.ConfirmTerminalPayment };
 
         public CashRegisterNavigator(LocalStorage storage, ReceiptState receiptState)
         {
@@ -211,12 +211,12 @@ namespace VELVARIA.ViewModels
         {
             switch (docType)
             {
-                case CashRegisterDocType.Undefined:
-                case CashRegisterDocType.Receipt:
+                case CashRegisterDocType.None:
+                case CashRegisterDocType.Sales:
                     {
                         return new ReceiptGridViewModel(storage, (ICashRegisterNavigator)this);
                     }
-                case CashRegisterDocType.ReturnReceipt:
+                case CashRegisterDocType.Return:
                     {
                         return new ReturnReceiptGridViewModel(storage, (ICashRegisterNavigator)this);
                     }
@@ -236,16 +236,16 @@ namespace VELVARIA.ViewModels
             CashRegisterSidePanel result;
             switch (state.Operation)
             {
-                case CashRegisterState.WaitForStart:
-                case CashRegisterState.Select:
+                case CashRegisterState.Empty:
+                case CashRegisterState.PrepareReceipt:
                     {
                         switch (state.DocType)
                         {
-                            case CashRegisterDocType.Undefined:
-                            case CashRegisterDocType.Receipt:
+                            case CashRegisterDocType.None:
+                            case CashRegisterDocType.Sales:
                                 result = CashRegisterSidePanel.Start;
                                 break;
-                            case CashRegisterDocType.ReturnReceipt:
+                            case CashRegisterDocType.Return:
                                 result = CashRegisterSidePanel.ReturnStart;
                                 break;
                             default:
@@ -253,16 +253,16 @@ namespace VELVARIA.ViewModels
                         }
                         break;
                     }
-                case CashRegisterState.PaymentCash:
-                case CashRegisterState.PaymentNonCash:
-                case CashRegisterState.WaitPayment:
+                case CashRegisterState.BeforePay:
+                case CashRegisterState.AfterPay:
+                case CashRegisterState.PaymentError:
                     {
                         switch (state.DocType)
                         {
-                            case CashRegisterDocType.Receipt:
+                            case CashRegisterDocType.Sales:
                                 result = CashRegisterSidePanel.Payment;
                                 break;
-                            case CashRegisterDocType.ReturnReceipt:
+                            case CashRegisterDocType.Return:
                                 result = CashRegisterSidePanel.ReturnPayment;
                                 break;
                             default:
@@ -270,8 +270,8 @@ namespace VELVARIA.ViewModels
                         }
                         break;
                     }
-                case CashRegisterState.CancelReceipt:
-                case CashRegisterState.MakeReceipt:
+                case CashRegisterState.WaitAnswerFromGov:
+                case CashRegisterState.ShowFiscalisedReceipt:
                     {
                         result = CashRegisterSidePanel.Fiscalized;
                         break;
@@ -281,7 +281,7 @@ namespace VELVARIA.ViewModels
                         result = CashRegisterSidePanel.ConfirmTerminalPayment;
                         break;
                     }
-                case CashRegisterState.PrintReceiptForm:
+                case CashRegisterState.PreviewReceipt:
                     {
                         result = CashRegisterSidePanel.PreviewReceipt;
                         break;

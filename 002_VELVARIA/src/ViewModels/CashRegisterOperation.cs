@@ -46,7 +46,7 @@ namespace VELVARIA.ViewModels
                 // without a number.
                 string numReceipt = ReceiptVM?.Number;
 
-                if (State.DocType == CashRegisterDocType.ExpenseInvoice)
+                if (State.DocType == CashRegisterDocType.Return)
                 {
                     return $"Видатковий чек № {numReceipt}";
                 }

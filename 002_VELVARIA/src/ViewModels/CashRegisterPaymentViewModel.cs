@@ -47,22 +47,22 @@ namespace VELVARIA.ViewModels
                 // Statuses not listed, such as Unpaid, give an empty header.
                 return CurrentPaymentOperation switch
                 {
-                    PaymentStatus.PaymentCombine => "ОПЛАТА ГОТІВКОВА/БЕЗГОТІВКОВА",
-                    PaymentStatus.PaymentCard => "ОПЛАТА БЕЗГОТІВКОВА",
-                    PaymentStatus.PaymentCash => "ОПЛАТА ГОТІВКОЮ",
-                    PaymentStatus.PaymentWithoutChange => "ОПЛАТА БЕЗ РЕШТИ",
-                    PaymentStatus.PaymentInternet => "ІНТЕРНЕТ-ПРОДАЖ",
+                    PaymentStatus.PayedCombined => "ОПЛАТА ГОТІВКОВА/БЕЗГОТІВКОВА",
+                    PaymentStatus.PayedWithCard => "ОПЛАТА БЕЗГОТІВКОВА",
+                    PaymentStatus.PayedWithCash => "ОПЛАТА ГОТІВКОЮ",
+                    PaymentStatus.PayedWithoutChange => "ОПЛАТА БЕЗ РЕШТИ",
+                    PaymentStatus.PayedPrepayment => "ІНТЕРНЕТ-ПРОДАЖ",
                     _ => string.Empty
                 };
             }
         }
 
         #region SelectPayment Payment
-        public ImageSource CashPaymentImage => State.PaymentMethod == PaymentStatus.PaymentCash ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CashPaymentImage => State.PaymentMethod == PaymentStatus.PayedWithCash ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash.png", System.UriKind.RelativeOrAbsolute));
 
-        public ImageSource CardPaymentImage => State.PaymentMethod == PaymentStatus.PaymentCard ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CardPaymentImage => State.PaymentMethod == PaymentStatus.PayedWithCard ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card.png", System.UriKind.RelativeOrAbsolute));
 
-        public ImageSource CombinePaymentImage => State.PaymentMethod == PaymentStatus.PaymentCombine ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CombinePaymentImage => State.PaymentMethod == PaymentStatus.PayedCombined ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined.png", System.UriKind.RelativeOrAbsolute));
         #endregion
         #region Commands
 
@@ -85,7 +85,7 @@ namespace VELVARIA.ViewModels
             {
                 // Only the first acquiring payment gets the terminal data; without one the data is
                 // dropped for this payment.
-                var model = paymentInfo.Payments?.Where(x => x.PaymentFormID == PaymentType.Ecquiring)
+                var model = paymentInfo.Payments?.Where(x => x.PaymentFormID == PaymentType.Card)
                     .FirstOrDefault();
                 if (model != null)
                 {
@@ -139,7 +139,7 @@ namespace VELVARIA.ViewModels
            CommandManager.InvalidateRequerySuggested();
            
            // For partial payment the prepayment percents are recalculated after each state update.
-           if (State.PaymentOrder == PaymentOrder.PartialPayment)
+           if (State.PaymentOrder == PaymentOrder.PartPayPartial)
                PaymentVM.PreparePrepaymentPercents();
         }
     }

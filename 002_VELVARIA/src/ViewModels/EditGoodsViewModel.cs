@@ -247,7 +247,7 @@ namespace VELVARIA.ViewModels
             // Both taxes are built from all existing rates of their type plus the rates already
             // linked to these goods, with this dialog as owner.
             var vatRates = rateEngine.GetAllExcistedRateBytType(RateType.VAT);     
-            var exciseRates = rateEngine.GetAllExcistedRateBytType(RateType.Excise);
+            var exciseRates = rateEngine.GetAllExcistedRateBytType(RateType.ExciseTax);
 
             var rateGoods = goodsEngine.GetRatesByGoodsID(GoodsID);
             

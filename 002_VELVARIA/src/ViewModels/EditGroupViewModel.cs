@@ -154,7 +154,7 @@ namespace VELVARIA.ViewModels
 
             tmp_rates_vat = new List<RateSelectionViewModel>();
             tmp_rates_vat.Add(this.notSelectedValue);
-            this.rateEngine.GetAllExcistedRateBytType(RateType.Excise).ForEach(delegate (Rate rate)
+            this.rateEngine.GetAllExcistedRateBytType(RateType.ExciseTax).ForEach(delegate (Rate rate)
             {
                 tmp_rates_vat.Add(new RateSelectionViewModel(rate));
             });

@@ -183,7 +183,7 @@ namespace VELVARIA.ViewModels
                 this.CurrentRate.Code = this.Code;
                 this.CurrentRate.Amount = this.SelectedAmount;
                 this.CurrentRate.FirmID = currentFirmID;
-                this.CurrentRate.TypeID = this.SelectedRateType.Id == 0 ? RateType.VAT : RateType.Excise;
+                this.CurrentRate.TypeID = this.SelectedRateType.Id == 0 ? RateType.VAT : RateType.ExciseTax;
                 this.CurrentRate.Letter = this.Letter;
 
 
@@ -314,7 +314,7 @@ namespace VELVARIA.ViewModels
                     }
                     else if(group.RateExciseID == this.oldVersion.ID)
                     {
-                        if (this.CurrentRate.TypeID == RateType.Excise)
+                        if (this.CurrentRate.TypeID == RateType.ExciseTax)
                             group.RateExciseID = this.CurrentRate.ID;
                         else
                             group.RateExciseID = null;

@@ -70,15 +70,15 @@ namespace VELVARIA.ViewModels
 
             List<LANLARELCheckDocumentSubType> subTypes = new List<LANLARELCheckDocumentSubType>
             {
-                LANLARELCheckDocumentSubType.STORNO,
-                LANLARELCheckDocumentSubType.BURN_GOOD,
-                LANLARELCheckDocumentSubType.GOOD_RET,
-                LANLARELCheckDocumentSubType.SERV_RET,
-                LANLARELCheckDocumentSubType.PrePayAccount
+                LANLARELCheckDocumentSubType.CheckStorno,
+                LANLARELCheckDocumentSubType.CheckGoods,
+                LANLARELCheckDocumentSubType.CheckReturn,
+                LANLARELCheckDocumentSubType.ServiceIssue,
+                LANLARELCheckDocumentSubType.ServiceDeposit
             };
 
             // Only sale receipts of the listed subtypes get a print image.
-            if (receipt.Type == LANLARELCheckDocumentType.SALE && subTypes.Contains(receipt.SubType))
+            if (receipt.Type == LANLARELCheckDocumentType.SaleGoods && subTypes.Contains(receipt.SubType))
             {
                 receipt.Images.Add(GetImage(ImageAction.Print));
             }

@@ -389,8 +389,8 @@ namespace VELVARIA.ViewModels
             GoodsGroup kitsGroup = goodsGroupEngine.GetRecord(new Guid("63862ca9-d6aa-4101-99f9-20047c54fb69"));
             groupDictionary["Інше"] = kitsGroup;
 
-            acciz_list = rateEngine.GetRateByType(RateType.Acciz, LANLARELApi.CurrentRegister.FirmId);
-            pdv_list = rateEngine.GetRateByType(RateType.Pdv, LANLARELApi.CurrentRegister.FirmId);
+            acciz_list = rateEngine.GetRateByType(RateType.ExciseTax, LANLARELApi.CurrentRegister.FirmId);
+            pdv_list = rateEngine.GetRateByType(RateType.VAT, LANLARELApi.CurrentRegister.FirmId);
 
             units = utEngine.GetUnitsMap();
             int logicalRowsCount = 1;
@@ -801,13 +801,13 @@ namespace VELVARIA.ViewModels
             Rate pensionRate = null;
             
 
-            if (!string.IsNullOrWhiteSpace(vatRateText) && !HandleRate(vatRateAmount, RateType.Pdv, vat_letter, g2, out vat_rate, out var vatErrorMessage, vatRateText))
+            if (!string.IsNullOrWhiteSpace(vatRateText) && !HandleRate(vatRateAmount, RateType.VAT, vat_letter, g2, out vat_rate, out var vatErrorMessage, vatRateText))
             {
                 return vatErrorMessage;
             }
             // The excise rate is stored in pensionRate, and it is the value the 5% service check
             // below uses.
-            if (!string.IsNullOrWhiteSpace(exciseRateText) && !HandleRate(exciseRateAmount, RateType.Acciz, acciz_letter, g2, out pensionRate, out var accizErrorMessage))
+            if (!string.IsNullOrWhiteSpace(exciseRateText) && !HandleRate(exciseRateAmount, RateType.ExciseTax, acciz_letter, g2, out pensionRate, out var accizErrorMessage))
             {
                 return accizErrorMessage;
             }
@@ -903,10 +903,10 @@ namespace VELVARIA.ViewModels
             List<Rate> list;
             switch (type)
             {
-                case RateType.Pdv:
+                case RateType.VAT:
                     list = pdv_list;
                     break;
-                case RateType.Acciz:
+                case RateType.ExciseTax:
                     list = acciz_list;
                     break;
                 default:
@@ -923,7 +923,7 @@ namespace VELVARIA.ViewModels
                 // A zero VAT amount is matched only against rates whose parent is the system
                 // zero-VAT rate, so a zero rate from another family with the same letter is not
                 // picked.
-                if (type == RateType.Pdv && amountNum == 0)
+                if (type == RateType.VAT && amountNum == 0)
                 {
                     Rate systemRate = GetZeroSystemVATRate(amoutText);
                     query = query.Where(r => r.ParentID == systemRate.ID);
@@ -937,7 +937,7 @@ namespace VELVARIA.ViewModels
             }
             else
             {
-                if (type == RateType.Pdv && amountNum == 0)
+                if (type == RateType.VAT && amountNum == 0)
                 {
                     rate = GetZeroSystemVATRate(amoutText);
                 }

@@ -106,7 +106,7 @@ namespace VELVARIA.ViewModels {
         public async Task<bool> SendToLanlarel(bool noShowReceipt = false) {
 
             var subType = (OperType == ServiceOperationType.Input) ?
-                LANLARELCheckDocumentSubType.ServiceInput : LANLARELCheckDocumentSubType.ServiceOutput;
+                LANLARELCheckDocumentSubType.ServiceDeposit : LANLARELCheckDocumentSubType.ServiceIssue;
 
             // A stored unsent receipt with its XML is resent as it is, and its sum replaces
             // whatever was typed in.
@@ -115,10 +115,10 @@ namespace VELVARIA.ViewModels {
                 operationSum = receipt.Sum;
             }
             else {
-                receipt = new ReceiptViewModel(LANLARELCheckDocumentType.SimpleCheck, subType) {
+                receipt = new ReceiptViewModel(LANLARELCheckDocumentType.SaleGoods, subType) {
                     Sum = OperationSum,
                 };
-                receipt.SetStatus(DocumentStatus.Sended, true);
+                receipt.SetStatus(DocumentStatus.Fiscalising, true);
             }
             if (!string.IsNullOrWhiteSpace(Comment))
                 receipt.Comment = Comment;
@@ -158,7 +158,7 @@ namespace VELVARIA.ViewModels {
                 // Writes the field directly so the sum setter's validation does not run before the
                 // operation type is restored.
                 operationSum = lastNoSendReceipt.Sum;
-                OperType = lastNoSendReceipt.DocSubType == LANLARELCheckDocumentSubType.ServiceInput ?
+                OperType = lastNoSendReceipt.DocSubType == LANLARELCheckDocumentSubType.ServiceDeposit ?
                     ServiceOperationType.Input : ServiceOperationType.Output;
             }
             return ResendMode;

@@ -88,7 +88,7 @@ namespace VELVARIA.ViewModels
                 // and no message is shown.
                 CmdCashRegisterStateResp respInfo = LANLARELApi.GetRROState(fiscalNumber);
 
-                if (respInfo != null && respInfo.ShiftState == ShiftState.Open)
+                if (respInfo != null && respInfo.ShiftState == ShiftState.Opened)
                 {
                     // A true result means missing operations were stored locally, so the grid is
                     // reloaded to show them.
@@ -292,7 +292,7 @@ namespace VELVARIA.ViewModels
         }
 
         /// <summary>
-        /// Loads receipts and reports for the period, keeps only new or fiscalized receipts, and
+        /// Loads receipts and reports for the period, keeps only fiscalised or cancelled receipts, and
         /// sorts everything by date and then local number.
         /// </summary>
         private void UpdateGrid()
@@ -303,7 +303,7 @@ namespace VELVARIA.ViewModels
             // Without an open shift the register is passed as null to both history queries.
             var rro = MainHelper.Instance.OpenedShift != null ? ServiceLocator.Get<RroEngine>().GetRecord(MainHelper.Instance.OpenedShift.RROID) : null;
             List<Receipt> receipts = receiptEngine.GetReceiptsHistory(LANLARELApi.CurrentRegister.FirmId, GridController.StartPeriod, GridController.EndPeriod, null, null, rro, paymentStatus, paymentType, findCheckNumber, findPrePayOrderNum, false, false, false);
-            receipts = receipts.Where(receiptModel => receiptModel.Status == DocumentStatus.STS_NEW || receiptModel.Status == DocumentStatus.STS_FISCALIZED).ToList();
+            receipts = receipts.Where(receiptModel => receiptModel.Status == DocumentStatus.Fiscalised || receiptModel.Status == DocumentStatus.Canceled).ToList();
 
             List<Report> reports = new List<Report>();
 
@@ -311,7 +311,7 @@ namespace VELVARIA.ViewModels
             if (String.IsNullOrWhiteSpace(findPrePayOrderNum))
             {
                 // Additionaly, the second condition is if we are applying filters for paymentOrders in receipts, we hide reports from history
-                reports = paymentStatus == PaymentStatus.PaymentOperations && paymentType == (PaymentOrder)(-1) ? reportEngine.GetReportsHistory(LANLARELApi.CurrentRegister.FirmId, GridController.StartPeriod, GridController.EndPeriod, null, null, rro, findCheckNumber) : new List<Report>();
+                reports = paymentStatus == PaymentStatus.Undefined && paymentType == (PaymentOrder)(-1) ? reportEngine.GetReportsHistory(LANLARELApi.CurrentRegister.FirmId, GridController.StartPeriod, GridController.EndPeriod, null, null, rro, findCheckNumber) : new List<Report>();
             }
 
             // Storno marking runs on the receipt rows before reports are added, so only receipts
@@ -345,7 +345,7 @@ namespace VELVARIA.ViewModels
             }
 
             // Newest by order number, with order date breaking ties.
-            var lastReceiptLocal = receiptModels.Where(r => r.IsCanStornoReceipt && r.DocType == LANLARELCheckDocumentType.SALE && r.Status == DocumentStatus.STS_NEW).OrderByDescending(r => r.Ordernum).ThenByDescending(r => r.OrderDate).FirstOrDefault();
+            var lastReceiptLocal = receiptModels.Where(r => r.IsCanStornoReceipt && r.DocType == LANLARELCheckDocumentType.SaleGoods && r.Status == DocumentStatus.Fiscalised).OrderByDescending(r => r.Ordernum).ThenByDescending(r => r.OrderDate).FirstOrDefault();
             // The candidate must also be the newest receipt of all, so a later receipt of any
             // other kind blocks cancelling.
             if (lastReceiptLocal == null || lastReceiptLocal.ShiftID != MainHelper.Instance.OpenedShift.ID || lastReceiptLocal.ID != receiptModels.OrderByDescending(r => r.Ordernum).ThenByDescending(r => r.OrderDate).First().ID)
@@ -355,9 +355,8 @@ namespace VELVARIA.ViewModels
 
             Receipt lastReceiptFromDB = receiptEngine.LookUpLastFiscalisedReceipt();
 
-            // A fiscalized receipt that cannot have positions, a different last receipt, or a
-            // cancelled one stops the marking.
-            if (lastReceiptFromDB.CanHavePositions == false && lastReceiptFromDB.Status == DocumentStatus.STS_FISCALIZED || (lastReceiptFromDB.ID != lastReceiptLocal.ID || lastReceiptFromDB.Status == DocumentStatus.STS_CANCELED))
+            // A different last receipt, or a cancelled one, stops the marking.
+            if (lastReceiptFromDB.CanHavePositions == false && lastReceiptFromDB.Status == DocumentStatus.Canceled || (lastReceiptFromDB.ID != lastReceiptLocal.ID || lastReceiptFromDB.Status == DocumentStatus.Canceled))
             {
                 return;
             }

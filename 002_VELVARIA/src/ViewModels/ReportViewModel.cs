@@ -128,7 +128,7 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                if (Model.Type != ReportType.Z)
+                if (Model.Type != ReportType.ZReport)
                     return "X-ЗВІТ";
                 else
                     return "Z-ЗВІТ";
@@ -169,15 +169,15 @@ namespace VELVARIA.ViewModels
             {
                 // Cash total is shown on X reports only when the additional info block is hidden,
                 // so cash never appears twice.
-                if (!this.IsShowAdditionalReportInfo && Model.Type == ReportType.X)
+                if (!this.IsShowAdditionalReportInfo && Model.Type == ReportType.XReport)
                     return true;
 
                 return false;
             }
         }
 
-        public bool IsZReport => Model.Type == ReportType.Z;
-        public bool IsXReport => Model.Type == ReportType.X;
+        public bool IsZReport => Model.Type == ReportType.ZReport;
+        public bool IsXReport => Model.Type == ReportType.XReport;
         public ReportType Type => Model.Type;
         public DocumentStatus Status => Model.Status;
         public string FiscalNumber => Model.OrderTaxNum;
@@ -190,7 +190,7 @@ namespace VELVARIA.ViewModels
                 string type = string.Empty;
                 // Only a report with Z status that was sent reports figures from the tax service;
                 // every other case reports the register's own figures.
-                if (Model.Status == DocumentStatus.ZReport)
+                if (Model.Status == DocumentStatus.Fiscalised)
                 {
                     if (Model.Sent)
                         type = "За даними ДПС";
@@ -306,13 +306,13 @@ namespace VELVARIA.ViewModels
             return dialogResult == true;
         }
         /// <summary>
-        /// Returns the larger of the sales and return turnovers. Example: sales 100 and returns 120
-        /// give 120; a tie returns the return total.
+        /// Returns the larger of the VAT and excise turnovers, so a good taxed by both is counted
+        /// once. Example: VAT 100 and excise 120 give 120; a tie returns the excise total.
         /// </summary>
         private decimal DetermineTurnover(List<RateViewModel> rates)
         {
-            decimal salesTotalTurnover = rates.Where(r => r.Type == RateType.Sales).Sum(s => s.Turnover);
-            decimal returnTotalNetSales = rates.Where(r => r.Type == RateType.Return).Sum(s => s.Turnover);
+            decimal salesTotalTurnover = rates.Where(r => r.Type == RateType.VAT).Sum(s => s.Turnover);
+            decimal returnTotalNetSales = rates.Where(r => r.Type == RateType.ExciseTax).Sum(s => s.Turnover);
             if (returnTotalNetSales >= salesTotalTurnover)
                 return returnTotalNetSales;
             return salesTotalTurnover;
@@ -325,8 +325,8 @@ namespace VELVARIA.ViewModels
             if (Model == null)
                 return;
 
-            var salesRates = Model.RateSummaries.Where(rs => rs.ReceiptType == LANLAREL.LANLARELCheckDocumentSubType.Sale);
-            var returnRates = Model.RateSummaries.Where(rs => rs.ReceiptType == LANLAREL.LANLARELCheckDocumentSubType.Return);
+            var salesRates = Model.RateSummaries.Where(rs => rs.ReceiptType == LANLAREL.LANLARELCheckDocumentSubType.CheckGoods);
+            var returnRates = Model.RateSummaries.Where(rs => rs.ReceiptType == LANLAREL.LANLARELCheckDocumentSubType.CheckReturn);
             SalesRates.AddRange(RateViewModel.GetRatesList(salesRates));
             HasSalesRates = SalesRates.Count > 0;
             ReturnRates.AddRange(RateViewModel.GetRatesList(returnRates));
@@ -340,12 +340,12 @@ namespace VELVARIA.ViewModels
                  (PaymentType.Card, null),
             };
             foreach (LANLAREL.LANLARELCheckDocumentSubType documentType in new LANLAREL.LANLARELCheckDocumentSubType[] {
-                LANLAREL.LANLARELCheckDocumentSubType.Sale,
-                LANLAREL.LANLARELCheckDocumentSubType.Return,
+                LANLAREL.LANLARELCheckDocumentSubType.CheckGoods,
+                LANLAREL.LANLARELCheckDocumentSubType.CheckReturn,
             })
             {
                 List<PaymentViewModel> wrkPayments = this.Model.Payments.Where(p => p.ReceiptType == documentType).Select(p => new PaymentViewModel(p)).ToList();
-                if (documentType == LANLAREL.LANLARELCheckDocumentSubType.Sale)
+                if (documentType == LANLAREL.LANLARELCheckDocumentSubType.CheckGoods)
                     this.salesPayments.AddRange(wrkPayments);
                 else
                     this.returnPayments.AddRange(wrkPayments);
@@ -357,7 +357,7 @@ namespace VELVARIA.ViewModels
                     if (!wrkPayments.Any(p => p.CorrespondType(paymentType.Item1, paymentType.Item2)))
                     {
                         ReceiptPay payment = new ReceiptPay(paymentType.Item1, paymentType.Item2, documentType);
-                        if (documentType == LANLAREL.LANLARELCheckDocumentSubType.Sale)
+                        if (documentType == LANLAREL.LANLARELCheckDocumentSubType.CheckGoods)
                             this.salesPayments.Add(new PaymentViewModel(payment));
                         else
                             this.returnPayments.Add(new PaymentViewModel(payment));
@@ -366,7 +366,7 @@ namespace VELVARIA.ViewModels
 
                 // Sorting after the fillers are added keeps the zero rows in the comparer's order
                 // rather than at the end.
-                if (documentType == LANLAREL.LANLARELCheckDocumentSubType.Sale)
+                if (documentType == LANLAREL.LANLARELCheckDocumentSubType.CheckGoods)
                     this.salesPayments.Sort(new PaymentViewModel.PaymentsReportComparer());
                 else
                     this.returnPayments.Sort(new PaymentViewModel.PaymentsReportComparer());

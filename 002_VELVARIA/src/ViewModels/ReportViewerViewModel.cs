@@ -38,7 +38,7 @@ namespace VELVARIA.ViewModels
 
             this.okAction = Confirm;
             // Saving XML is offered only for processed reports that carry XML.
-            this.VisibleSaveXML = ReportVM.Status == DocumentStatus.Processed && ReportVM.XML != null;
+            this.VisibleSaveXML = ReportVM.Status == DocumentStatus.Fiscalised && ReportVM.XML != null;
             PrintCommand = new RelayCommand(Print);
             SaveXMLCommand = new RelayCommand(SaveXML);
         }

@@ -361,7 +361,7 @@ namespace VELVARIA.ViewModels
         if (currentShiftReceipts != null && currentShiftReceipts.Count() > 0)
         {
           // Only registered receipts with DocType 0 and DocSubType 0 are listed.
-          receipts.AddRange(currentShiftReceipts.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Registered && r.DocSubType == 0));
+          receipts.AddRange(currentShiftReceipts.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Fiscalised && r.DocSubType == 0));
         }
       }
 
@@ -376,7 +376,7 @@ namespace VELVARIA.ViewModels
           var recipetsByLastzShift = receiptEngine.GetReceiptsByShift(lastShiftIdByZReport.Value);
           if (recipetsByLastzShift != null && recipetsByLastzShift.Count() > 0)
           {
-            receipts.AddRange(recipetsByLastzShift.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Registered && r.DocSubType == 0));
+            receipts.AddRange(recipetsByLastzShift.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Fiscalised && r.DocSubType == 0));
           }
         }
       }
@@ -597,7 +597,7 @@ namespace VELVARIA.ViewModels
       FillReceiptCommand.RaiseCanExecuteChanged();
       // Advance-payment and partially-paid receipts are filled without asking; for other receipts
       // the cashier confirms first.
-      if (receipt.PaymentOrder == PaymentOrder.AdvancedPayment || receipt.PaymentOrder == PaymentOrder.PartialyPaid)
+      if (receipt.PaymentOrder == PaymentOrder.Prepayment || receipt.PaymentOrder == PaymentOrder.PartPayPartial)
       {
         FillReceipt();
       }

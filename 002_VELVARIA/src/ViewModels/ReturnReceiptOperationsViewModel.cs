@@ -31,11 +31,11 @@ namespace VELVARIA.ViewModels
                 // PaymentImage follow the parent receipt being refunded.
                 switch (State.PaymentMethod)
                 {
-                    case PaymentStatus.CASH_RETURN:
+                    case PaymentStatus.PayedWithCash:
                         return "ПОВЕРНЕННЯ ГОТІВКОВЕ";
-                    case PaymentStatus.CARD:
+                    case PaymentStatus.PayedWithCard:
                         return "ПОВЕРНЕННЯ БЕЗГОТІВКОВЕ";
-                    case PaymentStatus.COMBINED:
+                    case PaymentStatus.PayedCombined:
                         return "ПОВЕРНЕННЯ ГОТІВКОВЕ/БЕЗГОТІВКОВЕ";
                     default:
                         return "ПОВЕРНЕННЯ";
@@ -53,11 +53,11 @@ namespace VELVARIA.ViewModels
                 // combined yields null, so the view shows no label.
                 switch (ReceiptVM.ParentReceipt.PaymentStatus)
                 {
-                    case PaymentStatus.CASH:
+                    case PaymentStatus.PayedWithCash:
                         return "Готівкова";
-                    case PaymentStatus.COMBINED:
+                    case PaymentStatus.PayedCombined:
                         return "Готівкова/\nБезготівкова";
-                    case PaymentStatus.CARD:
+                    case PaymentStatus.PayedWithCard:
                         return "Безготівкова";
                     default:
                         return null;
@@ -73,11 +73,11 @@ namespace VELVARIA.ViewModels
                 // no icon is shown.
                 switch (ReceiptVM.ParentReceipt.PaymentStatus)
                 {
-                    case PaymentStatus.CASH:
+                    case PaymentStatus.PayedWithCash:
                         return new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute));
-                    case PaymentStatus.COMBINED:
+                    case PaymentStatus.PayedCombined:
                         return new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute));
-                    case PaymentStatus.CARD:
+                    case PaymentStatus.PayedWithCard:
                         return new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute));
                     default:
                         return null;

@@ -48,7 +48,7 @@ namespace VELVARIA.Helpers.Validation
 
             // The return counts as a card return if card is the chosen form, or if any card amount
             // is entered under another form (for example a combined return with CardSum 50).
-            returnWithCard = (operation == PaymentStatus.ReturnProductCard) || viewModel.Payment.CardSum > 0;
+            returnWithCard = (operation == PaymentStatus.PayedWithCard) || viewModel.Payment.CardSum > 0;
             returnOperation = operation;
             returnOperationName = GetPaymentName(operation);
             returnCardSum = viewModel.Payment.CardSum;
@@ -57,8 +57,8 @@ namespace VELVARIA.Helpers.Validation
             // A plain sale is mapped to cash return so that ValidatePaymentMethod compares like
             // with like. A cash sale expects ReturnProductCash, and any other choice triggers the
             // warning.
-            if (viewModel.ParentReceipt.PaymentStatus == PaymentStatus.SellProduct)
-                sourceOperation = PaymentStatus.ReturnProductCash;
+            if (viewModel.ParentReceipt.PaymentStatus == PaymentStatus.PayedWithoutChange)
+                sourceOperation = PaymentStatus.PayedWithCash;
             else
                 sourceOperation = viewModel.ParentReceipt.PaymentStatus;
             
@@ -90,14 +90,14 @@ namespace VELVARIA.Helpers.Validation
             {
                 // The SellProduct case cannot be reached, because the constructor already rewrote
                 // SellProduct to ReturnProductCash.
-                case PaymentStatus.SellProduct:
-                case PaymentStatus.ReturnProductCash:
+                case PaymentStatus.PayedWithoutChange:
+                case PaymentStatus.PayedWithCash:
                     return ValidateSourcePayedWithCash();
-                case PaymentStatus.ReturnProductCard:
+                case PaymentStatus.PayedWithCard:
                     return ValidateSourcePayedWithCard();
-                case PaymentStatus.ReturnProductCombine:
+                case PaymentStatus.PayedCombined:
                     return ValidateSourcePayedCombined();
-                case PaymentStatus.PrepaymentReceive:
+                case PaymentStatus.PayedPrepayment:
                     return ValidateSourcePayedPrepayment();
                 // Any other parent status passes without checks.
                 default:
@@ -203,11 +203,11 @@ namespace VELVARIA.Helpers.Validation
             // slot in the warning text.
             switch (operation)
             {
-                case PaymentStatus.ReturnProductCombine:
+                case PaymentStatus.PayedCombined:
                     return "Повернення готівкове/безготівкове";
-                case PaymentStatus.ReturnProductCard:
+                case PaymentStatus.PayedWithCard:
                     return "Повернення безготівкове";
-                case PaymentStatus.ReturnProductCash:
+                case PaymentStatus.PayedWithCash:
                     return "Повернення готівкою";
                 default:
                     return string.Empty;

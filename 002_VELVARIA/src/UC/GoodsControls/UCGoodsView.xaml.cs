@@ -417,7 +417,7 @@ namespace VELVARIA.UC.GoodsControls
             goodsEngine = ServiceLocator.Get<IGoodsEngine>();
             rroEngine = ServiceLocator.Get<IRroEngine>();
             // True when any register of the current firm is in pawnshop mode.
-            IsPawnDefGoodsShow = rroEngine.GetRroByFirm(VELVARIA.LANLAREL.LANLARELApi.CurrentRegister.FirmId).Where(x => x.Mode == CashRegisterModeType.PawnShop).FirstOrDefault() != null;
+            IsPawnDefGoodsShow = rroEngine.GetRroByFirm(VELVARIA.LANLAREL.LANLARELApi.CurrentRegister.FirmId).Where(x => x.Mode == CashRegisterModeType.Pawnshop).FirstOrDefault() != null;
             RefreshGroups(InitSelectedGroup());
             RefreshGrid();
 
@@ -651,14 +651,14 @@ namespace VELVARIA.UC.GoodsControls
             Action do_actions = () =>
             {
                 //Очистим таблицу маркера
-                obj.DeleteTableMarksByTable(Tables.GOODS);
+                obj.DeleteTableMarksByTable(Tables.Goods);
                 foreach (var sgentity in selLstGoods)
                 {
                     var gdsInf = sgentity.GoodsInfo;
                     //Отметим в маркере товары, которые необходимо удалить из базы
                     lstMarks.Add(new TableMarks()
                     {
-                        TableID = Tables.GOODS,
+                        TableID = Tables.Goods,
                         ID_Guid = gdsInf.ID
                     });
 
@@ -678,7 +678,7 @@ namespace VELVARIA.UC.GoodsControls
                 goodsEnge.DeleteMarkedRecords();
 
                 //Очистим таблицу маркера
-                obj.DeleteTableMarksByTable(Tables.GOODS);
+                obj.DeleteTableMarksByTable(Tables.Goods);
             };
 
             // Large batches run behind the same wait box used by LoadFilters.

@@ -18,7 +18,7 @@ namespace VELVARIA.ViewModels.CashRegister
             // A deep clone is shown so that setting the Preview status never touches the live
             // receipt.
             var vm = ReceiptVM.CreateDeepClone();
-            vm.SetStatus(DocumentStatus.Preview, false);
+            vm.SetStatus(DocumentStatus.Preparing, false);
             ReceiptToDisplay = new DocumentToDisplayViewModel(vm)
             {
                 ShowFooter = false

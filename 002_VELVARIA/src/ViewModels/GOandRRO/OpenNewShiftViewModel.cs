@@ -62,14 +62,14 @@ namespace VELVARIA.ViewModels.GOandRRO
                 // one.
                 if (inputMoney > 0)
                 {
-                    var receiptViewModel = new ReceiptViewModel(LANLARELCheckDocumentType.SERVICE_CHECK, LANLARELCheckDocumentSubType.SET_INIT_BALANCE)
+                    var receiptViewModel = new ReceiptViewModel(LANLARELCheckDocumentType.SaleGoods, LANLARELCheckDocumentSubType.ServiceDeposit)
                     {
                         Sum = inputMoney,
                     };
 
                     // The receipt is marked Prepared before it is sent. The awaited send is not
                     // caught here, so a failure propagates after the shift is already open.
-                    receiptViewModel.SetStatus(DocumentStatus.Prepared);
+                    receiptViewModel.SetStatus(DocumentStatus.Fiscalising);
 
                     await receiptFacade.SendServiceReceipt(receiptViewModel, false);
                 }

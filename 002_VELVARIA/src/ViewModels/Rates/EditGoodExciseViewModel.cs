@@ -8,7 +8,7 @@ namespace VELVARIA.ViewModels.Rates
         /// <summary>
         /// Excise starts with parent tax selection enabled.
         /// </summary>
-        public EditGoodExciseViewModel(List<Rate> ratesRange, IEnumerable<Rate> goodsRate, EditGoodsViewModel goodsViewModel) : base(RateType.RateTypeExcise, ratesRange, goodsRate, goodsViewModel)
+        public EditGoodExciseViewModel(List<Rate> ratesRange, IEnumerable<Rate> goodsRate, EditGoodsViewModel goodsViewModel) : base(RateType.ExciseTax, ratesRange, goodsRate, goodsViewModel)
         {
             isParentTaxEnabled = true;
         }

@@ -7,7 +7,7 @@ namespace VELVARIA.ViewModels.Rates
 {
     public class EditGoodVATViewModel : EditGoodRatesViewModel
     {
-        public EditGoodVATViewModel(List<Rate> ratesRange, IEnumerable<Rate> goodsRate, EditGoodsViewModel goodsViewModel) : base(RateType.RateTypeVAT, ratesRange, goodsRate, goodsViewModel)
+        public EditGoodVATViewModel(List<Rate> ratesRange, IEnumerable<Rate> goodsRate, EditGoodsViewModel goodsViewModel) : base(RateType.VAT, ratesRange, goodsRate, goodsViewModel)
         {
         }
 

@@ -401,9 +401,9 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
             if (document is ReceiptViewModel rcpt)
             {
                 ReceiptViewModel receipt = rcpt;
-                if (receipt.Type == LANLAREL.LANLARELCheckDocumentType.Sale || receipt.Type == LANLAREL.LANLARELCheckDocumentType.Payment
-                    || receipt.Type == LANLAREL.LANLARELCheckDocumentType.Refund || receipt.Type == LANLAREL.LANLARELCheckDocumentType.Retbuy
-                    || receipt.SubType == LANLAREL.LANLARELCheckDocumentSubType.Deposit)
+                if (receipt.Type == LANLAREL.LANLARELCheckDocumentType.CurrencyExchange || receipt.Type == LANLAREL.LANLARELCheckDocumentType.TransferFunds
+                    || receipt.Type == LANLAREL.LANLARELCheckDocumentType.CashWithdrawal || receipt.Type == LANLAREL.LANLARELCheckDocumentType.Pawnshop
+                    || receipt.SubType == LANLAREL.LANLARELCheckDocumentSubType.AdditionalDeposit)
                 {
                     return;
                 }

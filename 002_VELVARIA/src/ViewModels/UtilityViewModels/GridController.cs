@@ -120,10 +120,10 @@ namespace VELVARIA.ViewModels.UtilityViewModels
                 PaymentTypeCollection = new Dictionary<PaymentStatus, string>();
 
                 PaymentTypeCollection.Add(PaymentStatus.Undefined, "Всі види");
-                PaymentTypeCollection.Add(PaymentStatus.Money, PaymentStatus.Money.GetDescription());
-                PaymentTypeCollection.Add(PaymentStatus.Electron, PaymentStatus.Electron.GetDescription());
-                PaymentTypeCollection.Add(PaymentStatus.Cashless, PaymentStatus.Cashless.GetDescription());
-                PaymentTypeCollection.Add(PaymentStatus.Consumption, PaymentStatus.Consumption.GetDescription());
+                PaymentTypeCollection.Add(PaymentStatus.PayedWithCash, PaymentStatus.PayedWithCash.GetDescription());
+                PaymentTypeCollection.Add(PaymentStatus.PayedPrepayment, PaymentStatus.PayedPrepayment.GetDescription());
+                PaymentTypeCollection.Add(PaymentStatus.PayedWithCard, PaymentStatus.PayedWithCard.GetDescription());
+                PaymentTypeCollection.Add(PaymentStatus.PayedCombined, PaymentStatus.PayedCombined.GetDescription());
 
                 selectedPayment = PaymentTypeCollection.FirstOrDefault();
             }

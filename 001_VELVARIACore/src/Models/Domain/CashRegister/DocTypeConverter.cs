@@ -5,7 +5,7 @@ namespace VELVARIA.Core.Models.Domain.CashRegister
 {
     public static class DocTypeConverter
     {
-        public static CashRegisterDocType Convert(LANLARELCheckDocumentType type, LANLARELCheckDocumentSubType subType)
+        public static CashRegisterDocType Convert(this LANLARELCheckDocumentType type, LANLARELCheckDocumentSubType subType)
         {
             // Only sales and returns of goods are mapped; every other type or subtype combination
             // throws.
