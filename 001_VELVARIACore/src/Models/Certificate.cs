@@ -28,5 +28,10 @@ namespace VELVARIA.Core.Models
         public DateTime? StartDate { get; set; }
 
         public DateTime? EndDate { get; set; }
+
+        /// <summary>
+        /// Старший касир; the column UserEngine.SetUserChiefCashier writes.
+        /// </summary>
+        public bool? ChiefCashier { get; set; }
     }
 }
