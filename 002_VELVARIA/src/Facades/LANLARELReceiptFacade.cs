@@ -67,7 +67,7 @@ namespace VELVARIA.Facades
 			returnReceipt.FillParentInfo(receipt);
 			// The cancellation receipt must be New before sending, because SendToLANLAREL refuses any
 			// other status.
-			returnReceipt.SetStatus(DocumentStatus.Fiscalising, save: true);
+			returnReceipt.SetStatus(DocumentStatus.Fiscalising, persist: true);
 
 			var wait = waitWindowFactory.CreateAnimatedWaitWindow("Виконується сторнування чеку...");
 
@@ -91,7 +91,7 @@ namespace VELVARIA.Facades
 			if (cashRegister == null)
 				return result;
 
-			receipt.SetStatus(DocumentStatus.Canceled, save: true);
+			receipt.SetStatus(DocumentStatus.Canceled, persist: true);
 
 			// Reloads the full receipt from the service so the register invalidates the stored
 			// state rather than the view model's copy.
@@ -182,13 +182,13 @@ namespace VELVARIA.Facades
 
 			if (res)
 			{
-				receipt.SetStatus(DocumentStatus.Fiscalised, save: true);
+				receipt.SetStatus(DocumentStatus.Fiscalised, persist: true);
 			} else if (!string.IsNullOrEmpty(errorText))
 			{
 				LANLARELMessageBox.ShowOK("Помилка під час реєстрації чека.\n" + errorText);
 				// A blocked receipt keeps its status even when registration fails.
 				if (!receipt.IsBlocked)
-					receipt.SetStatus(DocumentStatus.Preparing, save: true);
+					receipt.SetStatus(DocumentStatus.Preparing, persist: true);
 			}
 
 			receipt.RefreshAfterSending();

@@ -71,7 +71,7 @@ namespace VELVARIA.ViewModels
 
 			foreach (Receipt receipt in receiptsByShifts)
 			{
-				var ops = reсEng.GetRecordsByDocID(receipt.ID).Where(x => x.CurGood.Status == OperationStatus.Normal);
+				var ops = reсEng.GetRecordsByDocID(receipt.ID).Where(x => x.CurGood.Status == GoodsStatus.Normal);
 				operations.AddRange(ops);
 			}
 

@@ -79,7 +79,7 @@ namespace VELVARIA.ViewModels
             // card model still reuses it.
             if (receiptPay != null)
                 payCardModel = receiptPay;
-            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, paymentMade: true);
+            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, isNew: true);
             if (payCardModel != null)
             {
                 // Only the first acquiring payment gets the terminal data; without one the data is

@@ -3,6 +3,7 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
+using VELVARIA.MainHelpers;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.ViewModels.Rates;

@@ -98,7 +98,7 @@ namespace VELVARIA.ViewModels
             OnPropertyChanged(nameof(EditReceiptBtnVisible));
             ReceiptVM.RefreshExiceStampsLst();
             // Excise stamp lists are refreshed before the model is read into PaymentInfo.
-            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, paymentMade: true);
+            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, isNew: true);
             SwitchToPayment(paymentInfo);
             
             // After payment starts, scanned excise stamps are locked so they cannot be removed or

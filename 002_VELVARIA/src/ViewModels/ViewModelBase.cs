@@ -55,7 +55,7 @@ namespace VELVARIA.ViewModels
             OnPropertyChanged(propertyName);
             return true;
         }
-        protected virtual void OnPropertyChanged(string propertyName)
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
