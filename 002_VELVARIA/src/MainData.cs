@@ -108,7 +108,7 @@ namespace VELVARIA
 
         public static void ShowMsgIfNoAccBySignErr()
         {
-            if (LastError!.State != ErrorStt.NoError)
+            if (LastError!.State != ErrorStt.None)
             {
                 RunSafeMetodInMainProc(() =>
                 {
@@ -441,7 +441,7 @@ namespace VELVARIA
             Guid? curDBLastShiftID = (LastShiftID == null || LastShiftID == Guid.Empty) ? (Guid?)Core.DataAccess.Store.GetLastShiftId(FiscalNumberRRO, out isOffline, true) : LastShiftID;
 
 
-            if (state.ShiftState == ShiftState.SHIFT_IS_OPENED && isOffline && curDBLastShiftID != null && curDBLastShiftID != Guid.Empty)
+            if (state.ShiftState == ShiftState.Opened && isOffline && curDBLastShiftID != null && curDBLastShiftID != Guid.Empty)
             {
                 var shift = shiftEng.GetRecord(curDBLastShiftID.Value);
                 if (shift != null)
@@ -571,16 +571,16 @@ namespace VELVARIA
             var receiptEngine = ServiceLocator.Get<IReceiptEngine>();
             Receipt? ret = null;
 
-            LANLARELCheckDocumentSubType stype = LANLARELCheckDocumentSubType.CHECK_TYPE_SERV_OUT;
+            LANLARELCheckDocumentSubType stype = LANLARELCheckDocumentSubType.ServiceIssue;
             bool bIsRepeat = false;
             do
             {
-                ret = receiptEngine.GetLastReceiptByDocType(LANLARELApi.CurrentRegister.DbShiftId, LANLARELCheckDocumentType.CHECK_TYPE_RECEIPT, stype, DocumentStatus.dsNotSent);
+                ret = receiptEngine.GetLastReceiptByDocType(LANLARELApi.CurrentRegister.DbShiftId, LANLARELCheckDocumentType.SaleGoods, stype, DocumentStatus.Fiscalising);
                 if (ret == null)
                 {
                     if (!bIsRepeat)
                     {
-                        stype = LANLARELCheckDocumentSubType.CHECK_TYPE_SERV_INPUT;
+                        stype = LANLARELCheckDocumentSubType.ServiceDeposit;
                         bIsRepeat = true;
                     }
                     else
@@ -617,7 +617,7 @@ namespace VELVARIA
 
             // Recreates the register view model after an open-shift reload when none exists. In
             // async mode this runs before the reload has finished.
-            if (MainHelper.Instance.CurrentCashRegister == null && curShiftStt?.ShiftState == ShiftState.SHIFT_IS_OPENED)
+            if (MainHelper.Instance.CurrentCashRegister == null && curShiftStt?.ShiftState == ShiftState.Opened)
             {
                 if (LoginData?.RRO?.info != null)
                     MainHelper.Instance.CurrentCashRegister = new RROViewModel(LoginData.RRO.info);
@@ -835,7 +835,7 @@ namespace VELVARIA
                             if (!cmdSrvShiftReceiptsLst.Contains(l))
                             {
                                 var doc = receiptEng.GetReceiptsByLocalNumber(l + 1, fiscalNumberRRO, true);
-                                if (doc != null && doc?.DocType == LANLARELCheckDocumentType.CHECK_TYPE_SERVICE)
+                                if (doc != null && doc?.DocType == LANLARELCheckDocumentType.OfflineBegin)
                                     continue;
 
                                 foundLostDocInShift = true;
@@ -852,8 +852,8 @@ namespace VELVARIA
                     // no local shift, a closed local shift, or receipts stuck in fiscalisation; or
                     // a missing local number; or the reload above; or a closed server shift that
                     // is still open locally.
-                    if ((state?.ShiftState == ShiftState.SHIFT_IS_OPENED && (dbLastShift == null || dbLastShift.DateEnd != null || rtrct?.Count > 0)) || foundLostDocInShift || needReload
-                        || (state?.ShiftState == ShiftState.SHIFT_IS_CLOSED && (dbLastShift == null || dbLastShift.DateEnd == null)))
+                    if ((state?.ShiftState == ShiftState.Opened && (dbLastShift == null || dbLastShift.DateEnd != null || rtrct?.Count > 0)) || foundLostDocInShift || needReload
+                        || (state?.ShiftState == ShiftState.Closed && (dbLastShift == null || dbLastShift.DateEnd == null)))
                     {
                         Action go = () =>
                         {
@@ -1245,11 +1245,11 @@ namespace VELVARIA
                                                     {
                                                         try
                                                         {
-                                                            // Only a receipt still in dsNotSent is deleted, so a
+                                                            // Only a receipt still being fiscalised is deleted, so a
                                                             // receipt that was being fiscalised when the session
                                                             // was force-closed is not left pending. A receipt
                                                             // already sent is kept.
-                                                            if (CurrentFiscalisingReceipt != null && CurrentFiscalisingReceipt.Status == DocumentStatus.dsNotSent)
+                                                            if (CurrentFiscalisingReceipt != null && CurrentFiscalisingReceipt.Status == DocumentStatus.Fiscalising)
                                                                 ServiceLocator.Get<IReceiptEngine>().DeleteRecord(CurrentFiscalisingReceipt);
 
                                                             if (MainHelper.Instance.CurrentCashRegister == null)
@@ -1765,7 +1765,7 @@ namespace VELVARIA
                     // The server has an open shift whose first receipt is not stored locally. The
                     // local shift is closed at its last fiscal receipt, then the shift is found on
                     // the server through its X-report (the opening document).
-                    if ((state != null ? receiptEng.GetReceiptsByLocalNumber(state.FirstLocalNum, FiscalNumberRRO, true) : null) == null && state?.ShiftState == ShiftState.SHIFT_IS_OPENED)
+                    if ((state != null ? receiptEng.GetReceiptsByLocalNumber(state.FirstLocalNum, FiscalNumberRRO, true) : null) == null && state?.ShiftState == ShiftState.Opened)
                     {
                         if (dbShiftid != Guid.Empty)
                         {
@@ -1783,8 +1783,8 @@ namespace VELVARIA
                         var recLst = LANLARELApi.GetDocumentsByShift(FiscalNumberRRO, null, state.ShiftId.ToString());
                         if (recLst?.Documents?.Count>0)//Зміна є, можливо в ПРРО локально не записані чеки по зміні
                         {
-                            var cF = recLst.Documents.Where(x => x.CheckDocType == LANLARELCheckDocumentType.CHECK_TYPE_X_REPORT).FirstOrDefault();
-                            // Assumes the server shift list contains an X-report. If it does not,
+                            var cF = recLst.Documents.Where(x => x.CheckDocType == LANLARELCheckDocumentType.OpenShift).FirstOrDefault();
+                            // Assumes the server shift list contains the open-shift document. If it does not,
                             // cF is null and the dereference throws into the catch below.
                             var data = VELVARIA.LANLAREL.LANLARELApi.GetCheckXMLFromFSKOByFiscalNum(FiscalNumberRRO, cF!.NumFiscal, cF.DocClass);
                             if (data == null)
@@ -1813,14 +1813,14 @@ namespace VELVARIA
 
                     // Going back into a shift the server has already closed: the missing receipts
                     // are reloaded and the open is refused, so the user has to open a new shift.
-                    if (IsOldShift && state?.ShiftState == ShiftState.SHIFT_IS_CLOSED && dbShiftid != Guid.Empty && !dbIsOfflineSttShf)
+                    if (IsOldShift && state?.ShiftState == ShiftState.Closed && dbShiftid != Guid.Empty && !dbIsOfflineSttShf)
                     {
                         Logger.LogError("Спроба увійти до закритої зміни, запущено завантаження відсутніх чеків");
                         GetLostOprByShift(FiscalNumberRRO, state, false, dbShiftid);
                         return false;
                     }
 
-                    bool isOldShift = state?.ShiftState == ShiftState.SHIFT_IS_OPENED;
+                    bool isOldShift = state?.ShiftState == ShiftState.Opened;
 
                     ret = LANLARELApi.OpenShift(FiscalNumberRRO, userID, LoginData.Certs[0].CertInfo.subjectKeyIdentifier, LoginData.Certs[0].CertInfo.Type, ref shiftID, ref retMessage);
 
@@ -1961,7 +1961,7 @@ namespace VELVARIA
                     GetLostOprByShift(LANLARELApi.CurrentRegister.RRO.NumFiscal, rroStt, false, shiftID);
                     
                     //Якщо смена уже закрыта!
-                    if (rroStt.ShiftState == ShiftState.SHIFT_IS_CLOSED)
+                    if (rroStt.ShiftState == ShiftState.Closed)
                     {
                         retMessage = "Зміна була закрита на іншому пристрої.\nДля продовження роботи необхідно відкрити нову зміну";
                         LANLARELApi.LastError = retMessage;
@@ -2105,7 +2105,7 @@ namespace VELVARIA
                     GetLostOprByShift(LANLARELApi.CurrentRegister.RRO.NumFiscal, rroStt,false, LANLARELApi.CurrentRegister.DbShiftId);
  
                     //Якщо смена уже закрыта!
-                    if (rroStt?.ShiftState == ShiftState.SHIFT_IS_CLOSED)
+                    if (rroStt?.ShiftState == ShiftState.Closed)
                     {
                         LANLARELMessageBox.Show("Зміна була закрита на іншому пристрої.\nДля продовження роботи необхідно відкрити нову зміну");
                         Logger.LogError("Зміна була закрита на іншому пристрої.\nДля продовження роботи необхідно відкрити нову зміну");
@@ -2222,7 +2222,7 @@ namespace VELVARIA
         {
             // The session password is dropped before sale, return and storno receipts, unless
             // session storage is enabled; the finally block does the same.
-            if (receipt.DocSubType == LANLARELCheckDocumentSubType.CHECK_TYPE_RECEIPT || receipt.DocSubType == LANLARELCheckDocumentSubType.CHECK_TYPE_RETURN || receipt.DocSubType==LANLARELCheckDocumentSubType.CHECK_TYPE_STORNO)
+            if (receipt.DocSubType == LANLARELCheckDocumentSubType.CheckGoods || receipt.DocSubType == LANLARELCheckDocumentSubType.CheckReturn || receipt.DocSubType==LANLARELCheckDocumentSubType.CheckStorno)
             {
                 ClearOprTmpInfo();
             }
@@ -2295,7 +2295,7 @@ namespace VELVARIA
                                 isFirstInNewShift = true;
                             }
                         }
-                        if (!isFirstInNewShift && rroStt!.ShiftState == ShiftState.SHIFT_IS_OPENED && receipt.CanHavePositions)
+                        if (!isFirstInNewShift && rroStt!.ShiftState == ShiftState.Opened && receipt.CanHavePositions)
                         {
 
                             // The server's first receipt of the shift is missing locally, so the
@@ -2364,7 +2364,7 @@ namespace VELVARIA
                                         if (!sameData)
                                         {
                                             x = new LANLARELCheck().ReadXml(data);
-                                            retOk = (x != null && receipt.DocSubType == LANLARELCheckDocumentSubType.CHECK_TYPE_STORNO && x.DocSubType == LANLARELCheckDocumentSubType.CHECK_TYPE_STORNO && receipt.ParentFiscalNumber == x.OrderStorNum);
+                                            retOk = (x != null && receipt.DocSubType == LANLARELCheckDocumentSubType.CheckStorno && x.DocSubType == LANLARELCheckDocumentSubType.CheckStorno && receipt.ParentFiscalNumber == x.OrderStorNum);
 
 
                                             if (x != null && (x.DBId == receipt.ID && receipt.Sum == x.TotalSum) || retOk)
@@ -2386,13 +2386,13 @@ namespace VELVARIA
                                             receipt.FiscalNumber = fiscalNumber;
                                             receipt.XMLBlob = null;
                                             receipt.Sent = true;
-                                            receiptService.SetStatus(receipt, DocumentStatus.dsSent);
+                                            receiptService.SetStatus(receipt, DocumentStatus.Fiscalised);
 
                                             return true;
                                         }
                                         else
                                         {
-                                            if (rroStt!.ShiftState == ShiftState.SHIFT_IS_OPENED)
+                                            if (rroStt!.ShiftState == ShiftState.Opened)
                                             {
                                                 bool res = false;
                                                 RunSafeMetodInMainProc(() =>
@@ -2409,8 +2409,8 @@ namespace VELVARIA
                                                             receipt.ShiftID = LANLARELApi.CurrentRegister.DbShiftId;
                                                         receipt.XMLBlob = null;
                                                         receipt.Ordernum = LANLARELApi.GetNextCheckNum();
-                                                        if (rroStt!.ShiftState == ShiftState.SHIFT_IS_OPENED)
-                                                            receiptService.SetStatus(receipt, DocumentStatus.dsNotSent);
+                                                        if (rroStt!.ShiftState == ShiftState.Opened)
+                                                            receiptService.SetStatus(receipt, DocumentStatus.Fiscalising);
                                                     }
 
                                                     res = ansRes == MessageBoxResult.OK;
@@ -2424,7 +2424,7 @@ namespace VELVARIA
                                 }
                             }
                         }
-                        if (rroStt?.ShiftState == ShiftState.SHIFT_IS_CLOSED)
+                        if (rroStt?.ShiftState == ShiftState.Closed)
                         {
                             GetLostOprByShift(LANLARELApi.CurrentRegister.RRO.NumFiscal, rroStt, false, receipt.ShiftID);
                             RunSafeMetodInMainProc(() =>
@@ -2452,10 +2452,10 @@ namespace VELVARIA
                             return false;
                         }
 
-                        if (receipt.DocSubType == LANLARELCheckDocumentSubType.CHECK_TYPE_RETURN)
+                        if (receipt.DocSubType == LANLARELCheckDocumentSubType.CheckReturn)
                         {
                             var rt = receiptEng.GetRecord(receipt.ParentReceiptID ?? Guid.Empty);
-                            if (rt?.Status == DocumentStatus.dsCanceled)
+                            if (rt?.Status == DocumentStatus.Canceled)
                             {
                                 LANLARELApi.LastError = "Спроба виконати повернення сторнованого чеку. Операція неможлива.";
                                 throw new Exception(LANLARELApi.LastError);
@@ -2498,7 +2498,7 @@ namespace VELVARIA
 
 
 
-                        receiptService.SetStatus(receipt, DocumentStatus.dsSent);
+                        receiptService.SetStatus(receipt, DocumentStatus.Fiscalised);
                     }
                 }
             }
@@ -3164,13 +3164,13 @@ namespace VELVARIA
                         // certificate. Such a shift is entered directly; any other state triggers
                         // a reload.
                         bool isNotMyShift = string.Equals(LoginData.Certs[0].CertInfo.subjectKeyIdentifier, state.SubjectKeyId, StringComparison.OrdinalIgnoreCase);
-                        bool isMyShiftButMissingOldShiftInfo = state.ShiftState == ShiftState.SHIFT_IS_OPENED && !isNotMyShift && lastOpenedShift.DateEnd == null;
+                        bool isMyShiftButMissingOldShiftInfo = state.ShiftState == ShiftState.Opened && !isNotMyShift && lastOpenedShift.DateEnd == null;
 
-                        if (state.ShiftState == ShiftState.SHIFT_IS_OPENED && !isNotClosedAfterPrevReg && isNotMyShift)
+                        if (state.ShiftState == ShiftState.Opened && !isNotClosedAfterPrevReg && isNotMyShift)
                         {
                             MainHelper.Instance.OpenExistingShift(lastOpenedShift, sUsrId);
                         }
-                        else if (state.ShiftState == ShiftState.SHIFT_IS_CLOSED || isNotClosedAfterPrevReg || isMyShiftButMissingOldShiftInfo)
+                        else if (state.ShiftState == ShiftState.Closed || isNotClosedAfterPrevReg || isMyShiftButMissingOldShiftInfo)
                         {
                             GetLostOprByShift(LANLARELApi.CurrentRegister.RRO!.NumFiscal, state, false, lastOpenedShift?.ID, !isMyShiftButMissingOldShiftInfo);
                         }
