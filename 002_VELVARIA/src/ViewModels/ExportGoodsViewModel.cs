@@ -132,7 +132,7 @@ namespace VELVARIA.ViewModels
                         {
                         // Goods without a group compare as Guid.Empty, so they pass only when an
                         // empty-GUID entry is among the selected groups.
-                        goods = goods.Where(x => selGrp.Contains(x.GoodsGroupID ?? Guid.Empty)).ToList();
+                        goods = goods.Where(x => selGrp.Contains(x.GoodsGroupID)).ToList();
                         }
 
                     // The uk-UA culture sets number formatting for the file; the delimiter is

@@ -194,8 +194,8 @@ namespace VELVARIA.ViewModels
             // the "all" entry with ID 0.
             var bu = this.SelectedBusinessUnit.ID == 0 ? null : this.SelectedBusinessUnit;
 
-            var receipts = receiptEngine.GetReceiptsHistory(currentFirmID.Value, this.StartDate, this.EndDate, bu, null, this.SelectedRro);
-            var reports = reportEngine.GetReportsHistory(currentFirmID.Value, this.StartDate, this.EndDate, bu, null, this.SelectedRro);
+            var receipts = receiptEngine.GetReceiptsHistory(currentFirmID.Value, this.StartDate, this.EndDate, bu, null, this.SelectedRro, PaymentStatus.Undefined, PaymentOrder.Undefined, null, null);
+            var reports = reportEngine.GetReportsHistory(currentFirmID.Value, this.StartDate, this.EndDate, bu, null, this.SelectedRro, null);
 
             receipts.ForEach(receipt => documents.Add(new ReceiptViewModel(receipt)));
             reports.ForEach(report => documents.Add(new ReportViewModel(report)));
