@@ -30,7 +30,7 @@ namespace VELVARIA.Core.Models
         public DateTime? EndDate { get; set; }
 
         /// <summary>
-        /// Старший касир; the column UserEngine.SetUserChiefCashier writes.
+        /// Set by UserEngine.SetUserChiefCashier; null reads as a plain cashier.
         /// </summary>
         public bool? ChiefCashier { get; set; }
     }

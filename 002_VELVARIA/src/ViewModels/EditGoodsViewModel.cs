@@ -6,6 +6,7 @@ using VELVARIA.Core.Utils;
 using VELVARIA.MainHelpers;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.MainHelpers;
 using VELVARIA.ViewModels.Rates;
 using System;
 using System.Collections.Generic;
