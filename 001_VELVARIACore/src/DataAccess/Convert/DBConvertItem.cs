@@ -1,5 +1,3 @@
-using VELVARIA.Core.Helpers;
-using VELVARIA.Core.DataAccess.SQLite.Models;
 using SQLite;
 using System;
 using System.Collections.Generic;

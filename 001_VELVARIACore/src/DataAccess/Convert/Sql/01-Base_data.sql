@@ -1,0 +1,10 @@
+-- Version 1 data: the version row, the shared group "Інше" (DataUploads.ConvertGroupsFirmID keeps
+-- it shared) and the shared VAT rates (FirmID 0).
+
+INSERT INTO CRINFO (ProgramVer, DBVer) VALUES ('1.0', 0);
+
+INSERT INTO GoodsGroup (ID, FirmID, Name) VALUES ('63862ca9-d6aa-4101-99f9-20047c54fb69', 0, 'Інше');
+
+INSERT INTO Rate (ID, TypeID, Code, Amount, Letter, FirmID, ParentID) VALUES (1, 0, '1', 20, 'А', 0, 0);
+INSERT INTO Rate (ID, TypeID, Code, Amount, Letter, FirmID, ParentID) VALUES (2, 0, '2', 7, 'Б', 0, 0);
+INSERT INTO Rate (ID, TypeID, Code, Amount, Letter, FirmID, ParentID) VALUES (3, 0, '3', 0, 'В', 0, 0);

@@ -1,0 +1,47 @@
+using System.IO;
+using System.Linq;
+using VELVARIA.Core.DataAccess;
+using VELVARIA.Core.DataAccess.Convert;
+using VELVARIA.Core.DataAccess.Engines;
+using VELVARIA.Core.DataAccess.Setup;
+using VELVARIA.Core.Models;
+using Xunit;
+
+namespace VELVARIA.Tests
+{
+    [Collection("db")]
+    public class DBSetupTests
+    {
+        [Fact]
+        public void SetupMakesTheNewestDatabaseOnceWithItsUnits()
+        {
+            TestDb.Create();
+
+            Assert.Equal(2, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            var units = new UnitTypeEngine(null, null).GetAllRecords();
+            Assert.Equal(new[] { "шт", "кг", "м", "л" }, units.Select(u => u.ShortName));
+            Assert.Equal(new[] { 0, 3, 3, 3 }, units.Select(u => u.NumberOfDecimals));
+            Assert.True(units[1].HasWeight);
+
+            DBConvert.CallSQL("INSERT INTO Firm (ID, Name) VALUES (?, ?)", 7, "ФОП Приклад");
+            DBSetup.Setup();
+
+            Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM CRINFO"));
+            Assert.Equal(4, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM UnitType"));
+            Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM Firm"));
+        }
+
+        [Fact]
+        public void DamagedDatabaseFileIsRenamedAndANewOneMade()
+        {
+            var dir = TestDb.Create();
+            File.WriteAllText(DBConnect.ConnectionString, "not a database, just some text in the file");
+
+            DBSetup.Setup();
+
+            var renamed = Directory.GetFiles(dir).Where(f => Path.GetFileName(f).StartsWith("VELVARIA.db."));
+            Assert.Equal("not a database, just some text in the file", File.ReadAllText(Assert.Single(renamed)));
+            Assert.Equal(2, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+        }
+    }
+}
