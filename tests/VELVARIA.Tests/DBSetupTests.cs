@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using VELVARIA.Core.DataAccess;
@@ -29,6 +30,54 @@ namespace VELVARIA.Tests
             Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM CRINFO"));
             Assert.Equal(4, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM UnitType"));
             Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM Firm"));
+        }
+
+        [Fact]
+        public void UpdaterRunsOnlyTheStepsNewerThanTheDatabaseAndReportsThem()
+        {
+            var dir = TestDb.Create();
+            DBConvert.CallSQL("UPDATE CRINFO SET DBVer = 1");
+            DBConvert.CallSQL("DELETE FROM UnitType");
+            DBConvert.CallSQL("INSERT INTO Firm (ID, Name) VALUES (?, ?)", 7, "ФОП Приклад");
+            int steps = -1, changes = 0;
+            Action<int, int, string> init = (max, current, text) => steps = max;
+            Action change = () => changes++;
+            UpdateUtils.ProgressInit += init;
+            UpdateUtils.ProgressChange += change;
+            try
+            {
+                UpdateUtils.RunScripts(Path.Combine(dir, "VELVARIA.db"));
+            }
+            finally
+            {
+                UpdateUtils.ProgressInit -= init;
+                UpdateUtils.ProgressChange -= change;
+            }
+
+            Assert.Equal(1, steps);
+            Assert.Equal(1, changes);
+            Assert.Equal(2, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(4, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM UnitType WHERE HasWeight IS NOT NULL"));
+            Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM Firm"));
+        }
+
+        [Fact]
+        public void EveryTableHasTheColumnsOfItsModel()
+        {
+            TestDb.Create();
+            using (var db = DBConnect.GetConnection())
+            {
+                var tables = db.QueryScalars<string>("SELECT name FROM sqlite_master WHERE type = 'table'");
+                foreach (var table in tables)
+                {
+                    var model = typeof(Goods).Assembly.GetType("VELVARIA.Core.Models." + table, false, true);
+                    if (model == null)
+                        continue;
+                    var columns = db.GetTableInfo(table).Select(c => c.Name.ToLowerInvariant()).ToList();
+                    foreach (var column in db.GetMapping(model).Columns)
+                        Assert.True(columns.Contains(column.Name.ToLowerInvariant()), table + "." + column.Name + " is missing");
+                }
+            }
         }
 
         [Fact]

@@ -381,7 +381,7 @@ namespace VELVARIA.Core.DataAccess
 
                 // A null RRN is matched as an empty string, so a transaction without an RRN
                 // matches an empty rrn argument.
-                sq.CommandText = @"select count(*) from RECEIPTPAY where TerminalID = @TerminalID and InvoiceNumber = @InvoiceNumber and IFNULL(rrn,"""") = @rrn";
+                sq.CommandText = @"select count(*) from RECEIPTPAY where TerminalID = @TerminalID and InvoiceNumber = @InvoiceNumber and IFNULL(rrn,'') = @rrn";
                 sq.SetParamValue("TerminalID", TerminalID);
                 sq.SetParamValue("InvoiceNumber", InvoiceNumber);
                 sq.SetParamValue("rrn", rrn);

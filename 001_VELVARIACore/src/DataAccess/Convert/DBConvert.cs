@@ -57,11 +57,12 @@ namespace VELVARIA.Core.DataAccess.Convert
                     {
                         foreach (var sql in step.Scripts.Concat(step.Datas))
                             db.Execute(sql);
+                        // Recorded with the step's own statements, so a step is never run twice.
+                        db.Execute("UPDATE CRINFO SET DBVer = ?, ProgramVer = ?", step.Ver, ProgramVersion());
                     });
                     db.Close();
                 }
                 PostScriptLoads(step.Ver);
-                CallSQL("UPDATE CRINFO SET DBVer = ?, ProgramVer = ?", step.Ver, ProgramVersion());
                 if (fromUpdater)
                     UpdateUtils.PerformProgressChange();
             }

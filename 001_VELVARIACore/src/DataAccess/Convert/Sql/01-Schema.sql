@@ -31,7 +31,8 @@ CREATE TABLE Certificate (
     GivenName varchar,
     Title varchar,
     StartDate bigint,
-    EndDate bigint
+    EndDate bigint,
+    ChiefCashier integer
 );
 
 CREATE TABLE CrtParam (
@@ -48,7 +49,7 @@ CREATE TABLE Customer (
     CountryCode varchar
 );
 
-CREATE TABLE DKPPType (
+CREATE TABLE DKPPTYPE (
     ID integer primary key not null,
     ArchiveDate bigint,
     Num varchar,
@@ -79,7 +80,8 @@ CREATE TABLE Goods (
     Status integer,
     ArchiveDate bigint,
     NameToSearch varchar,
-    VendorCodeToSearch varchar
+    VendorCodeToSearch varchar,
+    DKPP varchar
 );
 
 CREATE TABLE GoodsGroup (
@@ -120,7 +122,9 @@ CREATE TABLE OFFLINE_SESSION_INFO (
     NEXTOFFLINELOCALNUM integer,
     DURATION integer,
     MONTHLYDURATION integer,
-    RROSTATE varchar
+    RROSTATE varchar,
+    DOCNUMTOCHECK integer,
+    STARTSEND integer
 );
 
 CREATE TABLE Operation (
@@ -142,6 +146,11 @@ CREATE TABLE Operation (
     CustomDiscountType integer,
     Comment varchar,
     Quantity float
+);
+
+CREATE TABLE PaymentForm (
+    ID integer primary key not null,
+    Name varchar
 );
 
 CREATE TABLE Price (

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using VELVARIA.Core.DataAccess.Interfaces;
+using VELVARIA.Core.Infrastructure;
+using VELVARIA.Core.Models;
+using VELVARIA.LANLAREL;
+using Xunit;
+
+namespace VELVARIA.Tests
+{
+    [Collection("db")]
+    public class GoodsCatalogueTests
+    {
+        [Fact]
+        public void GroupAndGoodsWithPriceAndVatAreStoredAndFoundByCodeAndBarcode()
+        {
+            TestDb.Create();
+            ServiceLocator.Initialize();
+            var groups = ServiceLocator.Get<IGoodsGroupEngine>();
+            var goodsEngine = ServiceLocator.Get<IGoodsEngine>();
+            var prices = ServiceLocator.Get<IPriceEngine>();
+            const long firmID = 7;
+
+            var group = new GoodsGroup { ID = Guid.NewGuid(), FirmID = firmID, Name = "Напої" };
+            groups.InsertRecord(group);
+            var vat20 = ServiceLocator.Get<IRateEngine>().GetRateByType(RateType.VAT, firmID).Single(r => r.Amount == 20);
+            var unit = ServiceLocator.Get<IUnitTypeEngine>().GetUnitType("2009");
+            var goods = new Goods
+            {
+                ID = Guid.NewGuid(), FirmID = firmID, Name = "Вода мінеральна 0,5 л", VendorCode = "W-05",
+                Barcode = "4820000000017", TypeID = 1, GoodsGroupID = group.ID, UnitTypeID = unit.ID,
+                Rates = new List<Rate> { vat20 }
+            };
+            Assert.True(goodsEngine.CanCreate(goods));
+            goodsEngine.SaveRecord(goods);
+            prices.InsertRecord(new Price { ID = Guid.NewGuid(), GoodsID = goods.ID, Sum = 18.50m, BegDate = DateTime.Now });
+
+            Assert.Contains(groups.GetRecords(firmID), g => g.ID == group.ID && g.Name == "Напої");
+            var stored = goodsEngine.GetGoodsByID(goods.ID);
+            Assert.Equal("Вода мінеральна 0,5 л", stored.Name);
+            Assert.Equal(group.ID, stored.GoodsGroupID);
+            Assert.Equal(goods.ID, stored.MainID);
+            Assert.Equal("шт", goodsEngine.GetUnitType(stored.UnitTypeID).ShortName);
+            Assert.Equal("А", Assert.Single(goodsEngine.GetRatesByGoodsID(goods.ID)).Letter);
+            Assert.Equal(18.50m, goodsEngine.GetActualPriceByGoodsID(goods.ID, 0).Sum);
+            Assert.Equal(goods.ID, goodsEngine.GetGoodsByVendorCode("W-05", firmID).ID);
+            Assert.Equal(goods.ID, goodsEngine.GetGoodsByBarcode("4820000000017", firmID).ID);
+            Assert.Equal(goods.ID, Assert.Single(goodsEngine.SearchGoods("мінеральна", firmID, LANLARELCheckDocumentType.SaleGoods).Result).ID);
+
+            // A second goods with the same vendor code in the firm is refused.
+            Assert.False(goodsEngine.CanCreate(new Goods { ID = Guid.NewGuid(), FirmID = firmID, VendorCode = "W-05" }));
+        }
+    }
+}
