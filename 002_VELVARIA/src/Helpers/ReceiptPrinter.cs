@@ -1,7 +1,5 @@
-using VELVARIA.Core.Cash.pReceipts;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
-using VELVARIA.Core.Extensions;
 using VELVARIA.Core.Infrastructure.LocalStorage;
 using System;
 using System.Printing;
@@ -56,7 +54,7 @@ namespace VELVARIA.Helpers
                 }
 
                 var pProp = false;
-                var receiptProps = storage?.GetStorageValPrm<PrinterPropertiesModel>(printDialog.PrintQueue.FullName, ref pProp);
+                var receiptProps = storage?.GetStorageValPrm<PrinterPropertiesModel>(printDialog.PrintQueue.FullName, out pProp);
                 var element = controlToPrint as Control;
 
                 // Read before the ticket is replaced by the queue's user ticket, so a copy count

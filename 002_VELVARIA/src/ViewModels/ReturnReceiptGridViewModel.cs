@@ -1,4 +1,3 @@
-using VELVARIA.Core.DataAccess.Records;
 using VELVARIA.ViewModels.Common;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
@@ -9,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Markup;
-using VELVARIA.Core.Models.Fiscal;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Infrastructure.Results;
@@ -361,7 +359,7 @@ namespace VELVARIA.ViewModels
         if (currentShiftReceipts != null && currentShiftReceipts.Count() > 0)
         {
           // Only registered receipts with DocType 0 and DocSubType 0 are listed.
-          receipts.AddRange(currentShiftReceipts.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Registered && r.DocSubType == 0));
+          receipts.AddRange(currentShiftReceipts.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Fiscalised && r.DocSubType == 0));
         }
       }
 
@@ -376,7 +374,7 @@ namespace VELVARIA.ViewModels
           var recipetsByLastzShift = receiptEngine.GetReceiptsByShift(lastShiftIdByZReport.Value);
           if (recipetsByLastzShift != null && recipetsByLastzShift.Count() > 0)
           {
-            receipts.AddRange(recipetsByLastzShift.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Registered && r.DocSubType == 0));
+            receipts.AddRange(recipetsByLastzShift.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Fiscalised && r.DocSubType == 0));
           }
         }
       }
@@ -597,7 +595,7 @@ namespace VELVARIA.ViewModels
       FillReceiptCommand.RaiseCanExecuteChanged();
       // Advance-payment and partially-paid receipts are filled without asking; for other receipts
       // the cashier confirms first.
-      if (receipt.PaymentOrder == PaymentOrder.AdvancedPayment || receipt.PaymentOrder == PaymentOrder.PartialyPaid)
+      if (receipt.PaymentOrder == PaymentOrder.Prepayment || receipt.PaymentOrder == PaymentOrder.PartPayPartial)
       {
         FillReceipt();
       }

@@ -55,7 +55,7 @@ namespace VELVARIA.ViewModels
             OnPropertyChanged(propertyName);
             return true;
         }
-        protected virtual void OnPropertyChanged(string propertyName)
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
@@ -66,7 +66,7 @@ namespace VELVARIA.ViewModels
         protected virtual void RefreshEntireViewModel() => OnPropertyChanged(string.Empty);
 
         //додає помилку з переданою назвою властивості і текстом
-        public void AddError(string propertyName, string error, bool isWarning)
+        public void AddError(string propertyName, string error, bool isWarning = false)
         {
             if (!errors.ContainsKey(propertyName))
                 errors[propertyName] = new List<string>();

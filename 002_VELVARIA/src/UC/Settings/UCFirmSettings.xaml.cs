@@ -1,21 +1,14 @@
 using VELVARIA.Core;
-using VELVARIA.Core.Database.DataBaseClasses;
-using VELVARIA.Core.Database.Repository;
-using VELVARIA.Core.DataBaseClasses;
-using VELVARIA.Core.DataBaseViewDataClassesProxy;
-using VELVARIA.Core.JSON;
-using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
-using VELVARIA.Repository;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static VELVARIA.Core.JSON.InformationAboutLicense;
 using VELVARIA.ViewModels.Settings;
-using VELVARIA.Dialogs;
+using VELVARIA.ViewModels.GOandRRO;
+using VELVARIA.Core.Infrastructure;
 
 namespace VELVARIA.UC.Settings
 {
@@ -39,6 +32,21 @@ namespace VELVARIA.UC.Settings
             vm = new FirmSettingsViewModel();            
             vm.Initialization();
             DataContext = vm;            
+        }
+
+        /// <summary>
+        /// Registers a new register under one of the units (the dialog can add a unit too), then
+        /// reloads the list.
+        /// </summary>
+        private void AddRroBtn_Click(object sender, RoutedEventArgs e)
+        {
+            var newRro = new CreateNewRROViewModel();
+            newRro.UpdateBusinesUnitsCombo(0);
+            if (ServiceLocator.Get<IWindowDialogService>().ShowDialog("Нове ПРРО", newRro) == true)
+            {
+                vm.NeedInitialization = true;
+                vm.Initialization();
+            }
         }
 
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)

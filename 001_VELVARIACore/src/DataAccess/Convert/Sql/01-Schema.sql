@@ -10,7 +10,11 @@ CREATE TABLE BusinessUnit (
     FirmID integer,
     Name varchar,
     FullName varchar,
-    Address varchar
+    Address varchar,
+    Code varchar,
+    TypeID integer,
+    PhoneNumber varchar,
+    Email varchar
 );
 
 CREATE TABLE BusinessUnitUser (
@@ -62,7 +66,13 @@ CREATE TABLE Firm (
     NameShort varchar,
     EDRPOU varchar,
     INN varchar,
-    IsFiz integer
+    IsFiz integer,
+    JurAdress varchar,
+    PhoneNumber varchar,
+    Email varchar,
+    Site varchar,
+    LogoBlob varchar,
+    IsShowLogo integer
 );
 
 CREATE TABLE Goods (
@@ -81,14 +91,19 @@ CREATE TABLE Goods (
     ArchiveDate bigint,
     NameToSearch varchar,
     VendorCodeToSearch varchar,
-    DKPP varchar
+    DKPP varchar,
+    ImgBlob varchar
 );
 
 CREATE TABLE GoodsGroup (
     ID varchar(36) primary key not null,
     FirmID integer,
     Name varchar,
-    ArchiveDate bigint
+    ArchiveDate bigint,
+    Comment varchar,
+    UnitTypeID integer,
+    RateVATID integer,
+    RateExciseID integer
 );
 
 CREATE TABLE GoodsRate (
@@ -101,7 +116,8 @@ CREATE TABLE GoodsType (
 );
 
 CREATE TABLE Koatuu (
-    ID varchar(36) primary key not null
+    ID varchar(36) primary key not null,
+    Name varchar
 );
 
 CREATE TABLE MailSettings (
