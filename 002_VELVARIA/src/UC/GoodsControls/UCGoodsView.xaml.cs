@@ -147,6 +147,11 @@ namespace VELVARIA.UC.GoodsControls
         public UCGoodsView()
         {
             InitializeComponent();
+            // the column filters and sort buttons report through plain events, hooked here
+            foreach (var filter in new[] { FilterVendorCode, FilterName, FilterPrice, FilterType, FilterUnitType, FilterUKTZEDDKPP, FilterRate, FilterRateAkciz, FilterGroups })
+                filter.OnFilterPropetyChanged += Filter_OnFilterPropetyChanged;
+            foreach (var sort in new[] { SortVendor, SortName, SortPrice, SortType, SortUnitName, SortUKTZEDDKPP, SortRateVAT, SortRateExcise, SortGroups })
+                sort.OnSortStateChanged += SortButton_OnSortStateChanged;
             DataContext = this;
             if (!DesignerProperties.GetIsInDesignMode(this))
             {
@@ -417,7 +422,7 @@ namespace VELVARIA.UC.GoodsControls
             goodsEngine = ServiceLocator.Get<IGoodsEngine>();
             rroEngine = ServiceLocator.Get<IRroEngine>();
             // True when any register of the current firm is in pawnshop mode.
-            IsPawnDefGoodsShow = rroEngine.GetRroByFirm(VELVARIA.LANLAREL.LANLARELApi.CurrentRegister.FirmId).Where(x => x.Mode == CashRegisterModeType.PawnShop).FirstOrDefault() != null;
+            IsPawnDefGoodsShow = rroEngine.GetRroByFirm(VELVARIA.LANLAREL.LANLARELApi.CurrentRegister.FirmId).Where(x => x.Mode == CashRegisterModeType.Pawnshop).FirstOrDefault() != null;
             RefreshGroups(InitSelectedGroup());
             RefreshGrid();
 
@@ -651,14 +656,14 @@ namespace VELVARIA.UC.GoodsControls
             Action do_actions = () =>
             {
                 //Очистим таблицу маркера
-                obj.DeleteTableMarksByTable(Tables.GOODS);
+                obj.DeleteTableMarksByTable(Tables.Goods);
                 foreach (var sgentity in selLstGoods)
                 {
                     var gdsInf = sgentity.GoodsInfo;
                     //Отметим в маркере товары, которые необходимо удалить из базы
                     lstMarks.Add(new TableMarks()
                     {
-                        TableID = Tables.GOODS,
+                        TableID = Tables.Goods,
                         ID_Guid = gdsInf.ID
                     });
 
@@ -678,7 +683,7 @@ namespace VELVARIA.UC.GoodsControls
                 goodsEnge.DeleteMarkedRecords();
 
                 //Очистим таблицу маркера
-                obj.DeleteTableMarksByTable(Tables.GOODS);
+                obj.DeleteTableMarksByTable(Tables.Goods);
             };
 
             // Large batches run behind the same wait box used by LoadFilters.
