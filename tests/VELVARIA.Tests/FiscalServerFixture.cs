@@ -24,11 +24,7 @@ namespace VELVARIA.Tests
         {
             var dll = typeof(FiscalServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .Single(a => a.Key == "FiscalServer").Value;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
+            int port = FreePort();
             process = new Process
             {
                 StartInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false },
@@ -53,6 +49,18 @@ namespace VELVARIA.Tests
                 throw new InvalidOperationException("The stand-in fiscal server did not start: " + dll);
             }
             Url = $"http://127.0.0.1:{port}/fs/";
+        }
+
+        /// <summary>An address on this machine where nothing listens: the server out of reach.</summary>
+        public static string DeadUrl() => $"http://127.0.0.1:{FreePort()}/fs/";
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
