@@ -122,6 +122,7 @@ namespace VELVARIA.Tests
             var sale = NewReceipt(shiftId, LANLARELCheckDocumentSubType.CheckGoods, 25.50m);
             var ticket = Fiscalize(sale);
             Assert.False(ticket.IsError, ticket.ToString());
+            Assert.NotNull(ticket.OrderTaxNum);
             Assert.Equal(ticket.OrderTaxNum, LANLARELApi.GetFiscalNumberByLocalNumberFromLANLAREL(Rro1, sale.Ordernum, LANLARELDocumentClass.Check));
             Assert.False(Fiscalize(NewReceipt(shiftId, LANLARELCheckDocumentSubType.ServiceDeposit, 200m)).IsError);
             Assert.False(Fiscalize(NewReceipt(shiftId, LANLARELCheckDocumentSubType.ServiceIssue, 50m)).IsError);
