@@ -30,9 +30,10 @@ namespace VELVARIA.Core.DataAccess
 
                 foreach (Operation o in receipt.Sales)
                 {
-                    // Lines without a goods ID keep CurGood unset. Each line with a goods ID costs
-                    // one lookup.
-                    if (o.GoodsID != null) o.CurGood = goodsEngine.GetRecord((Guid)o.GoodsID);
+                    // Lines without a goods ID keep CurGood unset. The operation engine has already
+                    // attached each line's goods with its rates; only a line left without one costs
+                    // a lookup.
+                    if (o.GoodsID != null && o.CurGood == null) o.CurGood = goodsEngine.GetRecord((Guid)o.GoodsID);
                 }
                 receipt.RateSummaries = conn.Table<ReceiptRate>().Where(rr => rr.ReceiptID == receipt.ID).ToList();
                 receipt.Payments = conn.Table<ReceiptPay>().Where(p => p.ReceiptID == receipt.ID).ToList();
@@ -100,7 +101,7 @@ namespace VELVARIA.Core.DataAccess
 
                 foreach (Operation o in receipt.Sales)
                 {
-                    if (o.GoodsID != null) o.CurGood = goodsEngine.GetRecord((Guid)o.GoodsID);
+                    if (o.GoodsID != null && o.CurGood == null) o.CurGood = goodsEngine.GetRecord((Guid)o.GoodsID);
                 }
                 receipt.RateSummaries = await conn.Table<ReceiptRate>().Where(rr => rr.ReceiptID == receipt.ID).ToListAsync();
                 receipt.Payments = await conn.Table<ReceiptPay>().Where(p => p.ReceiptID == receipt.ID).ToListAsync();

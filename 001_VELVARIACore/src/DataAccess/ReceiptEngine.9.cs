@@ -216,18 +216,23 @@ namespace VELVARIA.Core.DataAccess
 		{
 			try
 			{
+				// New rates, lines and payments take the receipt's ID, as on insert.
+				FillReceiptID(record);
 				UpdateRecord(record);
 
                 Exception tasksEx = null;
 
                 try
                 {
-                    // Old sales and rate rows are removed before the current lists are reinserted,
-                    // so an update replaces them rather than adding duplicates.
+                    // All stored sales, rate and payment rows of the receipt are removed before the
+                    // current lists are reinserted, so an update replaces them rather than adding
+                    // duplicates or keeping rows taken off the receipt.
                     Task.Run(async () =>
                     {
-                        await operationEngine.DeleteAllRecordsAsync(record.Sales);
-                        await receiptRateEngine.DeleteAllRecordsAsync(record.RateSummaries);
+                        var conn = DBConnect.GetConnectionAsync();
+                        await conn.ExecuteAsync("DELETE FROM Operation WHERE DocID = ?", record.ID);
+                        await conn.ExecuteAsync("DELETE FROM ReceiptRate WHERE ReceiptID = ?", record.ID);
+                        await conn.ExecuteAsync("DELETE FROM ReceiptPay WHERE ReceiptID = ?", record.ID);
 
                         await receiptRateEngine.InsertAllRecordsAsync(record.RateSummaries);
                         await operationEngine.InsertAllRecordsAsync(record.Sales);

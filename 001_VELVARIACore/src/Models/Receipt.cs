@@ -1110,7 +1110,7 @@ namespace VELVARIA.Core.Models
             {
                 if (DiscountSum == null)
                 {
-                    DiscountSum = default;
+                    DiscountSum = decimal.Zero;
                 }
 
                 if (sale.PwnDir ?? true)

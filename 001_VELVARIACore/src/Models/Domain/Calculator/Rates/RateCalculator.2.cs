@@ -5,8 +5,10 @@ namespace VELVARIA.Core.Models.Domain.Calculator.Rates
         protected partial struct CalcParameter
         {
             /// <summary>
-            /// The line's final sum and discount are taken as they stand on the sale; its goods
-            /// supplies the full rate list.
+            /// The line's final sum is taken as it stands on the sale; its discount is the whole of
+            /// the line's discount container (with the parts left to pay or already paid, and the
+            /// direction's sign), as the fiscal document's lines carry it. Its goods supplies the
+            /// full rate list.
             /// </summary>
             public CalcParameter(Operation sale, Rate rate)
                 : this()
@@ -15,7 +17,7 @@ namespace VELVARIA.Core.Models.Domain.Calculator.Rates
                 Rates = sale.CurGood.Rates;
                 Rate = rate;
                 FinalSum = sale.PriceOut ?? 0;
-                DiscountSum = sale.DiscountSum ?? 0;
+                DiscountSum = sale.CreateDiscountContainer().TotalWithDirection;
             }
         }
     }

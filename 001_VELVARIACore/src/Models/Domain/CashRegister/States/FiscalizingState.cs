@@ -1,4 +1,3 @@
-using VELVARIA.Core.Models.Domain.CashRegister.States.Manager;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using VELVARIA.Core.Models.Domain.CashRegister.States.Manager;
 
 namespace VELVARIA.Core.Models.Domain.CashRegister.States
 {

@@ -1,7 +1,3 @@
-using VELVARIA.Core.Infrastructure.ErrorHandling;
-using VELVARIA.Core.Models.Domain.CashRegister.States.Manager;
-using VELVARIA.Core.Models.Domain.ProductItems;
-using VELVARIA.Core.Models.Serialization.Entities.Bases;
 using VELVARIA.Core.Services;
 
 namespace VELVARIA.Core.Models.Domain.CashRegister.States

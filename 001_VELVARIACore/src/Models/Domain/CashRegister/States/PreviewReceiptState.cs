@@ -1,4 +1,3 @@
-using VELVARIA.Core.Models.Domain.CashRegister.States.Manager;
 
 namespace VELVARIA.Core.Models.Domain.CashRegister.States
 {
