@@ -201,12 +201,13 @@ namespace VELVARIA.Core.Models {
             get => this.currentUnit;
             // UnitPrice is filled from the goods price only when it is still null, so a price
             // already loaded or cloned survives a goods reassignment. A null goods value throws
-            // here when UnitPrice is null.
+            // here when UnitPrice is null; goods read without a price (as a stored receipt's
+            // lines are) leave it null, for CloneSale to copy the line's own.
             set {
                 this.currentUnit = value;
 
                 if ( this.UnitPrice == null) {
-                    this.UnitPrice = this.currentUnit.Price.Sum;
+                    this.UnitPrice = this.currentUnit.Price?.Sum;
                 }                
             }
         }
