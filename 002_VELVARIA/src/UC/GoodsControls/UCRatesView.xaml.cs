@@ -1,18 +1,14 @@
 using VELVARIA.Core;
 using VELVARIA.Core.DataAccess;
-using VELVARIA.Core.DataAccess.Common;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Infrastructure.LocalStorage;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Settings;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
-using VELVARIA.Reports;
 using VELVARIA.ViewModels;
 using VELVARIA.ViewModels.UtilityViewModels;
-using VELVARIA.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,6 +47,11 @@ namespace VELVARIA.UC.GoodsControls
         public UCRatesView()
         {
             InitializeComponent();
+            // the column filters and sort buttons report through plain events, hooked here
+            foreach (var filter in new[] { FilterCode, FilterName, FilterRateValue, FilterLetters })
+                filter.OnFilterPropetyChanged += Filter_OnFilterPropetyChanged;
+            foreach (var sort in new[] { SortCode, SortName, SortRateValue, SortLetter })
+                sort.OnSortStateChanged += SortButton_OnSortStateChanged;
             DataContext = this;
             // The firm is read once at construction. Changing the selected firm afterwards does
             // not affect this view.
