@@ -410,7 +410,7 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
             }
 
             var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
-            WindowViewModel viewModel;
+            DialogViewModelBase viewModel;
             document = document.GetCompleteViewModel();
             var doc = new DocumentForPrintViewModel(document, isForPreview: false);
             viewModel = doc;
