@@ -13,7 +13,6 @@ using VELVARIA.UC.Settings;
 using Wpf = System.Windows;
 using VELVARIA.UC.GoodsControls;
 using VELVARIA.Core.Models;
-using VELVARIA.LANLARELData;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using System.Windows.Interop;

@@ -4,17 +4,10 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.Logging;
-using VELVARIA.Services.Implementations;
-using VELVARIA.Services.Interfaces;
-using VELVARIA.Services.Printing;
-using VELVARIA.Settings;
 using VELVARIA.ViewModels;
 using VELVARIA.Crypt;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Infrastructure.Results;
-using VELVARIA.Core.Infrastructure.Results.Errors;
-using VELVARIA.Core.Helpers;
 using VELVARIA.Facades;
 using System.Runtime;
 using Microsoft.Xaml.Behaviors;
@@ -22,10 +15,7 @@ using System.Printing;
 using Newtonsoft.Json;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
-using VELVARIA.Core.Models.WebResponses;
-using VELVARIA.Services;
 using VELVARIA.Core.Services;
-using VELVARIA.Helpers.XmlReport;
 
 namespace VELVARIA
 {

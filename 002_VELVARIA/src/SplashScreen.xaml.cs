@@ -1,5 +1,4 @@
 using System.Windows;
-using VELVARIA.Helpers.LANLARELTextBox;
 using WpfAnimatedGif;
 
 namespace VELVARIA

@@ -1,7 +1,6 @@
 using System;
 
 
-using VELVARIA.Core.Infrastructure.Enums;
 
 namespace VELVARIA.Helpers
 {

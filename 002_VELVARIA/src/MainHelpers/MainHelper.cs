@@ -1,5 +1,4 @@
 using VELVARIA;
-using VELVARIA.Alerts;
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;

@@ -10,38 +10,22 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using VELVARIA.Core.DataAccess;
-using VELVARIA.Core.DataAccess.GWS;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
-using VELVARIA.Core.Logic;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.Core.Models.Domain.CashRegister;
-using VELVARIA.Core.Models.Refunds;
-using VELVARIA.Core.Settings;
 using VELVARIA.Core.Utils;
 using VELVARIA.LANLAREL;
-using VELVARIA.Excel;
-using VELVARIA.Format;
-using VELVARIA.Format.Classes;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
-using VELVARIA.Helpers.DialogServices;
 using VELVARIA.Helpers.Interfaces;
 using VELVARIA.MainHelpers;
 using VELVARIA.UC;
-using VELVARIA.UC.CashRegister;
-using VELVARIA.UC.CashRegisterCorrection;
-using VELVARIA.UC.Components;
-using VELVARIA.UC.FiscalExtensions;
 using VELVARIA.UC.GoodsControls;
 using VELVARIA.UC.ReceiptControls;
-using VELVARIA.UC.RefundsControls;
-using VELVARIA.UC.Reports;
 using VELVARIA.UC.Settings;
 using VELVARIA.ViewModels.Common;
-using VELVARIA.ViewModels.GoodEditing;
-using VELVARIA.ViewModels.Reports;
 using VELVARIA.ViewModels.Settings;
 
 
