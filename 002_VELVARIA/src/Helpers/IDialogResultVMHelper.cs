@@ -1,7 +1,5 @@
 using System;
 
-
-
 namespace VELVARIA.Helpers
 {
     /// <summary>
