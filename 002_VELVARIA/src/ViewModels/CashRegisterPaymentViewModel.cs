@@ -2,7 +2,6 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.LANLAREL;
-using VELVARIA.LANLAREL.Requests;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;

@@ -1,5 +1,4 @@
 using VELVARIA.LANLAREL;
-using VELVARIA.LANLAREL.Requests;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.Interfaces;

@@ -9,7 +9,6 @@ namespace VELVARIA.ViewModels
     using VELVARIA.Core.Models;
     using VELVARIA.Core.Services;
     using VELVARIA.LANLAREL;
-    using VELVARIA.LANLAREL.WebClients;
     using VELVARIA.Helpers;
     using VELVARIA.Facades;
 

@@ -11,7 +11,6 @@ namespace VELVARIA.ViewModels
     using VELVARIA.Core.DataAccess.Interfaces;
     using VELVARIA.Core.Infrastructure;
     using VELVARIA.Core.Models;
-    using VELVARIA.Core.Models.Reports.DataTables;
     using VELVARIA.Core.Utils;
     using VELVARIA.LANLAREL;
     using VELVARIA.Helpers;

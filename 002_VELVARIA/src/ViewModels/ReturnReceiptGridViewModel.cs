@@ -1,4 +1,3 @@
-using VELVARIA.Core.DataAccess.Records;
 using VELVARIA.ViewModels.Common;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
@@ -9,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Markup;
-using VELVARIA.Core.Models.Fiscal;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Infrastructure.Results;

@@ -1,5 +1,4 @@
 using Microsoft.Xaml.Behaviors;
-using VELVARIA.Core.Helpers;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Microsoft.Xaml.Behaviors;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.CustomDialogs;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,5 +1,3 @@
-using VELVARIA.Dialogs;
-using VELVARIA.Repository;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,6 +1,7 @@
 using VELVARIA.Core.Models;
 using VELVARIA.MainHelpers;
 using System;
+using System.Collections.Generic;
 
 namespace VELVARIA.ViewModels.Settings
 {
