@@ -5,7 +5,9 @@ using VELVARIA.LANLAREL;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.UI.ViewModels;
+using VELVARIA.Sync.Helpers;
 using VELVARIA.ViewModels.CashRegister;
+using VELVARIA.ViewModels.CashRegister.Views;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
 using System.Collections;
@@ -17,6 +19,7 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Utils.Exceptions;
 using System.Linq;
 using VELVARIA.MainHelpers;
+using VELVARIA.ViewModels.CashRegisterViewModels;
 using VELVARIA.Core.Infrastructure.LocalStorage;
 
 namespace VELVARIA.ViewModels

@@ -2,6 +2,8 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain.CashRegister;
 using VELVARIA.Helpers;
 using VELVARIA.MainHelpers;
+using VELVARIA.UC.CashRegister;
+using VELVARIA.UC.CashRegisterCorrection;
 using VELVARIA.UC.ReceiptControls;
 using VELVARIA.ViewModels.CashRegister;
 using System;

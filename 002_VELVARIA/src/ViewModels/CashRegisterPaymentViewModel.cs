@@ -2,6 +2,7 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.LANLAREL;
+using VELVARIA.LANLAREL.Requests;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;

@@ -1,4 +1,5 @@
 using VELVARIA.LANLAREL;
+using VELVARIA.LANLAREL.Requests;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.Interfaces;

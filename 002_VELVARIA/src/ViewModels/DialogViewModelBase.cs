@@ -1,3 +1,4 @@
+using VELVARIA.Core.SpecialMessages;
 using VELVARIA.Core.Utils;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;

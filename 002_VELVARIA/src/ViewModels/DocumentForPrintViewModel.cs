@@ -1,12 +1,15 @@
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
+using VELVARIA.Core.SpecialMessages;
 using VELVARIA.Core.Utils;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;
 using System.Windows.Input;
 using System.Windows.Media;
+using VELVARIA.ViewModels.ReceiptsViewModels.Tables;
+using VELVARIA.Core.Enums;
 using VELVARIA.ViewModels.UtilityViewModels;
 
 

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
+using VELVARIA.Core.SpecialMessages;
 using VELVARIA.Core.Utils;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;

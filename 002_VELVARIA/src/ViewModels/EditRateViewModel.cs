@@ -3,6 +3,7 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.MainHelpers;
+using VELVARIA.ModalControl.TableEditingModal;
 using System;
 using System.Collections.Generic;
 using System.Linq;

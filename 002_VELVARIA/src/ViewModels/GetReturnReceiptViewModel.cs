@@ -9,6 +9,7 @@ namespace VELVARIA.ViewModels
     using VELVARIA.Core.Models;
     using VELVARIA.Core.Services;
     using VELVARIA.LANLAREL;
+    using VELVARIA.LANLAREL.WebClients;
     using VELVARIA.Helpers;
     using VELVARIA.Facades;
 

@@ -1,10 +1,12 @@
 using Microsoft.Win32;
 using VELVARIA.Core.DataAccess.Interfaces;
+using VELVARIA.Core.DataAccess.SQL;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.LANLAREL;
 using VELVARIA.UC.Dialogs;
 using VELVARIA.ViewModels.UtilityViewModels;
+using VELVARIA.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;

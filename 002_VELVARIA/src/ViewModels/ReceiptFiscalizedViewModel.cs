@@ -4,6 +4,7 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain.CashRegister;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;
+using VELVARIA.UC.CashRegister;
 using VELVARIA.UC.ReceiptControls;
 using System;
 using System.Threading.Tasks;

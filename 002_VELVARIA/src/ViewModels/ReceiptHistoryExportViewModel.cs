@@ -11,6 +11,7 @@ namespace VELVARIA.ViewModels
     using VELVARIA.Core.DataAccess.Interfaces;
     using VELVARIA.Core.Infrastructure;
     using VELVARIA.Core.Models;
+    using VELVARIA.Core.Models.Reports.DataTables;
     using VELVARIA.Core.Utils;
     using VELVARIA.LANLAREL;
     using VELVARIA.Helpers;

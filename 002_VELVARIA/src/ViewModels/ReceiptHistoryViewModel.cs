@@ -11,6 +11,7 @@ using VELVARIA.Core.Models;
 using VELVARIA.LANLAREL;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.Helpers.Controllers;
 using static VELVARIA.Helpers.CustomControls.FilterBox;
 using VELVARIA.Helpers.Interfaces;
 using VELVARIA.MainHelpers;

@@ -3,6 +3,7 @@ namespace VELVARIA.ViewModels
     using VELVARIA.Core.Infrastructure;
     using VELVARIA.Core.Models;
     using VELVARIA.Core.Services;
+    using VELVARIA.Core.Utils.PDFMaker;
     using VELVARIA.Helpers;
     using VELVARIA.Helpers.Commands;
     using VELVARIA.MainHelpers;

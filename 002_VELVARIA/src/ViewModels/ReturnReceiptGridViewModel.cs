@@ -1,3 +1,4 @@
+using VELVARIA.Core.DataAccess.Records;
 using VELVARIA.ViewModels.Common;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
@@ -8,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Markup;
+using VELVARIA.Core.Models.Fiscal;
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Infrastructure.Results;

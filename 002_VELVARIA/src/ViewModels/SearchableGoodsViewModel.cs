@@ -1,4 +1,5 @@
 using VELVARIA.Core.Models;
+using VELVARIA.Core.Models.Simplified;
 using System.Linq;
 using System.Text;
 

@@ -1,6 +1,7 @@
 using VELVARIA.Core;
 using VELVARIA.MainHelpers;
 using VELVARIA.Core.Infrastructure;
+using VELVARIA.Controls;
 using VELVARIA.Core.Models;
 using System;
 using System.Collections.Generic;

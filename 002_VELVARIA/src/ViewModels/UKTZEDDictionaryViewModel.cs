@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using VELVARIA.Core.DataAccess.Interfaces;
+using VELVARIA.Core.DataAccess.SQL;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.ViewModels.UtilityViewModels;

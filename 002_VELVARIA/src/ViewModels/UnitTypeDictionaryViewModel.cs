@@ -1,5 +1,6 @@
 using System.Text;
 using VELVARIA.Core.DataAccess.Interfaces;
+using VELVARIA.Core.DataAccess.SQL;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.ViewModels.UtilityViewModels;

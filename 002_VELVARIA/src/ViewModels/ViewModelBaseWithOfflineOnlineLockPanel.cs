@@ -4,12 +4,17 @@ using System.Windows;
 
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models.Domain.CashRegister;
+using VELVARIA.Core.Settings;
 using VELVARIA.Core.Utils;
 using VELVARIA.LANLAREL;
 using VELVARIA.Helpers.Interfaces;
 using VELVARIA.MainHelpers;
 using VELVARIA.UC;
+using VELVARIA.UC.CashRegister;
+using VELVARIA.UC.Components;
+using VELVARIA.UC.Reports;
 using VELVARIA.ViewModels.Common;
+using VELVARIA.ViewModels.Reports;
 using VELVARIA.ViewModels.Settings;
 
 namespace VELVARIA.ViewModels

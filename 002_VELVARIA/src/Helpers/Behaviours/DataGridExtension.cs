@@ -1,4 +1,5 @@
 using Microsoft.Xaml.Behaviors;
+using VELVARIA.Core.Helpers;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using Microsoft.Xaml.Behaviors;
 using PdfSharp.Pdf.Security;
+using VELVARIA.Core.Models.Base;
 using VELVARIA.ViewModels;
 using System.Security.Policy;
 using System.Windows;

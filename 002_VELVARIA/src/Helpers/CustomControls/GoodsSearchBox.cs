@@ -4,6 +4,7 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
 using VELVARIA.LANLAREL;
 using VELVARIA.Helpers.UI.ViewModels;
+using VELVARIA.Services.Interfaces;
 using VELVARIA.ViewModels;
 using System;
 using System.Collections;

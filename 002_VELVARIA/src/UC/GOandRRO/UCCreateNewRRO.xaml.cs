@@ -1,14 +1,27 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VELVARIA.Core;
+using VELVARIA.Core.DataBaseClasses;
+using VELVARIA.Core.DataBaseViewDataClassesProxy;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
+using VELVARIA.Dialogs;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
+using VELVARIA.Repository;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Security;
+using VELVARIA.Core.Database.Repository;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Controls;
+using VELVARIA.UC.Cashboxes;
+using VELVARIA.ViewModels.PopUp;
+using NPOI.XDDF.UserModel;
+using static VELVARIA.Core.OfflineMethods;
 using VELVARIA.UC.ReportControls; 
 
 namespace VELVARIA.UC.GOandRRO

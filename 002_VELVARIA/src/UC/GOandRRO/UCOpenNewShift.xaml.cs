@@ -1,6 +1,10 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using VELVARIA.Core;
+using VELVARIA.Core.DataBaseClasses;
+using VELVARIA.Core.DataBaseViewDataClassesProxy;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
@@ -13,6 +17,9 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Path = System.IO.Path;
 using System.IO;
+using VELVARIA.Core.Database.Repository;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Dialogs;
 using DataTable = System.Data.DataTable;
 
 namespace VELVARIA.UC.GOandRRO

@@ -8,6 +8,7 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.LANLAREL;
 using VELVARIA.Helpers;
+using VELVARIA.Helpers.ExportHelpers;
 using VELVARIA.ViewModels;
 
 namespace VELVARIA.UC.ReceiptControls

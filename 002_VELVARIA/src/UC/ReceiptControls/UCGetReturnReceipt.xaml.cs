@@ -1,8 +1,13 @@
 using Newtonsoft.Json;
 using VELVARIA.Core;
+using VELVARIA.Data.Sqlite.Repository;
 using VELVARIA.Helpers.CustomControls;
+using VELVARIA.Helpers.CustomDialogs;
+using VELVARIA.UC.ReceiptControls.Exceptions;
+using VELVARIA.Windows;
 using System.Windows;
 using System.Windows.Controls;
+using static VELVARIA.Core.Common;
 
 namespace VELVARIA.UC.ReceiptControls
 {

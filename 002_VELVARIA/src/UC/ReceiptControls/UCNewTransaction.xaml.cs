@@ -1,8 +1,10 @@
 using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
+using VELVARIA.Helpers.CustomDialogs;
 using System.Windows;
 using System.Windows.Controls;
+using static VELVARIA.Core.Common;
 
 namespace VELVARIA.UC.ReceiptControls
 {

@@ -1,5 +1,7 @@
 using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
+using VELVARIA.UC.ReceiptControls.Exceptions;
+using VELVARIA.Windows;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,3 +1,4 @@
+using VELVARIA.Helpers.CustomDialogs.Windows;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,9 +1,11 @@
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
+using VELVARIA.Core.ViewModel;
 using VELVARIA.Helpers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static VELVARIA.Core.Common;
 
 namespace VELVARIA.UC.ReceiptControls
 {

@@ -1,5 +1,6 @@
 using Microsoft.Xaml.Behaviors;
 using VELVARIA.Helpers;
+using VELVARIA.Helpers.CustomDialogs;
 using System.Windows;
 using System.Windows.Controls;
 

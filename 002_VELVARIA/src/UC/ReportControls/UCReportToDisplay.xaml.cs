@@ -1,3 +1,5 @@
+using VELVARIA.Dialogs;
+using VELVARIA.Repository;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using VELVARIA.Core.JSON;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using VELVARIA.ViewModels.Settings;
+using VELVARIA.Dialogs;
 
 namespace VELVARIA.UC.Settings
 {

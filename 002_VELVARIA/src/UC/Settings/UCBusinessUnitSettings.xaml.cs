@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using VELVARIA.MainHelpers;
+using VELVARIA.Core.Database.Repository;
 using VELVARIA.Core.Models;
+using VELVARIA.Core.Database.DataBaseClasses;
 using VELVARIA.ViewModels;
 using VELVARIA.ViewModels.Settings;
 

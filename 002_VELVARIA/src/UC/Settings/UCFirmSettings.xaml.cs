@@ -1,12 +1,21 @@
 using VELVARIA.Core;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Core.Database.Repository;
+using VELVARIA.Core.DataBaseClasses;
+using VELVARIA.Core.DataBaseViewDataClassesProxy;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
+using VELVARIA.Repository;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static VELVARIA.Core.JSON.InformationAboutLicense;
 using VELVARIA.ViewModels.Settings;
+using VELVARIA.Dialogs;
 
 namespace VELVARIA.UC.Settings
 {

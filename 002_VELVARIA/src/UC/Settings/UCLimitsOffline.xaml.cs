@@ -1,15 +1,23 @@
 using VELVARIA.Core;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
+using VELVARIA.Repository;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
+using static VELVARIA.Core.JSON.InformationAboutLicense;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Core.Database.Repository;
 using WpfAnimatedGif;
+using VELVARIA.UC.Cashboxes;
+using VELVARIA.Dialogs;
 using VELVARIA.ViewModels.Settings;
 
 namespace VELVARIA.UC.Settings

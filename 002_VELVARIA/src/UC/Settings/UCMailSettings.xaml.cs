@@ -1,7 +1,12 @@
 using VELVARIA.Core;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Utils;
+using VELVARIA.Repository;
 using System.Windows;
 using System.Windows.Controls;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Core.Database.Repository;
 using VELVARIA.Helpers;
 using VELVARIA.ViewModels.Settings;
 

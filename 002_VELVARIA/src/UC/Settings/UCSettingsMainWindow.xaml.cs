@@ -1,6 +1,14 @@
+using VELVARIA.Core.DataBaseClasses;
+using VELVARIA.Core.DataBaseViewDataClassesProxy;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
+using VELVARIA.Dialogs;
+using VELVARIA.Dialogs.DialogsControls;
 using VELVARIA.Helpers;
 using VELVARIA.MainHelpers;
+using VELVARIA.Repository;
+using VELVARIA.UC.Cleaning;
 using VELVARIA.ViewModels;
 using VELVARIA.ViewModels.Settings;
 using System;

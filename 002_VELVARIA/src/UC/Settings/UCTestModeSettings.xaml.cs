@@ -2,8 +2,16 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using VELVARIA.Core.JSON;
 using VELVARIA.Helpers;
 using VELVARIA.MainHelpers;
+using VELVARIA.Core.Database.Repository;
+using static VELVARIA.Core.JSON.InformationAboutLicense;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Dialogs;
+using VELVARIA.Repository;
+using VELVARIA.Core.DataBaseViewDataClassesProxy;
+using VELVARIA.Core.DataBaseClasses;
 using VELVARIA.ViewModels.Settings;
 using VELVARIA.Core;
 

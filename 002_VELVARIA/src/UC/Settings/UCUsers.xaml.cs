@@ -1,14 +1,20 @@
 using VELVARIA.Core;
+using VELVARIA.Core.JSON;
+using VELVARIA.Core.Managers;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.MainHelpers;
+using VELVARIA.Repository;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;
+using VELVARIA.Core.Database.DataBaseClasses;
+using VELVARIA.Core.Database.Repository;
+using VELVARIA.Dialogs;
 using DataTable = System.Data.DataTable;
 using VELVARIA.ViewModels.Settings;
 

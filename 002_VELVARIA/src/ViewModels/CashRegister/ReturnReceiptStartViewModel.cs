@@ -1,5 +1,6 @@
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.ViewModels.CashRegister.ReturnPaymentOperations;
 
 namespace VELVARIA.ViewModels.CashRegister
 {

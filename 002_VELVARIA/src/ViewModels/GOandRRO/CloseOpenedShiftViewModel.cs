@@ -2,7 +2,9 @@ using System;
 using System.Windows.Input;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.Services.Concrete;
 using VELVARIA.Core.Infrastructure;
+using VELVARIA.Core.Delegates;
 using VELVARIA.Core.Models;
 
 namespace VELVARIA.ViewModels.GOandRRO

@@ -1,8 +1,11 @@
 using VELVARIA.Core.DataAccess;
+using VELVARIA.Core.Delegates;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
+using VELVARIA.Core.Utils.Data;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.Services.Concrete;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

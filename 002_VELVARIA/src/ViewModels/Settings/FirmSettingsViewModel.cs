@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Data;
 using System.Windows.Input;
+using VELVARIA.ExtensionsLib;
 using VELVARIA.Helpers.Commands;
 using static VELVARIA.Helpers.CustomControls.SortButton;
 using VELVARIA.MainHelpers;

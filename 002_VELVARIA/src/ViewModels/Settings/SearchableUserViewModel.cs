@@ -1,7 +1,6 @@
 using VELVARIA.Core.Models;
 using VELVARIA.MainHelpers;
 using System;
-using System.Collections.Generic;
 
 namespace VELVARIA.ViewModels.Settings
 {

@@ -1,6 +1,7 @@
 using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Infrastructure.LocalStorage;
+using VELVARIA.Core.Infrastructure.LocalStorage.Models;
 using VELVARIA.Core.Models;
 using VELVARIA.Facades;
 using VELVARIA.Helpers;
