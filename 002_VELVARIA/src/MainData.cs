@@ -322,7 +322,7 @@ namespace VELVARIA
 
             try
             {
-                ret = new CrtParams().GetCrtParam(CashId, prmName, ref prmVal, ref prmType);
+                ret = new CrtParams().GetCrtParam(CashId, prmName, out prmVal, out prmType);
             }
             catch (Exception ex)
             {
@@ -369,7 +369,7 @@ namespace VELVARIA
 
             try
             {
-                ret = new UserParamsEngine().GetUserParamByBusinessUnitId(businessUnitId, prmName, ref prmVal);
+                ret = new UserParamsEngine().GetUserParamByBusinessUnitId(businessUnitId, prmName, out prmVal);
             }
             catch (Exception ex)
             {
@@ -1437,7 +1437,7 @@ namespace VELVARIA
                                         // before the end-of-offline document is sent, so that
                                         // document gets the number the server expects.
                                         LANLARELApi.SetNextOfflineCheckNum((long)sttSrv?.OfflineNextLocalNum!);
-                                        _ = LANLARELReturnToOnline.SendDocForEndOffline(DateTime.Now, sttSrv.NextLocalNum);
+                                        LANLARELReturnToOnline.SendDocForEndOffline(DateTime.Now, sttSrv.NextLocalNum);
                                         LANLARELApi.CurrentRegister.OfflineMode = false;
                                         MainHelper.Instance.MainWindowViewModel.IsOffline = false;
                                         MainHelper.Instance.MainWindowViewModel.UpdateOfflineTimer();
@@ -1556,7 +1556,7 @@ namespace VELVARIA
             {
                 if (LoginData.Certs[0].token == null)
                 {
-                    UniCryptWrapper.MakeSign(ret, out retData, LoginData.Certs[0].Key, LoginData.Certs[0].Cert, TextUtil.ConvertSecureStringToString(pass), false, 0, true, false, true);
+                    UniCryptWrapper.MakeSign(ret, out retData, LoginData.Certs[0].Key, LoginData.Certs[0].Cert, TextUtil.ConvertSecureStringToString(pass), false, 0, true, false, true, PrgInteropMode.PrgNone, false);
                 }
                 else
                 {
@@ -1576,7 +1576,7 @@ namespace VELVARIA
                         throw new Exception("Апаратний ключ не знайдено");
                     try
                     {
-                        UniCryptWrapper.MakeSign(ret, out retData, LoginData.Certs[0].Key, dongleId, LoginData.Certs[0].Cert, TextUtil.ConvertSecureStringToString(pass), false, 0, true, false, true);
+                        UniCryptWrapper.MakeSign(ret, out retData, LoginData.Certs[0].Key, dongleId, LoginData.Certs[0].Cert, TextUtil.ConvertSecureStringToString(pass), false, 0, true, false, true, PrgInteropMode.PrgNone, false);
                     }
                     catch (Exception ex)
                     {
@@ -1772,7 +1772,7 @@ namespace VELVARIA
                             var sh = shiftEng.GetRecord(dbShiftid);
                             if (sh != null)
                             {
-                                var b = receiptEng.GetFiscalisedReceipts(dbShiftid)?.OrderByDescending(x => x.OrderDate).FirstOrDefault();
+                                var b = receiptEng.GetFiscalisedReceipts(dbShiftid, false)?.OrderByDescending(x => x.OrderDate).FirstOrDefault();
                                 if (b != null && (sh.DateEnd == null || sh.DateEnd < b.OrderDate))
                                 {
                                     sh.DateEnd = b.OrderDate;
@@ -1822,7 +1822,7 @@ namespace VELVARIA
 
                     bool isOldShift = state?.ShiftState == ShiftState.SHIFT_IS_OPENED;
 
-                    ret = LANLARELApi.OpenShift(FiscalNumberRRO, userID, LoginData.Certs[0].CertInfo.subjectKeyIdentifier, LoginData.Certs[0].CertInfo.Type, ref shiftID, ref retMessage);
+                    ret = LANLARELApi.OpenShift(FiscalNumberRRO, userID, LoginData.Certs[0].CertInfo.subjectKeyIdentifier, LoginData.Certs[0].CertInfo.Type, out shiftID, out retMessage);
 
                     if (!ret || shiftID == Guid.Empty)
                     {
@@ -2330,10 +2330,10 @@ namespace VELVARIA
                         {
                             if (!LANLARELApi.CurrentRegister.OfflineMode)
                             {
-                                string? fiscalNumber = LANLARELApi.GetFiscalNumberByLocalNumberFromLANLAREL(LANLARELApi.CurrentRegister.RRO.NumFiscal, receipt.Ordernum);
+                                string? fiscalNumber = LANLARELApi.GetFiscalNumberByLocalNumberFromLANLAREL(LANLARELApi.CurrentRegister.RRO.NumFiscal, receipt.Ordernum, LANLARELDocumentClass.Check);
                                 if (fiscalNumber != null)
                                 {
-                                    byte[]? data = LANLARELApi.GetCheckXMLFromFSKOByFiscalNum(LANLARELApi.CurrentRegister.RRO.NumFiscal, fiscalNumber);
+                                    byte[]? data = LANLARELApi.GetCheckXMLFromFSKOByFiscalNum(LANLARELApi.CurrentRegister.RRO.NumFiscal, fiscalNumber, LANLARELDocumentClass.Check);
                                     if (data != null)
                                     {
                                         var blob = receipt.XMLBlob;

@@ -413,8 +413,8 @@ namespace VELVARIA.ViewModels
                     if (value is UCListOfShops || value is UCFirmSettings)
                     {
                         // The firm info panel is visible only for the firm settings view. The shop
-                        // list still calls ShowPanel, but with show set to false.
-                        FirmSelect.InfoPanel.ShowPanel(show: value is UCFirmSettings);
+                        // list still calls ShowPanel, but with firmSet set to false.
+                        FirmSelect.InfoPanel.ShowPanel(firmSet: value is UCFirmSettings);
                     }
                     else
                     {
