@@ -49,6 +49,8 @@ namespace VELVARIA
             // to this thread. It is null if the window is built off a UI thread.
             MainHelper.Instance.uiContext = SynchronizationContext.Current;
             InitializeComponent();
+            // The main tabs run the view model's menu command (TabControl_SelectionChanged).
+            SetBinding(MainMenuCommandProperty, new System.Windows.Data.Binding(nameof(MainWindowViewModel.MainMenuCommand)));
             Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
             // A DataContext set in XAML wins, and the locator is only a fallback.
             vm = DataContext as MainWindowViewModel;

@@ -56,7 +56,7 @@ namespace VELVARIA
         }
         
         public void StartLoger() {
-            Logger.InitStart();
+            Logger.InitStart(null);
         }
 
         private bool CheckConfig()
