@@ -13,7 +13,6 @@ using VELVARIA.UC.Settings;
 using Wpf = System.Windows;
 using VELVARIA.UC.GoodsControls;
 using VELVARIA.Core.Models;
-using VELVARIA.LANLARELData;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using System.Windows.Interop;
@@ -50,6 +49,8 @@ namespace VELVARIA
             // to this thread. It is null if the window is built off a UI thread.
             MainHelper.Instance.uiContext = SynchronizationContext.Current;
             InitializeComponent();
+            // The main tabs run the view model's menu command (TabControl_SelectionChanged).
+            SetBinding(MainMenuCommandProperty, new System.Windows.Data.Binding(nameof(MainWindowViewModel.MainMenuCommand)));
             Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
             // A DataContext set in XAML wins, and the locator is only a fallback.
             vm = DataContext as MainWindowViewModel;
