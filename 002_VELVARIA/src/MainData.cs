@@ -1177,9 +1177,11 @@ namespace VELVARIA
                     LANLARELApi.LastError = errMsg;
                     Logger.LogError("Помилка повернення в режим онлайн: " + errMsg);
                     Logger.LogException(ex);
+                    // The offline documents did not reach the server: the sync result dialog shows
+                    // the error in its details.
                     RunSafeMetodInMainProc(() =>
                     {
-                        LANLARELMessageBox.Show(errMsg);
+                        ServiceLocator.Get<IWindowDialogService>().ShowDialog("", new ViewModels.Common.SynchReceiptsProtoViewModel(errMsg));
                     });
                 }
             }
