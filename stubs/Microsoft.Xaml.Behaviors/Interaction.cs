@@ -6,13 +6,17 @@ using System.Windows;
 
 namespace Microsoft.Xaml.Behaviors
 {
+    /// <summary>
+    /// The attached properties are registered under other names than Behaviors/Triggers, so XAML
+    /// reaches the collections through GetBehaviors/GetTriggers, which create them on first use.
+    /// </summary>
     public static class Interaction
     {
         private static readonly DependencyProperty BehaviorsProperty =
-            DependencyProperty.RegisterAttached("Behaviors", typeof(BehaviorCollection), typeof(Interaction), new PropertyMetadata(null));
+            DependencyProperty.RegisterAttached("ShadowBehaviors", typeof(BehaviorCollection), typeof(Interaction), new PropertyMetadata(null));
 
         private static readonly DependencyProperty TriggersProperty =
-            DependencyProperty.RegisterAttached("Triggers", typeof(TriggerCollection), typeof(Interaction), new PropertyMetadata(null));
+            DependencyProperty.RegisterAttached("ShadowTriggers", typeof(TriggerCollection), typeof(Interaction), new PropertyMetadata(null));
 
         public static BehaviorCollection GetBehaviors(DependencyObject obj)
         {

@@ -1,12 +1,6 @@
-using Microsoft.Xaml.Behaviors;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.CustomDialogs;
-using VELVARIA.UC.ReceiptControls.Payments.Base;
-using VELVARIA.UC.ReceiptControls.Payments.Factories;
 using System.Windows;
 using System.Windows.Controls;
-using static VELVARIA.Core.Common;
-using static VELVARIA.Core.Models.Payment;
 
 namespace VELVARIA.UC.ReceiptControls
 {

@@ -1,7 +1,4 @@
-using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
-using VELVARIA.UC.ReceiptControls.Exceptions;
-using VELVARIA.Windows;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,6 +1,4 @@
 using Microsoft.Xaml.Behaviors;
-using VELVARIA.Core.Models.Mappers.Vchasno;
-using VELVARIA.Core.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,12 +1,9 @@
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.CustomDialogs;
-using VELVARIA.Helpers.CustomDialogs.Windows;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static VELVARIA.Core.Common;
 
 namespace VELVARIA.UC.ReceiptControls
 {

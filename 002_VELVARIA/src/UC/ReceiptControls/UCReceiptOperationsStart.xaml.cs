@@ -1,15 +1,8 @@
-using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Models.Mappers.Receipt;
-using VELVARIA.Core.ViewModel;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.CustomDialogs;
-using VELVARIA.Helpers.CustomDialogs.Windows;
 using System.Windows;
 using System.Windows.Controls;
-using static VELVARIA.Core.Common;
-using static VELVARIA.Core.Models.Payment;
 
 namespace VELVARIA.UC.ReceiptControls
 {

@@ -1,4 +1,3 @@
-using VELVARIA.Helpers.CustomDialogs.Windows;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

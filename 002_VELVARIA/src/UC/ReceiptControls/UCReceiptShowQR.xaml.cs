@@ -1,15 +1,11 @@
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.CustomDialogs;
-using VELVARIA.UC.ReceiptControls.Exceptions;
-using VELVARIA.Windows;
 using QRCoder;
 using System.Drawing.Imaging;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using static VELVARIA.Core.Common;
 
 namespace VELVARIA.UC.ReceiptControls
 {

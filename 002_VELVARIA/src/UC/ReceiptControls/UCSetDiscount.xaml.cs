@@ -1,6 +1,4 @@
-using Microsoft.Xaml.Behaviors;
 using VELVARIA.Helpers;
-using VELVARIA.Helpers.CustomDialogs;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,7 +1,6 @@
 using VELVARIA.ViewModels.ReceiptViewModels;
 using System.Windows;
 using System.Windows.Controls;
-using VELVARIA.Core.Entities;
 using VELVARIA.Core.Models;
 
 namespace VELVARIA.UC.ReceiptControls.CashRegister
