@@ -20,7 +20,7 @@ namespace VELVARIA.ViewModels
             this.storage = storage;
             // Defaults to shown when nothing is stored yet. The stored value is written back here
             // only if it differs from the field's initial false.
-            IncomeShown = storage.GetStorageVal(cashStatusPrmName, true);
+            IncomeShown = storage.GetStorageVal(cashStatusPrmName, defaultValue: true);
         }
 
         public RROViewModel CashRegister => cashRegister;
