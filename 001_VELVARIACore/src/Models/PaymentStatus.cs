@@ -5,6 +5,9 @@ namespace VELVARIA.Core.Models
     /// </summary>
     public enum PaymentStatus
     {
+        /// <summary> Оплата не завершена: способ ещё не показан (never stored) </summary>
+        NotFull = -1,
+
         /// <summary> Неопределенный тип оплаты </summary>
         Undefined = 0,
 

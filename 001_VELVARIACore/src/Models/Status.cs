@@ -6,8 +6,18 @@ namespace VELVARIA.Core.Models
     public enum Status
     {
         /// <summary>
+        /// Обычная запись
+        /// </summary>
+        Normal = 0,
+
+        /// <summary>
         /// Отправлено в архив
         /// </summary>
-        Archived = 1
+        Archived = 1,
+
+        /// <summary>
+        /// Товар, добавленный из поиска без цены
+        /// </summary>
+        Temp = 3
     }
 }

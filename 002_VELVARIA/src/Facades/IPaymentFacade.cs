@@ -1,12 +1,8 @@
 using VELVARIA.Core.Infrastructure.Results;
-using VELVARIA.Core.Infrastructure.Results.Errors;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.Core.Models.Domain.Receipts;
 using VELVARIA.Core.Services;
-using VELVARIA.Models;
-using VELVARIA.Services.Interfaces;
-using VELVARIA.Settings;
 using VELVARIA.ViewModels;
 
 namespace VELVARIA.Facades

@@ -59,15 +59,15 @@ namespace VELVARIA.Facades
 
 		/// <summary>
 		/// Creates a new cancellation service receipt tied to the given receipt and registers it;
-		/// the original is marked Invalid only after registration succeeds.
+		/// the original is marked Canceled only after registration succeeds.
 		/// </summary>
 		public async Task<bool> StornoReceipt(ReceiptViewModel receipt)
 		{
-			var returnReceipt = new ReceiptViewModel(LANLARELCheckDocumentType.Service, LANLARELCheckDocumentSubType.Cancellation);
+			var returnReceipt = new ReceiptViewModel(LANLARELCheckDocumentType.SaleGoods, LANLARELCheckDocumentSubType.CheckStorno);
 			returnReceipt.FillParentInfo(receipt);
-			// The cancellation receipt must be New before sending, because SendToLANLAREL refuses any
+			// The cancellation receipt must be Fiscalising before sending, because SendToLANLAREL refuses any
 			// other status.
-			returnReceipt.SetStatus(DocumentStatus.New, save: true);
+			returnReceipt.SetStatus(DocumentStatus.Fiscalising, persist: true);
 
 			var wait = waitWindowFactory.CreateAnimatedWaitWindow("Виконується сторнування чеку...");
 
@@ -91,7 +91,7 @@ namespace VELVARIA.Facades
 			if (cashRegister == null)
 				return result;
 
-			receipt.SetStatus(DocumentStatus.Invalid, save: true);
+			receipt.SetStatus(DocumentStatus.Canceled, persist: true);
 
 			// Reloads the full receipt from the service so the register invalidates the stored
 			// state rather than the view model's copy.
@@ -107,10 +107,10 @@ namespace VELVARIA.Facades
 			if (receipt == null)
 				return false;
 
-			// Refreshing first catches a receipt already registered elsewhere; a Ready receipt is
+			// Refreshing first catches a receipt already registered elsewhere; a Fiscalised receipt is
 			// not sent twice and still reports success.
 			receiptService.RefreshReceipt(receipt.Model);
-			if (receipt.Status == DocumentStatus.Ready)
+			if (receipt.Status == DocumentStatus.Fiscalised)
 			{
 				receipt.RefreshAfterSending();
 				return true;
@@ -121,7 +121,7 @@ namespace VELVARIA.Facades
 				return result;
 
 			// Assumes a current cash register exists; a null register here throws after the
-			// receipt is already Ready.
+			// receipt is already Fiscalised.
 			manager.CurrentCashRegister.HandleSoldReceipt(receipt);
 			return result;
 		}
@@ -134,7 +134,7 @@ namespace VELVARIA.Facades
 
 			// Only withdrawals and deposits change the cash balance, so other service receipts
 			// stop after registration.
-			if (receipt.SubType != LANLARELCheckDocumentSubType.Withdrawal && receipt.SubType != LANLARELCheckDocumentSubType.Deposit)
+			if (receipt.SubType != LANLARELCheckDocumentSubType.ServiceIssue && receipt.SubType != LANLARELCheckDocumentSubType.ServiceDeposit)
 				return result;
 
 			var rro = manager.CurrentCashRegister;
@@ -158,13 +158,13 @@ namespace VELVARIA.Facades
 		}
 
 		/// <summary>
-		/// Registers a New receipt off the UI thread. Success sets Ready; a failure with error text
-		/// sets Error unless the receipt is blocked; a failure with no text leaves the status
+		/// Registers a Fiscalising receipt off the UI thread. Success sets Fiscalised; a failure with error text
+		/// returns it to Preparing unless the receipt is blocked; a failure with no text leaves the status
 		/// unchanged.
 		/// </summary>
 		private async Task<bool> SendToLANLAREL(ReceiptViewModel receipt)
 		{
-			if (receipt.Status != DocumentStatus.New)
+			if (receipt.Status != DocumentStatus.Fiscalising)
 				return false;
 
 			string errorText = string.Empty;
@@ -182,13 +182,13 @@ namespace VELVARIA.Facades
 
 			if (res)
 			{
-				receipt.SetStatus(DocumentStatus.Ready, save: true);
+				receipt.SetStatus(DocumentStatus.Fiscalised, persist: true);
 			} else if (!string.IsNullOrEmpty(errorText))
 			{
 				LANLARELMessageBox.ShowOK("Помилка під час реєстрації чека.\n" + errorText);
 				// A blocked receipt keeps its status even when registration fails.
 				if (!receipt.IsBlocked)
-					receipt.SetStatus(DocumentStatus.Error, save: true);
+					receipt.SetStatus(DocumentStatus.Preparing, persist: true);
 			}
 
 			receipt.RefreshAfterSending();

@@ -1,7 +1,5 @@
-using VELVARIA.Core.Cash.pReceipts;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Utils;
-using VELVARIA.Core.Extensions;
 using VELVARIA.Core.Infrastructure.LocalStorage;
 using System;
 using System.Printing;

@@ -371,7 +371,7 @@ namespace VELVARIA.UC
                     }
 
                     // Якщо зміна відкрита
-                    if (stateInfoInDPS != null && stateInfoInDPS.ShiftState == ShiftState.OPENED)
+                    if (stateInfoInDPS != null && stateInfoInDPS.ShiftState == ShiftState.Opened)
                     {
                         try
                         {
@@ -450,7 +450,7 @@ namespace VELVARIA.UC
                 // перевіряємо, що ключ відкрив старший касир
                 // проверка на старшего кассира в РРО
                 if (openedShift == null && currentVM != null && stateInfoInDPS != null &&
-                    stateInfoInDPS.ShiftState == ShiftState.OPENED &&
+                    stateInfoInDPS.ShiftState == ShiftState.Opened &&
                     !String.Equals(LANLARELApi.CurrentUserSubjectKeyId, stateInfoInDPS.SubjectKeyId, StringComparison.OrdinalIgnoreCase) &&
                     !stateInfoInDPS.ChiefCashier)
                 {
@@ -585,7 +585,7 @@ namespace VELVARIA.UC
                                     // force-closed.
                                     if (LANLARELApi.CurrentRegister.RRO?.NumFiscal == rro.FiscalNumber && 
                                         MainHelper.Instance.CurrentCashRegister != null &&
-                                        sttSrv.ShiftState == ShiftState.CLOSED)
+                                        sttSrv.ShiftState == ShiftState.Closed)
                                     {
                                         MainData.RunSafeMetodInMainProc(() =>
                                         {

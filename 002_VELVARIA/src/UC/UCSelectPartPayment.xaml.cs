@@ -38,11 +38,11 @@ namespace VELVARIA.UC
                     // recorded anywhere.
                     if (this.DataContext is SelectPartPaymentViewModel vm)
                     {
-                        if (item.Name == PartPaymentType.Prepayments.ToString()) { vm.SelectedType = PartPaymentType.Prepayments; return; }
+                        if (item.Name == PartPaymentType.PartPayPrepayment.ToString()) { vm.SelectedType = PartPaymentType.PartPayPrepayment; return; }
 
-                        if (item.Name == PartPaymentType.PartialPrepayments.ToString()) { vm.SelectedType = PartPaymentType.PartialPrepayments; return; }
+                        if (item.Name == PartPaymentType.PartPayPartial.ToString()) { vm.SelectedType = PartPaymentType.PartPayPartial; return; }
 
-                        vm.SelectedType = PartPaymentType.Afterpayment;
+                        vm.SelectedType = PartPaymentType.PartPayAfterpayment;
                     }
                 }
             }

@@ -5,9 +5,7 @@ using VELVARIA.LANLAREL;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.UI.ViewModels;
-using VELVARIA.Sync.Helpers;
 using VELVARIA.ViewModels.CashRegister;
-using VELVARIA.ViewModels.CashRegister.Views;
 using VELVARIA.ViewModels.UtilityViewModels;
 using System;
 using System.Collections;
@@ -19,7 +17,6 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Utils.Exceptions;
 using System.Linq;
 using VELVARIA.MainHelpers;
-using VELVARIA.ViewModels.CashRegisterViewModels;
 using VELVARIA.Core.Infrastructure.LocalStorage;
 
 namespace VELVARIA.ViewModels
@@ -58,7 +55,7 @@ namespace VELVARIA.ViewModels
 			MinusPositionCommand = new RelayCommand(MinusPosition);
 			PlusPositionCommand = new RelayCommand(PlusPosition);
 			RegisReceiptStartCommand = new RelayCommand(p => State.CanPay, ReceiptStart);
-			StartEditReceiptCommand = new RelayCommand(o => (((navigator as CashRegisterNavigator)?.Receipt?.PartPayType ?? PartPaymentType.NoDefined) == PartPaymentType.NoDefined), ReceiptEdit);
+			StartEditReceiptCommand = new RelayCommand(o => (((navigator as CashRegisterNavigator)?.Receipt?.PartPayType ?? PartPaymentType.None) == PartPaymentType.None), ReceiptEdit);
 			PlusMostGoodCommand = new RelayCommand(o => this.GridEnabled, PlusMostGood);
 			MinusMostGoodCommand = new RelayCommand(o => this.GridEnabled, MinusMostGood);
 		}
@@ -74,7 +71,7 @@ namespace VELVARIA.ViewModels
 
 			foreach (Receipt receipt in receiptsByShifts)
 			{
-				var ops = reсEng.GetRecordsByDocID(receipt.ID).Where(x => x.CurGood.Status == OperationStatus.Normal);
+				var ops = reсEng.GetRecordsByDocID(receipt.ID).Where(x => x.CurGood.Status == (int)Status.Normal);
 				operations.AddRange(ops);
 			}
 
@@ -278,7 +275,7 @@ namespace VELVARIA.ViewModels
 
 				// Popular goods are loaded only for a missing receipt or one with no subtype, not
 				// for returns and other subtypes.
-				if (receipt == null || receipt?.SubType == LANLARELCheckDocumentSubType.None)
+				if (receipt == null || receipt?.SubType == LANLARELCheckDocumentSubType.CheckGoods)
 				{
 					LoadTheMostPopularGoods();
 				}
@@ -287,7 +284,7 @@ namespace VELVARIA.ViewModels
 				// A receipt that is already fiscalized or has payments opens straight on the
 				// payment panel. The excise stamp check is skipped here and turned back on
 				// afterwards.
-				if (receipt != null && (receipt.Status == DocumentStatus.OK || receipt.Status == DocumentStatus.COK || receipt.Payments.Count() > 0))
+				if (receipt != null && (receipt.Status == DocumentStatus.Fiscalised || receipt.Status == DocumentStatus.Fiscalising || receipt.Payments.Count() > 0))
 				{
 					checkExcise = false;
 					ReceiptStart();
@@ -336,7 +333,7 @@ namespace VELVARIA.ViewModels
 		{
 			// Sales positions must pass the excise stamp check before payment can start. Returns
 			// and calls with checkExcise turned off skip it.
-			if (checkExcise && receipt != null && receipt.SubType != LANLARELCheckDocumentSubType.Return && !receipt.CheckPositionsOnExciseStamp())
+			if (checkExcise && receipt != null && receipt.SubType != LANLARELCheckDocumentSubType.CheckReturn && !receipt.CheckPositionsOnExciseStamp())
 				return;
 			SearchGoodsEnabled = false;
 			OnPropertyChanged(nameof(SearchGoodsEnabled));
@@ -345,7 +342,7 @@ namespace VELVARIA.ViewModels
 			RegisterReceiptPanelVisible = true;
 			OnPropertyChanged(nameof(RegisterReceiptPanelVisible));
 
-			if (receipt != null && receipt.SubType == LANLARELCheckDocumentSubType.Return)
+			if (receipt != null && receipt.SubType == LANLARELCheckDocumentSubType.CheckReturn)
 			{
 				var returnPaymentOperation = navigator.OperationView as CashRegisterReturnPaymentOperation;
 				// For a return, the payment screen needs to know how the parent receipt was paid.
@@ -515,7 +512,7 @@ namespace VELVARIA.ViewModels
 
 			// Goods from the database, other than temporary ones, must have a sale price. A FirmID
 			// of 0 is exempt from this rule.
-			if (selGoods.Status != GoodsStatus.Temp && 
+			if (selGoods.Status != (int)Status.Temp && 
 				selGoods.Price.IsEmpty == true && 
 				selGoods.FirmID != 0)
 			{
@@ -525,7 +522,7 @@ namespace VELVARIA.ViewModels
 
 			// Goods under a code marked as deprecated for the 14% VAT rate cannot be sold at that
 			// rate.
-			if (selGoods.Status != GoodsStatus.Temp &&
+			if (selGoods.Status != (int)Status.Temp &&
 				selGoods.UKTZEDID.HasValue &&
 				selGoods.UKTZED.IsDeprecatedVAT14 &&
 				selGoods.Rates.Any(r => r.Is14Tax))
@@ -539,7 +536,7 @@ namespace VELVARIA.ViewModels
 				// A temporary good (for example, one from a search result) is matched by vendor
 				// code and firm. If there is no match, it is saved before it is added to the
 				// receipt.
-				if (SelectedGoodsUnit.Unit.Status == GoodsStatus.Temp)
+				if (SelectedGoodsUnit.Unit.Status == (int)Status.Temp)
 				{
 					var existGoods = goodsEngine.GetGoodsByVendorCode(SelectedGoodsUnit.Unit.VendorCode, SelectedGoodsUnit.Unit.FirmID); ;
 					if (existGoods != null)
@@ -554,7 +551,7 @@ namespace VELVARIA.ViewModels
 
 				// selGoods still refers to the unit as it was picked, before it may have been
 				// replaced above.
-				if (TheMostPopularGoods != null && TheMostPopularGoods.Count > 0 && selGoods.Status != GoodsStatus.Temp)
+				if (TheMostPopularGoods != null && TheMostPopularGoods.Count > 0 && selGoods.Status != (int)Status.Temp)
 				{
 					MostPopularGood posMPGoodToUpdate = TheMostPopularGoods.Where(p => p.Goods.Unit.ID == position.Unit.ID)
 															.FirstOrDefault();

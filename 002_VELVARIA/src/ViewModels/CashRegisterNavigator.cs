@@ -2,9 +2,6 @@ using VELVARIA.Core.Infrastructure.LocalStorage;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain.CashRegister;
 using VELVARIA.LANLAREL;
-using VELVARIA.LANLAREL.Models;
-using VELVARIA.LocalDB;
-using VELVARIA.Services;
 using VELVARIA.ViewModels.CashRegister;
 using System;
 using System.Linq;
@@ -26,7 +23,7 @@ namespace VELVARIA.ViewModels
         /// <summary>
         /// Stages that Navigate must not save as the register's persisted state.
         /// </summary>
-        private CashRegisterState[] notPersistStates = new[] { CashRegisterState.PrintReceiptForm, CashRegisterState.ConfirmTerminalPayment };
+        private CashRegisterState[] notPersistStates = new[] { CashRegisterState.PreviewReceipt, CashRegisterState.ConfirmTerminalPayment };
 
         public CashRegisterNavigator(LocalStorage storage, ReceiptState receiptState)
         {
@@ -149,7 +146,7 @@ namespace VELVARIA.ViewModels
                 SelectedOperation = GetSideView(currentSidePanel);
             }
             Refresh();
-            // Printing the receipt form and confirming a terminal payment are never persisted.
+            // Previewing the receipt and confirming a terminal payment are never persisted.
             // After a restart, the register resumes from the last persisted stage instead of one
             // of these.
             if (!notPersistStates.Contains(state.Operation))
@@ -205,18 +202,18 @@ namespace VELVARIA.ViewModels
         }
 
         /// <summary>
-        /// Undefined is treated as a sale receipt. Any other type outside sale or return throws.
+        /// None is treated as a sale receipt. Any other type outside sale or return throws.
         /// </summary>
         private CashRegisterGridBaseViewModel GetGridView(CashRegisterDocType docType)
         {
             switch (docType)
             {
-                case CashRegisterDocType.Undefined:
-                case CashRegisterDocType.Receipt:
+                case CashRegisterDocType.None:
+                case CashRegisterDocType.Sales:
                     {
                         return new ReceiptGridViewModel(storage, (ICashRegisterNavigator)this);
                     }
-                case CashRegisterDocType.ReturnReceipt:
+                case CashRegisterDocType.Return:
                     {
                         return new ReturnReceiptGridViewModel(storage, (ICashRegisterNavigator)this);
                     }
@@ -226,26 +223,26 @@ namespace VELVARIA.ViewModels
         }
 
         /// <summary>
-        /// This maps a stage and document type to a panel. A start or selection stage with an
-        /// undefined type shows the sale start panel. A payment stage requires a known receipt or
-        /// return type and throws otherwise. Fiscalized covers both a cancelled receipt and a
-        /// completed one.
+        /// This maps a stage and document type to a panel. A start or selection stage with no
+        /// document type shows the sale start panel. A payment stage requires a known receipt or
+        /// return type and throws otherwise. Fiscalized covers both a receipt being sent and a
+        /// sent one.
         /// </summary>
         private CashRegisterSidePanel DetermineSidePanel(ICashRegisterState state)
         {
             CashRegisterSidePanel result;
             switch (state.Operation)
             {
-                case CashRegisterState.WaitForStart:
-                case CashRegisterState.Select:
+                case CashRegisterState.Empty:
+                case CashRegisterState.PrepareReceipt:
                     {
                         switch (state.DocType)
                         {
-                            case CashRegisterDocType.Undefined:
-                            case CashRegisterDocType.Receipt:
+                            case CashRegisterDocType.None:
+                            case CashRegisterDocType.Sales:
                                 result = CashRegisterSidePanel.Start;
                                 break;
-                            case CashRegisterDocType.ReturnReceipt:
+                            case CashRegisterDocType.Return:
                                 result = CashRegisterSidePanel.ReturnStart;
                                 break;
                             default:
@@ -253,16 +250,16 @@ namespace VELVARIA.ViewModels
                         }
                         break;
                     }
-                case CashRegisterState.PaymentCash:
-                case CashRegisterState.PaymentNonCash:
-                case CashRegisterState.WaitPayment:
+                case CashRegisterState.BeforePay:
+                case CashRegisterState.AfterPay:
+                case CashRegisterState.PaymentError:
                     {
                         switch (state.DocType)
                         {
-                            case CashRegisterDocType.Receipt:
+                            case CashRegisterDocType.Sales:
                                 result = CashRegisterSidePanel.Payment;
                                 break;
-                            case CashRegisterDocType.ReturnReceipt:
+                            case CashRegisterDocType.Return:
                                 result = CashRegisterSidePanel.ReturnPayment;
                                 break;
                             default:
@@ -270,8 +267,8 @@ namespace VELVARIA.ViewModels
                         }
                         break;
                     }
-                case CashRegisterState.CancelReceipt:
-                case CashRegisterState.MakeReceipt:
+                case CashRegisterState.WaitAnswerFromGov:
+                case CashRegisterState.ShowFiscalisedReceipt:
                     {
                         result = CashRegisterSidePanel.Fiscalized;
                         break;
@@ -281,7 +278,7 @@ namespace VELVARIA.ViewModels
                         result = CashRegisterSidePanel.ConfirmTerminalPayment;
                         break;
                     }
-                case CashRegisterState.PrintReceiptForm:
+                case CashRegisterState.PreviewReceipt:
                     {
                         result = CashRegisterSidePanel.PreviewReceipt;
                         break;
@@ -315,6 +312,12 @@ namespace VELVARIA.ViewModels
                 case CashRegisterSidePanel.ReturnPayment:
                     {
                         return new ReturnReceiptOperationsViewModel(this, receiptState);
+                    }
+                case CashRegisterSidePanel.ConfirmTerminalPayment:
+                    {
+                        // A terminal payment waiting for confirmation stays on the payment panel,
+                        // which fiscalizes the paid receipt.
+                        return new CashRegisterPaymentViewModel(this, receiptState);
                     }
                 case CashRegisterSidePanel.PreviewReceipt:
                     {

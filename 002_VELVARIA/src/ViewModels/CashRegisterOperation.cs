@@ -2,8 +2,6 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain.CashRegister;
 using VELVARIA.Helpers;
 using VELVARIA.MainHelpers;
-using VELVARIA.UC.CashRegister;
-using VELVARIA.UC.CashRegisterCorrection;
 using VELVARIA.UC.ReceiptControls;
 using VELVARIA.ViewModels.CashRegister;
 using System;
@@ -46,7 +44,7 @@ namespace VELVARIA.ViewModels
                 // without a number.
                 string numReceipt = ReceiptVM?.Number;
 
-                if (State.DocType == CashRegisterDocType.ExpenseInvoice)
+                if (State.DocType == CashRegisterDocType.Return)
                 {
                     return $"Видатковий чек № {numReceipt}";
                 }

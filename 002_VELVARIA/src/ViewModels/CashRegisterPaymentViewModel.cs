@@ -2,7 +2,6 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.LANLAREL;
-using VELVARIA.LANLAREL.Requests;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;
@@ -47,22 +46,22 @@ namespace VELVARIA.ViewModels
                 // Statuses not listed, such as Unpaid, give an empty header.
                 return CurrentPaymentOperation switch
                 {
-                    PaymentStatus.PaymentCombine => "ОПЛАТА ГОТІВКОВА/БЕЗГОТІВКОВА",
-                    PaymentStatus.PaymentCard => "ОПЛАТА БЕЗГОТІВКОВА",
-                    PaymentStatus.PaymentCash => "ОПЛАТА ГОТІВКОЮ",
-                    PaymentStatus.PaymentWithoutChange => "ОПЛАТА БЕЗ РЕШТИ",
-                    PaymentStatus.PaymentInternet => "ІНТЕРНЕТ-ПРОДАЖ",
+                    PaymentStatus.PayedCombined => "ОПЛАТА ГОТІВКОВА/БЕЗГОТІВКОВА",
+                    PaymentStatus.PayedWithCard => "ОПЛАТА БЕЗГОТІВКОВА",
+                    PaymentStatus.PayedWithCash => "ОПЛАТА ГОТІВКОЮ",
+                    PaymentStatus.PayedWithoutChange => "ОПЛАТА БЕЗ РЕШТИ",
+                    PaymentStatus.PayedPrepayment => "ІНТЕРНЕТ-ПРОДАЖ",
                     _ => string.Empty
                 };
             }
         }
 
         #region SelectPayment Payment
-        public ImageSource CashPaymentImage => State.PaymentMethod == PaymentStatus.PaymentCash ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CashPaymentImage => State.PaymentMethod == PaymentStatus.PayedWithCash ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash.png", System.UriKind.RelativeOrAbsolute));
 
-        public ImageSource CardPaymentImage => State.PaymentMethod == PaymentStatus.PaymentCard ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CardPaymentImage => State.PaymentMethod == PaymentStatus.PayedWithCard ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card.png", System.UriKind.RelativeOrAbsolute));
 
-        public ImageSource CombinePaymentImage => State.PaymentMethod == PaymentStatus.PaymentCombine ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CombinePaymentImage => State.PaymentMethod == PaymentStatus.PayedCombined ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined.png", System.UriKind.RelativeOrAbsolute));
         #endregion
         #region Commands
 
@@ -80,12 +79,12 @@ namespace VELVARIA.ViewModels
             // card model still reuses it.
             if (receiptPay != null)
                 payCardModel = receiptPay;
-            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, paymentMade: true);
+            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, isNew: true);
             if (payCardModel != null)
             {
                 // Only the first acquiring payment gets the terminal data; without one the data is
                 // dropped for this payment.
-                var model = paymentInfo.Payments?.Where(x => x.PaymentFormID == PaymentType.Ecquiring)
+                var model = paymentInfo.Payments?.Where(x => x.PaymentFormID == PaymentType.Card)
                     .FirstOrDefault();
                 if (model != null)
                 {
@@ -112,7 +111,11 @@ namespace VELVARIA.ViewModels
         #region FiscalizeReceipt
         public AsyncRelayCommand FiscalizeReceiptCommand { get; }
 
-        private Predicate<object> FiscalizedEnabled => o => State.CanFiscalize;
+        /// <summary>
+        /// A card or combined payment confirmed by the terminal waits in ConfirmTerminalPayment
+        /// until the cashier fiscalizes it.
+        /// </summary>
+        private Predicate<object> FiscalizedEnabled => o => State.CanFiscalize || State.Operation == CashRegisterState.ConfirmTerminalPayment;
 
         private async Task FiscalizeReceipt()
         {
@@ -139,7 +142,7 @@ namespace VELVARIA.ViewModels
            CommandManager.InvalidateRequerySuggested();
            
            // For partial payment the prepayment percents are recalculated after each state update.
-           if (State.PaymentOrder == PaymentOrder.PartialPayment)
+           if (State.PaymentOrder == PaymentOrder.PartPayPartial)
                PaymentVM.PreparePrepaymentPercents();
         }
     }

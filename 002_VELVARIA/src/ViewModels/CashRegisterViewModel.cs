@@ -1,5 +1,4 @@
 using VELVARIA.LANLAREL;
-using VELVARIA.LANLAREL.Requests;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.Interfaces;
@@ -70,7 +69,7 @@ namespace VELVARIA.ViewModels
                 }, 
                 o =>
                 {
-                    receiptState.CreateReceipt(o, PaymentOrder.Default);
+                    receiptState.CreateReceipt(o, PaymentOrder.Sales);
                     // A newly created receipt enables the goods grid; a return leaves the grid as
                     // it is.
                     navigator.GridViewModel.UpdateGridEnabled(true);
@@ -78,12 +77,12 @@ namespace VELVARIA.ViewModels
 
             ReturnReceiptCommand = new RelayCommand(() => CanChangeDocument, () =>
             {
-                receiptState.CreateReceipt(CashRegisterDocType.Return, PaymentOrder.Default);
+                receiptState.CreateReceipt(CashRegisterDocType.Return, PaymentOrder.Sales);
             });
         
             // Z report, X report and service deposits or withdrawals are all blocked while
             // offline.
-            ZReportCommand = new RelayCommand(() => navigator.State.Operation != CashRegisterState.Offline, () =>
+            ZReportCommand = new RelayCommand(() => !LANLARELApi.CurrentRegister.OfflineMode, () =>
             {
                 manager.RequestToCloseShift(false);
             });
@@ -158,7 +157,7 @@ namespace VELVARIA.ViewModels
             set => SetField(ref cashRegisterIncome, value);
         }
 
-        public bool SalesMode => cashRegister.Mode == CashRegisterModeType.Sales;
+        public bool SalesMode => cashRegister.Mode == CashRegisterModeType.Sale;
 
 
         public bool CanChangeDocument => navigator.State.CanChangeDocument;
@@ -212,7 +211,7 @@ namespace VELVARIA.ViewModels
         {
             string message = "Дані поточного чека будуть втрачені. Відмінити чек?";
             // A paid receipt gets a stronger warning; any answer other than Yes keeps the receipt.
-            if (receiptState.Receipt.PaymentStatus != PaymentStatus.Unpaid)
+            if (receiptState.Receipt.PaymentStatus != PaymentStatus.Undefined)
                 message = "Ви впевнені що бажаєте відмінити сплачений чек?";
 
             if (LANLARELMessageBox.ShowYesNo(message, "Попередження", "Так", "Ні") != MessageBoxResult.Yes)
@@ -229,11 +228,11 @@ namespace VELVARIA.ViewModels
 
         public ICommand XReportCommand { get; }
 
-        private Func<bool> XReportEnabled => () => navigator.State.Operation != CashRegisterState.Offline;
+        private Func<bool> XReportEnabled => () => !LANLARELApi.CurrentRegister.OfflineMode;
 
         private void XReport()
         {
-            var model = new ReportViewModel(ReportType.CurrentState);
+            var model = new ReportViewModel(ReportType.XReport);
             var isPrint = ServiceLocator.Get<IWindowDialogService>().ShowDialog(string.Empty, new DocumentForPrintViewModel(model, false)) == true;
             // The report is saved only when the print dialog returns true.
             if (isPrint)
@@ -241,7 +240,7 @@ namespace VELVARIA.ViewModels
         }
         #endregion
         
-        private Func<bool> NewTransactionEnabled => () => navigator.State.Operation != CashRegisterState.Offline;
+        private Func<bool> NewTransactionEnabled => () => !LANLARELApi.CurrentRegister.OfflineMode;
 
         #endregion
 

@@ -5,18 +5,14 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using VELVARIA.Core.Utils;
-using VELVARIA.Core.Models.Reports;
 using System.Windows.Threading;
 using VELVARIA.Core.Infrastructure;
-using VELVARIA.Core.Infrastructure.ServicesProduction;
 using VELVARIA.MainHelpers;
 using System.Windows.Media.Effects;
 using System.Printing;
 
-using VELVARIA.Core.Utils.PDFMaker;
 using VELVARIA.Helpers;
 using VELVARIA.Core.Infrastructure.LocalStorage;
-using VELVARIA.Strings;
 using VELVARIA.ViewModels.UtilityViewModels;
 using VELVARIA.UC.Common;
 using VELVARIA.Core.Models;

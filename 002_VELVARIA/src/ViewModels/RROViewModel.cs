@@ -148,7 +148,7 @@ namespace VELVARIA.ViewModels
         public void PerformServiceOperation(ServiceOperationType operationType, decimal operationSum)
         {
             // Any type other than INPUT is treated as output and lowers the drawer cash.
-            if (operationType == ServiceOperationType.INPUT)
+            if (operationType == ServiceOperationType.Input)
             {
                 ServiceInputedMoney += operationSum;
                 CashAmount += operationSum;
@@ -224,16 +224,16 @@ namespace VELVARIA.ViewModels
             CashAmount = decimal.Zero;
             ServiceInputedMoney = decimal.Zero;
             ServiceOutputedMoney = decimal.Zero;
-            Model.CurrentState = CashRegisterState.NO_RECEIPT;
-            Model.DocType = CashRegisterDocType.NO_TYPE;
-            Model.PaymentMethod = PaymentStatus.NONE;
-            Model.PaymentOrder = PaymentOrder.NONE;
+            Model.CurrentState = CashRegisterState.Empty;
+            Model.DocType = CashRegisterDocType.None;
+            Model.PaymentMethod = PaymentStatus.Undefined;
+            Model.PaymentOrder = PaymentOrder.Sales;
 
             CurrentReceipt = null;
 
             Model.StateResponse = Store.GetRROState(Model.ID);
             // The shift is considered open only when a stored state exists and reports OPEN.
-            IsOpened = Model.StateResponse != null && Model.StateResponse.ShiftState == ShiftState.OPEN;
+            IsOpened = Model.StateResponse != null && Model.StateResponse.ShiftState == ShiftState.Opened;
 
             Persist();
         }
@@ -259,11 +259,11 @@ namespace VELVARIA.ViewModels
 
             // A receipt with no payment status is still collecting goods; any payment status means
             // it is ready for payment.
-            var state = receipt.PaymentStatus == PaymentStatus.NONE ?
-                CashRegisterState.RECEIPT_GOODS :
-                CashRegisterState.RECEIPT_PREPARED;
+            var state = receipt.PaymentStatus == PaymentStatus.Undefined ?
+                CashRegisterState.PrepareReceipt :
+                CashRegisterState.BeforePay;
 
-            ChangeState(new RROState(state, receipt.Type.Convert(receipt.SubType), receipt.PaymentStatus, receipt.PaymentOrder));
+            ChangeState(new RROState(state, DocTypeConverter.Convert(receipt.Type, receipt.SubType), receipt.PaymentStatus, receipt.PaymentOrder));
 
             Persist();
         }
@@ -299,7 +299,7 @@ namespace VELVARIA.ViewModels
         {
             ReceiptViewModel receiptVM = null;
 
-            if (Model.CurrentState == CashRegisterState.NO_RECEIPT)
+            if (Model.CurrentState == CashRegisterState.Empty)
             {
                 receiptVM = null;
             }
@@ -388,7 +388,7 @@ namespace VELVARIA.ViewModels
         public bool GotEnoughCash(PaymentInfo payment)
         {
             // Only the cash share is checked; with no cash share, card payments always pass.
-            var cashPayment = payment[PaymentType.CASH];
+            var cashPayment = payment[PaymentType.Cash];
 
             if (cashPayment == null)
             {
@@ -414,20 +414,20 @@ namespace VELVARIA.ViewModels
         public void InvalidateReceipt(ReceiptViewModel receipt)
         {
             // Внесення коштів / Отримання коштів
-            if (receipt.Type == LANLARELCheckDocumentType.SERVICE)
+            if (receipt.Type == LANLARELCheckDocumentType.SaleGoods)
             {
                 switch (receipt.SubType)
                 {
-                    case LANLARELCheckDocumentSubType.SERVICE_INPUT:
+                    case LANLARELCheckDocumentSubType.ServiceDeposit:
                         PerformRegularOperation(false, receipt.Sum);
                         break;
-                    case LANLARELCheckDocumentSubType.SALE:
+                    case LANLARELCheckDocumentSubType.CheckGoods:
                         PerformRegularOperation(false, receipt.Payment.CashSum);
                         break;
-                    case LANLARELCheckDocumentSubType.SALE_REFUND:
+                    case LANLARELCheckDocumentSubType.CheckReturn:
                         PerformRegularOperation(true, receipt.Payment.CashSum);
                         break;
-                    case LANLARELCheckDocumentSubType.SERVICE_OUTPUT:
+                    case LANLARELCheckDocumentSubType.ServiceIssue:
                         PerformRegularOperation(true, receipt.Sum);
                         break;
                 }
@@ -450,7 +450,7 @@ namespace VELVARIA.ViewModels
         /// </summary>
         public void HandleSoldReceipt(ReceiptViewModel receipt)
         {
-            if (receipt.Type != LANLARELCheckDocumentType.SERVICE)
+            if (receipt.Type != LANLARELCheckDocumentType.SaleGoods)
             {
                 return;
             }
@@ -460,11 +460,11 @@ namespace VELVARIA.ViewModels
 
             switch (operationType)
             {
-                case LANLARELCheckDocumentSubType.SALE:
+                case LANLARELCheckDocumentSubType.CheckGoods:
                     PerformRegularOperation(true, operationSum);
                     ChangeReceiptCount(true, false);
                     break;
-                case LANLARELCheckDocumentSubType.SALE_REFUND:
+                case LANLARELCheckDocumentSubType.CheckReturn:
                     PerformRegularOperation(false, operationSum);
                     ChangeReceiptCount(true, false);
                     break;
@@ -480,9 +480,9 @@ namespace VELVARIA.ViewModels
 
             switch (receiptType)
             {
-                case LANLARELCheckDocumentSubType.SERVICE_INPUT:
-                case LANLARELCheckDocumentSubType.SERVICE_OUTPUT:
-                    ServiceOperationType operationType = (receiptType == LANLARELCheckDocumentSubType.SERVICE_INPUT ? ServiceOperationType.INPUT : ServiceOperationType.OUTPUT);
+                case LANLARELCheckDocumentSubType.ServiceDeposit:
+                case LANLARELCheckDocumentSubType.ServiceIssue:
+                    ServiceOperationType operationType = (receiptType == LANLARELCheckDocumentSubType.ServiceDeposit ? ServiceOperationType.Input : ServiceOperationType.Output);
                     decimal operationSum = receipt.Sum;
 
                     PerformServiceOperation(operationType, operationSum);

@@ -38,7 +38,7 @@ namespace VELVARIA.ViewModels
             }
             else
             {
-                discountMethod = DiscountType.DiscountSum;
+                discountMethod = DiscountType.Sum;
             }
 
             SetNullValueCommand = new RelayCommand(SetNullValue);
@@ -109,7 +109,7 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                return this.discountMethod == DiscountType.DiscountPercentage ? 3 : 7;
+                return this.discountMethod == DiscountType.Percent ? 3 : 7;
             }
         }
 
@@ -121,7 +121,7 @@ namespace VELVARIA.ViewModels
         {
             this.calculatedDiscount = 0;
 
-            if (this.discountMethod == DiscountType.DiscountPercentage)
+            if (this.discountMethod == DiscountType.Percent)
             {
                 this.calculatedDiscount = CalcHelper.CalcSumFromPercents(this.sumExceptManualDiscounts, this.discountAmount);
             }
@@ -158,7 +158,7 @@ namespace VELVARIA.ViewModels
             else
                 this.RemoveError(itemName, "Значення повинне бути більше нуля");
 
-            if (discountMethod == DiscountType.DiscountPercentage)
+            if (discountMethod == DiscountType.Percent)
             {
                 if (discountAmount > 100)
                     this.AddError(itemName, "Знижка повина бути у проміжку між 0 та 100 включно");

@@ -4,7 +4,6 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain.CashRegister;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;
-using VELVARIA.UC.CashRegister;
 using VELVARIA.UC.ReceiptControls;
 using System;
 using System.Threading.Tasks;
@@ -55,19 +54,19 @@ namespace VELVARIA.ViewModels
         /// </summary>
         public async void Control_Loaded()
         {
-            if (ReceiptVM?.Status != DocumentStatus.Fiscalized)
+            if (ReceiptVM?.Status != DocumentStatus.Fiscalised)
             {
-                // A receipt that is not fiscalized is marked NotFiscalized before sending is
+                // A receipt that is not fiscalized is marked Fiscalising before sending is
                 // tried.
-                ReceiptVM?.SetStatus(DocumentStatus.NotFiscalized, true);
+                ReceiptVM?.SetStatus(DocumentStatus.Fiscalising, true);
             }
             else
             {
-                // A receipt that is already fiscalized only moves the flow on from Fiscalizing,
+                // A receipt that is already fiscalized only moves the flow on from WaitAnswerFromGov,
                 // and is never sent again.
-                if (State.Operation == CashRegisterState.Fiscalizing)
+                if (State.Operation == CashRegisterState.WaitAnswerFromGov)
                 {
-                    State.ChangeOperation(CashRegisterState.ReceiptFinishedFiscalized);
+                    State.ChangeOperation(CashRegisterState.ShowFiscalisedReceipt);
                 }
 
                 return;
@@ -107,13 +106,15 @@ namespace VELVARIA.ViewModels
             // Otherwise the operation state stays where it was.
             if (!ReceiptVM.IsBlocked && manager.OpenedShift != null)
             {
-                if (ReceiptVM.Status != DocumentStatus.Fiscalized)
+                if (ReceiptVM.Status != DocumentStatus.Fiscalised)
                 {
-                    State.ChangeOperation(CashRegisterState.ReceiptFinishedNotFiscalized);
+                    // AfterPay while fiscalizing rolls the register back to the step before
+                    // fiscalization, so the receipt can be sent again.
+                    State.ChangeOperation(CashRegisterState.AfterPay);
                 }
                 else
                 {
-                    State.ChangeOperation(CashRegisterState.ReceiptFinishedFiscalized);
+                    State.ChangeOperation(CashRegisterState.ShowFiscalisedReceipt);
                 }
             }
         }
@@ -164,6 +165,6 @@ namespace VELVARIA.ViewModels
         /// <summary>
         /// Whether to hide or show buttons such as [Send on email], [Print], [QR]
         /// </summary>
-        public bool DisplayButtons => (State.Operation != CashRegisterState.Fiscalizing);
+        public bool DisplayButtons => (State.Operation != CashRegisterState.WaitAnswerFromGov);
     }
 }

@@ -285,7 +285,7 @@ namespace VELVARIA.ViewModels
             {
                 if (Operation.CurGood.UKTZED?.Code != null && Operation.CurGood.Rates != null)
                 {
-                    if (Operation.CurGood.Rates.Any(r => r.TypeID == RateType.Excise))
+                    if (Operation.CurGood.Rates.Any(r => r.TypeID == RateType.ExciseTax))
                     {
                         var uktzed = Operation.CurGood.UKTZED.Code;
                         if (uktzed.StartsWith("2207") || uktzed.StartsWith("2204") || uktzed.StartsWith("2205") || uktzed.StartsWith("2208"))
@@ -337,7 +337,7 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                if (Operation.ActualDiscountType == DiscountType.Amount)
+                if (Operation.ActualDiscountType == DiscountType.Sum)
                 {
                     return DiscountToEnter.UIStyleToD2();
                 }
@@ -457,7 +457,7 @@ namespace VELVARIA.ViewModels
                 string res = string.Empty;
                 foreach (var item in Unit.Rates)
                 {
-                    if (item.TypeID == RateType.Excise)
+                    if (item.TypeID == RateType.ExciseTax)
                     {
                         res = item.Letter;
                         break;
@@ -530,9 +530,9 @@ namespace VELVARIA.ViewModels
             {
                 switch (Receipt.PartPayType)
                 {
-                    case PartPaymentType.Advance:
+                    case PartPaymentType.PartPayPrepayment:
                         return "Аванс";
-                    case PartPaymentType.Partial:
+                    case PartPaymentType.PartPayPartial:
                         return "Часткова сплата";
                     default:
                         return null;
@@ -659,7 +659,7 @@ namespace VELVARIA.ViewModels
                     }
                     else
                     {
-                        Operation.SetDiscount(DiscountType.Percents, DiscountSource.FixedPercent, value);
+                        Operation.SetDiscount(DiscountType.Percent, DiscountSource.Manual, value);
                     }
                     OnPropertyChanged(nameof(DiscountToEnter));
                     Operation.RecalcSum();
@@ -687,7 +687,7 @@ namespace VELVARIA.ViewModels
                     {
                         // An amount discount is stored under the FixedPercent source. The sign
                         // carries the difference between discount and surcharge.
-                        Operation.SetDiscount(DiscountType.Amount, DiscountSource.FixedPercent, value);
+                        Operation.SetDiscount(DiscountType.Sum, DiscountSource.Manual, value);
                     }
                     OnPropertyChanged(nameof(DiscountSumToEnter));
                     Operation.RecalcSum();
@@ -821,12 +821,12 @@ namespace VELVARIA.ViewModels
             {
                 return;
             }
-            if (Operation.CustomDiscountType == DiscountType.Percents)
+            if (Operation.CustomDiscountType == DiscountType.Percent)
             {
                 // Assumes a percent-type discount always carries an amount.
                 discountToEnter = Operation.ActualDiscountAmount.Value;
             }
-            else if (Operation.CustomDiscountType == DiscountType.Amount)
+            else if (Operation.CustomDiscountType == DiscountType.Sum)
             {
                 // A zero sum returns 0% instead of dividing by zero.
                 if (Operation.Sum == 0)

@@ -36,7 +36,7 @@ namespace VELVARIA.ViewModels
             
             // Discounts are offered only for the default payment order and when the receipt says
             // it is eligible; a missing receipt disables the command.
-            GetDiscountCommand = new RelayCommand(o => State.PaymentOrder == PaymentOrder.Default && (ReceiptVM?.EligibleForDiscount ?? false), GetDiscount);
+            GetDiscountCommand = new RelayCommand(o => State.PaymentOrder == PaymentOrder.Sales && (ReceiptVM?.EligibleForDiscount ?? false), GetDiscount);
             SelectPaymentCommand = new GenericCommand<PaymentStatus>(SelectPaymentEnabled, SelectPayment);
             SelectPartPaymentCommand = new RelayCommand(SelectPartPayment);
         }
@@ -65,11 +65,11 @@ namespace VELVARIA.ViewModels
         private System.Predicate<PaymentStatus> SelectPaymentEnabled => o => CanPay;
         #endregion
 
-        public ImageSource CashPaymentImage => State.PaymentMethod == PaymentStatus.PaymentCash ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CashPaymentImage => State.PaymentMethod == PaymentStatus.PayedWithCash ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_cash.png", System.UriKind.RelativeOrAbsolute));
 
-        public ImageSource CardPaymentImage => State.PaymentMethod == PaymentStatus.PaymentCard ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CardPaymentImage => State.PaymentMethod == PaymentStatus.PayedWithCard ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_card.png", System.UriKind.RelativeOrAbsolute));
 
-        public ImageSource CombinePaymentImage => State.PaymentMethod == PaymentStatus.PaymentCombine ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined.png", System.UriKind.RelativeOrAbsolute));
+        public ImageSource CombinePaymentImage => State.PaymentMethod == PaymentStatus.PayedCombined ? new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined_active.png", System.UriKind.RelativeOrAbsolute)) : new BitmapImage(new System.Uri("/VELVARIA;component/Images/method payment_combined.png", System.UriKind.RelativeOrAbsolute));
 
         private void SelectPartPayment()
         {
@@ -86,7 +86,7 @@ namespace VELVARIA.ViewModels
             
             // Rates are checked only for a real payment method; choosing Unpaid skips the check
             // and its message.
-            if (status != PaymentStatus.Unpaid && !MainData.TryCheckReceiptRatesWithMsg(ReceiptVM.Model))
+            if (status != PaymentStatus.Undefined && !MainData.TryCheckReceiptRatesWithMsg(ReceiptVM.Model))
                 return;
 
             if (!orderState.Validate())
@@ -98,7 +98,7 @@ namespace VELVARIA.ViewModels
             OnPropertyChanged(nameof(EditReceiptBtnVisible));
             ReceiptVM.RefreshExiceStampsLst();
             // Excise stamp lists are refreshed before the model is read into PaymentInfo.
-            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, paymentMade: true);
+            var paymentInfo = new PaymentInfo(ReceiptVM.Model, status, isNew: true);
             SwitchToPayment(paymentInfo);
             
             // After payment starts, scanned excise stamps are locked so they cannot be removed or

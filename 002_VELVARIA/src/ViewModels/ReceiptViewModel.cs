@@ -3,16 +3,13 @@ using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain.CashRegister;
-using VELVARIA.Core.Models.Remote.Interfaces;
 using VELVARIA.Core.Services;
 using VELVARIA.Core.Utils;
-using VELVARIA.Core.Utils.Enums;
 using VELVARIA.Core.Utils.Extentsions;
 using VELVARIA.LANLAREL;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
 using VELVARIA.MainHelpers;
-using VELVARIA.UI.Data;
 using VELVARIA.ViewModels.Common;
 using VELVARIA.ViewModels.ReceiptViewModels;
 using System;
@@ -67,7 +64,7 @@ namespace VELVARIA.ViewModels
             // afterpayment return or a part payment get their excise stamps locked. A position
             // that needs a stamp but has none is flagged as empty, so the gap shows without the
             // stamp becoming editable again.
-            if ((Payments.Count() > 0 || HasGeneralDiscount || PaymentOrder == PaymentOrder.Prepayment || (PaymentOrder == PaymentOrder.Afterpayment && Model.DocSubType == LANLARELCheckDocumentSubType.Return) || IsPartPayReceipt))
+            if ((Payments.Count() > 0 || HasGeneralDiscount || PaymentOrder == PaymentOrder.Prepayment || (PaymentOrder == PaymentOrder.Afterpayment && Model.DocSubType == LANLARELCheckDocumentSubType.CheckReturn) || IsPartPayReceipt))
             {
                 foreach (var position in Positions)
                 {
@@ -88,7 +85,7 @@ namespace VELVARIA.ViewModels
 
             // Discounts are offered only when the receipt has no payment order and at least one
             // sale line accepts a discount.
-            GetDiscountCommand = new RelayCommand(x => PaymentOrder == PaymentOrder.None && EligibleForDiscount, GetDiscount);
+            GetDiscountCommand = new RelayCommand(x => PaymentOrder == PaymentOrder.Sales && EligibleForDiscount, GetDiscount);
         }
         public ReceiptViewModel(LANLARELCheckDocumentType type, LANLARELCheckDocumentSubType subType)
         {
@@ -109,7 +106,7 @@ namespace VELVARIA.ViewModels
             DetermineDisplayMode();
             payment = new ReceiptEditPaymentViewModel(Model);
 
-            GetDiscountCommand = new RelayCommand(x => PaymentOrder == PaymentOrder.None && EligibleForDiscount, GetDiscount);
+            GetDiscountCommand = new RelayCommand(x => PaymentOrder == PaymentOrder.Sales && EligibleForDiscount, GetDiscount);
         }
         public ReceiptViewModel(LANLARELCheckDocumentType type, LANLARELCheckDocumentSubType subType, PaymentOrder paymentOrder)
             : this(type, subType)
@@ -173,7 +170,7 @@ namespace VELVARIA.ViewModels
                 return false;
             }
         }
-        public bool GetDiscountEnabled => PaymentOrder == PaymentOrder.None && EligibleForDiscount;
+        public bool GetDiscountEnabled => PaymentOrder == PaymentOrder.Sales && EligibleForDiscount;
         public bool ReceiptEditEnabled
         {
             get
@@ -227,21 +224,21 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                if (Status == DocumentStatus.Removed) return string.Empty;
+                if (Status == DocumentStatus.Canceled) return string.Empty;
 
                 // A null TestMode (shift not found) falls through to the normal receipt names.
                 if (TestMode != null)
                 {
                     if ((bool)TestMode)
                     {
-                        if (SubType == LANLARELCheckDocumentSubType.Return)
+                        if (SubType == LANLARELCheckDocumentSubType.CheckReturn)
                             return "ТЕСТОВИЙ НЕФІСКАЛЬНИЙ ЧЕК (ПОВЕРНЕННЯ)";
                         else return "ТЕСТОВИЙ НЕФІСКАЛЬНИЙ ЧЕК";
                     }                   
                 }
 
-                if ((SubType == LANLARELCheckDocumentSubType.Deposit) ||
-                    (SubType == LANLARELCheckDocumentSubType.Withdrawal))
+                if ((SubType == LANLARELCheckDocumentSubType.ServiceDeposit) ||
+                    (SubType == LANLARELCheckDocumentSubType.ServiceIssue))
                     return "СЛУЖБОВИЙ ЧЕК";
 
                 return TypeName.ToUpper();
@@ -255,16 +252,16 @@ namespace VELVARIA.ViewModels
 
                 switch (this.SubType)
                 {
-                    case LANLARELCheckDocumentSubType.Sale:
-                    case LANLARELCheckDocumentSubType.Return:
+                    case LANLARELCheckDocumentSubType.CheckGoods:
+                    case LANLARELCheckDocumentSubType.CheckReturn:
                         result = "Чек №" + this.FiscalNumber;
 
                         break;
-                    case LANLARELCheckDocumentSubType.Deposit:
+                    case LANLARELCheckDocumentSubType.ServiceDeposit:
                         result = "Службове внесення";
 
                         break;
-                    case LANLARELCheckDocumentSubType.Withdrawal:
+                    case LANLARELCheckDocumentSubType.ServiceIssue:
                         result = "Службова видача";
                         break;
                 }
@@ -311,7 +308,7 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                if (Model.Status != DocumentStatus.Removed)
+                if (Model.Status != DocumentStatus.Canceled)
                 {
                     // The receipt counts as offline when it has an OflsID, or when its fiscal
                     // number contains a dot. Removed receipts show no mode.
@@ -321,7 +318,7 @@ namespace VELVARIA.ViewModels
                 return string.Empty;
             }
         }
-        public bool EligibleForDiscount => Model.Sales.Any(s => s.DiscountSource == DiscountSource.Discount || s.DiscountSource == null);
+        public bool EligibleForDiscount => Model.Sales.Any(s => s.DiscountSource == DiscountSource.General || s.DiscountSource == null);
         public bool HasGeneralDiscount => Model.DiscountMethod.HasValue;
         public string CashierName => Model.AdditionalInfo?.Cashier;
         public string CashRegisterName => $"ПРРО № {Model.AdditionalInfo?.CashDeskNum}";
@@ -351,7 +348,7 @@ namespace VELVARIA.ViewModels
         public string ShopName => Model.AdditionalInfo?.PointName;
         public string ShopAddress => Model.AdditionalInfo?.PointAddr;
         public string InvoiceNumber => Model.CardPayment?.InvoiceNumber?.ToString();
-        public bool ShowQRCode => Status != DocumentStatus.Removed;
+        public bool ShowQRCode => Status != DocumentStatus.Canceled;
         public bool ShowControlNumber => !string.IsNullOrEmpty(Model.OfflineControlNumber);
         public BitmapImage QRCode
         {
@@ -430,7 +427,7 @@ namespace VELVARIA.ViewModels
         }
         public bool HasDiscount => Model.DiscountSum.HasValue;
         public decimal CashRegisterSum => Model.SumOnCashRegister ?? 0;
-        public bool Payed => PaymentStatus != PaymentStatus.NotPayed;
+        public bool Payed => PaymentStatus != PaymentStatus.Undefined;
         public bool PayedWithTerminal => Model.PayedWithTerminal;
         public decimal AlreadyPayed => Model.AlreadyPayed ?? 0;
         public decimal LeftToPay => Model.LeftToPay ?? 0;
@@ -460,7 +457,7 @@ namespace VELVARIA.ViewModels
                 {
                     // On a part-pay receipt only the partial-prepayment order shows PartPaySum
                     // here; the other orders show AlreadyPayed.
-                    return PaymentOrder == PaymentOrder.PartialPrepayment ? PartPaySum : AlreadyPayed;
+                    return PaymentOrder == PaymentOrder.PartPayPrepayment ? PartPaySum : AlreadyPayed;
                 }
             }
         }
@@ -477,7 +474,7 @@ namespace VELVARIA.ViewModels
                 }
                 else
                 {
-                    return PaymentOrder == PaymentOrder.PartialAfterpayment ? PartPaySum : LeftToPay;
+                    return PaymentOrder == PaymentOrder.PartPayAfterpayment ? PartPaySum : LeftToPay;
                 }
             }
         }
@@ -493,7 +490,7 @@ namespace VELVARIA.ViewModels
                 else
                 {
                     // Non-zero only for a part-pay receipt with the PartialPayment order.
-                    return PaymentOrder == PaymentOrder.PartialPayment ? PartPaySum : 0;
+                    return PaymentOrder == PaymentOrder.PartPayPartial ? PartPaySum : 0;
                 }
             }
         }
@@ -501,11 +498,11 @@ namespace VELVARIA.ViewModels
         public string PartPayOrdPrePayNum => Model.PartPayOrdPrePayNum;
         public string PartPayOrdPrePayNumToDisplay => "ФН чека передплати: " + PartPayOrdPrePayNum;
         public bool IsPartPayReceipt => Model.IsPartPayReceipt;
-        public bool IsPartPayReceiptNoReturn => IsPartPayReceipt && Model.DocSubType != LANLARELCheckDocumentSubType.Return;
+        public bool IsPartPayReceiptNoReturn => IsPartPayReceipt && Model.DocSubType != LANLARELCheckDocumentSubType.CheckReturn;
         public bool IsPartPayShowFN => !String.IsNullOrEmpty(PartPayOrdPrePayNum);
-        public bool IsShowPrepayment => PartPayType == PartPaymentType.Prepayment && Prepayment > 0;
-        public bool IsShowPartialPayment => PartPayType == PartPaymentType.PartialPayment;
-        public bool IsShowAfterpayment => PartPayType == PartPaymentType.Afterpayment;
+        public bool IsShowPrepayment => PartPayType == PartPaymentType.PartPayPrepayment && Prepayment > 0;
+        public bool IsShowPartialPayment => PartPayType == PartPaymentType.PartPayPartial;
+        public bool IsShowAfterpayment => PartPayType == PartPaymentType.PartPayAfterpayment;
         public PartPaymentType PartPayType => Model.PartPayType;
         /// <summary>
         /// Rounding is added to the part-pay amount. Example: a PartPaySum of 99.98 with RoundSum
@@ -599,9 +596,9 @@ namespace VELVARIA.ViewModels
             {
                 switch (Status)
                 {
-                    case DocumentStatus.Success:
+                    case DocumentStatus.Fiscalised:
                         return "Зареєстрований";
-                    case DocumentStatus.Error:
+                    case DocumentStatus.Preparing:
                         return StatusName;
                     default:
                         return "";
@@ -742,7 +739,7 @@ namespace VELVARIA.ViewModels
                     receiptservice.SetStatusWihoutSave(this.Model, status);
                 }
             }
-            if (status == DocumentStatus.Fiscal)
+            if (status == DocumentStatus.Fiscalised)
             {
                 if (Model.CanHavePositions) PrepareRates();
                 // An empty property name makes WPF re-read every binding on this view model.
@@ -806,7 +803,7 @@ namespace VELVARIA.ViewModels
                 var q = receipt.Positions.FirstOrDefault(p => p.GoodsID == sale.GoodsID);
                 if (q != null)
                 {
-                    if (q.IsActiveReturnPosition || this.Model.DocSubType != LANLARELCheckDocumentSubType.Return)
+                    if (q.IsActiveReturnPosition || this.Model.DocSubType != LANLARELCheckDocumentSubType.CheckReturn)
                     {
                         Model.MoveToReceipt(sale);
                         var s = Model.Sales.FirstOrDefault(p => p.GoodsID == sale.GoodsID);
@@ -851,7 +848,7 @@ namespace VELVARIA.ViewModels
                 // Unlike the return variant, new position view models are built here from the
                 // parent's sales.
                 var q = new ReceiptPositionViewModel(sale);
-                if (q.IsActiveReturnPosition || this.Model.DocSubType != LANLARELCheckDocumentSubType.Return)
+                if (q.IsActiveReturnPosition || this.Model.DocSubType != LANLARELCheckDocumentSubType.CheckReturn)
                 {
                     Model.MoveToReceipt(sale);
 
@@ -884,11 +881,11 @@ namespace VELVARIA.ViewModels
 
         public bool Replace()
         {
-            if (Status == DocumentStatus.Draft)
+            if (Status == DocumentStatus.Preparing)
             {
                 // A draft with a payment order can only be cancelled. A plain draft asks whether
                 // to replace it with a new receipt.
-                if (PaymentOrder != PaymentOrder.None) return AskToCancel();
+                if (PaymentOrder != PaymentOrder.Sales) return AskToCancel();
                 else return AskToReplace();
             }
             // A receipt that is not a draft is left in place, and replacement goes ahead.
@@ -1101,15 +1098,15 @@ namespace VELVARIA.ViewModels
 
             switch (Type)
             {
-                case LANLARELCheckDocumentType.Receipt:
+                case LANLARELCheckDocumentType.SaleGoods:
                     switch (SubType)
                     {
-                        case LANLARELCheckDocumentSubType.Sale:
-                        case LANLARELCheckDocumentSubType.Return:
+                        case LANLARELCheckDocumentSubType.CheckGoods:
+                        case LANLARELCheckDocumentSubType.CheckReturn:
                             this.DisplayMode = DocumentDisplayMode.ReceiptSales;
                             break;
-                        case LANLARELCheckDocumentSubType.Deposit:
-                        case LANLARELCheckDocumentSubType.Withdrawal:
+                        case LANLARELCheckDocumentSubType.ServiceDeposit:
+                        case LANLARELCheckDocumentSubType.ServiceIssue:
                             this.DisplayMode = DocumentDisplayMode.ReceiptService;
                             break;
                     }

@@ -65,7 +65,7 @@ namespace VELVARIA.ViewModels
         private decimal? beforePaymentSum = 0;
         private decimal? finalPaymentSum = 0;
         private string prepaymentReceiptFiscalNumber = String.Empty;
-        private PartPaymentType selectedType = PartPaymentType.Prepayment;
+        private PartPaymentType selectedType = PartPaymentType.PartPayPrepayment;
 
         private bool showPrepaymentSumPlaceHolder = true;
         private bool showPrepaymentPercentPlaceHolder = true;
@@ -85,24 +85,24 @@ namespace VELVARIA.ViewModels
 
             // Restores the dialog from the receipt's current payment order so reopening shows the
             // previously applied values and tab.
-            if (_receipt.Model.PaymentOrder == PaymentOrder.partPayment)
+            if (_receipt.Model.PaymentOrder == PaymentOrder.PartPayPrepayment)
             {
-                SelectedType = PartPaymentType.Prepayment;
+                SelectedType = PartPaymentType.PartPayPrepayment;
                 SelectedtabIndex = 0;
                 PrepaymentSum = _receipt.Model.PartPaySum;
             }
-            else if (_receipt.Model.PaymentOrder == PaymentOrder.partPaymentPrepay)
+            else if (_receipt.Model.PaymentOrder == PaymentOrder.PartPayPartial)
             {
-                SelectedType = PartPaymentType.PartialPayment;
+                SelectedType = PartPaymentType.PartPayPartial;
                 SelectedtabIndex = 1;
 
                 PreviouslyPaymentSum = receipt.Prepayment;
                 NextPaymentSum = _receipt.Model.PartPaySum;
                 PrepaymentReceiptFiscalNumber = _receipt.Model.PartPayOrdPrePayNum;
             }
-            else if (_receipt.Model.PaymentOrder == PaymentOrder.partPaymentComplete)
+            else if (_receipt.Model.PaymentOrder == PaymentOrder.PartPayAfterpayment)
             {
-                SelectedType = PartPaymentType.AfterPayment;
+                SelectedType = PartPaymentType.PartPayAfterpayment;
                 SelectedtabIndex = 2;
 
                 BeforePaymentSum = receipt.Prepayment;
@@ -269,7 +269,7 @@ namespace VELVARIA.ViewModels
             RemoveAllErrors();
             RemainderSum = 0;
 
-            if (SelectedType == PartPaymentType.Prepayment)
+            if (SelectedType == PartPaymentType.PartPayPrepayment)
             {
                 // Remainder stays zero until something is entered; with total 1000 and prepayment
                 // 300 it becomes 700.
@@ -280,7 +280,7 @@ namespace VELVARIA.ViewModels
 
                 ValidatePrepaymentFields();
             }
-            else if (SelectedType == PartPaymentType.PartialPayment)
+            else if (SelectedType == PartPaymentType.PartPayPartial)
             {
                 // If either operand is null the sum is null and the remainder stays zero.
                 var sum = NextPaymentSum + PreviouslyPaymentSum;
@@ -293,7 +293,7 @@ namespace VELVARIA.ViewModels
 
                 ValidatePartialPaymentFields();
             }
-            else if (SelectedType == PartPaymentType.AfterPayment)
+            else if (SelectedType == PartPaymentType.PartPayAfterpayment)
             {
                 var sum = FinalPaymentSum + BeforePaymentSum;
   
@@ -313,12 +313,12 @@ namespace VELVARIA.ViewModels
             bool result = false;
             try
             {
-                if (SelectedType == PartPaymentType.Prepayment)
+                if (SelectedType == PartPaymentType.PartPayPrepayment)
                     result = _receipt.Model.SetPartPayPrepayment(PrepaymentSum);
-                else if (SelectedType == PartPaymentType.PartialPayment)
+                else if (SelectedType == PartPaymentType.PartPayPartial)
                     result = _receipt.Model.SetPartPayPartial(NextPaymentSum, PreviouslyPaymentSum,
                         PrepaymentReceiptFiscalNumber);
-                else if (SelectedType == PartPaymentType.AfterPayment)
+                else if (SelectedType == PartPaymentType.PartPayAfterpayment)
                     result = _receipt.Model.SetPartPayAfterpayment(FinalPaymentSum, BeforePaymentSum,
                         PrepaymentReceiptFiscalNumber);
                 else
@@ -413,12 +413,12 @@ namespace VELVARIA.ViewModels
             // Validation errors block applying, and so does a zero amount in the active mode.
             if (HasErrors) return false;
 
-            if (SelectedType == PartPaymentType.Prepayment && PrepaymentSum == 0)
+            if (SelectedType == PartPaymentType.PartPayPrepayment && PrepaymentSum == 0)
                 return false;
-            else if (SelectedType == PartPaymentType.PartialPayment
+            else if (SelectedType == PartPaymentType.PartPayPartial
                 && (NextPaymentSum == 0 || String.IsNullOrEmpty(PrepaymentReceiptFiscalNumber)))
                 return false;
-            else if (SelectedType == PartPaymentType.AfterPayment)
+            else if (SelectedType == PartPaymentType.PartPayAfterpayment)
             {
                 // проверяем на два возможных нуля
                 if (FinalPaymentSum == 0)

@@ -1,7 +1,6 @@
 using VELVARIA.Core;
 using VELVARIA.MainHelpers;
 using VELVARIA.Core.Infrastructure;
-using VELVARIA.Controls;
 using VELVARIA.Core.Models;
 using System;
 using System.Collections.Generic;
@@ -287,7 +286,7 @@ namespace VELVARIA.ViewModels
                         // The server reports an open shift that is missing from the local list.
                         // The cashier name is taken from the server, and the button state depends
                         // on whether the signing key matches that shift.
-                        if (DPFState != null && !string.IsNullOrEmpty(DPFState.Name) && DPFState.ShiftState == ShiftState.OPENED)
+                        if (DPFState != null && !string.IsNullOrEmpty(DPFState.Name) && DPFState.ShiftState == ShiftState.Opened)
                         {
                             // Assumes at least one certificate is loaded at login; with an empty
                             // list, indexing item 0 throws.

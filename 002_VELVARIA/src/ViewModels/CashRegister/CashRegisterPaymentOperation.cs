@@ -66,18 +66,18 @@ namespace VELVARIA.ViewModels.CashRegister
 		/// In the usual payment order none of the method switch buttons show; otherwise the button
 		/// for the current method is hidden.
 		/// </summary>
-		public bool CashBtnVisible => CurrentPaymentOperation != PaymentStatus.Money &&
-									  CurrentPaymentOperation != PaymentStatus.Other &&
-									  State.PaymentOrder != PaymentOrder.Usual;
+		public bool CashBtnVisible => CurrentPaymentOperation != PaymentStatus.PayedWithCash &&
+									  CurrentPaymentOperation != PaymentStatus.PayedWithoutChange &&
+									  State.PaymentOrder != PaymentOrder.Sales;
 
-		public bool CardBtnVisible => CurrentPaymentOperation != PaymentStatus.Card &&
-									  State.PaymentOrder != PaymentOrder.Usual;
+		public bool CardBtnVisible => CurrentPaymentOperation != PaymentStatus.PayedWithCard &&
+									  State.PaymentOrder != PaymentOrder.Sales;
 
-		public bool CombinedBtnVisible => CurrentPaymentOperation != PaymentStatus.Mixed &&
-										  State.PaymentOrder != PaymentOrder.Usual;
+		public bool CombinedBtnVisible => CurrentPaymentOperation != PaymentStatus.PayedCombined &&
+										  State.PaymentOrder != PaymentOrder.Sales;
 
 		public ICommand EnterPaymentDetailsCommand { get; }
-		private void EnterPaymentDetails() => State.ChangeOperation(CashRegisterState.Payment);
+		private void EnterPaymentDetails() => State.ChangeOperation(CashRegisterState.BeforePay);
 
 		public ICommand PreviewReceiptCommand { get; }
 		private void PreviewReceipt()
@@ -123,7 +123,7 @@ namespace VELVARIA.ViewModels.CashRegister
         protected void ConfirmPayment(PaymentInfo payment) {
 			
 			// Default means no method was chosen, so confirming it is refused.
-			if (payment.Method == PaymentStatus.Default)
+			if (payment.Method == PaymentStatus.Undefined)
 				throw new ArgumentException("Невалідний спосіб оплати", nameof(payment.Method));
 
 			paymentFacade.ConfirmPayment(ReceiptVM, payment.Method);
@@ -171,7 +171,10 @@ namespace VELVARIA.ViewModels.CashRegister
 
 			switch (State.Operation)
 			{
-                case CashRegisterState.PaymentSuccess:
+                // A card payment that went through leaves AfterPay for ConfirmTerminalPayment at
+                // once, so both show the success mark.
+                case CashRegisterState.AfterPay:
+                case CashRegisterState.ConfirmTerminalPayment:
 					paymentResult = VisualPaymentResult.Success;
 					break;
                 case CashRegisterState.PaymentError:
@@ -182,7 +185,7 @@ namespace VELVARIA.ViewModels.CashRegister
 
         protected void SetReceiptToFiscalization()
 		{
-			navigator.State.ChangeOperation(CashRegisterState.FiscalizationProcess);
+			navigator.State.ChangeOperation(CashRegisterState.WaitAnswerFromGov);
 		}
 
 		
@@ -190,7 +193,7 @@ namespace VELVARIA.ViewModels.CashRegister
 		{
 			var paymentKind = paymentInfo.Method;
 			// Success or error is taken from the receipt's Payed flag after the facade has run.
-			var operation = ReceiptVM.Payed ? CashRegisterState.PaymentSuccess : CashRegisterState.PaymentError;
+			var operation = ReceiptVM.Payed ? CashRegisterState.AfterPay : CashRegisterState.PaymentError;
 
             State.ChangeOperation(operation, paymentKind);
 		}

@@ -16,7 +16,7 @@ namespace VELVARIA.ViewModels.CashRegister
 	/// </summary>
 	public abstract class CashRegisterReturnPaymentOperation : CashRegisterPaymentOperation
 	{
-		private PaymentStatus _paymentStatus = PaymentStatus.Default;
+		private PaymentStatus _paymentStatus = PaymentStatus.Undefined;
 
 
 		protected CashRegisterReturnPaymentOperation(ICashRegisterNavigator navigator, ReceiptState receiptState) :
@@ -48,11 +48,11 @@ namespace VELVARIA.ViewModels.CashRegister
         private void SelectPayment(PaymentStatus paymentStatus) {
             // A receipt that is not a normal one must have its excise stamps checked before
             // paying.
-            if (ReceiptVM.SubType != LANLARELCheckDocumentSubType.Normal && !ReceiptVM.CheckPositionsOnExciseStamp())
+            if (ReceiptVM.SubType != LANLARELCheckDocumentSubType.CheckGoods && !ReceiptVM.CheckPositionsOnExciseStamp())
                 return;
 
             // Rates are checked against the parent receipt only when its payment method is known.
-            if (ParentReceiptPayment != PaymentStatus.Default &&
+            if (ParentReceiptPayment != PaymentStatus.Undefined &&
                 !MainData.TryCheckReceiptRatesWithMsg(ReceiptVM.Model))
                 return;
             

@@ -44,12 +44,12 @@ namespace VELVARIA.ViewModels.CashRegister
                     // Switching to or from AfterPayment needs a fresh receipt, since an
                     // after-payment receipt is tied to a parent; every other switch only changes
                     // the order in State.
-                    if (order == PaymentOrder.AfterPayment || selectedOption.Option == PaymentOrder.AfterPayment)
+                    if (order == PaymentOrder.Afterpayment || selectedOption.Option == PaymentOrder.Afterpayment)
                     {
                         // When the old receipt has sales and cannot be replaced, the selection
                         // stays put and the raised change makes the bound control reread the old
                         // option.
-                        if (!receiptState.CreateReceipt(CashRegisterDocType.Sale, order))
+                        if (!receiptState.CreateReceipt(CashRegisterDocType.Sales, order))
                         {
                             OnPropertyChanged(nameof(SelectedOption));
                             return;
@@ -109,10 +109,10 @@ namespace VELVARIA.ViewModels.CashRegister
         {
             switch (paymentOrder)
             {
-                case PaymentOrder.WalkingIn: CurrentPaymentOrder = new SalesPaymentOrderViewModel(navigator, receiptState); return;
+                case PaymentOrder.Sales: CurrentPaymentOrder = new SalesPaymentOrderViewModel(navigator, receiptState); return;
                 case PaymentOrder.Prepayment: CurrentPaymentOrder = new PrepaymentOrderViewModel(navigator, receiptState); return;
-                case PaymentOrder.AfterPayment: CurrentPaymentOrder = new AfterPaymentOrderViewModel(navigator, receiptState); return;
-                case PaymentOrder.Internet: CurrentPaymentOrder = new InternetPaymentOrderViewModel(navigator, receiptState); return;
+                case PaymentOrder.Afterpayment: CurrentPaymentOrder = new AfterPaymentOrderViewModel(navigator, receiptState); return;
+                case PaymentOrder.InternetPayment: CurrentPaymentOrder = new InternetPaymentOrderViewModel(navigator, receiptState); return;
                 // Any PaymentOrder value without its own view model ends up here.
                 default: throw new InvalidOperationException();
             }

@@ -15,10 +15,10 @@ namespace VELVARIA.ViewModels.CashRegister
         {
             ReturnCommand = new RelayCommand(Return);
 
-            // A deep clone is shown so that setting the Preview status never touches the live
+            // A deep clone is shown so that setting the preview status never touches the live
             // receipt.
             var vm = ReceiptVM.CreateDeepClone();
-            vm.SetStatus(DocumentStatus.Preview, false);
+            vm.SetStatus(DocumentStatus.Preparing, false);
             ReceiptToDisplay = new DocumentToDisplayViewModel(vm)
             {
                 ShowFooter = false

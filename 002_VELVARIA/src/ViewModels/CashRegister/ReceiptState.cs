@@ -56,7 +56,7 @@ namespace VELVARIA.ViewModels.CashRegister
         }
 
         private RROViewModel cashRegister;
-        public bool Payed => receipt?.PaymentStatus != PaymentStatus.NotPayed;
+        public bool Payed => receipt?.PaymentStatus != PaymentStatus.Undefined;
 
         public bool HasSales => receipt?.HasSales ?? false;
 
@@ -103,7 +103,7 @@ namespace VELVARIA.ViewModels.CashRegister
         {
             try
             {
-                if(this.receipt?.Status == DocumentStatus.Draft)
+                if(this.receipt?.Status == DocumentStatus.Preparing)
                 {
                     this.receipt.Save();
                 }

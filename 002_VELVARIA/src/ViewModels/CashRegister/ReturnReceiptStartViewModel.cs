@@ -1,6 +1,5 @@
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers.Commands;
-using VELVARIA.ViewModels.CashRegister.ReturnPaymentOperations;
 
 namespace VELVARIA.ViewModels.CashRegister
 {

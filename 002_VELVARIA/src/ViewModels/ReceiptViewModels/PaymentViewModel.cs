@@ -18,7 +18,7 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 		}
 		public PaymentViewModel(ReceiptPay model, LANLARELCheckDocumentSubType subType) : this(model)
 		{
-			this.isReturnReceipt = subType == LANLARELCheckDocumentSubType.Return;
+			this.isReturnReceipt = subType == LANLARELCheckDocumentSubType.CheckReturn;
 		}
 
 		public PaymentDisplayType PaymentDisplayMode
@@ -27,7 +27,7 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 			{
 				// A bank card payment counts as Card only when paid through the terminal;
 				// otherwise it is cash-with-remainder or default.
-				if (model.PaymentFormID == PaymentType.Bankcard && model.PayedWithTerminal)
+				if (model.PaymentFormID == PaymentType.Card && model.PayedWithTerminal)
 				{
 					return PaymentDisplayType.Card;
 				}
@@ -115,8 +115,8 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 		/// </summary>
 		public class PaymentsReportComparer : PaymentComparer
 		{
-			(PaymentType, PaymentSubType)[] order = new[] { (PaymentType.Cash, (PaymentSubType)0), (PaymentType.Bankcard, (PaymentSubType)0), (PaymentType.PrepaidCard, (PaymentSubType)1),
-				(PaymentType.PrepaidCard, (PaymentSubType)0), (PaymentType.Barter, (PaymentSubType)0), (PaymentType.Electronic, (PaymentSubType)0) };
+			(PaymentType, PaymentSubType)[] order = new[] { (PaymentType.Cash, (PaymentSubType)0), (PaymentType.Card, (PaymentSubType)0), (PaymentType.PrePayment, (PaymentSubType)1),
+				(PaymentType.PrePayment, (PaymentSubType)0), (PaymentType.Credit, (PaymentSubType)0), (PaymentType.AfterPayment, (PaymentSubType)0) };
 			protected override (PaymentType type, PaymentSubType subtype)[] Order => order;
 		}
 		/// <summary>
@@ -125,8 +125,8 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 		/// </summary>
 		public class PaymentsReceiptComparer : PaymentComparer
 		{
-			(PaymentType, PaymentSubType)[] order = new[] { (PaymentType.PrepaidCard, (PaymentSubType)0), (PaymentType.Barter, (PaymentSubType)0), (PaymentType.Cash, (PaymentSubType)0),
-				(PaymentType.PrepaidCard, (PaymentSubType)1), (PaymentType.Electronic, (PaymentSubType)0), (PaymentType.Bankcard, (PaymentSubType)0) };
+			(PaymentType, PaymentSubType)[] order = new[] { (PaymentType.PrePayment, (PaymentSubType)0), (PaymentType.Credit, (PaymentSubType)0), (PaymentType.Cash, (PaymentSubType)0),
+				(PaymentType.PrePayment, (PaymentSubType)1), (PaymentType.AfterPayment, (PaymentSubType)0), (PaymentType.Card, (PaymentSubType)0) };
 			protected override (PaymentType type, PaymentSubType subtype)[] Order => order;
 		}
 	}

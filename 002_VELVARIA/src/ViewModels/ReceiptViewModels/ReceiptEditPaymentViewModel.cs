@@ -29,21 +29,21 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
             {
                 // A payment form missing from the receipt reads as 0 here, but the setters assume
                 // the form exists and dereference the model without a null check.
-                return GetPayment(PaymentType.PaymentTypeCash);
+                return GetPayment(PaymentType.Cash);
             }
 
             set
             {
-                var model = GetPaymentModel(PaymentType.PaymentTypeCash);
+                var model = GetPaymentModel(PaymentType.Cash);
                 if (model.TotalSum != value)
                 {
                     model.TotalSum = value;
                     OnPropertyChanged(nameof(CashSum));
                     // Changing cash pushes the rest of the receipt total onto card, so cash plus
                     // card keep covering the receipt when both forms are present.
-                    if (HasPayment(PaymentType.PaymentTypeNotCash))
+                    if (HasPayment(PaymentType.Card))
                     {
-                        MoveSum(PaymentType.PaymentTypeNotCash);
+                        MoveSum(PaymentType.Card);
                         OnPropertyChanged(nameof(CardSum));
                         RecalcRemainder();
                     }
@@ -62,12 +62,12 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
         {
             get
             {
-                return GetPayment(PaymentType.PaymentTypeNotCash);
+                return GetPayment(PaymentType.Card);
             }
 
             set
             {
-                var model = GetPaymentModel(PaymentType.PaymentTypeNotCash);
+                var model = GetPaymentModel(PaymentType.Card);
                 if (model.TotalSum != value)
                 {
                     model.TotalSum = value;
@@ -75,7 +75,7 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 
                     // Card edits flow the other way: the rest goes to cash, and cash may then be
                     // rounded, moving the rounding part back onto card.
-                    if (HasPayment(PaymentType.PaymentTypeCash))
+                    if (HasPayment(PaymentType.Cash))
                     {
                         MoveRemainingSumToCash();
                     }
@@ -87,12 +87,12 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
         {
             get
             {
-                return GetPayment(PaymentType.PaymentTypeCredit);
+                return GetPayment(PaymentType.Credit);
             }
 
             set
             {
-                var model = GetPaymentModel(PaymentType.PaymentTypeCredit);
+                var model = GetPaymentModel(PaymentType.Credit);
                 if (model.TotalSum != value)
                 {
                     model.TotalSum = value;
@@ -107,12 +107,12 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
             {
                 // ProvidedSum is the money handed over by the customer; with no cash payment this
                 // reads 0.
-                return GetPaymentModel(PaymentType.PaymentTypeCash)?.ProvidedSum ?? 0;
+                return GetPaymentModel(PaymentType.Cash)?.ProvidedSum ?? 0;
             }
 
             set
             {
-                var paymentModel = GetPaymentModel(PaymentType.PaymentTypeCash);
+                var paymentModel = GetPaymentModel(PaymentType.Cash);
                 if (paymentModel.ProvidedSum != value)
                 {
                     paymentModel.ProvidedSum = value;
@@ -125,12 +125,12 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
         {
             get
             {
-                return GetPaymentModel(PaymentType.PaymentTypeCash)?.RemainderSum ?? 0;
+                return GetPaymentModel(PaymentType.Cash)?.RemainderSum ?? 0;
             }
 
             set
             {
-                var paymentModel = GetPaymentModel(PaymentType.PaymentTypeCash);
+                var paymentModel = GetPaymentModel(PaymentType.Cash);
                 if (paymentModel.RemainderSum != value)
                 {
                     paymentModel.RemainderSum = value;
@@ -141,17 +141,17 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 
         public decimal PrepaymentSum
         {
-            get => GetPayment(PaymentType.PaymentTypeCounterpartyBarter);
+            get => GetPayment(PaymentType.PrePayment);
             set
             {
-                var paymentModel = GetPaymentModel(PaymentType.PaymentTypeCounterpartyBarter);
+                var paymentModel = GetPaymentModel(PaymentType.PrePayment);
                 if (paymentModel.TotalSum != value)
                 {
                     paymentModel.TotalSum = value;
                     OnPropertyChanged(nameof(PrepaymentSum));
-                    if (HasPayment(PaymentType.PaymentTypeDiscountBarterRemainder))
+                    if (HasPayment(PaymentType.AfterPayment))
                     {
-                        MoveSum(PaymentType.PaymentTypeDiscountBarterRemainder);
+                        MoveSum(PaymentType.AfterPayment);
                         // Percents are rederived from the new sum before the complement is set, so
                         // both percent fields follow a typed sum.
                         prepaymentPercents = CalcHelper.CalcPercentsFromSum(receipt.Sum, PrepaymentSum);
@@ -174,11 +174,11 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
                 if (SetField(ref prepaymentPercents, value))
                 {
                     MovePercents(ref prepaymentPercents, ref afterPaymentPercents);
-                    var paymentModel = GetPaymentModel(PaymentType.PaymentTypeCounterpartyBarter);
+                    var paymentModel = GetPaymentModel(PaymentType.PrePayment);
                     // The typed percentage sets the prepayment sum, then the after-payment sum
                     // takes whatever the other payments leave of the receipt total.
                     paymentModel.TotalSum = CalcHelper.CalcSumFromPercents(receipt.Sum, PrepaymentPercents);
-                    MoveSum(PaymentType.PaymentTypeDiscountBarterRemainder);
+                    MoveSum(PaymentType.AfterPayment);
                     OnPropertyChanged(nameof(PrepaymentSum));
                     OnPropertyChanged(nameof(AfterPaymentSum));
                     OnPropertyChanged(nameof(AfterPaymentPercents));
@@ -188,17 +188,17 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 
         public decimal AfterPaymentSum
         {
-            get => GetPayment(PaymentType.PaymentTypeDiscountBarterRemainder);
+            get => GetPayment(PaymentType.AfterPayment);
             set
             {
-                var paymentModel = GetPaymentModel(PaymentType.PaymentTypeDiscountBarterRemainder);
+                var paymentModel = GetPaymentModel(PaymentType.AfterPayment);
                 if (paymentModel.TotalSum != value)
                 {
                     paymentModel.TotalSum = value;
                     OnPropertyChanged(nameof(AfterPaymentSum));
-                    if (HasPayment(PaymentType.PaymentTypeCounterpartyBarter))
+                    if (HasPayment(PaymentType.PrePayment))
                     {
-                        MoveSum(PaymentType.PaymentTypeCounterpartyBarter);
+                        MoveSum(PaymentType.PrePayment);
                         // Mirror of the prepayment setter with the roles of the two payment forms
                         // swapped.
                         afterPaymentPercents = CalcHelper.CalcPercentsFromSum(receipt.Sum, AfterPaymentSum);
@@ -219,9 +219,9 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
                 if (SetField(ref afterPaymentPercents, value))
                 {
                     MovePercents(ref afterPaymentPercents, ref prepaymentPercents);
-                    var paymentModel = GetPaymentModel(PaymentType.PaymentTypeDiscountBarterRemainder);
+                    var paymentModel = GetPaymentModel(PaymentType.AfterPayment);
                     paymentModel.TotalSum = CalcHelper.CalcSumFromPercents(receipt.Sum, AfterPaymentPercents);
-                    MoveSum(PaymentType.PaymentTypeCounterpartyBarter);
+                    MoveSum(PaymentType.PrePayment);
                     OnPropertyChanged(nameof(PrepaymentSum));
                     OnPropertyChanged(nameof(AfterPaymentSum));
                     OnPropertyChanged(nameof(PrepaymentPercents));
@@ -239,7 +239,7 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
             {
                 if (paymentCardModel == null)
                 {
-                    paymentCardModel = GetPaymentModel(PaymentType.PaymentTypeNotCash);
+                    paymentCardModel = GetPaymentModel(PaymentType.Card);
                 }
 
                 return paymentCardModel;
@@ -407,22 +407,22 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
 
         private void RecalcRemainder()
         {
-            var paymentModel = GetPaymentModel(PaymentType.PaymentTypeCash);
+            var paymentModel = GetPaymentModel(PaymentType.Cash);
             paymentModel.RecalcRemainder();
             OnPropertyChanged(nameof(Remainder));
         }
 
         private void MoveRemainingSumToCash()
         {
-            MoveSum(PaymentType.PaymentTypeCash);
+            MoveSum(PaymentType.Cash);
             // GetCashToBeRounded gives the part of the cash sum that cash cannot carry; that part
             // is shifted from cash to card so the total paid stays the same.
             decimal toBeRounded = CashSum.GetCashToBeRounded();
             if (toBeRounded > 0)
             {
                 LANLARELMessageBox.ShowOK("Сума у полі \"Готівка, грн\" потребує заокруглення. Значення буде автоматично додано до безготівкової суми оплати");
-                GetPaymentModel(PaymentType.PaymentTypeCash).TotalSum -= toBeRounded;
-                GetPaymentModel(PaymentType.PaymentTypeNotCash).TotalSum += toBeRounded;
+                GetPaymentModel(PaymentType.Cash).TotalSum -= toBeRounded;
+                GetPaymentModel(PaymentType.Card).TotalSum += toBeRounded;
                 OnPropertyChanged(nameof(CardSum));
 
             }

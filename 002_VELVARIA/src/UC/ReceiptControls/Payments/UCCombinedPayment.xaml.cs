@@ -33,7 +33,7 @@ namespace VELVARIA.UC.ReceiptControls.Payments
                 // A zero height hides the rows while their contents stay in the tree.
                 GettingCash.Height = BorderRow.Height = RemainderRow.Height = new GridLength(0);
 
-                if(vm.ReceiptVM.Payment != null && vm.ReceiptVM.ParentReceipt.PaymentStatus == PaymentStatus.Combined)
+                if(vm.ReceiptVM.Payment != null && vm.ReceiptVM.ParentReceipt.PaymentStatus == PaymentStatus.PayedCombined)
                 {
                     var paymentOperation = vm as CashRegisterPaymentOperation;
 

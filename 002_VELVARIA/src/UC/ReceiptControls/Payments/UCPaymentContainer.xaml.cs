@@ -62,19 +62,19 @@ namespace VELVARIA.UC.ReceiptControls.Payments
 
             switch (state)
             {
-                case PaymentStatus.None:
+                case PaymentStatus.Undefined:
                     CurrentPayment.Content = new UCSimplePayment();
                     break;
-                case PaymentStatus.Card:
+                case PaymentStatus.PayedWithCard:
                     CurrentPayment.Content = new UCCardPayment(IsReturn);
                     break;
-                case PaymentStatus.Combined:
+                case PaymentStatus.PayedCombined:
                     CurrentPayment.Content = new UCCombinedPayment(IsReturn);
                     break;
-                case PaymentStatus.PrepaymentOrder:
+                case PaymentStatus.PayedPrepayment:
                     CurrentPayment.Content = new UCPrepayment();
                     break;
-                case PaymentStatus.Cash:
+                case PaymentStatus.PayedWithCash:
                     CurrentPayment.Content = new UCCashPayment();
                     break;
                 // States without a panel of their own, NotFull among them, leave CurrentPayment

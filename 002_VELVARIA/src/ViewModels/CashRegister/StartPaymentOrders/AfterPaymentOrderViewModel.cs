@@ -89,7 +89,7 @@ namespace VELVARIA.ViewModels.CashRegister.StartPaymentOrders
             var receiptRequest = new ReceiptRequest(cashRegister.FiscalNumber, ReceiptNumber, LANLARELCheckDocumentSubType.Undefined)
             {
                 PaymentOrder = PaymentOrder.Prepayment,
-                Status = DocumentStatus.Closed
+                Status = DocumentStatus.Fiscalised
             };
             var receipt = await receiptFacade.AttemptGetReceipt(receiptRequest);
             if (!receipt.HasError)

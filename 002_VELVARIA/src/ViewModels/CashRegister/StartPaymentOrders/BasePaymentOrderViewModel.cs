@@ -21,7 +21,7 @@ namespace VELVARIA.ViewModels.CashRegister.StartPaymentOrders
                 if (ReceiptVM.PrePayOrderNum != value)
                 {
                     ReceiptVM.PrePayOrderNum = value;
-                    OnPropertyChanged();
+                    OnPropertyChanged(nameof(OrderNumber));
                     ValidateOrderNumber();
                 }
             }

@@ -23,13 +23,13 @@ namespace VELVARIA.ViewModels.UtilityViewModels.Options
 		public static ObservableCollection<PaymentOrderOption> GetOptions(IEnumerable<PaymentOrder> allowedOrders, PaymentOrder currentOrder)
 		{
 			var options = new ObservableCollection<PaymentOrderOption> {
-				new PaymentOrderOption(PaymentOrder.Cash)
+				new PaymentOrderOption(PaymentOrder.Sales)
 			};
 
 			var optionalOrders = new[] {
-				new PaymentOrderOption(PaymentOrder.Card),
-				new PaymentOrderOption(PaymentOrder.MobilePaymentSystem),
-				new PaymentOrderOption(PaymentOrder.Other, PaymentOrder.Other.GetDescription(), "По даним операціям не збільшується сума готівки в касі")
+				new PaymentOrderOption(PaymentOrder.Prepayment),
+				new PaymentOrderOption(PaymentOrder.Afterpayment),
+				new PaymentOrderOption(PaymentOrder.InternetPayment, PaymentOrder.InternetPayment.GetDescription(), "По даним операціям не збільшується сума готівки в касі")
 			};
 
 			for (int i = 0; i < optionalOrders.Length; i++)
@@ -51,10 +51,10 @@ namespace VELVARIA.ViewModels.UtilityViewModels.Options
 		public static ObservableCollection<PaymentOrderOption> GetFilterOptions()
 			=> new ObservableCollection<PaymentOrderOption> {
 				new PaymentOrderOption((PaymentOrder)(-1), "Всі"),
-				new PaymentOrderOption(PaymentOrder.Cash),
-				new PaymentOrderOption(PaymentOrder.Card),
-				new PaymentOrderOption(PaymentOrder.MobilePaymentSystem),
-				new PaymentOrderOption(PaymentOrder.Other)
+				new PaymentOrderOption(PaymentOrder.Sales),
+				new PaymentOrderOption(PaymentOrder.Prepayment),
+				new PaymentOrderOption(PaymentOrder.Afterpayment),
+				new PaymentOrderOption(PaymentOrder.InternetPayment)
 			};
 	}
 }
