@@ -1,4 +1,3 @@
-using VELVARIA.Core.SpecialMessages;
 using VELVARIA.Core.Utils;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
