@@ -1,5 +1,4 @@
 using VELVARIA.Core.Models;
-using VELVARIA.Core.Models.Simplified;
 using System.Linq;
 using System.Text;
 
