@@ -71,7 +71,7 @@ namespace VELVARIA.ViewModels
 
 			foreach (Receipt receipt in receiptsByShifts)
 			{
-				var ops = reсEng.GetRecordsByDocID(receipt.ID).Where(x => x.CurGood.Status == (int)Status.Normal);
+				var ops = reсEng.GetRecordsByDocID(receipt.ID).Where(x => x.CurGood.Status == GoodsStatus.Normal);
 				operations.AddRange(ops);
 			}
 
@@ -512,7 +512,7 @@ namespace VELVARIA.ViewModels
 
 			// Goods from the database, other than temporary ones, must have a sale price. A FirmID
 			// of 0 is exempt from this rule.
-			if (selGoods.Status != (int)Status.Temp && 
+			if (selGoods.Status != GoodsStatus.Temp && 
 				selGoods.Price.IsEmpty == true && 
 				selGoods.FirmID != 0)
 			{
@@ -522,7 +522,7 @@ namespace VELVARIA.ViewModels
 
 			// Goods under a code marked as deprecated for the 14% VAT rate cannot be sold at that
 			// rate.
-			if (selGoods.Status != (int)Status.Temp &&
+			if (selGoods.Status != GoodsStatus.Temp &&
 				selGoods.UKTZEDID.HasValue &&
 				selGoods.UKTZED.IsDeprecatedVAT14 &&
 				selGoods.Rates.Any(r => r.Is14Tax))
@@ -536,7 +536,7 @@ namespace VELVARIA.ViewModels
 				// A temporary good (for example, one from a search result) is matched by vendor
 				// code and firm. If there is no match, it is saved before it is added to the
 				// receipt.
-				if (SelectedGoodsUnit.Unit.Status == (int)Status.Temp)
+				if (SelectedGoodsUnit.Unit.Status == GoodsStatus.Temp)
 				{
 					var existGoods = goodsEngine.GetGoodsByVendorCode(SelectedGoodsUnit.Unit.VendorCode, SelectedGoodsUnit.Unit.FirmID); ;
 					if (existGoods != null)
@@ -551,7 +551,7 @@ namespace VELVARIA.ViewModels
 
 				// selGoods still refers to the unit as it was picked, before it may have been
 				// replaced above.
-				if (TheMostPopularGoods != null && TheMostPopularGoods.Count > 0 && selGoods.Status != (int)Status.Temp)
+				if (TheMostPopularGoods != null && TheMostPopularGoods.Count > 0 && selGoods.Status != GoodsStatus.Temp)
 				{
 					MostPopularGood posMPGoodToUpdate = TheMostPopularGoods.Where(p => p.Goods.Unit.ID == position.Unit.ID)
 															.FirstOrDefault();

@@ -227,7 +227,7 @@ namespace VELVARIA.ViewModels
             Model.CurrentState = CashRegisterState.Empty;
             Model.DocType = CashRegisterDocType.None;
             Model.PaymentMethod = PaymentStatus.Undefined;
-            Model.PaymentOrder = PaymentOrder.Sales;
+            Model.PaymentOrder = PaymentOrder.Undefined;
 
             CurrentReceipt = null;
 

@@ -224,7 +224,7 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                if (Status == DocumentStatus.Canceled) return string.Empty;
+                if (Status == DocumentStatus.OfflineErrorReceipt) return string.Empty;
 
                 // A null TestMode (shift not found) falls through to the normal receipt names.
                 if (TestMode != null)
@@ -308,7 +308,7 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                if (Model.Status != DocumentStatus.Canceled)
+                if (Model.Status != DocumentStatus.OfflineErrorReceipt)
                 {
                     // The receipt counts as offline when it has an OflsID, or when its fiscal
                     // number contains a dot. Removed receipts show no mode.
@@ -348,7 +348,7 @@ namespace VELVARIA.ViewModels
         public string ShopName => Model.AdditionalInfo?.PointName;
         public string ShopAddress => Model.AdditionalInfo?.PointAddr;
         public string InvoiceNumber => Model.CardPayment?.InvoiceNumber?.ToString();
-        public bool ShowQRCode => Status != DocumentStatus.Canceled;
+        public bool ShowQRCode => Status != DocumentStatus.OfflineErrorReceipt;
         public bool ShowControlNumber => !string.IsNullOrEmpty(Model.OfflineControlNumber);
         public BitmapImage QRCode
         {
@@ -598,7 +598,7 @@ namespace VELVARIA.ViewModels
                 {
                     case DocumentStatus.Fiscalised:
                         return "Зареєстрований";
-                    case DocumentStatus.Preparing:
+                    case DocumentStatus.Canceled:
                         return StatusName;
                     default:
                         return "";

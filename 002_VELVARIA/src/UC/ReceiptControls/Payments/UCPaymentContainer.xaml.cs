@@ -16,7 +16,7 @@ namespace VELVARIA.UC.ReceiptControls.Payments
         /// </summary>
         public static readonly DependencyProperty PayStateProperty =
             DependencyProperty.Register("PayState", typeof(PaymentStatus),
-            typeof(UCPaymentContainer), new PropertyMetadata(PaymentStatus.NotFull, OnPayStateChanged));
+            typeof(UCPaymentContainer), new PropertyMetadata(PaymentStatus.Undefined, OnPayStateChanged));
 
         public UCPaymentContainer()
         {
@@ -62,7 +62,7 @@ namespace VELVARIA.UC.ReceiptControls.Payments
 
             switch (state)
             {
-                case PaymentStatus.Undefined:
+                case PaymentStatus.PayedWithoutChange:
                     CurrentPayment.Content = new UCSimplePayment();
                     break;
                 case PaymentStatus.PayedWithCard:
