@@ -59,13 +59,13 @@ namespace VELVARIA.Facades
 
 		/// <summary>
 		/// Creates a new cancellation service receipt tied to the given receipt and registers it;
-		/// the original is marked Invalid only after registration succeeds.
+		/// the original is marked Canceled only after registration succeeds.
 		/// </summary>
 		public async Task<bool> StornoReceipt(ReceiptViewModel receipt)
 		{
 			var returnReceipt = new ReceiptViewModel(LANLARELCheckDocumentType.SaleGoods, LANLARELCheckDocumentSubType.CheckStorno);
 			returnReceipt.FillParentInfo(receipt);
-			// The cancellation receipt must be New before sending, because SendToLANLAREL refuses any
+			// The cancellation receipt must be Fiscalising before sending, because SendToLANLAREL refuses any
 			// other status.
 			returnReceipt.SetStatus(DocumentStatus.Fiscalising, persist: true);
 
@@ -107,7 +107,7 @@ namespace VELVARIA.Facades
 			if (receipt == null)
 				return false;
 
-			// Refreshing first catches a receipt already registered elsewhere; a Ready receipt is
+			// Refreshing first catches a receipt already registered elsewhere; a Fiscalised receipt is
 			// not sent twice and still reports success.
 			receiptService.RefreshReceipt(receipt.Model);
 			if (receipt.Status == DocumentStatus.Fiscalised)
@@ -121,7 +121,7 @@ namespace VELVARIA.Facades
 				return result;
 
 			// Assumes a current cash register exists; a null register here throws after the
-			// receipt is already Ready.
+			// receipt is already Fiscalised.
 			manager.CurrentCashRegister.HandleSoldReceipt(receipt);
 			return result;
 		}
@@ -158,8 +158,8 @@ namespace VELVARIA.Facades
 		}
 
 		/// <summary>
-		/// Registers a New receipt off the UI thread. Success sets Ready; a failure with error text
-		/// sets Error unless the receipt is blocked; a failure with no text leaves the status
+		/// Registers a Fiscalising receipt off the UI thread. Success sets Fiscalised; a failure with error text
+		/// returns it to Preparing unless the receipt is blocked; a failure with no text leaves the status
 		/// unchanged.
 		/// </summary>
 		private async Task<bool> SendToLANLAREL(ReceiptViewModel receipt)

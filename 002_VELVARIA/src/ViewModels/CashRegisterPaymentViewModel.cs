@@ -111,7 +111,11 @@ namespace VELVARIA.ViewModels
         #region FiscalizeReceipt
         public AsyncRelayCommand FiscalizeReceiptCommand { get; }
 
-        private Predicate<object> FiscalizedEnabled => o => State.CanFiscalize;
+        /// <summary>
+        /// A card or combined payment confirmed by the terminal waits in ConfirmTerminalPayment
+        /// until the cashier fiscalizes it.
+        /// </summary>
+        private Predicate<object> FiscalizedEnabled => o => State.CanFiscalize || State.Operation == CashRegisterState.ConfirmTerminalPayment;
 
         private async Task FiscalizeReceipt()
         {

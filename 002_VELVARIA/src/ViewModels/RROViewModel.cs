@@ -263,7 +263,7 @@ namespace VELVARIA.ViewModels
                 CashRegisterState.PrepareReceipt :
                 CashRegisterState.BeforePay;
 
-            ChangeState(new RROState(state, receipt.Type.Convert(receipt.SubType), receipt.PaymentStatus, receipt.PaymentOrder));
+            ChangeState(new RROState(state, DocTypeConverter.Convert(receipt.Type, receipt.SubType), receipt.PaymentStatus, receipt.PaymentOrder));
 
             Persist();
         }

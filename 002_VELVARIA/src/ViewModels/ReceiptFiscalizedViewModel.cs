@@ -56,13 +56,13 @@ namespace VELVARIA.ViewModels
         {
             if (ReceiptVM?.Status != DocumentStatus.Fiscalised)
             {
-                // A receipt that is not fiscalized is marked NotFiscalized before sending is
+                // A receipt that is not fiscalized is marked Fiscalising before sending is
                 // tried.
                 ReceiptVM?.SetStatus(DocumentStatus.Fiscalising, true);
             }
             else
             {
-                // A receipt that is already fiscalized only moves the flow on from Fiscalizing,
+                // A receipt that is already fiscalized only moves the flow on from WaitAnswerFromGov,
                 // and is never sent again.
                 if (State.Operation == CashRegisterState.WaitAnswerFromGov)
                 {
@@ -108,6 +108,8 @@ namespace VELVARIA.ViewModels
             {
                 if (ReceiptVM.Status != DocumentStatus.Fiscalised)
                 {
+                    // AfterPay while fiscalizing rolls the register back to the step before
+                    // fiscalization, so the receipt can be sent again.
                     State.ChangeOperation(CashRegisterState.AfterPay);
                 }
                 else
