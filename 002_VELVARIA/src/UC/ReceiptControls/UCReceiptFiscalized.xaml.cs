@@ -22,7 +22,7 @@ namespace VELVARIA.UC.ReceiptControls
             if (e.NewValue == null)
             {
                 //Detach behaviors if DataContext is set to null
-                foreach (TriggerBase trigger in Interaction.GetTriggers(this))
+                foreach (Microsoft.Xaml.Behaviors.TriggerBase trigger in Interaction.GetTriggers(this))
                 {
                     // Detached triggers stop reacting to events, so none fire against a view with
                     // no data after it is cleared.
