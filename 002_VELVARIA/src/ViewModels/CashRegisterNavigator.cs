@@ -146,7 +146,7 @@ namespace VELVARIA.ViewModels
                 SelectedOperation = GetSideView(currentSidePanel);
             }
             Refresh();
-            // Printing the receipt form and confirming a terminal payment are never persisted.
+            // Previewing the receipt and confirming a terminal payment are never persisted.
             // After a restart, the register resumes from the last persisted stage instead of one
             // of these.
             if (!notPersistStates.Contains(state.Operation))
@@ -202,7 +202,7 @@ namespace VELVARIA.ViewModels
         }
 
         /// <summary>
-        /// Undefined is treated as a sale receipt. Any other type outside sale or return throws.
+        /// None is treated as a sale receipt. Any other type outside sale or return throws.
         /// </summary>
         private CashRegisterGridBaseViewModel GetGridView(CashRegisterDocType docType)
         {
@@ -223,10 +223,10 @@ namespace VELVARIA.ViewModels
         }
 
         /// <summary>
-        /// This maps a stage and document type to a panel. A start or selection stage with an
-        /// undefined type shows the sale start panel. A payment stage requires a known receipt or
-        /// return type and throws otherwise. Fiscalized covers both a cancelled receipt and a
-        /// completed one.
+        /// This maps a stage and document type to a panel. A start or selection stage with no
+        /// document type shows the sale start panel. A payment stage requires a known receipt or
+        /// return type and throws otherwise. Fiscalized covers both a receipt being sent and a
+        /// sent one.
         /// </summary>
         private CashRegisterSidePanel DetermineSidePanel(ICashRegisterState state)
         {
@@ -312,6 +312,12 @@ namespace VELVARIA.ViewModels
                 case CashRegisterSidePanel.ReturnPayment:
                     {
                         return new ReturnReceiptOperationsViewModel(this, receiptState);
+                    }
+                case CashRegisterSidePanel.ConfirmTerminalPayment:
+                    {
+                        // A terminal payment waiting for confirmation stays on the payment panel,
+                        // which fiscalizes the paid receipt.
+                        return new CashRegisterPaymentViewModel(this, receiptState);
                     }
                 case CashRegisterSidePanel.PreviewReceipt:
                     {

@@ -171,7 +171,10 @@ namespace VELVARIA.ViewModels.CashRegister
 
 			switch (State.Operation)
 			{
+                // A card payment that went through leaves AfterPay for ConfirmTerminalPayment at
+                // once, so both show the success mark.
                 case CashRegisterState.AfterPay:
+                case CashRegisterState.ConfirmTerminalPayment:
 					paymentResult = VisualPaymentResult.Success;
 					break;
                 case CashRegisterState.PaymentError:
