@@ -37,8 +37,8 @@ namespace VELVARIA.UC.ReceiptControls
                 vm.SelectThisReceiptCommand.Execute(fn);
         }
         /// <summary>
-        /// Here the Tag carries the receipt Id rather than the fiscal number, so the two handlers
-        /// must not swap parameters.
+        /// The Tag carries the receipt's fiscal number too: the view command looks the receipt up by
+        /// it.
         /// </summary>
         private void ShowReceiptBtn_Click(object sender, RoutedEventArgs e)
         {
