@@ -1,3 +1,4 @@
+using VELVARIA.Helpers.Commands;
 using VELVARIA.Helpers.CustomControls;
 using VELVARIA.ViewModels;
 using System.Collections.Generic;
@@ -18,6 +19,8 @@ namespace VELVARIA.UC.ReceiptControls
         {
             InitializeComponent();
             SortButtons = new List<SortButton>() { DateTimeSort, SortCashier, SortComment, SortDiscount, SortFiscalNumber, SortGO, SortLocalNumber, SortSum , SortTypes } ;
+            // The copy button of a fiscal-number cell puts that number on the clipboard.
+            CopyFnCmdProperty = new RelayCommand(fn => Clipboard.SetText(fn?.ToString() ?? string.Empty));
         }
         /// <summary>
         /// Bound by the host; executed with the row's data item on double-click.
