@@ -152,9 +152,9 @@ namespace VELVARIA.Views
             // falls through to the token button.
             if (LoginTab.SelectedItem is TabItem selected)
             {
-                // The Tag is an object, so this compares references; it holds because the XAML
-                // string and the literal are interned to the same instance.
-                if (selected.Tag == "FileKey")
+                // The Tag is an object: compared as a string, since a string read from XAML is
+                // not the same instance as the literal.
+                if (selected.Tag as string == "FileKey")
                 {
                     return BtnEnterFileKey;
                 }
