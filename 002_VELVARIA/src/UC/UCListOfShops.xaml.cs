@@ -258,6 +258,8 @@ namespace VELVARIA.UC
                         rroList.Add(shItem);
                     }
                 }
+                // The outlet's last tile registers a new register under it (IsButtonAddRRO).
+                rroList.Add(new ShopItemViewModel { ShopName = shop.Name, IsButtonAddRRO = true, IsInformationVisible = false, Model = new Rro { BusinessUnitID = shop.ID } });
             }
 
             foreach (var go in listGOForFilter)
@@ -487,6 +489,19 @@ namespace VELVARIA.UC
             }
         }
 
+
+        /// <summary>
+        /// Registers a new register under the tile's outlet (the dialog can add an outlet too),
+        /// then reloads the list.
+        /// </summary>
+        private void BtnAddRRO_Click(object sender, RoutedEventArgs e)
+        {
+            var tile = (sender as Button)?.DataContext as ShopItemViewModel;
+            var dialog = new CreateNewRROViewModel();
+            dialog.UpdateBusinesUnitsCombo(tile?.Model?.BusinessUnitID ?? 0);
+            if (ServiceLocator.Get<IWindowDialogService>().ShowDialog("Нове ПРРО", dialog) == true)
+                InitializeShopsByUser(MainHelper.Instance.UserID, true);
+        }
 
         private void LvRROList_Loaded(object sender, RoutedEventArgs e)
         {

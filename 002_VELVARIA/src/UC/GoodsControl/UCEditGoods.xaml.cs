@@ -50,6 +50,12 @@ namespace VELVARIA.UC.GoodsControl
             bsUnitEngine = ServiceLocator.Get<IBusinessUnitEngine>();
             rroEngine = ServiceLocator.Get<IRroEngine>();
             this.Unloaded += UCEditGoods_Unloaded;
+            // The lookup buttons of the unit, UKTZED and DKPP boxes open their dictionaries.
+            cmbUnitType.SetTextBox = EditUnitType;
+            cmbUKDZED.SetTextBox = EditUKDZED;
+            cmbUKDZED.ClearTextBox = ClearUKTZED;
+            cmbDKPP.SetTextBox = EditDKPP;
+            cmbDKPP.ClearTextBox = ClearDKPP;
             // The handler is attached to a shared scanner manager and removed on Unloaded, so a
             // closed editor does not keep reacting to scans.
             MainData.BarcodeScanerManager.OnBarcodeScanerEventArgsPressed += BarcodeScanerEventArgs;

@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using VELVARIA.ViewModels.Settings;
-using VELVARIA.ViewModels.GOandRRO;
-using VELVARIA.Core.Infrastructure;
 
 namespace VELVARIA.UC.Settings
 {
@@ -32,21 +30,6 @@ namespace VELVARIA.UC.Settings
             vm = new FirmSettingsViewModel();            
             vm.Initialization();
             DataContext = vm;            
-        }
-
-        /// <summary>
-        /// Registers a new register under one of the units (the dialog can add a unit too), then
-        /// reloads the list.
-        /// </summary>
-        private void AddRroBtn_Click(object sender, RoutedEventArgs e)
-        {
-            var newRro = new CreateNewRROViewModel();
-            newRro.UpdateBusinesUnitsCombo(0);
-            if (ServiceLocator.Get<IWindowDialogService>().ShowDialog("Нове ПРРО", newRro) == true)
-            {
-                vm.NeedInitialization = true;
-                vm.Initialization();
-            }
         }
 
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
