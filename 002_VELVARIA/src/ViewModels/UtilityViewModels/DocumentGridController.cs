@@ -18,7 +18,7 @@ namespace VELVARIA.ViewModels.UtilityViewModels
 {
    public enum ImageAction
     {
-        SeeDoc,
+        Print,
         Storno
     }
 public class DocumentGridController<T> : GridController<T> where T : IDocumentViewModel
@@ -408,6 +408,13 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
                 }
             }
 
+            // A stored report opens in its viewer (note, print, XML export).
+            if (document is ReportViewModel report)
+            {
+                report.Visualize();
+                return;
+            }
+
             var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
             DialogViewModelBase viewModel;
             document = document.GetCompleteViewModel();
@@ -429,7 +436,7 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
             IDocumentViewModel viewModel = (IDocumentViewModel)CurrentRecord;
             switch (action)
             {
-                case ImageAction.SeeDoc:
+                case ImageAction.Print:
                     {
                         var doc = viewModel.GetCompleteViewModel();
                         var windowDialogService = ServiceLocator.Get<IWindowDialogService>();
