@@ -115,6 +115,8 @@ namespace Microsoft.Xaml.Behaviors
 
         protected override void Invoke(object parameter)
         {
+            // A binding on TargetObject reads the data context just handed over by Invoke.
+            System.Windows.Data.BindingOperations.GetBindingExpression(this, TargetObjectProperty)?.UpdateTarget();
             var target = TargetObject;
             if (target == null || string.IsNullOrEmpty(MethodName))
                 return;
