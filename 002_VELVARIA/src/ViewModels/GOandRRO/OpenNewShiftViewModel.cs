@@ -67,7 +67,7 @@ namespace VELVARIA.ViewModels.GOandRRO
                         Sum = inputMoney,
                     };
 
-                    // The receipt is marked Prepared before it is sent. The awaited send is not
+                    // The receipt is marked Fiscalising before it is sent. The awaited send is not
                     // caught here, so a failure propagates after the shift is already open.
                     receiptViewModel.SetStatus(DocumentStatus.Fiscalising);
 
