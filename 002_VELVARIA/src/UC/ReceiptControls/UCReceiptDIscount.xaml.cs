@@ -1,3 +1,4 @@
+using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
 using System.Windows;
 using System.Windows.Controls;

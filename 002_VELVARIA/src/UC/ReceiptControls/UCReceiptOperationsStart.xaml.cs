@@ -1,3 +1,4 @@
+using Microsoft.Xaml.Behaviors;
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;

@@ -1,3 +1,4 @@
+using Microsoft.Xaml.Behaviors;
 using VELVARIA.Helpers;
 using System.Windows;
 using System.Windows.Controls;
