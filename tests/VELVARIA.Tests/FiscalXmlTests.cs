@@ -204,9 +204,7 @@ namespace VELVARIA.Tests
         {
             // The register's offline session as the server handed it out (read from an empty
             // store, then filled).
-            DBConnect.ConnectionString = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            using (var connection = DBConnect.GetConnection())
-                connection.CreateTable<OFFLINE_SESSION_INFO>();
+            TestDb.Create();
             LANLARELApi.CurrentRegister = new CurrentRegister { RRO = new TransactionsRegistrarItem { NumFiscal = 4000000001, NumLocal = 1 } };
             var state = LANLARELApi.CurrentRegister.RROState;
             state.OfflineSessionId = 42;

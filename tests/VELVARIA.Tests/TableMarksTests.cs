@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.Models;
 using Xunit;
@@ -12,10 +10,9 @@ namespace VELVARIA.Tests
         [Fact]
         public void DeleteTableMarksByTableRemovesOnlyThatTablesMarks()
         {
-            DBConnect.ConnectionString = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            TestDb.Create();
             using (var connection = DBConnect.GetConnection())
             {
-                connection.CreateTable<TableMarks>();
                 connection.Insert(new TableMarks { TableID = Tables.Goods, ID_Long = 1 });
                 connection.Insert(new TableMarks { TableID = Tables.Goods, ID_Long = 2 });
                 connection.Insert(new TableMarks { TableID = (Tables)2, ID_Long = 3 });
