@@ -14,12 +14,15 @@ namespace Microsoft.Xaml.Behaviors
         void Detach();
     }
 
-    public abstract class Behavior : DependencyObject, IAttachedObject
+    /// <summary>
+    /// What behaviours and triggers share: attached to one element of the given type at a time.
+    /// </summary>
+    public abstract class AttachableObject : DependencyObject, IAttachedObject
     {
         private readonly Type associatedType;
         private DependencyObject associatedObject;
 
-        internal Behavior(Type associatedType)
+        internal AttachableObject(Type associatedType)
         {
             this.associatedType = associatedType;
         }
@@ -28,15 +31,15 @@ namespace Microsoft.Xaml.Behaviors
 
         protected DependencyObject AssociatedObject => associatedObject;
 
-        /// <summary>Attaches to the element and calls OnAttached; the element must be of the behaviour's type.</summary>
+        /// <summary>Attaches to the element and calls OnAttached; the element must be of the associated type.</summary>
         public void Attach(DependencyObject dependencyObject)
         {
             if (dependencyObject == associatedObject)
                 return;
             if (associatedObject != null)
-                throw new InvalidOperationException("The behavior is already attached to another element.");
+                throw new InvalidOperationException("The " + GetType().Name + " is already attached to another element.");
             if (dependencyObject == null || !associatedType.IsInstanceOfType(dependencyObject))
-                throw new InvalidOperationException("The behavior can only be attached to a " + associatedType.Name + ".");
+                throw new InvalidOperationException("The " + GetType().Name + " can only be attached to a " + associatedType.Name + ".");
             associatedObject = dependencyObject;
             OnAttached();
         }
@@ -55,6 +58,13 @@ namespace Microsoft.Xaml.Behaviors
         }
 
         protected virtual void OnDetaching()
+        {
+        }
+    }
+
+    public abstract class Behavior : AttachableObject
+    {
+        internal Behavior(Type associatedType) : base(associatedType)
         {
         }
     }

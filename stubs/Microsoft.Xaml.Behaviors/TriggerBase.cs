@@ -8,45 +8,19 @@ using System.Windows;
 namespace Microsoft.Xaml.Behaviors
 {
     [System.Windows.Markup.ContentProperty("Actions")]
-    public abstract class TriggerBase : DependencyObject, IAttachedObject
+    public abstract class TriggerBase : AttachableObject
     {
+        protected TriggerBase() : base(typeof(DependencyObject))
+        {
+        }
+
         /// <summary>Actions run, in order, each time the trigger fires.</summary>
         public System.Collections.ObjectModel.Collection<TriggerAction> Actions { get; } = new System.Collections.ObjectModel.Collection<TriggerAction>();
 
         protected void InvokeActions(object parameter)
         {
             foreach (var action in Actions)
-                action.Invoke(associatedObject, parameter);
-        }
-
-        private DependencyObject associatedObject;
-
-        public DependencyObject AssociatedObject => associatedObject;
-
-        public void Attach(DependencyObject dependencyObject)
-        {
-            if (dependencyObject == associatedObject)
-                return;
-            if (associatedObject != null)
-                throw new InvalidOperationException("The trigger is already attached to another element.");
-            associatedObject = dependencyObject;
-            OnAttached();
-        }
-
-        public void Detach()
-        {
-            if (associatedObject == null)
-                return;
-            OnDetaching();
-            associatedObject = null;
-        }
-
-        protected virtual void OnAttached()
-        {
-        }
-
-        protected virtual void OnDetaching()
-        {
+                action.Invoke(AssociatedObject, parameter);
         }
     }
 }
