@@ -11,7 +11,7 @@ namespace VELVARIA.UC.ReceiptControls.Payments
     public partial class UCPaymentContainer : UserControl
     {
         /// <summary>
-        /// Defaults to NotFull, which SetPayment maps to no panel; the callback does not run for
+        /// Defaults to Undefined, which SetPayment maps to no panel; the callback does not run for
         /// this default until a different value is set.
         /// </summary>
         public static readonly DependencyProperty PayStateProperty =
@@ -77,7 +77,7 @@ namespace VELVARIA.UC.ReceiptControls.Payments
                 case PaymentStatus.PayedWithCash:
                     CurrentPayment.Content = new UCCashPayment();
                     break;
-                // States without a panel of their own, NotFull among them, leave CurrentPayment
+                // States without a panel of their own, Undefined among them, leave CurrentPayment
                 // empty.
                 default:
                     CurrentPayment.Content = null;
