@@ -539,7 +539,7 @@ namespace VELVARIA
             MainHelper.Instance.OpenedShift = null;
             MainHelper.Instance.CurrentCashRegister = null;
             MainHelper.Instance.CurrentBusinessUnit = null;
-            MainHelper.Instance.MainWindowViewModel.CurrentViewModel = new UCListOfShops();
+            MainHelper.Instance.MainWindowViewModel.CurrentViewModel = ServiceLocator.Get<UCListOfShops>();
         }
 
 
@@ -1038,7 +1038,7 @@ namespace VELVARIA
                 }
 
                 if (MainHelper.Instance.MainWindowViewModel != null)
-                    MainHelper.Instance.MainWindowViewModel.CurrentViewModel = new UCListOfShops();
+                    MainHelper.Instance.MainWindowViewModel.CurrentViewModel = ServiceLocator.Get<UCListOfShops>();
             });
         }
         /// <summary>
@@ -1258,7 +1258,7 @@ namespace VELVARIA
                                                                 MainHelper.Instance.CurrentCashRegister = new RROViewModel(LoginData.RRO.info);
 
                                                             MainHelper.Instance.CurrentCashRegister.Reset();
-                                                            MainHelper.Instance.MainWindowViewModel.CurrentViewModel = new UCListOfShops();
+                                                            MainHelper.Instance.MainWindowViewModel.CurrentViewModel = ServiceLocator.Get<UCListOfShops>();
                                                             // A forced full garbage collection runs before the
                                                             // main window is closed and the user must log in
                                                             // again.

@@ -173,6 +173,8 @@ namespace VELVARIA
                     // Signing in as a different user always returns to the first tab.
                     MainMenuTabControl.SelectedItem = MainMenuTabControl.Items[0];
                     MainHelper.Instance.MainWindowViewModel.FirmSelect.LoadFirms(usr.ID);
+                    // The shared register list was first loaded before login, with no user.
+                    ServiceLocator.Get<UCListOfShops>().InitializeShopsByUser(usrID, true);
                 }
             }
             catch (Exception ex)

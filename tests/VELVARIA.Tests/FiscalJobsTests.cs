@@ -130,6 +130,7 @@ namespace VELVARIA.Tests
             var totals = LANLARELApi.GetLastShiftTotals().Totals;
             Assert.Equal((25.50, 1, 200.0, 50.0), (totals.Real.Sum, totals.Real.OrdersCount, totals.ServiceInput, totals.ServiceOutput));
 
+            Assert.False(LANLARELApi.CloseShift(shiftId, UserId, _ => false, out _, out message));
             Assert.True(LANLARELApi.CloseShift(shiftId, UserId, null, out var zrep, out message), message);
             Assert.Equal(25.50m, zrep.SumReal);
             Assert.Equal(ShiftState.Closed, LANLARELApi.CmdCashRegisterState(Rro1).ShiftState);

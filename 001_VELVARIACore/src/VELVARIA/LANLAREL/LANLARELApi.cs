@@ -1124,6 +1124,12 @@ namespace VELVARIA.LANLAREL
                     {
                         if (showZReportCallbackFunc != null)
                         {
+                            // Only a confirmed report is sent; it is dated after the dialog.
+                            if (showZReportCallbackFunc(zrep) != true)
+                            {
+                                retMessage = "Z-звіт не підтверджено.\nЗміну не закрито.";
+                                return false;
+                            }
                             if (zrep != null)
                             {
                                 zrep.OrderDate = DateTime.Now;

@@ -1,3 +1,4 @@
+using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.MainHelpers;
@@ -73,7 +74,7 @@ namespace VELVARIA.UC.Settings
         {
             // Leaving settings replaces the current view with the shop list. Nothing from the
             // settings tabs is kept after this.
-            MainHelper.Instance.MainWindowViewModel.CurrentViewModel = new UCListOfShops();
+            MainHelper.Instance.MainWindowViewModel.CurrentViewModel = ServiceLocator.Get<UCListOfShops>();
         }
     }
 }

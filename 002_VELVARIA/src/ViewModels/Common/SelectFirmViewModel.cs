@@ -205,6 +205,7 @@ namespace VELVARIA.ViewModels.Common
 
                 FirmListPopupIsOpen = false;
                 CurrentFirmName = f.NameShort;
+                SelectedFirm = f;
 
                 InfoPanel.UpdateListOfShopInfo();
                 FirmLogo = new FirmLogoViewModel(f);
