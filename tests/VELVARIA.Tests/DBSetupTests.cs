@@ -18,7 +18,7 @@ namespace VELVARIA.Tests
         {
             TestDb.Create();
 
-            Assert.Equal(2, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(3, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
             var units = new UnitTypeEngine(null, null).GetAllRecords();
             Assert.Equal(new[] { "шт", "кг", "м", "л" }, units.Select(u => u.ShortName));
             Assert.Equal(new[] { 0, 3, 3, 3 }, units.Select(u => u.NumberOfDecimals));
@@ -38,6 +38,7 @@ namespace VELVARIA.Tests
             var dir = TestDb.Create();
             DBConvert.CallSQL("UPDATE CRINFO SET DBVer = 1");
             DBConvert.CallSQL("DELETE FROM UnitType");
+            DBConvert.CallSQL("ALTER TABLE MailSettings DROP COLUMN EmailPasswordCrypted");
             DBConvert.CallSQL("INSERT INTO Firm (ID, Name) VALUES (?, ?)", 7, "ФОП Приклад");
             int steps = -1, changes = 0;
             Action<int, int, string> init = (max, current, text) => steps = max;
@@ -54,9 +55,9 @@ namespace VELVARIA.Tests
                 UpdateUtils.ProgressChange -= change;
             }
 
-            Assert.Equal(1, steps);
-            Assert.Equal(1, changes);
-            Assert.Equal(2, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(2, steps);
+            Assert.Equal(2, changes);
+            Assert.Equal(3, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
             Assert.Equal(4, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM UnitType WHERE HasWeight IS NOT NULL"));
             Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM Firm"));
         }
@@ -90,7 +91,7 @@ namespace VELVARIA.Tests
 
             var renamed = Directory.GetFiles(dir).Where(f => Path.GetFileName(f).StartsWith("VELVARIA.db."));
             Assert.Equal("not a database, just some text in the file", File.ReadAllText(Assert.Single(renamed)));
-            Assert.Equal(2, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(3, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
         }
     }
 }

@@ -19,6 +19,9 @@ namespace VELVARIA.Core.DataAccess
     {
         IGenericLongModelEngine<Firm> genericLongModelEngine;
         IGenericEngine<Firm> genericCUD;
+        // AESHelper's key and IV (Base64) for the mail password kept in MailSettings.
+        private static readonly System.Security.SecureString mailKey = TextUtil.ConvertToSecureString("ztLiThkiWAuJe8hsulAxqTohjP1jn+rDHSPdvYf1qVA=");
+        private static readonly System.Security.SecureString mailIV = TextUtil.ConvertToSecureString("FLDfjDak0SCPbgQk6wd8xg==");
         public FirmEngine(IGenericLongModelEngine<Firm> _genericLongModelEngine, IGenericEngine<Firm> _genericCUD)
         {
             genericLongModelEngine = _genericLongModelEngine;
@@ -97,11 +100,11 @@ namespace VELVARIA.Core.DataAccess
         {
             using (var con = DBConnect.GetConnection())
             {
-                return con.Table<MailSettings>()
+                return WithPassword(con.Table<MailSettings>()
                     .Where(ms => ms.FirmID == firmId)
                     .DefaultIfEmpty(new MailSettings()
                     { SSLEnabled = true})
-                    .First();
+                    .First());
             }
         }
 
@@ -113,7 +116,7 @@ namespace VELVARIA.Core.DataAccess
         {
             using (var con = DBConnect.GetConnection())
             {
-                return con.Table<Receipt>()
+                return WithPassword(con.Table<Receipt>()
                     .Join(
                         con.Table<Shift>(),
                         r => r.ShiftID,
@@ -152,8 +155,18 @@ namespace VELVARIA.Core.DataAccess
                         })
                     .Where(pl => pl.a.a.a.r.ID == receiptID)
                     .Select(pl => pl.ms)
-                    .FirstOrDefault();
+                    .FirstOrDefault());
             }
+        }
+
+        /// <summary>
+        /// Gives settings read from the table their password, decrypted from EmailPasswordCrypted.
+        /// </summary>
+        private static MailSettings WithPassword(MailSettings mailSettings)
+        {
+            if (mailSettings?.EmailPasswordCrypted != null)
+                mailSettings.EmailPassword = AESHelper.Decrypt(mailSettings.EmailPasswordCrypted, mailKey, mailIV);
+            return mailSettings;
         }
 
         /// <summary>
@@ -162,6 +175,7 @@ namespace VELVARIA.Core.DataAccess
         /// </summary>
         public void SaveMailSettings(MailSettings mailSettings)
         {
+            mailSettings.EmailPasswordCrypted = AESHelper.Crypt(mailSettings.EmailPassword, mailKey, mailIV);
             using (var con = DBConnect.GetConnection())
             {
                 if (mailSettings.ID == Guid.Empty)

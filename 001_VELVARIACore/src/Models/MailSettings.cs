@@ -21,10 +21,12 @@ namespace VELVARIA.Core.Models
         public string EmailAddress { get; set; }
 
         /// <summary>
-        /// Kept in memory only; it is not stored in the table.
+        /// Not a column itself: FirmEngine stores it encrypted in EmailPasswordCrypted.
         /// </summary>
         [Ignore]
         public SecureString EmailPassword { get; set; } = new SecureString();
+
+        public byte[] EmailPasswordCrypted { get; set; }
 
         /// <summary>
         /// Whether the settings are filled enough to connect: a server, a port and an address.

@@ -97,8 +97,9 @@ namespace VELVARIA.Helpers.CustomControls
             string textResult = SetTextBox(key);
 
             // In a group the callback fills the fields itself, so only the ungrouped case writes
-            // the result here.
-            if (string.IsNullOrEmpty(GroupID))
+            // the result here; an empty result means the callback filled the box itself (or
+            // nothing was chosen), so the box keeps its text.
+            if (string.IsNullOrEmpty(GroupID) && !string.IsNullOrEmpty(textResult))
             {
                 Text = textResult;
             }

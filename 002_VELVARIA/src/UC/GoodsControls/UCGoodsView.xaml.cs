@@ -507,7 +507,7 @@ namespace VELVARIA.UC.GoodsControls
                         if (grp != null)
                         {
                             RefreshGrid();
-                            ScrollToGoodid(grp.ID);
+                            ScrollToGoodid(goodsItem.ID);
                             return;
                         }
                     }
@@ -570,10 +570,10 @@ namespace VELVARIA.UC.GoodsControls
 
         private void ScrollToGoodid(Guid id)
         {
-            // Searches the raw goods list by ID.
-            foreach(var good in goodsDB)
+            // Searches the grid's rows (GoodsViewModel) by the good's ID.
+            foreach(var good in AllGoods)
             {
-                if (good.ID == id)
+                if (good.GoodsInfo.ID == id)
                 {//ищем выделяем и просматриваем
                     UpdateGoodsGrid(good);
                     break;

@@ -3,6 +3,7 @@ using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
 using VELVARIA.Helpers.Commands;
+using VELVARIA.MainHelpers;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -85,10 +86,12 @@ namespace VELVARIA.ViewModels.GOandRRO
                     ID = long.Parse(CashRegisterNum),
                     BusinessUnitID = (SelectedGO.Obj as BusinessUnit).ID,
                     FiscalNumber = long.Parse(CashRegisterNum),
-                    RegisterDate = DateTime.Now,
+                    RegisterDate = RegistrationDate,
                     Name = NameRRO
                 };
                 ServiceLocator.Get<RroEngine>().InsertRecord(rro);
+                // The list of registers shows only those linked to the user.
+                ServiceLocator.Get<RroEngine>().InsertOrGetRroUserLink(rro.ID, MainHelper.Instance.UserID);
             }
             catch (Exception ex)
             {

@@ -5,6 +5,8 @@ namespace VELVARIA.ViewModels.GOandRRO
     using VELVARIA.Core.Models;
     using VELVARIA.Helpers;
     using VELVARIA.Helpers.Commands;
+    using VELVARIA.LANLAREL;
+    using VELVARIA.MainHelpers;
     using System;
     using System.Security.AccessControl;
     using System.Windows;
@@ -119,7 +121,9 @@ namespace VELVARIA.ViewModels.GOandRRO
                 Name = NameGO,
                 Code = Code,
                 Address = AdressGO,
+                PhoneNumber = Telephone,
                 Email = Email,
+                FirmID = LANLARELApi.CurrentRegister.FirmId,
                 TypeID = 1
             };
 
@@ -147,6 +151,8 @@ namespace VELVARIA.ViewModels.GOandRRO
                 // Unit is already assigned at this point, so after a failed insert it still holds
                 // the unsaved record while the dialog stays open.
                 bunitEngine.InsertRecord(Unit);
+                // The lists of business units show only those linked to the user.
+                ServiceLocator.Get<Core.DataAccess.Interfaces.IBusinessUnitUserEngine>().InsertRecord(new BusinessUnitUser { BusinessUnitID = Unit.ID, UserID = MainHelper.Instance.UserID });
             }
             catch (Exception ex)
             {
@@ -156,7 +162,7 @@ namespace VELVARIA.ViewModels.GOandRRO
                 return;
             }
 
-            // The dialog closes with a true result only after both inserts succeed.
+            // The dialog closes with a true result only after the inserts succeed.
             InvokeRequestCloseDialog(new RequestCloseDialogEventArgs(true));
         }
 
