@@ -55,7 +55,7 @@ namespace VELVARIA.Core.DataAccess
                     var rates = dbConnection.Table<Rate>().ToList().ToDictionary(r => r.ID);
                     foreach (var group in goodsGroups)
                     {
-                        group.UnitInfo = units.TryGetValue(group.UnitTypeID, out var unit) ? unit : null;
+                        group.UnitInfo = group.UnitTypeID.HasValue && units.TryGetValue(group.UnitTypeID.Value, out var unit) ? unit : null;
                         if (group.RateVATID.HasValue && rates.TryGetValue(group.RateVATID.Value, out var vat))
                             group.RateVATDisplayName = vat.ToString();
                         if (group.RateExciseID.HasValue && rates.TryGetValue(group.RateExciseID.Value, out var excise))

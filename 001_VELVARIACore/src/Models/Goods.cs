@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using SQLite;
+using VELVARIA.Core.DataAccess.Interfaces;
+using VELVARIA.Core.Infrastructure;
+using VELVARIA.LANLAREL;
 
 namespace VELVARIA.Core.Models
 {
@@ -11,6 +14,12 @@ namespace VELVARIA.Core.Models
     /// </summary>
     public class Goods : ModelWithGUID, ISyncModel
     {
+        private List<Rate> rates;
+        private Price price;
+        private UnitType unitInfo;
+        private UKTZED uktzed;
+        private DKPPType dkppInfo;
+
         /// <summary>
         /// ID of the first version of the goods; archived copies keep pointing at it.
         /// </summary>
@@ -39,7 +48,7 @@ namespace VELVARIA.Core.Models
         public Guid GoodsGroupID { get; set; }
 
         [JsonProperty("unittypeid")]
-        public long UnitTypeID { get; set; }
+        public long? UnitTypeID { get; set; }
 
         [JsonProperty("uktzedid")]
         public long? UKTZEDID { get; set; }
@@ -84,8 +93,18 @@ namespace VELVARIA.Core.Models
         [Ignore, JsonIgnore]
         public bool IsMod { get; set; }
 
+        /// <summary>
+        /// Rates, price, unit, UKTZED and DKPP: a set value wins; when none is set, the goods'
+        /// own record is looked up through the service locator and kept. A unit, UKTZED or DKPP
+        /// is kept while its ID is the goods' UnitTypeID, UKTZEDID or DKPPTypeID, and looked up
+        /// again when that ID changes.
+        /// </summary>
         [Ignore, JsonIgnore]
-        public List<Rate> Rates { get; set; }
+        public List<Rate> Rates
+        {
+            get => rates ?? (rates = ServiceLocator.Get<IGoodsEngine>().GetRatesByGoodsID(ID));
+            set => rates = value;
+        }
 
         [Ignore, JsonIgnore]
         public List<GoodsRate> GoodsRates { get; set; }
@@ -96,8 +115,23 @@ namespace VELVARIA.Core.Models
         [Ignore, JsonIgnore]
         public Rate RateExcise { get; set; }
 
+        /// <summary>
+        /// The actual price for the current register's business unit, or the shared one.
+        /// </summary>
         [Ignore, JsonIgnore]
-        public Price Price { get; set; }
+        public Price Price
+        {
+            get
+            {
+                if (price == null)
+                {
+                    var rro = ServiceLocator.Get<IRroEngine>().GetRecord(LANLARELApi.CurrentRegister?.RRO?.NumFiscal ?? 0);
+                    price = ServiceLocator.Get<IGoodsEngine>().GetActualPriceByGoodsID(ID, rro?.BusinessUnitID ?? 0);
+                }
+                return price;
+            }
+            set => price = value;
+        }
 
         [Ignore, JsonIgnore]
         public Price[] GoodsPrices { get; set; }
@@ -109,13 +143,40 @@ namespace VELVARIA.Core.Models
         public GoodsGroup Group { get; set; }
 
         [Ignore, JsonIgnore]
-        public UnitType UnitInfo { get; set; }
+        public UnitType UnitInfo
+        {
+            get
+            {
+                if (unitInfo?.ID != UnitTypeID)
+                    unitInfo = ServiceLocator.Get<IGoodsEngine>().GetUnitType(UnitTypeID);
+                return unitInfo;
+            }
+            set => unitInfo = value;
+        }
 
         [Ignore, JsonIgnore]
-        public UKTZED UKTZED { get; set; }
+        public UKTZED UKTZED
+        {
+            get
+            {
+                if (uktzed?.ID != UKTZEDID)
+                    uktzed = UKTZEDID.HasValue ? ServiceLocator.Get<IGoodsEngine>().GetUKTZEDByID(UKTZEDID.Value) : null;
+                return uktzed;
+            }
+            set => uktzed = value;
+        }
 
         [Ignore, JsonIgnore]
-        public DKPPType DKPPInfo { get; set; }
+        public DKPPType DKPPInfo
+        {
+            get
+            {
+                if (dkppInfo?.ID != DKPPTypeID)
+                    dkppInfo = ServiceLocator.Get<IDKPPTypeEngine>().GetDKPPType(DKPPTypeID);
+                return dkppInfo;
+            }
+            set => dkppInfo = value;
+        }
 
         [Ignore, JsonIgnore]
         public bool IsSystem => FirmID == 0;
@@ -140,7 +201,7 @@ namespace VELVARIA.Core.Models
         /// over the shared one (unit 0), the latest first.
         /// </summary>
         [Ignore, JsonIgnore]
-        public Price DisplayPrice => Price ?? GoodsPrices?.OrderByDescending(p => p.BusinessUnitID != 0).ThenByDescending(p => p.BegDate).FirstOrDefault();
+        public Price DisplayPrice => price ?? GoodsPrices?.OrderByDescending(p => p.BusinessUnitID != 0).ThenByDescending(p => p.BegDate).FirstOrDefault();
 
         [Ignore, JsonIgnore]
         public decimal? RateVATAmount => RateVAT?.Amount;
@@ -160,10 +221,14 @@ namespace VELVARIA.Core.Models
         [Ignore, JsonIgnore]
         public string UKTZED_DKPPCode => UKTZED?.Code ?? DKPPInfo?.Num;
 
+        /// <summary>
+        /// The added rate takes the place of the goods' rate of its type.
+        /// </summary>
         public void AddRate(Rate rate)
         {
             if (Rates == null)
                 Rates = new List<Rate>();
+            Rates.RemoveAll(r => r.TypeID == rate.TypeID);
             Rates.Add(rate);
         }
 

@@ -22,10 +22,10 @@ namespace VELVARIA.Core.Models
         public string Comment { get; set; }
 
         /// <summary>
-        /// Unit and default rates given to goods put into the group; null rate IDs mean none.
+        /// Unit and default rates given to goods put into the group; null IDs mean none.
         /// </summary>
         [JsonProperty("unittypeid")]
-        public long UnitTypeID { get; set; }
+        public long? UnitTypeID { get; set; }
 
         [JsonProperty("ratevatid")]
         public long? RateVATID { get; set; }

@@ -201,8 +201,8 @@ namespace VELVARIA.Core.Models {
             get => this.currentUnit;
             // UnitPrice is filled from the goods price only when it is still null, so a price
             // already loaded or cloned survives a goods reassignment. A null goods value throws
-            // here when UnitPrice is null; goods read without a price (as a stored receipt's
-            // lines are) leave it null, for CloneSale to copy the line's own.
+            // here when UnitPrice is null; CloneSale then copies the line's own over the goods'
+            // price.
             set {
                 this.currentUnit = value;
 

@@ -161,7 +161,7 @@ namespace VELVARIA.UC.GoodsControl
                     edGoodsName.Text = goods.Name;
                     if (goods.GoodsGroupID != null && goods.GoodsGroupID != Guid.Empty)
                     {
-                        var group = goodsGroupEngine.GetRecord(goods.GoodsGroupID);
+                        var group = goodsGroupDB.FirstOrDefault(g => g.ID == goods.GoodsGroupID);
                         if (group != null)
                             cmbGoodsGroup.SelectedItem = group;
                     }
@@ -300,7 +300,7 @@ namespace VELVARIA.UC.GoodsControl
 
         public bool ClearUKTZED()
         {
-            this.goods.UKTZED = null;
+            this.goods.UKTZEDID = null;
             UpdateUkzdedValueAndToolTip();
             this.cmbUKDZED.ClearTextEnabled = false;
             return true;
@@ -350,7 +350,7 @@ namespace VELVARIA.UC.GoodsControl
         {
             if (string.IsNullOrEmpty(cmbUnitType.Text))
             {
-                goods.UnitTypeID = 0;
+                goods.UnitTypeID = null;
             }
             // The weight box follows goods.HasWeight after every unit change, so it mirrors the
             // item's state.
