@@ -51,5 +51,32 @@ namespace VELVARIA.Tests
             // A second goods with the same vendor code in the firm is refused.
             Assert.False(goodsEngine.CanCreate(new Goods { ID = Guid.NewGuid(), FirmID = firmID, VendorCode = "W-05" }));
         }
+
+        [Fact]
+        public void GoodSavedAsTheCardDoesIsFoundAndSoldAtItsPriceAndRate()
+        {
+            TestDb.Create();
+            ServiceLocator.Initialize();
+            var goodsEngine = ServiceLocator.Get<IGoodsEngine>();
+            var card = new Goods
+            {
+                ID = Guid.NewGuid(), FirmID = 7, Name = "Сік яблучний 1 л", VendorCode = "J-1", Barcode = "4820000000024",
+                TypeID = 1, GoodsGroupID = new Guid("63862ca9-d6aa-4101-99f9-20047c54fb69"), UnitTypeID = ServiceLocator.Get<IUnitTypeEngine>().GetUnitType("2009").ID
+            };
+            card.AddRate(ServiceLocator.Get<IRateEngine>().GetRateByType(RateType.VAT, 7).Single(r => r.Amount == 20));
+            goodsEngine.SaveRecord(card);
+            ServiceLocator.Get<IPriceEngine>().InsertRecord(new Price { ID = Guid.NewGuid(), GoodsID = card.ID, Sum = 36m, BegDate = DateTime.Now });
+
+            var receipt = new Receipt { ID = Guid.NewGuid(), DocType = LANLARELCheckDocumentType.SaleGoods, DocSubType = LANLARELCheckDocumentSubType.CheckGoods };
+            var line = receipt.AddToReceipt(Assert.Single(goodsEngine.SearchGoods("яблучний", 7, LANLARELCheckDocumentType.SaleGoods).Result), out _);
+            receipt.AddToReceipt(Assert.Single(goodsEngine.SearchGoods("4820000000024", 7, LANLARELCheckDocumentType.SaleGoods).Result), out _);
+            receipt.RecalcSum();
+            receipt.RecalcTotals();
+
+            // Found twice, the same line: 2 x 36.00 with 20% VAT inside.
+            Assert.Equal(36m, line.UnitPrice);
+            Assert.Equal(2, line.Quantity);
+            Assert.Equal(12m, receipt.VATSum);
+        }
     }
 }
