@@ -1,6 +1,7 @@
 using VELVARIA.Core;
 using VELVARIA.Core.Models;
 using VELVARIA.Helpers;
+using VELVARIA.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -35,6 +36,7 @@ namespace VELVARIA.UC.ReceiptControls
         {
             // Drops null events and empty scans; a null BarcodeText would still throw here.
             if (e == null || e.BarcodeText.Length == 0) return;
+            (ReceiptPositionsGrid.SelectedItem as ReceiptPositionViewModel)?.FillAnyEmtyField(e.BarcodeText);
         }
 
         /// <summary>
