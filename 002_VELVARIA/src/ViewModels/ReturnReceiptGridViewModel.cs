@@ -433,6 +433,8 @@ namespace VELVARIA.ViewModels
             }
 
             SetPositionsActiveEvent();
+            // The return panel takes the parent's payment method from ReceiptStart.
+            ReceiptStart();
           }
           else
           {
@@ -565,6 +567,8 @@ namespace VELVARIA.ViewModels
          });
       });
       ReturnPositions = receipt.ParentReceipt!.Positions.ToList();
+      // As the sale grid's "До оплати": the return panel takes the parent's payment method.
+      ReceiptStart();
       navigator.Refresh();
     }
 
