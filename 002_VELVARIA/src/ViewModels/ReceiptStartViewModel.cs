@@ -74,7 +74,13 @@ namespace VELVARIA.ViewModels
         private void SelectPartPayment()
         {
             var viewModel = new SelectPartPaymentViewModel(ReceiptVM);
-            ServiceLocator.Get<IWindowDialogService>().ShowDialog(string.Empty, viewModel);
+            // The dialog closes with true only when the model took the sums (ApplyPartPayment).
+            bool? result = ServiceLocator.Get<IWindowDialogService>().ShowDialog(string.Empty, viewModel);
+            if (result != true)
+                return;
+
+            ReceiptVM.Save();
+            navigator.Refresh();
         }
 
         private void SelectPayment(PaymentStatus status)
