@@ -7,6 +7,7 @@ using VELVARIA.Core.Models;
 using VELVARIA.Core.Models.Domain;
 using VELVARIA.Core.Models.Domain.CashRegister;
 using VELVARIA.Core.Models.Domain.CashRegister.States;
+using VELVARIA.Core.Models.Domain.Receipts;
 using VELVARIA.Core.Services;
 using VELVARIA.LANLAREL;
 using Xunit;
@@ -186,6 +187,19 @@ namespace VELVARIA.Tests
             var storno = new Receipt { ID = Guid.NewGuid(), ShiftID = shiftId, DocType = LANLARELCheckDocumentType.SaleGoods, DocSubType = LANLARELCheckDocumentSubType.CheckStorno, ParentReceiptID = sale.ID };
             service.SetStatus(storno, DocumentStatus.Fiscalised);
             Assert.True(service.AttemptGetReturnReceipt(RroNumber, "1001").Result.HasError);
+        }
+
+        [Fact]
+        public void AfterPaymentFindsThePrepaymentReceiptAskedWithUndefinedSubtype()
+        {
+            var prepaid = NewSale();
+            prepaid.FiscalNumber = "2001";
+            prepaid.PaymentOrder = PaymentOrder.Prepayment;
+            service.SetStatus(prepaid, DocumentStatus.Fiscalised);
+
+            // The request AfterPaymentOrderViewModel.SearchReceipt makes.
+            var request = new ReceiptRequest(RroNumber, "2001", LANLARELCheckDocumentSubType.Undefined) { PaymentOrder = PaymentOrder.Prepayment, Status = DocumentStatus.Fiscalised };
+            Assert.Equal(prepaid.ID, service.AttemptGetReceipt(request).Result.Value.ID);
         }
 
         private Receipt NewSale()

@@ -39,7 +39,8 @@ namespace VELVARIA.Core.Models.Domain.Receipts
 				res = res && receipt.PaymentOrder == PaymentOrder.Value;
 			if (Type.HasValue)
 				res = res && receipt.DocType == Type.Value;
-			if (SubType.HasValue)
+			// Undefined asks for any subtype, as in ReceiptEngine.SearchReceiptsByFiscalNumber.
+			if (SubType.HasValue && SubType.Value != LANLARELCheckDocumentSubType.Undefined)
 				res = res && receipt.DocSubType == SubType.Value;
 			if (SkipCanceled)
 				res = res && receipt.Status != DocumentStatus.Canceled;
