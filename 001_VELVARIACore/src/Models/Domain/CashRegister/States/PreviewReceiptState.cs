@@ -23,8 +23,10 @@ namespace VELVARIA.Core.Models.Domain.CashRegister.States
 
             switch (operation)
             {
-                // PaymentError, ConfirmedPayment and ConfirmTerminalPayment all go to
-                // PaymentState, which then decides the next step from the operation.
+                // BeforePay (the stage the preview was opened from), PaymentError, ConfirmedPayment
+                // and ConfirmTerminalPayment all go to PaymentState, which then decides the next
+                // step from the operation.
+                case CashRegisterState.BeforePay:
                 case CashRegisterState.PaymentError:
                 case CashRegisterState.ConfirmedPayment:
                 case CashRegisterState.ConfirmTerminalPayment:
