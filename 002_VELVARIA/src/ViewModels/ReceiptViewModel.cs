@@ -666,7 +666,7 @@ namespace VELVARIA.ViewModels
         public void RemoveFromReceipt(Guid unitID)
         {
             var unit = Model.Sales.Where(o => o.CurGood.ID == unitID).Select(o => o.CurGood).FirstOrDefault();
-            var position = Positions.Where(u => u.GoodsID == unit.ID).FirstOrDefault();
+            var position = Positions.Where(u => u.GoodsID == unit?.ID).FirstOrDefault();
 
             if (position == null) return;
 
@@ -1068,6 +1068,7 @@ namespace VELVARIA.ViewModels
             OnPropertyChanged(nameof(PartPayType));
             OnPropertyChanged(nameof(PartPaySum));
             OnPropertyChanged(nameof(TotalSumWithDiscount));
+            OnPropertyChanged(nameof(SumToPayment));
 
             // Raised after every binding refresh, so subscribers see the recalculated sums.
             SumChanged?.Invoke();
