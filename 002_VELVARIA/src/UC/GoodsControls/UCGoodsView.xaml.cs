@@ -769,7 +769,7 @@ namespace VELVARIA.UC.GoodsControls
             {
                 // The price is formatted with the same "#0.00" pattern as the filter entries so
                 // the strings compare equal.
-                FilterPrice.FilterSource.Where(x => x.Activate).ToList().ForEach(x => filterPrice.AddRange(filterName.Where(g => string.Format("{0:#0.00}", g.GoodsInfo.DisplayPrice.Sum) == x.DisplayName)));
+                FilterPrice.FilterSource.Where(x => x.Activate).ToList().ForEach(x => filterPrice.AddRange(filterName.Where(g => string.Format("{0:#0.00}", g.GoodsInfo.DisplayPrice?.Sum) == x.DisplayName)));
             }
 
             //Вид
@@ -930,8 +930,8 @@ namespace VELVARIA.UC.GoodsControls
                     if (sortOpt.SortState != SortButton.SortState.WithoutSort)
                     {
                         goodsVmList = sortOpt.SortState == SortButton.SortState.Ascending
-                            ? goodsVmList.OrderBy(g => g.GoodsInfo.DisplayPrice.Sum).ToList()
-                            : goodsVmList.OrderByDescending(g => g.GoodsInfo.DisplayPrice.Sum).ToList();
+                            ? goodsVmList.OrderBy(g => g.GoodsInfo.DisplayPrice?.Sum).ToList()
+                            : goodsVmList.OrderByDescending(g => g.GoodsInfo.DisplayPrice?.Sum).ToList();
                     }
 
                     break;
