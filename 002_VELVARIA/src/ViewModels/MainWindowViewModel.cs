@@ -410,6 +410,11 @@ namespace VELVARIA.ViewModels
                     currentViewModel = value;
                     OnPropertyChanged("CurrentViewModel");
 
+                    // Pending edits on the firm panel are dropped when the firm settings are left,
+                    // as its "Закрити" does; otherwise its edit button never shows again.
+                    if (!(value is UCFirmSettings) && FirmSelect.InfoPanel.AcceptDeclineBtnVis)
+                        FirmSelect.CloseChangesCommand.Execute(null);
+
                     if (value is UCListOfShops || value is UCFirmSettings)
                     {
                         // The firm info panel is visible only for the firm settings view. The shop

@@ -21,7 +21,7 @@ namespace VELVARIA.UC.GoodsControls
     /// <summary>
     /// Логика взаимодействия для UCRatesView.xaml
     /// </summary>
-    public partial class UCRatesView : UserControl, System.ComponentModel.INotifyPropertyChanged
+    public partial class UCRatesView : UserControl, System.ComponentModel.INotifyPropertyChanged, Helpers.Interfaces.ILocalStorable
     {
         private const string storageName = "RatesListView";
 

@@ -23,7 +23,7 @@ namespace VELVARIA.UC.GoodsControls
     /// <summary>
     /// Логика взаимодействия для UCGroupsView.xaml
     /// </summary>
-    public partial class UCGroupsView : UserControl, System.ComponentModel.INotifyPropertyChanged
+    public partial class UCGroupsView : UserControl, System.ComponentModel.INotifyPropertyChanged, Helpers.Interfaces.ILocalStorable
     {
 
         /// <summary>

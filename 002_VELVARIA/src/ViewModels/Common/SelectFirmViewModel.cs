@@ -208,6 +208,8 @@ namespace VELVARIA.ViewModels.Common
                 SelectedFirm = f;
 
                 InfoPanel.UpdateListOfShopInfo();
+                // The register list on screen is the shared one, which reloads only when told.
+                ServiceLocator.Get<UC.UCListOfShops>().InitializeShopsByUser(userID, true);
                 FirmLogo = new FirmLogoViewModel(f);
                 OnPropertyChanged("SelectedFirm");
             }
