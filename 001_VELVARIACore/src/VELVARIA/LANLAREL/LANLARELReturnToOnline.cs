@@ -209,7 +209,7 @@ namespace VELVARIA.LANLAREL
       var xml = MakeZRepXML((Guid) _ZRepUid, RRONumFiscal, out var orderNum);
       var signed = LANLARELApi.SignData(xml);
       if (signed == null) return false;
-      Store.UpdateCheckXml(new LANLARELCheck() {Uid = (Guid) _ZRepUid, XML = signed});
+      Store.UpdateCheckXml(new LANLARELCheck() {ShiftId = (Guid) _ZRepUid, XML = signed}, true);
       var guid = Store.GetCheckGuid(orderNum + 1, RRONumFiscal);
       if (guid != null)
       {
@@ -218,7 +218,7 @@ namespace VELVARIA.LANLAREL
         check.OrderTaxNum = LANLARELApi.MakeOfflineNum(check);
         check.Offline = true;
         var checkSigned = LANLARELApi.SignData(check.WriteByteArray());
-        Store.UpdateCheckXml(new LANLARELCheck() {Uid = check.Uid, XML = checkSigned}, false);
+        Store.UpdateCheckXml(new LANLARELCheck() {DBId = check.Uid, XML = checkSigned}, false);
       }
 
       return true;
