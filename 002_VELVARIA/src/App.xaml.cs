@@ -108,6 +108,7 @@ namespace VELVARIA
                             MessageBoxButton.OK,
                             MessageBoxImage.Hand
                         );
+                        m.logout = true;
                         Application.Current.Shutdown();
                         return;
                     }
@@ -119,6 +120,8 @@ namespace VELVARIA
                 }
                 else
                 {
+                    // The hidden main window closes without its "Вийти з програми?" question.
+                    m.logout = true;
                     System.Windows.Application.Current?.Shutdown();
                 }
                 ss = null;

@@ -50,8 +50,6 @@ namespace VELVARIA.Views
                 // any thread, so it marshals to the UI.
                 MainData.SafeShowTokenNm = SafeShowTokenNm;
 
-                LoadParam();
-
                 // The lists are bound before their synchronization is enabled, with the same
                 // MainData._itemsLock guarding changes made off the UI thread.
                 mCmbCerts.ItemsSource = MainData.mLstCertCmb;
@@ -63,6 +61,9 @@ namespace VELVARIA.Views
 
                 BindingOperations.EnableCollectionSynchronization(MainData.mLstCertTokenCmb, MainData._itemsLock);
 
+                // After the lists are bound: a saved certificate's index is kept only when the
+                // combo box already has its items.
+                LoadParam();
 
             }
             catch (Exception ex)
