@@ -1480,7 +1480,9 @@ namespace VELVARIA
         {
             if ((LANLARELApi.CurrentRegister.RRO?.NumFiscal ?? 0) > 0)
             {
-
+                // Only the call that set IsRunning clears it: an overlapping call (a failed request
+                // of the probe itself runs RunOfflineTimer) returns without ending the probe's run.
+                bool started = false;
 
                 try
                 {
@@ -1491,7 +1493,7 @@ namespace VELVARIA
                         if (IsRunning)
                             return;
 
-                        IsRunning = true;
+                        IsRunning = started = true;
                     }
 
                     // Disabled before the slow network checks, so ticks do not pile up during a
@@ -1518,7 +1520,8 @@ namespace VELVARIA
                 }
                 finally
                 {
-                    IsRunning = false;
+                    if (started)
+                        IsRunning = false;
                 }
                 return;
             }
