@@ -46,6 +46,7 @@ namespace VELVARIA.Tests
             Assert.Equal(18.50m, goodsEngine.GetActualPriceByGoodsID(goods.ID, 0).Sum);
             Assert.Equal(goods.ID, goodsEngine.GetGoodsByVendorCode("W-05", firmID).ID);
             Assert.Equal(goods.ID, goodsEngine.GetGoodsByBarcode("4820000000017", firmID).ID);
+            Assert.Null(goodsEngine.GetGoodsByBarcode("4820000000017", firmID + 1));
             Assert.Equal(goods.ID, Assert.Single(goodsEngine.SearchGoods("мінеральна", firmID, LANLARELCheckDocumentType.SaleGoods).Result).ID);
 
             // A second goods with the same vendor code in the firm is refused.

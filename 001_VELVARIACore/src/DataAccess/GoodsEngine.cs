@@ -93,7 +93,7 @@ namespace VELVARIA.Core.DataAccess
 
             using (var db = DBConnect.GetConnection())
             {
-                goods = db.Table<Models.Goods>().Where(g => g.Barcode == barcode).Where(OnlyNotArchived).FirstOrDefault();
+                goods = db.Table<Models.Goods>().Where(g => g.Barcode == barcode && (g.FirmID == FirmId || g.FirmID == 0)).Where(OnlyNotArchived).FirstOrDefault();
             }
             return goods;
         }
