@@ -124,9 +124,12 @@ namespace VELVARIA.ViewModels
                     if (goods.Count() == 0)
                         return;
                     // GetGoods reads the goods rows alone: their VAT, excise and group, which the
-                    // list's goods carry, are looked up here.
+                    // list's goods carry, are looked up here, each group once.
                     if (IsNoUsingRstFltGoods)
-                        goods.ForEach(g => { g.RateVAT = g.Rates?.FirstOrDefault(r => r.TypeID == RateType.VAT); g.RateExcise = g.Rates?.FirstOrDefault(r => r.TypeID == RateType.ExciseTax); g.Group = goodsGroupEngine.GetRecord(g.GoodsGroupID); });
+                    {
+                        var groups = goods.Select(g => g.GoodsGroupID).Distinct().ToDictionary(id => id, id => goodsGroupEngine.GetRecord(id));
+                        goods.ForEach(g => { g.RateVAT = g.Rates?.FirstOrDefault(r => r.TypeID == RateType.VAT); g.RateExcise = g.Rates?.FirstOrDefault(r => r.TypeID == RateType.ExciseTax); g.Group = groups[g.GoodsGroupID]; });
+                    }
                     List<Guid> selGrp = goodsGroupsLst?.Where(i => i.Activate)?.Select(x => x.GUID)?.ToList() ?? new List<Guid>();
                     List<string> selGrpName = goodsGroupsLst?.Where(i => i.Activate)?.Select(x => x.DisplayName)?.ToList() ?? new List<string>();
                     // A single selected group with an empty GUID means no group filter; any other
