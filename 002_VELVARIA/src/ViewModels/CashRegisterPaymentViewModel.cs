@@ -113,9 +113,9 @@ namespace VELVARIA.ViewModels
 
         /// <summary>
         /// A card or combined payment confirmed by the terminal waits in ConfirmTerminalPayment
-        /// until the cashier fiscalizes it.
+        /// until the cashier fiscalizes it; back from the preview it waits in BeforePay, already paid.
         /// </summary>
-        private Predicate<object> FiscalizedEnabled => o => State.CanFiscalize || State.Operation == CashRegisterState.ConfirmTerminalPayment;
+        private Predicate<object> FiscalizedEnabled => o => State.CanFiscalize || State.Operation == CashRegisterState.ConfirmTerminalPayment || ReceiptVM?.Payed == true;
 
         private async Task FiscalizeReceipt()
         {
