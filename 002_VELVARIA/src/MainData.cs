@@ -1543,6 +1543,30 @@ namespace VELVARIA
             return SignFuncEx(signDAta, isSetTimeStamp);
         }
         /// <summary>
+        /// The key's password for an operation: the one kept for the session, else the one entered
+        /// for the operation (oprPwd, until ClearOprTmpInfo), else asked for now. A cancelled or
+        /// empty answer throws AbortOprPwdIsEmpty.
+        /// </summary>
+        private static SecureString GetOprPwd(CertKeyPair cert)
+        {
+            if (cert.Pass != null)
+                return cert.Pass;
+            SecureString? pwd = oprPwd;
+            if (pwd == null)
+            {
+                var vm = new OprPasswordViewModel();
+                bool? ok = null;
+                RunSafeMetodInMainProc(() => ok = ServiceLocator.Get<IWindowDialogService>().ShowDialog("Пароль до ключа", vm));
+                pwd = vm.Password;
+                if (ok != true || pwd == null || pwd.Length == 0)
+                    throw new Exception(ConstStrings.AbortOprPwdIsEmpty);
+                lock (SignOperationLocker)
+                    oprPwd = pwd;
+            }
+            return pwd;
+        }
+
+        /// <summary>
         /// isTryAgain caps the retry at one: a result that is all zero bytes triggers exactly one
         /// recursive call, and a second such result is returned as it is.
         /// </summary>
@@ -1556,7 +1580,7 @@ namespace VELVARIA
             if (LoginData == null || LoginData.Certs == null || LoginData.Certs.Count <= 0)
                 return null;
 
-            SecureString pass = LoginData.Certs[0].Pass;
+            SecureString pass = GetOprPwd(LoginData.Certs[0]);
             try
             {
                 if (LoginData.Certs[0].token == null)
@@ -1678,7 +1702,7 @@ namespace VELVARIA
                 if (LoginData == null || LoginData.Certs == null || LoginData.Certs.Count <= 0)
                     return null;
 
-                SecureString pass = LoginData.Certs[0].Pass;
+                SecureString pass = GetOprPwd(LoginData.Certs[0]);
                 if (LoginData.Certs[0].token == null)
                 {
                     if (UniCryptWrapper.Decrypt(signDAta, out data, LoginData.Certs[0].Cert, LoginData.Certs[0].Key, TextUtil.ConvertSecureStringToString(pass)) == 0 && data != null)
