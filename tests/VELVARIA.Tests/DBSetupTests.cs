@@ -4,7 +4,9 @@ using System.Linq;
 using VELVARIA.Core.DataAccess;
 using VELVARIA.Core.DataAccess.Convert;
 using VELVARIA.Core.DataAccess.Engines;
+using VELVARIA.Core.DataAccess.Interfaces;
 using VELVARIA.Core.DataAccess.Setup;
+using VELVARIA.Core.Infrastructure;
 using VELVARIA.Core.Models;
 using Xunit;
 
@@ -18,11 +20,15 @@ namespace VELVARIA.Tests
         {
             TestDb.Create();
 
-            Assert.Equal(3, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(4, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
             var units = new UnitTypeEngine(null, null).GetAllRecords();
             Assert.Equal(new[] { "шт", "кг", "м", "л" }, units.Select(u => u.ShortName));
             Assert.Equal(new[] { 0, 3, 3, 3 }, units.Select(u => u.NumberOfDecimals));
             Assert.True(units[1].HasWeight);
+            ServiceLocator.Initialize();
+            Assert.Equal("Горілка з концентрацією спирту 45,4 об.% або менше, у посудинах місткістю 2 л або менше",
+                ServiceLocator.Get<IUktzedEngine>().GetRecordCode("2208601100").Name);
+            Assert.Equal("Послуги перукарень і салонів краси", ServiceLocator.Get<IDKPPTypeEngine>().GetDKPPTypeByNum("96.02").Name);
 
             DBConvert.CallSQL("INSERT INTO Firm (ID, Name) VALUES (?, ?)", 7, "ФОП Приклад");
             DBSetup.Setup();
@@ -55,9 +61,9 @@ namespace VELVARIA.Tests
                 UpdateUtils.ProgressChange -= change;
             }
 
-            Assert.Equal(2, steps);
-            Assert.Equal(2, changes);
-            Assert.Equal(3, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(3, steps);
+            Assert.Equal(3, changes);
+            Assert.Equal(4, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
             Assert.Equal(4, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM UnitType WHERE HasWeight IS NOT NULL"));
             Assert.Equal(1, DBConvert.CallSQLScalar("SELECT COUNT(*) FROM Firm"));
         }
@@ -91,7 +97,7 @@ namespace VELVARIA.Tests
 
             var renamed = Directory.GetFiles(dir).Where(f => Path.GetFileName(f).StartsWith("VELVARIA.db."));
             Assert.Equal("not a database, just some text in the file", File.ReadAllText(Assert.Single(renamed)));
-            Assert.Equal(3, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
+            Assert.Equal(4, DBConvert.CallSQLScalar("SELECT DBVer FROM CRINFO"));
         }
     }
 }

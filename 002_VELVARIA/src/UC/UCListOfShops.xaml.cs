@@ -499,8 +499,11 @@ namespace VELVARIA.UC
             var tile = (sender as Button)?.DataContext as ShopItemViewModel;
             var dialog = new CreateNewRROViewModel();
             dialog.UpdateBusinesUnitsCombo(tile?.Model?.BusinessUnitID ?? 0);
-            if (ServiceLocator.Get<IWindowDialogService>().ShowDialog("Нове ПРРО", dialog) == true)
-                InitializeShopsByUser(MainHelper.Instance.UserID, true);
+            ServiceLocator.Get<IWindowDialogService>().ShowDialog("Нове ПРРО", dialog);
+            // An outlet added with "+" in the dialog is kept even when the dialog is cancelled, so
+            // the tiles and the firm panel's outlet list are reloaded either way.
+            InitializeShopsByUser(MainHelper.Instance.UserID, true);
+            MainHelper.Instance.MainWindowViewModel?.FirmSelect?.InfoPanel.UpdateListOfShopInfo();
         }
 
         private void LvRROList_Loaded(object sender, RoutedEventArgs e)
