@@ -189,13 +189,14 @@ namespace VELVARIA.Core.DataAccess.Convert
                     db.Insert(row);
                 }
 
-                // Goods with no matching copy in their firm get GoodsGroupID set to NULL by the
-                // subquery.
+                // Only goods in copied shared groups are remapped; those with no matching copy in
+                // their firm get GoodsGroupID set to NULL by the subquery.
                 var query1 = @"update GOODS set GoodsGroupID = 
                                     ( select GOODSGROUP.id from GOODSGROUP 
                                     JOIN GroupConversion ON  GroupConversion.NEWGROUPID = GOODSGROUP.ID
                                     where GOODSGROUP.FirmID= GOODS.FirmID AND GroupConversion.OLDGROUPID = GOODS.GoodsGroupID
-                                    and id <> '63862ca9-d6aa-4101-99f9-20047c54fb69');";
+                                    and id <> '63862ca9-d6aa-4101-99f9-20047c54fb69')
+                                    where GOODS.GoodsGroupID in (select OLDGROUPID from GroupConversion);";
 
                 db.Execute(query1);
                 // Runs after the remap so no goods still point at the groups being removed.
