@@ -685,11 +685,11 @@ namespace VELVARIA.Core.DataAccess.Engines
                 {
                     startDate = startDate.Date;
                     // Handles an end of DateTime.MinValue when filtering is still on, turning it
-                    // into the largest date so that AddDays(1) below does not fall below the
-                    // minimum.
+                    // into the largest date, which is used as is without extending it by a day.
                     if (endDate == DateTime.MinValue)
-                        endDate = DateTime.MaxValue.Date;
-                    endDate = endDate.Date.AddDays(1).AddMilliseconds(-1);
+                        endDate = DateTime.MaxValue;
+                    else
+                        endDate = endDate.Date.AddDays(1).AddMilliseconds(-1);
                 }
                 using (SQLiteConnection db = DBConnect.GetConnection())
                 {
