@@ -91,7 +91,9 @@ namespace VELVARIA.Core.DataAccess
                      // rows can be re-keyed one after another without a constraint failing midway;
                      // the finally block always switches them back on, even after an error.
                      await conn.ExecuteAsync("PRAGMA foreign_keys = OFF");
-                         await conn.ExecuteAsync(
+                     await conn.RunInTransactionAsync(tran =>
+                     {
+                         tran.Execute(
                              @"
 					          update Receipt
 					          set
@@ -100,22 +102,23 @@ namespace VELVARIA.Core.DataAccess
        newID, record.ID);
                          // Only operations with DocType 0 are moved; operations of other document
                          // types that share the same DocID keep the old value.
-                         await conn.ExecuteAsync(@"update Operation
+                         tran.Execute(@"update Operation
                               set
                               DocID = ?
                               where DocType = 0 AND DocID = ? ", newID, record.ID);
-                         await conn.ExecuteAsync(
+                         tran.Execute(
        @"
 					          update ReceiptPay
 					          set
 					          ReceiptID = ?
 					          where ReceiptID = ? ", newID, record.ID);
-                         await conn.ExecuteAsync(
+                         tran.Execute(
        @"
 					          update ReceiptRate
 					          set
 					          ReceiptID = ?
 					          where ReceiptID = ? ", newID, record.ID);
+                     });
 
 
                  }
