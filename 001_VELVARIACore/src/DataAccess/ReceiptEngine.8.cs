@@ -37,8 +37,8 @@ namespace VELVARIA.Core.DataAccess
                 {
                     // User, certificate and child-receipt joins are left joins, so a receipt is
                     // kept when they are missing; register and business unit joins are inner and
-                    // drop receipts without them. Each child receipt adds one more row for the
-                    // same parent.
+                    // drop receipts without them. Child receipts add no rows, so each parent
+                    // appears once.
                     List<Receipt> resultList = (from r in db.Table<Receipt>()
                                                 join sh in db.Table<Shift>() on r.ShiftID equals sh.ID
                                                 join ruJ in db.Table<User>() on sh.UserID equals ruJ.ID into SelectAllUser //пользователь
@@ -48,7 +48,7 @@ namespace VELVARIA.Core.DataAccess
                                                 join rro in db.Table<Rro>() on sh.RROID equals rro.ID
                                                 join bu in db.Table<BusinessUnit>() on rro.BusinessUnitID equals bu.ID
                                                 join rp in db.Table<Receipt>() on r.ID equals rp.ParentReceiptID into SelectAllreceipts
-                                                from rpr in SelectAllreceipts.DefaultIfEmpty()
+                                                let rpr = SelectAllreceipts.FirstOrDefault()
                                                 where (bu.FirmID == FirmID && (!filterDate || (r.OrderDate > startDate && r.OrderDate < endDate))
                                                       && (r.Status == DocumentStatus.Fiscalised) && r.DocType == LANLARELCheckDocumentType.SaleGoods && r.DocSubType == docSubType
                                                          && (ShiftID == null || r.ShiftID == ShiftID))
