@@ -226,9 +226,9 @@ namespace VELVARIA.Core.DataAccess
                 var dtEnd = dtDistinct.AddSeconds(1);
                 var shifts = connection.Table<Shift>()
                                   .Where(sh => sh.RROID == RroID
-                                  && sh.DateBeg <= dtBeg
+                                  && sh.DateBeg <= dtEnd
                                   && (sh.DateEnd == null 
-                                  || sh.DateEnd >= dtEnd ))?.ToList();
+                                  || sh.DateEnd >= dtBeg ))?.ToList();
                 // Keeps shifts with truncated DateBeg <= dtDistinct and either open or with
                 // truncated DateEnd >= dtDistinct. Ordering by DateEnd places an open shift before
                 // closed ones.
