@@ -63,7 +63,7 @@ namespace VELVARIA.Core.Infrastructure.LocalStorage
 
 		public void SetStorageVal<T>(string name, T val)
 		{
-			GetStorage<T>(name).Value = val;
+			GetStorage<T>(name, false, val).Value = val;
 		}
 
 		/// <summary>
