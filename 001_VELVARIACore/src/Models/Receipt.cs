@@ -642,7 +642,7 @@ namespace VELVARIA.Core.Models
                             discount = CalcHelper.CalcSumFromPercents(s.Sum, gdDiscount);
                         }
                     }
-                    else if (gdmType == DiscountType.Percent && gdSum == 0)
+                    else if (gdmType != DiscountType.Percent && gdSum == 0)
                     {
                         s.ResetDiscount();
                         s.RecalcSum();
