@@ -67,7 +67,7 @@ namespace VELVARIA.Core.Models
             if (x == null || y == null)
                 return 0;
             if (x.Code == null)
-                return -1;
+                return y.Code == null ? 0 : -1;
             if (y.Code == null)
                 return 1;
             // Compares numerically, so "99" sorts before "100" where an ordinal string order would
