@@ -61,11 +61,12 @@ namespace VELVARIA.Core.Utils
                         using (var srDecrypt = new StreamReader(csDecrypt))
                         {
                             // Each char is read one by one straight into the SecureString, so the
-                            // plaintext never forms one whole managed string. Peek returns -1 at
+                            // plaintext never forms one whole managed string. Read returns -1 at
                             // the end.
-                            while (srDecrypt.Peek() >= 0)
+                            int next;
+                            while ((next = srDecrypt.Read()) >= 0)
                             {
-                                char decryptedChar = (char)srDecrypt.Read();
+                                char decryptedChar = (char)next;
                                 ss.AppendChar(decryptedChar);
                             }
                         }
