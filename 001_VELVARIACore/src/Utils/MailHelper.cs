@@ -42,7 +42,7 @@ namespace VELVARIA.Core.Utils
                 }
                 if (pdf.Length > 0)
                 {
-                    file = builder.LinkedResources.Add(subject + ".pdf", pdf);
+                    file = builder.Attachments.Add(subject + ".pdf", pdf);
                 }
 
                 // The content id is set before the HTML is built, so the cid reference matches the
