@@ -12,6 +12,7 @@ namespace VELVARIA.Core.Utils
     {
         private static FileStream fileLock { get; set; }
         private static long counterUsed;
+        private long ownedLocks;
         public PrgUniqueLocker(bool autoLock = false, bool throwIfUsed = false)
         {
             // If locking fails, this throws only when throwIfUsed is set. Otherwise the instance
@@ -41,13 +42,19 @@ namespace VELVARIA.Core.Utils
             var res = fileLock != null;
 
             if (res)
+            {
                 Interlocked.Increment(ref counterUsed);
+                ownedLocks++;
+            }
 
             return res;
         }
 
         public void UnLockUsingApp()
         {
+            if (ownedLocks > 0)
+                ownedLocks--;
+
             if (fileLock != null)
             {
                 if (counterUsed > 0)
@@ -64,7 +71,8 @@ namespace VELVARIA.Core.Utils
 
         public void Dispose()
         {
-            UnLockUsingApp();
+            while (ownedLocks > 0)
+                UnLockUsingApp();
         }
     }
 }
