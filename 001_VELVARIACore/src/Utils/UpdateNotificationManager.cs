@@ -20,10 +20,9 @@ namespace VELVARIA.Core.Utils
         private const int Timeout = 10000;
         private static FileVersionInfo versionInfo = null;
         /// <summary>
-        /// Four groups are captured. The last two digit runs split greedily, so "1.2.345" gives 1,
-        /// 2, 34 and 5.
+        /// Four groups are captured from a dotted version, so "1.2.3.4" gives 1, 2, 3 and 4.
         /// </summary>
-        private static readonly Regex VersionParser = new Regex(@"(\d+)\.(\d+)\.(\d+)(\d+)", RegexOptions.Compiled | RegexOptions.Singleline);
+        private static readonly Regex VersionParser = new Regex(@"(\d+)\.(\d+)\.(\d+)\.(\d+)", RegexOptions.Compiled | RegexOptions.Singleline);
 
         private static DateTime lastCheckDate = DateTime.MinValue;
         private static string lastVersion = string.Empty;
@@ -92,10 +91,10 @@ namespace VELVARIA.Core.Utils
             var certificateValidationCallback = new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
             try
             {
-                // The validation callback is process-wide, so it is added only for this request
-                // and always removed in finally.
-                ServicePointManager.ServerCertificateValidationCallback += certificateValidationCallback;
-                var webRequest = WebRequest.Create(UpdateServerPath);
+                // The validation callback is set on this request only, so other requests keep the
+                // default validation.
+                var webRequest = (HttpWebRequest)WebRequest.Create(UpdateServerPath);
+                webRequest.ServerCertificateValidationCallback = certificateValidationCallback;
                 webRequest.Method = "GET";
                 webRequest.Timeout = Timeout;
                 using (var stream = webRequest.GetResponse().GetResponseStream())
