@@ -93,7 +93,7 @@ namespace VELVARIA.Core.Utils
             lock (_Messages)
             {
                 _Messages.Add(str.ToString());
-                _LogEvent.Set();
+                _LogEvent?.Set();
             }
         }
         public void LogEnter(string method)
@@ -189,7 +189,7 @@ namespace VELVARIA.Core.Utils
                 _Stop = true;
                 _LogEvent.Set();
                 _Worker.Join();
-                // After this Write throws on _LogEvent.Set, which is not caught.
+                // After this Write only queues lines; nothing signals the worker any more.
                 _LogEvent = null;
                 try { if (_Writer != null) { _Writer.Dispose(); _Writer = null; } } catch { }
             }
