@@ -33,15 +33,16 @@ namespace VELVARIA.Core.Utils
             STAWorkerThread.InitStart();
             if(act != null)
             {
+                var done = new ManualResetEvent(false);
                 lock (_Actions)
                 {
-                    _Actions.Add(act);
+                    _Actions.Add(() => { try { act(); } finally { done.Set(); } });
                     _RunWorkEvent.Set();
                 }
-                // Blocks until the worker signals one finished action; with concurrent callers
-                // this may be another caller's action, as the auto-reset event carries no
-                // identity.
-                _FinishWorkEvent.WaitOne();
+                // Blocks until the worker has finished this caller's own action; the per-call
+                // manual-reset event stays signalled even if set before this wait.
+                done.WaitOne();
+                done.Dispose();
             }
         }
         public void Start()
