@@ -170,9 +170,9 @@ namespace VELVARIA.Core.Utils
 
         public static XmlDocument LoadXml(XmlDocument doc, string xml)
         {
-            // XmlDocument.LoadXml builds its own reader and does not go through the hardened
-            // settings above.
-            doc.LoadXml(xml);
+            // The text is read through a reader built with the hardened settings above.
+            using (StringReader strReader = new StringReader(xml))
+                Load(doc, strReader);
             return doc;
         }
 
