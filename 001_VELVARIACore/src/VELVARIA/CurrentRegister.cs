@@ -64,12 +64,15 @@ namespace VELVARIA
             get { return _rro; }
             set
             {
-                // Swapping to a register with a different fiscal number drops the cached state so
-                // RROState reloads it for the new register. Keeping the same fiscal number keeps
-                // the cache.
+                // Swapping to a register with a different fiscal number drops the cached state,
+                // check number and offline check UID so they reload for the new register. The
+                // shift id is kept, as callers set it before the register. Keeping the same
+                // fiscal number keeps the cache.
                 if (_rro?.NumFiscal != value?.NumFiscal)
                 {
                     _state = null;
+                    _docNumToCheck = 0;
+                    _beginOfflineCheckUID = null;
                 }
                 _rro = value;
             }
