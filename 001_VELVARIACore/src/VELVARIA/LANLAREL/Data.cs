@@ -90,29 +90,29 @@ namespace VELVARIA.LANLAREL
                 switch (n)
                 {
                     case "UID":
-                        Uid = Guid.Parse(node.FirstChild.Value);
+                        Uid = Guid.Parse(node.FirstChild?.Value ?? string.Empty);
                         break;
                     case "ERRORCODE":
-                        ErrorCode = int.Parse(node.FirstChild.Value);
+                        ErrorCode = int.Parse(node.FirstChild?.Value ?? string.Empty);
                         break;
                     case "ERRORTEXT":
-                        ErrorText = node.FirstChild.Value;
+                        ErrorText = node.FirstChild?.Value ?? string.Empty;
                         break;
                     case "ORDERTAXNUM":
-                        OrderTaxNum = node.FirstChild.Value;
+                        OrderTaxNum = node.FirstChild?.Value ?? string.Empty;
                         break;
                     case "OFFLINESESSIONID":
                         // Session id and seed use TryParse, so an unparsable value leaves the
                         // property unchanged. UID and ERRORCODE use Parse, which throws
                         // FormatException instead.
-                        if (long.TryParse(node.FirstChild.Value, out var r))
+                        if (long.TryParse(node.FirstChild?.Value, out var r))
                         {
                             OfflineSessionId = r;
                         }
 
                         break;
                     case "OFFLINESEED":
-                        if (long.TryParse(node.FirstChild.Value, out var s))
+                        if (long.TryParse(node.FirstChild?.Value, out var s))
                         {
                             OfflineSeed = s;
                         }
@@ -140,10 +140,10 @@ namespace VELVARIA.LANLAREL
                     switch (n)
                     {
                         case "ERRORCODE":
-                            rowTicketRows.ErrorCode = int.Parse(node.FirstChild.Value);
+                            rowTicketRows.ErrorCode = int.Parse(node.FirstChild?.Value ?? string.Empty);
                             break;
                         case "ERRORTEXT":
-                            rowTicketRows.ErrorText = node.FirstChild.Value;
+                            rowTicketRows.ErrorText = node.FirstChild?.Value ?? string.Empty;
                             break;
                     }
                 }
