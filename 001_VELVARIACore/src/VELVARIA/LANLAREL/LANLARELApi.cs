@@ -379,8 +379,7 @@ namespace VELVARIA.LANLAREL
             // register state through SetNextCheckNum.
             if (CurrentCheckNum == 0 && CurrentRegister.RRO != null)
             {
-                GetRROState(CurrentRegister.RRO.NumFiscal);
-                CurrentCheckNum = GetNextCheckNum();
+                CurrentCheckNum = GetRROState(CurrentRegister.RRO.NumFiscal).NextLocalNum;
                 // Zero is not a valid local number, so a state that gives 0 stops the operation.
                 if (CurrentCheckNum == 0)
                     throw new Exception("Не коректний наступний локальний номер: \"0\"!");
