@@ -88,6 +88,8 @@ namespace VELVARIA.Crypt
         public void Dispose()
         {
             if (curBuf != IntPtr.Zero) Marshal.FreeHGlobal(curBuf);
+            curBuf = IntPtr.Zero;
+            prevBufSize = 0;
             _Wrapped = null;
         }
     }
