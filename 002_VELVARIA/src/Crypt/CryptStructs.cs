@@ -409,8 +409,9 @@ namespace VELVARIA.Crypt
             // Only two exact values count as success here: 1 (content signature ok alone) and 273
             // (1|16|256, all three ok). Any other value goes through the checks below in a fixed
             // order: an unknown content signature first, then errors, then failures. A value that
-            // matches none of them, including 0 or 33 (1|32, content ok with an unknown content
-            // timestamp), still ends in CRYPT_OK. For example, 65 (1|64) gives USC_TS_DIFHASH.
+            // matches none of them ends in CRYPT_OK only if the content signature ok bit is set,
+            // as in 33 (1|32, content ok with an unknown content timestamp); otherwise, as with 0,
+            // it gives CRYPT_BAD_SIGN. For example, 65 (1|64) gives USC_TS_DIFHASH.
             if (vr == vrContentSignatureOk || vr == (vrContentSignatureOk | vrContentTSOk | vrSignatureTSOk))
             {
                 return CryptErrors.CRYPT_OK;
@@ -453,6 +454,10 @@ namespace VELVARIA.Crypt
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
+            }
+            if ((vr & vrContentSignatureOk) == 0)
+            {
+                return CryptErrors.CRYPT_BAD_SIGN;
             }
             return CryptErrors.CRYPT_OK;
         }
