@@ -36,8 +36,7 @@ namespace VELVARIA.Crypt
                 {
                     int WSAResponse;
                     ret = UniCryptWrapper.OCSP_Get(userId, chkcertbuf, out info, out ocspResponse, out WSAResponse);
-                    if (ocspresp == null)
-                        ocspresp = new OCSPresponse();
+                    ocspresp = new OCSPresponse();
 
                     if (ret != 0)
                     {
