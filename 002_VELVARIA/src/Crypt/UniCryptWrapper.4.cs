@@ -29,7 +29,7 @@ namespace VELVARIA.Crypt
             string tsa;
             UAExtCertInfo cinfo = cert.CertInfo;
 
-            tmp = cinfo.accessTimeStamping?.ToLower();
+            tmp = cinfo.accessTimeStamping?.ToLower() ?? string.Empty;
             i = tmp.Length;
             if (i > 2)
             {
@@ -142,6 +142,10 @@ namespace VELVARIA.Crypt
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
+                if ((errorTest & 0x00008000) != 0)
+                {
+                    return CryptErrors.USC_TS_DIFHASH;
+                }
             }
             var failTest = HasFail(vr);
             if (failTest != 0)
@@ -155,6 +159,10 @@ namespace VELVARIA.Crypt
                     return CryptErrors.USC_TS_DIFHASH;
                 }
                 if ((failTest & 0x00000400) != 0)
+                {
+                    return CryptErrors.USC_TS_DIFHASH;
+                }
+                if ((failTest & 0x00004000) != 0)
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
@@ -313,7 +321,7 @@ namespace VELVARIA.Crypt
 
             if (retu == 0)
             {
-                info.Status = (OcspCertStatus)basicResponseInfo.Status;
+                info.Status = (OcspCertStatus)chkcertInfo.CertStatus;
                 if (chkcertInfo.RevocationDate > new DateTime(1970, 1, 2) && info.Status == 0)
                 {
                     //Завжди треба перевіряти RevocationDate 
