@@ -212,6 +212,8 @@ public class ZipPacker
 
 			byte[] dstBuff = new byte[inBuff.Length * 2];
 			UInt32 bytesPacked = PackBuffer(dstBuff, inBuff, inBuff.Length);
+			if(bytesPacked > ushort.MaxValue)
+				return inBuff;
 
 			byte[] outBuff = new byte[bytesPacked + 2 + 2];
 			byte[] sign = BitConverter.GetBytes((ushort)0x504B);
@@ -246,7 +248,12 @@ public class ZipPacker
 				{
 					Stream fileStream = zip.GetInputStream(item);
 
-					using(FileStream destStream = File.Open(Path.Combine(dstFolder, item.Name), FileMode.Create))
+					string destPath = Path.GetFullPath(Path.Combine(dstFolder, item.Name));
+					string rootPath = Path.GetFullPath(dstFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+					if(!destPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
+						throw new InvalidOperationException("Archive entry path is outside the destination folder");
+
+					using(FileStream destStream = File.Open(destPath, FileMode.Create))
 					{
 						while(fileStream.CanRead)
 						{
@@ -505,7 +512,7 @@ public class ZipPacker
 				UInt32 uncompressedBytesCnt = BitConverter.ToUInt32(bytes2, 0);
 				byte[] tmpDst = new byte[uncompressedBytesCnt];
 
-				byte[] inStreamData = new byte[sIn.Length - XML_SIGN_DATA.Length + 4 - VERSION_DATA_SIZE];
+				byte[] inStreamData = new byte[sIn.Length - XML_SIGN_DATA.Length - 4 - VERSION_DATA_SIZE];
 				uint inStreamDataSz = (uint)inStreamData.Length;
 
 				if(headTail != null)
