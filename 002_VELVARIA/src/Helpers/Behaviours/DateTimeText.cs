@@ -56,7 +56,7 @@ namespace VELVARIA.Helpers.Behaviours
             // text.
             if (input.Length > Mask.Length)
             {
-                base.AssociatedObject.Text = input.Remove(mask.Length-1);
+                base.AssociatedObject.Text = input.Remove(mask.Length);
                 return;
             }
 
