@@ -38,7 +38,7 @@ namespace VELVARIA.Helpers.Behaviours
             DependencyObject sender,
             DependencyPropertyChangedEventArgs e)
         {
-            string str = e.NewValue as string;
+            string str = e.NewValue as string ?? String.Empty;
 
             TextBlock textBlock = sender as TextBlock;
             if (textBlock != null)
