@@ -59,8 +59,9 @@ namespace VELVARIA.Helpers.Commands
             {
                 await callback(param);
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.LogException(ex);
             }
             finally
             {
