@@ -48,6 +48,10 @@ namespace VELVARIA.Helpers.CustomControls
             // bound before the template exists still reaches the slider.
             this.Loaded += CustomHorisontalSlider_Loaded;
             LoadingElements();
+            if (SliderWidth != 0)
+            {
+                OnActualWidthChanged(this, new DependencyPropertyChangedEventArgs());
+            }
         }
 
         private void CustomHorisontalSlider_Loaded(object sender, RoutedEventArgs e)
@@ -93,8 +97,12 @@ namespace VELVARIA.Helpers.CustomControls
         {
             var horisontalSlider = (CustomHorisontalSlider)depObj;
             // Example: SliderWidth 502 gives each slider (502 - 102) / 2 = 200. The sliders are
-            // fetched in OnApplyTemplate, so a width set before the template is applied would
-            // reach a null field here.
+            // fetched in OnApplyTemplate, so a width set before the template is applied is
+            // applied there instead.
+            if (horisontalSlider.leftSlider == null || horisontalSlider.rightSlider == null)
+            {
+                return;
+            }
             horisontalSlider.leftSlider.Width =(horisontalSlider.SliderWidth - width)/2;
             horisontalSlider.rightSlider.Width=(horisontalSlider.SliderWidth - width) / 2;
         }
