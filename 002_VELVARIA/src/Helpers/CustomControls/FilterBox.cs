@@ -151,13 +151,20 @@ namespace VELVARIA.Helpers.CustomControls
         {
             if (d is FilterBox filterBox)
             {
+                if (e.OldValue is IEnumerable<FilterBoxItem> oldItems)
+                {
+                    foreach (var oldItem in oldItems)
+                    {
+                        oldItem.FilterItemChanged -= filterBox.Item_FilterItemChanged;
+                    }
+                }
                 filterBox.RefreshItemSource();
             }
         }
 
         /// <summary>
-        /// Each call subscribes Item_FilterItemChanged again to every item, so repeated refreshes
-        /// add duplicate handlers and one change is handled once per subscription.
+        /// Each call subscribes Item_FilterItemChanged to every item, dropping any earlier
+        /// subscription first, so repeated refreshes leave a single handler per item.
         /// </summary>
         private void RefreshItemSource()
         {
@@ -167,6 +174,7 @@ namespace VELVARIA.Helpers.CustomControls
 
                 foreach (var item in FilterSource)
                 {
+                    item.FilterItemChanged -= Item_FilterItemChanged;
                     item.FilterItemChanged += Item_FilterItemChanged;
                     if (item.Activate)
                     {
