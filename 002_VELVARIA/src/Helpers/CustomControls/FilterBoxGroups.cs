@@ -52,6 +52,7 @@ namespace VELVARIA.Helpers.CustomControls
             {
                 _ShowPopupButton.Click += _ShowPopupButton_Click;
             }
+            RefreshItemSource();
         }
 
         private void _MainPopup_MouseLeave(object sender, MouseEventArgs e)
@@ -92,7 +93,7 @@ namespace VELVARIA.Helpers.CustomControls
             if (d is FilterBoxGroups box)
             {
                 // If FilterSource is set before the template is applied, the list box is still
-                // null and nothing is shown until the source is set again.
+                // null and OnApplyTemplate fills the list instead.
                 box.RefreshItemSource();
             }
         }
@@ -104,8 +105,9 @@ namespace VELVARIA.Helpers.CustomControls
                 var WorldResult = this.TitleText;
                 foreach (var item in FilterSource)
                 {
-                    // Handlers are added on every refresh and never removed, so setting the same
-                    // items again makes one change fire the handler more than once.
+                    // Any earlier subscription is dropped first, so repeated refreshes leave a
+                    // single handler per item.
+                    item.FilterItemChanged -= Item_FilterItemChanged;
                     item.FilterItemChanged += Item_FilterItemChanged;
                     if(item.Activate)
                     {
@@ -124,8 +126,10 @@ namespace VELVARIA.Helpers.CustomControls
                 }
                 _SelectedValuesBlock.ToolTip = WorldResult;
                 _FilterListBox.ItemsSource = FilterSource;
-                // Popup width matches the visible border so the list lines up under it.
-                _popupGrid.Width = _mainBorder.ActualWidth;
+                // Popup width matches the visible border so the list lines up under it. Before
+                // the first layout pass ActualWidth is 0, and the popup is left auto-sized.
+                if (_mainBorder.ActualWidth > 0)
+                    _popupGrid.Width = _mainBorder.ActualWidth;
             }
         }
 
@@ -176,15 +180,15 @@ namespace VELVARIA.Helpers.CustomControls
                 }
             }
             // If nothing is active, the "all items" entry is turned on; that raises this handler
-            // again, which updates the text and raises the event, so this pass returns early.
+            // again, which updates the text and raises the event, so this pass then returns early.
             if (IsAll)
             {
                 var first = FilterSource.Where(i => i.AllItemsFilterOption).FirstOrDefault();
                 if (first != null)
                 {
                     first.Activate = true;
+                    return;
                 }
-                return;
             }
             if (ViewMode == SelectedViewModeTypes.Word)
             {
