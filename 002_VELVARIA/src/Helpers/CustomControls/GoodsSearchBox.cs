@@ -36,6 +36,11 @@ namespace VELVARIA.Helpers.CustomControls
         private Button _goodsWithoutPriceBtn;
 
         /// <summary>
+        /// Set while an arrow key moves the selection into the list, so that selection is not a pick.
+        /// </summary>
+        private bool isArrowSelecting;
+
+        /// <summary>
         /// Set when the scanner manager reports a new scan; while set, typed keys are treated as
         /// scanner characters, not manual search.
         /// </summary>
@@ -145,12 +150,13 @@ namespace VELVARIA.Helpers.CustomControls
 
         /// <summary>
         /// In clear mode the list selection changes while results are reset, and that must not
-        /// count as a pick.
+        /// count as a pick; nor does a selection that an arrow key makes or that refiltering
+        /// clears.
         /// </summary>
         private void _foundedList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             bool? isClearMode = SearchResults?.IsClearMode;
-            if (isClearMode.HasValue && isClearMode.GetValueOrDefault())
+            if ((isClearMode.HasValue && isClearMode.GetValueOrDefault()) || isArrowSelecting || _foundedList.SelectedItem == null)
             {
                 return;
             }
@@ -258,7 +264,15 @@ namespace VELVARIA.Helpers.CustomControls
                 e.Handled = true;
                 if (_foundedList.Items.Count > 0 && _foundedList.SelectedIndex == -1)
                 {
-                    _foundedList.SelectedIndex = 0;
+                    isArrowSelecting = true;
+                    try
+                    {
+                        _foundedList.SelectedIndex = 0;
+                    }
+                    finally
+                    {
+                        isArrowSelecting = false;
+                    }
                 }
                 return;
             }
