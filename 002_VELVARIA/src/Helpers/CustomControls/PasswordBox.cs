@@ -80,8 +80,7 @@ namespace VELVARIA.Helpers.CustomControls
             {
                 return pwdField.Password;
             }
-            // A blank value leaves the existing password in place and only re-shows the
-            // placeholder.
+            // A blank value replaces the existing password and re-shows the placeholder.
             set
             {
                 if (!string.IsNullOrWhiteSpace(value))
@@ -96,6 +95,8 @@ namespace VELVARIA.Helpers.CustomControls
                 else
                 {
                     txtField.Visibility = Visibility.Visible;
+                    pwdField.Password = value;
+                    oldPass = pwdField.Password;
                 }
             }
         }
