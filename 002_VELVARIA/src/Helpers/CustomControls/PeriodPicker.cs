@@ -87,8 +87,8 @@ namespace VELVARIA.Helpers.CustomControls
 
         #region Static method
         /// <summary>
-        /// These run when the value changes before the template is applied, and RefreshRange then
-        /// touches a null field.
+        /// These can run when the value changes before the template is applied, and RefreshRange then
+        /// does nothing; Init refreshes the text once the control is loaded.
         /// </summary>
         public static void OnEndPeriodPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) => ((PeriodPicker)d).RefreshRange();
         public static void OnStartPeriodPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) => ((PeriodPicker)d).RefreshRange();
@@ -135,6 +135,10 @@ namespace VELVARIA.Helpers.CustomControls
 
         public void RefreshRange()
         {
+            if (fieldDatesRange == null)
+            {
+                return;
+            }
             fieldDatesRange.Text = GetFormatDateRange();
             fieldDatesRange.Width = Convert.ToInt32(PanelWidth);
         }
@@ -171,7 +175,11 @@ namespace VELVARIA.Helpers.CustomControls
 
             var fieldPeriodDate = calendar.Name == "StartPeriodCalendar" ? fieldStartPeriodDate : fieldEndPeriodDate;
 
-            // Value throws if the selection was cleared; this assumes a date is always selected.
+            // A cleared selection leaves the shown date and day count as they are.
+            if (!calendar.SelectedDate.HasValue)
+            {
+                return;
+            }
             var date = calendar.SelectedDate.Value.Date;
 
             fieldPeriodDate.Text = date.ToShortDateString();
