@@ -29,6 +29,7 @@ namespace VELVARIA.Helpers.CustomControls
         public override void OnApplyTemplate()
         {
             LoadingElements();
+            defaultPicture = new Uri(defaultPictureUri).AbsolutePath;
             this.Loaded += PictureControl_Loaded;
         }
 
