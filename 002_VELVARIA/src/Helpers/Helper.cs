@@ -7,8 +7,8 @@ namespace VELVARIA.Helpers
     {
         /// <summary>
         /// Keeps the first word whole and cuts the rest to a letter and a dot. For example,
-        /// "Surname First Middle" gives "Surname F. M.". Repeated spaces yield empty parts, on
-        /// which Substring throws.
+        /// "Surname First Middle" gives "Surname F. M.". Repeated, leading and trailing spaces
+        /// are skipped.
         /// </summary>
         public static string GetInitialsFromName(string name)
         {
@@ -16,7 +16,7 @@ namespace VELVARIA.Helpers
             {
                 return string.Empty;
             }
-            var parts = name.Split(' ');
+            var parts = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var result = string.Empty;
             for(int i = 0; i < parts.Length; i++)
             {
