@@ -33,7 +33,7 @@ namespace VELVARIA.Helpers.Import
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            UpdatePos(0);
+            UpdatePos(-1);
 
             return this;
         }
@@ -43,14 +43,14 @@ namespace VELVARIA.Helpers.Import
         System.Collections.Generic.IEnumerator<NPOI.SS.UserModel.ICell> System.Collections.Generic.IEnumerable<NPOI.SS.UserModel.ICell>.GetEnumerator()
         {
 
-            UpdatePos(0);
+            UpdatePos(-1);
 
             return this;
         }
 
         private System.Collections.IEnumerator GetEnumerator()
         {
-            UpdatePos(0);
+            UpdatePos(-1);
 
             return this;
         }
@@ -58,7 +58,7 @@ namespace VELVARIA.Helpers.Import
 
         bool System.Collections.IEnumerator.MoveNext()
         {
-            if (_parent.parent.RealHeaderCount <= cellPos)
+            if (_parent.parent.RealHeaderCount <= cellPos + 1)
             {
                 return false;
             }
@@ -71,7 +71,7 @@ namespace VELVARIA.Helpers.Import
 
         void IEnumerator.Reset()
         {
-            UpdatePos(0);
+            UpdatePos(-1);
         }
 
         NPOI.SS.UserModel.ICell Current
