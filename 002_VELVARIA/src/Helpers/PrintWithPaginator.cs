@@ -90,7 +90,7 @@ namespace VELVARIA.Helpers
 
             // Tall elements are rendered at 200 DPI instead of 600 to keep the bitmap small; at
             // 600 DPI a height of 5000 would already be about 31250 pixels.
-            if (visual.ActualHeight >= 5000)
+            if (visual != null && visual.ActualHeight >= 5000)
             {
                 dpiX = dpiY = 200;
             }
