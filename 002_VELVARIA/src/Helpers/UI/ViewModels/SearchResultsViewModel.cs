@@ -76,9 +76,10 @@ namespace VELVARIA.Helpers.UI.ViewModels
                 return;
 
             var fountResults = await filterCallback(searchQuery);
-            // The list is cleared again after the await so that results from an overlapping
-            // earlier call are dropped before this call's items are added. Two calls that finish
-            // together can still interleave.
+            // Results of a call whose query is no longer the latest one are dropped. Otherwise the
+            // list is cleared again after the await before this call's items are added.
+            if (!string.Equals(searchQuery, lastSearchedQuery, StringComparison.Ordinal))
+                return;
             displayedResults.Clear();
 
             foreach (var item in fountResults)
