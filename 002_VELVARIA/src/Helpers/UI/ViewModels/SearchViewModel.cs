@@ -16,6 +16,7 @@ namespace VELVARIA.Helpers.UI.ViewModels
         protected ObservableCollection<object> displayedResults = new ObservableCollection<object>();
 
         private string lastSearchedQuery = string.Empty;
+        private int filterVersion;
 
         public SearchViewModel(Func<string, Task<IEnumerable>> filtCallback)
         {
@@ -39,6 +40,7 @@ namespace VELVARIA.Helpers.UI.ViewModels
         public virtual async Task Filter(string searchQuery)
         {
             lastSearchedQuery = searchQuery;
+            var version = ++filterVersion;
             displayedResults.Clear();
 
             // A blank or whitespace query leaves the list empty without calling the callback.
@@ -47,8 +49,10 @@ namespace VELVARIA.Helpers.UI.ViewModels
 
             var fountResults = await filterCallback(searchQuery);
 
-            // There is no second Clear after the await, so overlapping calls can append their
-            // results together.
+            // Results of a call that was overtaken by a newer Filter call are discarded.
+            if (version != filterVersion)
+                return;
+
             foreach (var item in fountResults)
             {
                 displayedResults.Add(item);
