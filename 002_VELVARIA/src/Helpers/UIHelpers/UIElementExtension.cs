@@ -42,11 +42,11 @@ namespace VELVARIA.Helpers.UIHelpers
                     new Rect(new Point(0, 0),
                             new Point(actualWidth, actualHeight)));
                 drawingContext.DrawRectangle(sourceBrush, null,
-                    new Rect(new Point(margin, 0),
+                    new Rect(new Point(margin / scale, 0),
                         new Point(actualWidth, actualHeight)));
                 drawingContext.DrawRectangle(Brushes.White, null,
                     new Rect(new Point(actualWidth, 0),
-                            new Point(actualWidth + margin, actualHeight)));
+                            new Point(actualWidth + margin / scale, actualHeight)));
             }
             // Rendering comes after the using block because a DrawingVisual's content is committed
             // only when its context closes.
