@@ -34,7 +34,7 @@ namespace VELVARIA.Helpers.ValueConverters
             // For example, with DecimalsFormat 2 the format is "#0.00", so 5 shows as "5.00" and
             // 0.5 as "0.50".
             string format = $"#0.{new string('0', DecimalsFormat)}";
-            return val.ToString(format, culture);
+            return val.ToString(format, CultureInfo.CurrentCulture);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
