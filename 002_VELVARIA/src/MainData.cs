@@ -2261,6 +2261,7 @@ namespace VELVARIA
             var receiptEng = ServiceLocator.Get<IReceiptEngine>();
             var receiptService = ServiceLocator.Get<IReceiptService>();
             errorText = string.Empty;
+            bool bLANLARELOprFlagIsStarted = true;
 
             try
             {
@@ -2290,6 +2291,7 @@ namespace VELVARIA
 
 
                         IsRunningLanlarelOpr = true;
+                        bLANLARELOprFlagIsStarted = false;
 
                         if (receipt.ID == Guid.Empty)
                             receipt.ID = Guid.NewGuid();
@@ -2634,11 +2636,12 @@ namespace VELVARIA
             }
             finally
             {
-                // The LANLAREL flag is always cleared here, even when this call did not set it. The
-                // early return after the lock also reaches this point.
+                // The LANLAREL flag is cleared here only if this call set it. The early return after
+                // the lock also reaches this point.
                 ClearOprTmpInfo();
                 lock (LANLARELOperationLocker)
-                    IsRunningLanlarelOpr = false;
+                    if (!bLANLARELOprFlagIsStarted)
+                        IsRunningLanlarelOpr = false;
 
                 CurrentFiscalisingReceipt = null;
             }
@@ -2978,7 +2981,7 @@ namespace VELVARIA
                     strCertPath = certPath;
                 }
 
-                SaveParam(strCertPath, strCertPathToken, true);
+                SaveParam(strCertPath, strCertPathToken, savePwdToSeanse);
             }
 
             return isLoginOk;
