@@ -375,7 +375,7 @@ namespace VELVARIA.MainHelpers
 			// called from the ShiftClosed event.
 			MainData.RunSafeMetodInMainProc(delegate
 			{
-				CurrentCashRegister.Reset();
+				CurrentCashRegister?.Reset();
 				CurrentCashRegister = null;
 				OpenedShiftRRONmae = null;
 				Timers.ShiftDurationChecker shiftDurationChecker = this.shiftDurationChecker;
