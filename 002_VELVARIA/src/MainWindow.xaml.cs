@@ -320,9 +320,9 @@ namespace VELVARIA
             // then. Otherwise the screen that holds the window's top-left corner is chosen.
             if (!double.IsNaN(Left))
             {
-                // Left and Top are cast to int without DPI scaling, so the screen lookup uses WPF
-                // units as if they were pixels.
-                windowScreen = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)Left, (int)Top));
+                // Left and Top are multiplied by the DPI factor, so the screen lookup uses device
+                // pixels.
+                windowScreen = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)(Left * dpiFactor), (int)(Top * dpiFactor)));
             }
             
             // The window is kept in Normal state and sized to the screen's working area by hand,
