@@ -148,8 +148,8 @@ namespace VELVARIA.UC.GoodsControl
             if (goodsID != Guid.Empty)
             {
                 this.goods = goodsEngine.GetGoodsByID(goodsID);
-                viewModel.TmpGoodsImageBlob = this.goods.ImgBlob;
-                if (!string.IsNullOrWhiteSpace(this.goods.ImgBlob))
+                viewModel.TmpGoodsImageBlob = this.goods?.ImgBlob;
+                if (!string.IsNullOrWhiteSpace(this.goods?.ImgBlob))
                 {
                     viewModel.GoodsImage = ImageHelper.ConvertToImage(this.goods.ImgBlob);
                     viewModel.DeleteBtnVisible = true;
