@@ -331,6 +331,7 @@ namespace VELVARIA.UC.GoodsControls
                 sortButton.SetDefaultState();
             }
             Records = new ListCollectionView(objSources);
+            UpdateFilter();
         }
 
         private void SelectAllChecker_Unchecked(object sender, RoutedEventArgs e)
