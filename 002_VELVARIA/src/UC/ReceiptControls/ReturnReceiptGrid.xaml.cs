@@ -92,12 +92,13 @@ namespace VELVARIA.UC.ReceiptControls
                             var shTocurrentTest = LANLARELApi.CheckIsTestingShiftMode(LANLARELApi.CurrentRegister.DbShiftId);
 
                             // A receipt from a testing shift and one from a normal shift differ in
-                            // mode; the user is warned, but loading still proceeds.
+                            // mode; the user is warned and the receipt is not loaded.
                             if (shIdToTest != shTocurrentTest)
                             {
                                 var tested = shIdToTest ? "має ознаку «тестовий»" : "не має ознаку «тестовий»";
                                 var mustAlert = !shTocurrentTest ? "Завантаження можливе тільки у тестовому режимі ПРРО" : "Завантаження у тестовому режимі ПРРО неможливе";
                                 LANLARELMessageBox.ShowOK($"Чек з ФН {fnRcp} {tested}.\n{mustAlert}");
+                                return;
                             }
 
 
