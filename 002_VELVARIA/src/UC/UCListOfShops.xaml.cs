@@ -278,11 +278,11 @@ namespace VELVARIA.UC
 
             FilterGO.FilterSource = filterList;
 
-            // With no rows the plain collection is bound without grouping. Records is not
-            // replaced, so the filter keeps acting on the previous view, or does nothing if there
-            // is none.
+            // With no rows the plain collection is bound without grouping. Records is replaced
+            // by a view over the empty collection, so the filter acts on no rows.
             if (rroList.Count == 0)
             {
+                Records = new ListCollectionView(rroList);
                 lvRROList.ItemsSource = rroList;
                 SearchBoxRro.Source = rroList;
                 return;
