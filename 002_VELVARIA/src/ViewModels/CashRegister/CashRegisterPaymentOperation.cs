@@ -108,9 +108,9 @@ namespace VELVARIA.ViewModels.CashRegister
 			{
                 if (SetField(ref isHandCardPayment, value, "IsHandCardPayment"))
                 {
-                    // The payment starts on a worker thread, so it must not depend on running on
-                    // the UI thread.
-                    if (value) Task.Run(() => DefferedPay());
+                    // The payment runs through DefferedPayCommand on the calling (UI) thread, and
+                    // the command logs its errors.
+                    if (value) DefferedPayCommand.Execute(null);
                 }
 			}
 		}
