@@ -77,8 +77,8 @@ namespace VELVARIA.ViewModels.CashRegister.StartPaymentOrders
         private bool ValidatePrepaymentPercents(decimal value) => ValidateDecimal(value, nameof(PrepaymentPercents), 100);
 
         /// <summary>
-        /// A value must be greater than zero and at most UpperBound; negatives are not rejected
-        /// here. Returns false while any error is left on the property.
+        /// A value must be greater than zero and at most UpperBound.
+        /// Returns false while any error is left on the property.
         /// </summary>
         private bool ValidateDecimal(decimal value, string propName, decimal UpperBound)
         {
@@ -90,7 +90,7 @@ namespace VELVARIA.ViewModels.CashRegister.StartPaymentOrders
                 AddError(propName, "Значення виходить за межі допустимих значень");
             }
 
-            else if (value == 0)
+            else if (value <= 0)
             {
                 AddError(propName, "Значення повинне бути більше нуля");
             }
