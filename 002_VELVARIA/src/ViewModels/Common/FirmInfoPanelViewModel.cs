@@ -116,6 +116,7 @@ namespace VELVARIA.ViewModels.Common
                 // IsEmptyGO is derived from this field, so its binding must be told about the
                 // change by hand.
                 OnPropertyChanged("IsEmptyGO");
+                OnPropertyChanged("GOSettingsBtnVis");
             }
         }
 
