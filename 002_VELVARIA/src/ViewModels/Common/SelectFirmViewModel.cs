@@ -92,9 +92,9 @@ namespace VELVARIA.ViewModels.Common
                 {
                     // The snapshot is taken only when the firm really changes, so setting the same
                     // firm keeps pending edits restorable.
-                    oldTel = value.PhoneNumber;
-                    oldEmail = value.Email;
-                    oldSite = value.Site;
+                    oldTel = value?.PhoneNumber;
+                    oldEmail = value?.Email;
+                    oldSite = value?.Site;
                 }
             }
         }
@@ -212,6 +212,7 @@ namespace VELVARIA.ViewModels.Common
                 ServiceLocator.Get<UC.UCListOfShops>().InitializeShopsByUser(userID, true);
                 FirmLogo = new FirmLogoViewModel(f);
                 OnPropertyChanged("SelectedFirm");
+                OnPropertyChanged("SingleTaxProperty");
             }
         }
 
