@@ -199,12 +199,12 @@ namespace VELVARIA.ViewModels
         }
 
         /// <summary>
-        /// This sets the base class IsReadonly, not IsReadOnly declared here, and the isReadonly
-        /// argument is not read.
+        /// This sets the base class IsReadonly, not IsReadOnly declared here, from the isReadonly
+        /// argument.
         /// </summary>
         public EditGoodsViewModel(Guid goodsID, bool isReadonly) : this(goodsID, Guid.Empty)
         {
-            IsReadonly = true;
+            IsReadonly = isReadonly;
         }
 
         private void SetGoodsImage()
