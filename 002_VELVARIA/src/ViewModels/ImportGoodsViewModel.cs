@@ -205,7 +205,7 @@ namespace VELVARIA.ViewModels
 
             using (OpenFileDialog openFileDialog = new OpenFileDialog())
             {
-                string filter = "Import goods|*.XLS;*.XLSX|CSV files|*.CSV";
+                string filter = "CSV files|*.CSV";
 
                 openFileDialog.InitialDirectory = folder;
                 openFileDialog.FileName = Path.GetFileName(FileName);
@@ -329,8 +329,8 @@ namespace VELVARIA.ViewModels
                 {
                     string extension = Path.GetExtension(fileName);
                     stream.Seek(0L, SeekOrigin.Begin);
-                    // Only CSV is read, even though EditFileName's filter also offers XLS and
-                    // XLSX. Those files end up in the unknown-extension error.
+                    // Only CSV is read, matching the file dialogs' filters. Other extensions end
+                    // up in the unknown-extension error.
                     if (string.Compare(extension, ".csv", StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
                         wb = new VELVARIACSVWorkbook(stream);
