@@ -374,9 +374,9 @@ namespace VELVARIA.ViewModels
 
         public bool CheckInitialSum(ReceiptViewModel receiptVM)
         {
-            // Receipts above 9,999,999.99 are refused with a warning before registration;
-            // 9,999,999.99 itself passes.
-            if (receiptVM.Sum > 9999999.99M)
+            // Receipts that would take the drawer balance above 9,999,999.99 are refused with a
+            // warning before registration; a balance of exactly 9,999,999.99 passes.
+            if (CashAmount + receiptVM.Sum > 9999999.99M)
             {
                 LANLARELMessageBox.ShowOK("Увага! Після реєстрації чека баланс готівки на касі буде перевищувати максимально допустимий. Необхідно здійснити службову видачу для уникнення подальшої помилкової реєстрації документів на ФСКО");
                 return false;
