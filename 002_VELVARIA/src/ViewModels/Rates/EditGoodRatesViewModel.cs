@@ -115,7 +115,7 @@ namespace VELVARIA.ViewModels.Rates
 
         public RateViewModel GetParentTax(decimal amount)
         {
-            return ParentTaxes.FirstOrDefault(r => r.AmountNum == amount);
+            return ParentTaxes.FirstOrDefault(r => !r.EmptyRate && r.AmountNum == amount);
         }
 
         public void UpdateGoods(Goods good)
