@@ -54,10 +54,13 @@ namespace VELVARIA.ViewModels
         public ReceiptHistoryExportViewModel()
         {
             this.currentFirmID = LANLARELApi.CurrentRegister?.FirmId;
-            // Executing cancel here does not stop the constructor; the code below still reads
-            // currentFirmID.Value and would throw on a null firm ID.
+            // Executing cancel here does not stop the constructor, so it returns right after,
+            // because the code below reads currentFirmID.Value.
             if (!this.currentFirmID.HasValue)
+            {
                 CancelCommand?.Execute(null);
+                return;
+            }
 
             // "All" is added first so index 0 is always the no-filter entry, which the next line
             // selects.
