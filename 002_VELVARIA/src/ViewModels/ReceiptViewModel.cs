@@ -767,6 +767,13 @@ namespace VELVARIA.ViewModels
         {
             // The parent is wrapped in a fresh view model over the same Receipt instance.
             ParentReceipt = new ReceiptViewModel(receipt);
+            // The parent view model is kept for display only, so it does not react to its
+            // operations.
+            foreach (var position in ParentReceipt.Positions)
+            {
+                position.Operation.PositionRecalced -= ParentReceipt.OnPostionRecalced;
+                position.Operation.RemoveOperation -= ParentReceipt.Operation_RemoveOperation;
+            }
             Model.FillFromParent(receipt);
         }
 
