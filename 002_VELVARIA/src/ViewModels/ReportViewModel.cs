@@ -139,8 +139,8 @@ namespace VELVARIA.ViewModels
         {
             get
             {
-                // Throws when no shift record was found, because TestMode is then null.
-                if (TestMode.Value)
+                // A missing shift record leaves TestMode null, which counts as not a test.
+                if (TestMode == true)
                     return TypeName + " (тестовий)";
                 else
                     return TypeName;
@@ -288,8 +288,8 @@ namespace VELVARIA.ViewModels
             else
             {
                 Model.ID = Guid.NewGuid();
-                // Requires an open shift here, otherwise this line throws.
-                Model.ShiftId = manager.OpenedShift.ID;
+                // Without an open shift the report keeps the shift it already has.
+                Model.ShiftId = manager.OpenedShift?.ID ?? Model.ShiftId;
                 reportEngine.InsertRecord(Model);
             }
         }
