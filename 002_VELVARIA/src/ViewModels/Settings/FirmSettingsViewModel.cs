@@ -148,9 +148,9 @@ namespace VELVARIA.ViewModels.Settings
                         : goList.OrderByDescending(g => g.GOName).ToList();
                 }
 
-                // A new view is built, so any search filter set on the old view is lost until the
-                // query changes again.
+                // A new view is built, so the current search filter is applied to it again.
                 GoList = new ListCollectionView(goList);
+                UpdateFilter();
             }
         }
         private List<BusinessUnit> GetBusinessUnits(string userID, long firmID)
