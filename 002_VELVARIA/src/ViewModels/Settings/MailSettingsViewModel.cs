@@ -94,6 +94,7 @@ namespace VELVARIA.ViewModels.Settings
         private void UpdateView()
         {
             OnPropertyChanged("ChangeSSLEnabled");
+            OnPropertyChanged("SSLEnabled");
             OnPropertyChanged("PortString");
             OnPropertyChanged("UserName");
             OnPropertyChanged("EmailAddress");
