@@ -66,9 +66,8 @@ namespace VELVARIA.ViewModels
 
             if (prevID != null)
                 {
-                // First throws if prevID is not among the loaded records, so a stale ID breaks
-                // opening the dialog.
-                GridController.CurrentRecord = uktzedList.First(u => u.ID == prevID.Value);
+                // A prevID that is not among the loaded records leaves no record selected.
+                GridController.CurrentRecord = uktzedList.FirstOrDefault(u => u.ID == prevID.Value);
                 }
             }
         }
