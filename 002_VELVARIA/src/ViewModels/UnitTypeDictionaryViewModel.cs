@@ -63,9 +63,8 @@ namespace VELVARIA.ViewModels
 
             if (prevID != null)
                 {
-                // First throws when prevID is absent from the list, unlike the rate dialog, which
-                // selects nothing.
-                GridController.CurrentRecord = unitTypeList.First(d => d.ID == prevID.Value);
+                // Selects nothing when prevID is absent from the list, like the rate dialog.
+                GridController.CurrentRecord = unitTypeList.FirstOrDefault(d => d.ID == prevID.Value);
                 }
             }
         }
