@@ -21,8 +21,7 @@ namespace VELVARIA
         public static void RunProc()
         {
             // A second StarWait closes the previous box first so only one is tracked in _waitBox.
-            if (isRun)
-                StopWait();
+            TermProc();
 
             MainData.RunSafeMetodInMainProc(() =>
             {
@@ -45,23 +44,30 @@ namespace VELVARIA
         }
 
         /// <summary>
-        /// Does nothing unless a box was started, so StopWait before StarWait is harmless.
+        /// Does nothing unless a box was started, so StopWait before StarWait is harmless. The
+        /// check runs on the main thread after any box creation posted before it.
         /// </summary>
         public static void TermProc()
         {
-            if (isRun)
+            MainData.RunSafeMetodInMainProc(() =>
             {
-                MainData.RunSafeMetodInMainProc(() =>
+                if (isRun)
                 {
                     _waitBox.StopWait();
                     isRun = false;
-                }, true);
-            }
+                }
+            }, true);
         }
 
         private static void Term()
         {
-            _Worker = new Thread(TermProc);
+            Thread previous = _Worker;
+            _Worker = new Thread(() =>
+            {
+                if (previous != null)
+                    previous.Join();
+                TermProc();
+            });
             _Worker.IsBackground = true;
             _Worker.Start();
         }
