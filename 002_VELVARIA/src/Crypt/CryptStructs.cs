@@ -438,6 +438,10 @@ namespace VELVARIA.Crypt
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
+                if ((k & 0x8000) != 0)
+                {
+                    return CryptErrors.USC_TS_DIFHASH;
+                }
             }
             k = HasFail(vr);
             if (k != 0)
@@ -451,6 +455,10 @@ namespace VELVARIA.Crypt
                     return CryptErrors.USC_TS_DIFHASH;
                 }
                 if ((k & vrSignatureTSFail) != 0)
+                {
+                    return CryptErrors.USC_TS_DIFHASH;
+                }
+                if ((k & 0x4000) != 0)
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }

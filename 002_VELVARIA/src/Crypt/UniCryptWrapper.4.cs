@@ -167,6 +167,10 @@ namespace VELVARIA.Crypt
                     return CryptErrors.USC_TS_DIFHASH;
                 }
             }
+            if ((vr & 0x00000001) == 0)
+            {
+                return CryptErrors.CRYPT_BAD_SIGN;
+            }
             return CryptErrors.CRYPT_OK;
         }
 
