@@ -997,8 +997,9 @@ namespace VELVARIA.UC.GoodsControls
                     butt.SetDefaultState();
                 }
             }
-            // The new view has no text filter yet, because UpdateFilter is not called here.
+            // The new view has no text filter yet, so UpdateFilter sets it again.
             Records = new ListCollectionView(goodsVmList);
+            UpdateFilter();
         }
 
         private void EditRecordBtn_Click(object sender, RoutedEventArgs e)

@@ -372,6 +372,7 @@ namespace VELVARIA.UC.GoodsControls
             }
 
             Records = new System.Windows.Data.ListCollectionView(currentRecords);
+            UpdateFilter();
         }
 
         private void SelectAllChecker_Unchecked(object sender, RoutedEventArgs e)
