@@ -33,8 +33,8 @@ namespace VELVARIA.ViewModels.Common
             CurrentFirm = firm;
             // The firm stores the flag as an integer, 1 meaning shown; any other value reads as
             // hidden.
-            IsShowLogo = firm.IsShowLogo == 1 ? true : false;
-            logoBlob = firm.LogoBlob;
+            IsShowLogo = firm?.IsShowLogo == 1 ? true : false;
+            logoBlob = firm?.LogoBlob;
 
             if (!string.IsNullOrWhiteSpace(logoBlob))
             {

@@ -185,8 +185,7 @@ namespace VELVARIA.ViewModels.Common
                 }
             }
 
-            // Built after the branches above; a null SelectedFirm here would fail in the logo
-            // constructor.
+            // Built after the branches above; a null SelectedFirm gets the default logo.
             FirmLogo = new FirmLogoViewModel(SelectedFirm);
             OnPropertyChanged("SelectedFirm");
         }
