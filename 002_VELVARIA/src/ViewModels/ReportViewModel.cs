@@ -265,8 +265,8 @@ namespace VELVARIA.ViewModels
             if (IsZReport)
             {
                 FooterStrings.Add("РЕГІСТРИ ДЕННИХ ПІДСУМКІВ ОБНУЛЕНІ");
-                // Throws when the shift record is missing, because TestMode is then null.
-                if (!TestMode.Value)
+                // A missing shift record leaves TestMode null, which counts as not a test.
+                if (TestMode != true)
                     FooterStrings.Add("ФІСКАЛЬНИЙ ЗВІТНИЙ ЧЕК ДІЙСНИЙ");
                 else
                     FooterStrings.Add("ТЕСТОВИЙ НЕФІСКАЛЬНИЙ ЗВІТНИЙ ЧЕК");
