@@ -259,14 +259,13 @@ namespace VELVARIA.Helpers.CustomControls
 
             // Unchecking the last item re-activates the all-items option; that assignment
             // re-enters this method, which then updates the text and raises the event, so this
-            // branch itself does nothing more.
-            if (isEmpty)
+            // branch itself does nothing more. Without an all-items option the empty selection
+            // is shown and raised below.
+            if (isEmpty && FilterSource.Any(i => i.AllItemsFilterOption))
             {
                 var allItem = FilterSource.Where(i => i.AllItemsFilterOption).FirstOrDefault();
                 if (allItem != null)
                 {
-                    // If no all-items option exists, an empty selection leaves the text stale and
-                    // raises no event.
                     allItem.Activate = true;
                 }
             }
