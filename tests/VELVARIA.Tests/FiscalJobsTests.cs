@@ -158,6 +158,30 @@ namespace VELVARIA.Tests
         }
 
         [Fact]
+        public void NextLocalNumberOfZeroIsRefused()
+        {
+            Login();
+            LANLARELApi.CurrentRegister.RRO = new TransactionsRegistrarItem { NumFiscal = Rro2, NumLocal = 2 };
+            LANLARELApi.CurrentRegister.OfflineMode = true;
+            LANLARELApi.SetNextCheckNum(0);
+
+            var error = Assert.Throws<Exception>(() => LANLARELApi.GetNextCheckNum());
+            Assert.Contains("\"0\"", error.Message);
+        }
+
+        [Fact]
+        public void StoredShiftIsFoundAtTheSecondItOpened()
+        {
+            // As GetShiftByDateReceipt looks up the shift of a server's open-shift document.
+            var opened = new DateTime(2026, 3, 5, 12, 0, 5);
+            var shift = new Shift { ID = Guid.NewGuid(), RROID = Rro1, DateBeg = opened };
+            using (var db = DBConnect.GetConnection())
+                db.Insert(shift);
+
+            Assert.Equal(shift.ID, ServiceLocator.Get<IShiftEngine>().GetShiftByDistinctDate(Rro1, opened)?.ID);
+        }
+
+        [Fact]
         public void OfflineReceiptsReachTheServerOnReturnToOnline()
         {
             Login();
