@@ -7,7 +7,7 @@ namespace VELVARIA.ViewModels
     /// <summary>
     /// Plain data holder for one goods line; no logic of its own.
     /// </summary>
-    public class UnitOfGoodsViewMode2l
+    public class UnitOfGoodsViewModel
     {
         public string Name { get; set; }
 
