@@ -8,7 +8,7 @@ namespace VELVARIA.Core.Models
     /// The base class maps to the DKPPType table, so both classes share it.
     /// </summary>
     [Table("DKPPType")]
-    public class DKPPType0 : ModelWithLong
+    public class DKPPTypeBase : ModelWithLong
     {
         [JsonProperty("num")]
         public string Num { get; set; }
@@ -17,7 +17,7 @@ namespace VELVARIA.Core.Models
         public string Name { get; set; }
     }
     
-    public class DKPPType : DKPPType0, IEquatable<DKPPType>, IComparable, ISyncModel
+    public class DKPPType : DKPPTypeBase, IEquatable<DKPPType>, IComparable, ISyncModel
     {
         [JsonProperty("archivedate")]
         public DateTime? ArchiveDate { get; set; }

@@ -5,11 +5,11 @@ using SQLite;
 namespace VELVARIA.Core.Models
 {
     /// <summary>
-    /// Both classes map to the table named UnitType; UnitType0 reads only the base columns of that
-    /// table.
+    /// Both classes map to the table named UnitType; UnitTypeBase reads only the base columns of
+    /// that table.
     /// </summary>
     [Table(nameof(UnitType))] // for fix conflict tables
-    public class UnitType0 : ModelWithLong
+    public class UnitTypeBase : ModelWithLong
     {
         [JsonProperty("num")]
         public string Num { get; set; }
@@ -27,7 +27,7 @@ namespace VELVARIA.Core.Models
 	/// <summary>
 	/// Класс для типов единиц измерения товара
 	/// </summary>
-    public class UnitType : UnitType0, IEquatable<UnitType>, IComparable, ISyncModel
+    public class UnitType : UnitTypeBase, IEquatable<UnitType>, IComparable, ISyncModel
     {
         [JsonProperty("archivedate")]
         public DateTime? ArchiveDate { get; set; }

@@ -520,8 +520,8 @@ namespace VELVARIA.ViewModels
 
         public string VendorCode => Unit.VendorCode;
         public string Name => Unit.Name;
-        public string UnitName => ((UnitType0)Unit.UnitInfo)?.Name;
-        public string UnitCode => ((UnitType0)Unit.UnitInfo)?.ShortName;
+        public string UnitName => Unit.UnitInfo?.Name;
+        public string UnitCode => Unit.UnitInfo?.ShortName;
         public string Sum => Operation.Sum.UIStyleToD2();
         public string SumWithDiscount => Operation.SumWithDiscount.UIStyleToD2();
         public string PartPayNamePrefix
