@@ -109,20 +109,20 @@ namespace VELVARIA.Crypt
         public static int HasFail(int vr)
         {
             return
-                ((int)vr & 0x00000004) |
-                ((int)vr & 0x00000040) |
-                ((int)vr & 0x00000400) |
-                ((int)vr & 0x00004000)
+                (vr & 0x00000004) |
+                (vr & 0x00000040) |
+                (vr & 0x00000400) |
+                (vr & 0x00004000)
                 ;
 
         }
         public static int HasError(int vr)
         {
             return
-                ((int)vr & 0x00000008) |
-                ((int)vr & 0x00000080) |
-                ((int)vr & 0x00000800) |
-                ((int)vr & 0x00008000)
+                (vr & 0x00000008) |
+                (vr & 0x00000080) |
+                (vr & 0x00000800) |
+                (vr & 0x00008000)
                 ;
         }
         public static CryptErrors VrToCryptError(int vr)
