@@ -76,8 +76,7 @@ namespace VELVARIA.Core.DataAccess
                             },
                             FiscalNumber = r.FiscalNumber
                         };
-                    var receiptsList = receipts.OrderBy(x => x.Ordernum).ToList();
-                    return receiptsList;
+                    return receipts.OrderBy(x => x.Ordernum).ToList();
                 }
             }
             catch (Exception e)

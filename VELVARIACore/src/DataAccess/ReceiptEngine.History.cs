@@ -101,7 +101,7 @@ namespace VELVARIA.Core.DataAccess
                                     .WhereIf(paymentStatus != PaymentStatus.Undefined,
                                         r => r.PaymentStatus == paymentStatus || (paymentStatus == PaymentStatus.PayedWithCash && r.PaymentStatus == PaymentStatus.PayedWithoutChange))
                                     .WhereIf(!string.IsNullOrWhiteSpace(findCheckNumber), r => r.Ordernum.ToString().Contains(findCheckNumber))
-                                    .WhereIf(!string.IsNullOrWhiteSpace(findPrePayOrderNum), r => r.PrePayOrderNum != null && r.PrePayOrderNum.ToString().Contains(findPrePayOrderNum))
+                                    .WhereIf(!string.IsNullOrWhiteSpace(findPrePayOrderNum), r => r.PrePayOrderNum != null && r.PrePayOrderNum.Contains(findPrePayOrderNum))
                                     .WhereIf(paymentOrder != PaymentOrder.Undefined, r => r.PaymentOrder == paymentOrder)
                                     .WhereIf(IsAllServiceOperation, r => (r.DocSubType == LANLAREL.LANLARELCheckDocumentSubType.ServiceIssue || r.DocSubType == LANLAREL.LANLARELCheckDocumentSubType.ServiceDeposit) && r.DocType == LANLAREL.LANLARELCheckDocumentType.SaleGoods)
                                     .WhereIf(IsServiceIssueOperation, r => r.DocSubType == LANLAREL.LANLARELCheckDocumentSubType.ServiceIssue && r.DocType == LANLAREL.LANLARELCheckDocumentType.SaleGoods)

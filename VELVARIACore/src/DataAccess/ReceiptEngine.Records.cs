@@ -34,7 +34,7 @@ namespace VELVARIA.Core.DataAccess
                     // receipt's key, the cashier name falls back to the name stored on the shift.
                     // The shift, user and register joins are inner, so a receipt missing any of
                     // them is not listed.
-                    var result =
+                    return
                         (from r in conn.Table<Models.Receipt>()
                          join sh in conn.Table<Shift>() on r.ShiftID equals sh.ID
                          join ru in conn.Table<User>() on sh.UserID equals ru.ID
@@ -62,7 +62,6 @@ namespace VELVARIA.Core.DataAccess
                          }).WhereIf(user != null && user.ID != string.Empty, r => r.AdditionalInfo.UserID == user.ID)
                            .WhereIf(cashRegister != null && cashRegister.ID != 0, r => r.AdditionalInfo.RroID == cashRegister.ID)
                            .ToList();
-                    return result;
                 }
             }
             catch (Exception ex)
@@ -132,7 +131,7 @@ namespace VELVARIA.Core.DataAccess
 
 				// Returns the default long value when no session row has this ID, so callers
 				// cannot tell a missing session from a stored zero seed.
-				return (long)cmd.ExecuteScalar<long>();
+				return cmd.ExecuteScalar<long>();
 			}
 		}
 

@@ -42,9 +42,8 @@ namespace VELVARIA.Core.DataAccess
             {
                 // Among several open shifts on one register, the one with the latest DateBeg is
                 // returned; null when the register has no open shift.
-                var syfr = connection.Table<Shift>().Where(sh => sh.DateEnd == null && sh.RROID == RroID)
+                return connection.Table<Shift>().Where(sh => sh.DateEnd == null && sh.RROID == RroID)
                                      .OrderBy(x => x.DateBeg)?.LastOrDefault();
-                return syfr;
             }
         }
 
@@ -61,12 +60,11 @@ namespace VELVARIA.Core.DataAccess
 
                 // Only shifts starting at the latest DateBeg qualify. With a tie, descending order
                 // plus LastOrDefault picks one of the tied rows without a further rule.
-                var syfr = connection.Table<Shift>()
+                return connection.Table<Shift>()
                                      .Where(sh =>
                                                 sh.RROID ==
                                                 RroID && sh.DateBeg >= maxDateBeg)
                                      .OrderByDescending(x => x.DateBeg)?.LastOrDefault();
-                return syfr;
             }
         }
 

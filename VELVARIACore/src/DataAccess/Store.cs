@@ -848,7 +848,7 @@ namespace VELVARIA.Core.DataAccess
             receipt.Payments = new List<ReceiptPay>();
             foreach (var check_pay in check.Pays)
             {
-                PaymentType paymentType = (PaymentType)(int)check_pay.PayFormCode;
+                PaymentType paymentType = (PaymentType)check_pay.PayFormCode;
                 var rcPay = new ReceiptPay
                 {
                     ID = Guid.NewGuid(),
@@ -1184,8 +1184,7 @@ namespace VELVARIA.Core.DataAccess
             }
 
             var repEngine = ServiceLocator.Get<IReportEngine>();
-            var ret = repEngine.GetReportByShiftID(shiftID, ReportType.ZReport);
-            return ret;
+            return repEngine.GetReportByShiftID(shiftID, ReportType.ZReport);
         }
 
         /// <summary>

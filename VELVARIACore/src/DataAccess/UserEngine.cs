@@ -103,9 +103,7 @@ namespace VELVARIA.Core.DataAccess
                                 "JOIN BUSINESSUNIT BU on BU.ID = BUU.BusinessUnitID\r\n" +
                                 "JOIN FIRM F on BU.FirmID = F.ID\r\n" +
                                 "WHERE F.ID =?";
-                var result = connection.Query<User>(cmd, firmID);
-
-                return result.ToList();
+                return connection.Query<User>(cmd, firmID).ToList();
             }
         }
 
@@ -125,9 +123,7 @@ namespace VELVARIA.Core.DataAccess
                                 "JOIN BUSINESSUNIT BU on BU.ID = BUU.BusinessUnitID\r\n" +
                                 "JOIN FIRM F on BU.FirmID = F.ID\r\n" +
                                 "WHERE F.ID =?";
-                var result = connection.Query<CertificateEx>(cmd, firmID);
-
-                return result.ToList();
+                return connection.Query<CertificateEx>(cmd, firmID).ToList();
             }
         }
 

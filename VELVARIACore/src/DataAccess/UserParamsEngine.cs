@@ -190,8 +190,7 @@ namespace VELVARIA.Core.DataAccess
 
             Task.Run(async () =>
             {
-                List<UserParam> lst = await DBConnect.GetConnectionAsync().Table<UserParam>().Where(up => up.Location == location && up.UserID == userID && (up.FirmID == 0 || up.FirmID == firmID)).ToListAsync();
-                userParams = lst;
+                userParams = await DBConnect.GetConnectionAsync().Table<UserParam>().Where(up => up.Location == location && up.UserID == userID && (up.FirmID == 0 || up.FirmID == firmID)).ToListAsync();
             }).Wait();
 
             return userParams;
@@ -209,8 +208,7 @@ namespace VELVARIA.Core.DataAccess
 
             Task.Run(async () =>
             {
-                List<UserParam> lst = await DBConnect.GetConnectionAsync().Table<UserParam>().Where(up => up.Location == location && up.UserID == null && up.FirmID == firmID).ToListAsync();
-                userParams = lst;
+                userParams = await DBConnect.GetConnectionAsync().Table<UserParam>().Where(up => up.Location == location && up.UserID == null && up.FirmID == firmID).ToListAsync();
             }).Wait();
 
             return userParams;

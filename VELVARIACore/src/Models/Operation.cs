@@ -249,8 +249,7 @@ namespace VELVARIA.Core.Models {
         public Decimal DiscountFromPercents {
             get {
                 var perc = this.ActualDiscountAmount ?? 0;
-                var discount = CalcHelper.CalcSumFromPercents(this.RawPrice, perc);
-                return discount;
+                return CalcHelper.CalcSumFromPercents(this.RawPrice, perc);
             }
         }
 
@@ -264,7 +263,7 @@ namespace VELVARIA.Core.Models {
         /// Возвращает сумму операции с учетом направления
         /// операции.
         /// </summary>
-        public Decimal RawPriceWithDirection => (Boolean)(this.PwnDir ?? true)
+        public Decimal RawPriceWithDirection => (this.PwnDir ?? true)
                                                     ? this.RawPrice
                                                     : -this.RawPrice;
 

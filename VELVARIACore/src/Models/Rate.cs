@@ -109,10 +109,9 @@ namespace VELVARIA.Core.Models {
                 return false;
             }
 
-            var result = this.Letter == other.Letter &&
+            return this.Letter == other.Letter &&
                            this.Amount == other.Amount &&
                            this.TypeID == other.TypeID;
-            return result;
         }
 
         public override int GetHashCode() {

@@ -197,8 +197,7 @@ namespace VELVARIA.Core.Models
                     return PaymentFormAlterName;
                 else
                 {
-                    var paymentType = PaymentFormID;
-                    switch (paymentType)
+                    switch (PaymentFormID)
                     {
                         case PaymentType.Cash:
                             name = "ГОТІВКОВА";

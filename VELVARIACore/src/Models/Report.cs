@@ -351,8 +351,8 @@ namespace VELVARIA.Core.Models
 			// Кассир в свойствах документа ОДП заменен на кассира входа в БД контура.
 			AdditionalInfo = new DocumentAdditionalInfo
 			{
-				Tin = taxItem?.Tin?.ToString(),
-				Ipn = taxItem?.Ipn?.ToString() ?? string.Empty,
+				Tin = taxItem?.Tin,
+				Ipn = taxItem?.Ipn ?? string.Empty,
 				FirmName = taxItem?.OrgName,
 				PointName = taxItem?.Name,
 				PointAddr = taxItem?.Address,

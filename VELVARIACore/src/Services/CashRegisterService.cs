@@ -94,8 +94,7 @@ namespace VELVARIA.Core.Services
         public IEnumerable<string> GetRROByUser(string userID)
         {
             var links = rroEngine.GetAllRroUserLinks(userID);
-            var rro = links.Select(l => l.RroID.ToString()).ToArray();
-            return rro;
+            return links.Select(l => l.RroID.ToString()).ToArray();
         }
     }
 }

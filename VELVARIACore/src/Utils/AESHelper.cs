@@ -66,8 +66,7 @@ namespace VELVARIA.Core.Utils
                             int next;
                             while ((next = srDecrypt.Read()) >= 0)
                             {
-                                char decryptedChar = (char)next;
-                                ss.AppendChar(decryptedChar);
+                                ss.AppendChar((char)next);
                             }
                         }
                     }

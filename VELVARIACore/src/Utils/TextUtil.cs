@@ -108,7 +108,7 @@ namespace VELVARIA.Core.Utils
                 return str;
             }
 
-            string orig = str.ToString();
+            string orig = str;
             try
             {
                 // Prepare string builder for storing the processed string.

@@ -61,9 +61,7 @@ namespace VELVARIA.Core.DataAccess.Engines
         public async Task<List<Customer>> GetEmailsAsync(string searchValue)
         {
             // Only the first five matches are returned, to keep the suggestion list short.
-            var myList = await DBConnect.GetConnectionAsync().Table<Customer>().Where(c => c.Email.Contains(searchValue)).Take(5).ToListAsync();
-
-            return myList;
+            return await DBConnect.GetConnectionAsync().Table<Customer>().Where(c => c.Email.Contains(searchValue)).Take(5).ToListAsync();
         }
 
         public async Task<Customer> GetCustomerByEmailAsync(string email, long firmID)

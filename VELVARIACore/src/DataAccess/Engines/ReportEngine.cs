@@ -517,7 +517,7 @@ namespace VELVARIA.Core.DataAccess.Engines
             }
             using (SQLiteConnection db = DBConnect.GetConnection())
             {
-                List<Report> receipts = db.Table<Report>()
+                return db.Table<Report>()
                     .Join(db.Table<Shift>(),
                         r => r.ShiftId,
                         sh => sh.ID,
@@ -552,7 +552,6 @@ namespace VELVARIA.Core.DataAccess.Engines
                     })
                     .WhereIf(rroId != 0, r => r.AdditionalInfo.RroID == rroId)
                     .ToList();
-                return receipts;
             }
 
         }
@@ -604,7 +603,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                 }
                 using (SQLiteConnection db = DBConnect.GetConnection())
                 {
-                    List<Report> reports = db.Table<Report>()
+                    return db.Table<Report>()
                         .Join(db.Table<Shift>(),
                             r => r.ShiftId,
                             sh => sh.ID,
@@ -659,8 +658,6 @@ namespace VELVARIA.Core.DataAccess.Engines
                         .WhereIf(businessUnit != null && businessUnit.ID != 0, r => r.AdditionalInfo.BusinessUnitId == businessUnit.ID)
                         .WhereIf(!string.IsNullOrWhiteSpace(findCheckNumber), r => r.OrderNum.ToString().Contains(findCheckNumber)) //номер чека
                         .ToList();
-
-                    return reports;
                 }
             }
             catch (Exception ex)
@@ -693,7 +690,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                 }
                 using (SQLiteConnection db = DBConnect.GetConnection())
                 {
-                    List<Report> reports = db.Table<Report>()
+                    return db.Table<Report>()
                         .Join(db.Table<Shift>(),
                             r => r.ShiftId,
                             sh => sh.ID,
@@ -740,7 +737,6 @@ namespace VELVARIA.Core.DataAccess.Engines
                         })
                         .OrderBy(x => x.OrderNum)
                         .ToList();
-                    return reports;
                 }
             }
             catch (Exception ex)
@@ -781,7 +777,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                 }
                 using (SQLiteConnection db = DBConnect.GetConnection())
                 {
-                    List<Report> reports = db.Table<Report>()
+                    return db.Table<Report>()
                         .Join(db.Table<Shift>(),
                             r => r.ShiftId,
                             sh => sh.ID,
@@ -818,7 +814,6 @@ namespace VELVARIA.Core.DataAccess.Engines
                         .WhereIf(rroModel != null && rroModel.ID != 0, r => r.AdditionalInfo.RroID == rroModel.ID)
                         .WhereIf(businessUnit != null && businessUnit.ID != 0, r => r.AdditionalInfo.BusinessUnitId == businessUnit.ID)
                         .ToList();
-                    return reports;
                 }
             }
             catch (Exception ex)

@@ -86,8 +86,7 @@ namespace VELVARIA.LANLAREL
                 // named elements are matched.
                 if (node.NodeType != System.Xml.XmlNodeType.Element) continue;
 
-                var n = node.Name;
-                switch (n)
+                switch (node.Name)
                 {
                     case "UID":
                         Uid = Guid.Parse(node.FirstChild?.Value ?? string.Empty);
@@ -136,8 +135,7 @@ namespace VELVARIA.LANLAREL
                     // Only element children of a ROW are matched, as for the top-level fields.
                     if (node.NodeType != System.Xml.XmlNodeType.Element) continue;
 
-                    var n = node.Name;
-                    switch (n)
+                    switch (node.Name)
                     {
                         case "ERRORCODE":
                             rowTicketRows.ErrorCode = int.Parse(node.FirstChild?.Value ?? string.Empty);

@@ -139,7 +139,7 @@ namespace VELVARIA.LANLAREL
             {
                 try
                 {
-                    bRes = ((UserQueryBoxCallbackFunc)(UserQueryBoxCallbackFunc))(strQuery, imgCode, false);
+                    bRes = UserQueryBoxCallbackFunc(strQuery, imgCode, false);
                 }
                 catch (Exception ex)
                 {
@@ -164,7 +164,7 @@ namespace VELVARIA.LANLAREL
             bool bRes = false;
             if (UserMessageCallbackFunc != null)
             {
-                bRes = ((UserMessageCallbackFunc) (UserMessageCallbackFunc))(strQuery);
+                bRes = UserMessageCallbackFunc(strQuery);
             }
             else
             {
@@ -184,7 +184,7 @@ namespace VELVARIA.LANLAREL
             bool bRes = false;
             if (UserRunActionWithWaitBoxCallbackFunc != null)
             {
-                bRes = ((UserRunActionWithWaitBoxCallbackFunc)(UserRunActionWithWaitBoxCallbackFunc))(action, strWaitText);
+                bRes = UserRunActionWithWaitBoxCallbackFunc(action, strWaitText);
             }
             else
             {
@@ -298,7 +298,7 @@ namespace VELVARIA.LANLAREL
             byte[] ret = null;
             if (SignFuncCallBack != null)
             {
-                ret = ((SignFunc)(SignFuncCallBack))(data, isSetTimeStamp);
+                ret = SignFuncCallBack(data, isSetTimeStamp);
             }
             else
             {
@@ -311,7 +311,7 @@ namespace VELVARIA.LANLAREL
             byte[] ret = null;
             if (UnSignFuncCallBack != null)
             {
-                ret = ((UnSignFunc)(UnSignFuncCallBack))(data);
+                ret = UnSignFuncCallBack(data);
             }
             else
             {
@@ -1336,7 +1336,7 @@ namespace VELVARIA.LANLAREL
                         // document takes 11, this check takes 12, and the counter ends at 13.
                         IncNextCheckNum();//пропускаем 1 номре (он из команды НачалоОфлайн)
 
-                        LANLARELCheck offlBegin = MakeOfflineSessionCkeck(LANLARELCheckDocumentType.OfflineBegin, check.OrderDate, (Guid)check.ShiftId);
+                        LANLARELCheck offlBegin = MakeOfflineSessionCkeck(LANLARELCheckDocumentType.OfflineBegin, check.OrderDate, check.ShiftId);
 
                         Store.AddServiceCheck(offlBegin);
                         // Both counters move past the begin document, so the check that follows
@@ -2096,7 +2096,7 @@ namespace VELVARIA.LANLAREL
 
             if (check.DocType == LANLARELCheckDocumentType.OpenShift)
             {
-                lShift = shiftEngine.GetRecord((Guid) check.DBId);
+                lShift = shiftEngine.GetRecord(check.DBId);
                 if (lShift == null)
                 {
                     lShift = new Shift();
@@ -2121,7 +2121,7 @@ namespace VELVARIA.LANLAREL
                     }
                     catch
                     {
-                        lShift = shiftEngine.GetRecord((Guid) check.DBId);
+                        lShift = shiftEngine.GetRecord(check.DBId);
                     }
                 }
             }
@@ -2413,7 +2413,7 @@ namespace VELVARIA.LANLAREL
             // before the first dot, for example "42.3.123456" gives 42.
             if (lanlarelCheck.OFLSID == null &&  lanlarelCheck.OrderTaxNum != null && lanlarelCheck.OrderTaxNum.Contains("."))
             {
-                string ofln = lanlarelCheck.OrderTaxNum.ToString();
+                string ofln = lanlarelCheck.OrderTaxNum;
                 if (long.TryParse(ofln.Substring(0, ofln.IndexOf(".")), out var v))
                 {
                     lanlarelCheck.OFLSID = v;
@@ -2635,9 +2635,7 @@ namespace VELVARIA.LANLAREL
             BusinessUnit fiBusinessUnit = businessUnitEngine.GetBusinessUnit(fiRro.BusinessUnitID);
             Firm fiFirm = firmEngine.GetRecord(fiBusinessUnit.FirmID);
 
-            TaxObjectItem ret = new TaxObjectItem(fiBusinessUnit, fiFirm);
-
-            return ret;
+            return new TaxObjectItem(fiBusinessUnit, fiFirm);
         }
 
         public static LANLARELTicket SendChunk(LANLARELPackage pack)

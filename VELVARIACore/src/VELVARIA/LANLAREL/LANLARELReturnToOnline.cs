@@ -459,7 +459,7 @@ namespace VELVARIA.LANLAREL
         try
         {
           if (stt == null)
-            stt = GetRROSttByRetToOnline((long) LANLARELApi.CurrentRegister.RRO.NumFiscal, true);
+            stt = GetRROSttByRetToOnline(LANLARELApi.CurrentRegister.RRO.NumFiscal, true);
         }
         catch (Exception ex)
         {
@@ -481,7 +481,7 @@ namespace VELVARIA.LANLAREL
           {
             // If stt is null and only forсeCloseNoOpenOffline is set, this throws. That error is
             // caught and logged below.
-            SendDocForEndOffline(DateTime.Now, (long) stt.NextLocalNum);
+            SendDocForEndOffline(DateTime.Now, stt.NextLocalNum);
           }
           catch (Exception e2)
           {
