@@ -9,7 +9,7 @@ namespace VELVARIA.Core.API
         /// <summary>
         /// Type 0 prints as cash, any other value prints as card.
         /// </summary>
-        public string Name => Type == 0 ? "ГОТІВКА" : "КАРТА";
+        public string Name => Type == (int)PaymentType.Cash ? "ГОТІВКА" : "КАРТА";
         public decimal Sum { get; set; }
         public decimal? Remainder { get; set; }
         public string TransactionID { get; set; }

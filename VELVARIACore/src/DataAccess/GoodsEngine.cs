@@ -267,7 +267,7 @@ namespace VELVARIA.Core.DataAccess
 			{
 				// When noStatus3 is false, status 3 goods are included. Unlike the display and
 				// search queries, FirmID 0 goods are not included here.
-				var q = db.Table<Goods>().Where( g => g.FirmID == firmID && (!noStatus3 || ( noStatus3 && g.Status != 3 ) ) && g.ArchiveDate == null);
+				var q = db.Table<Goods>().Where( g => g.FirmID == firmID && (!noStatus3 || ( noStatus3 && g.Status != GoodsStatus.Temp ) ) && g.ArchiveDate == null);
 
 
 				if ( goodsGroupID != Guid.Empty )
@@ -319,7 +319,7 @@ namespace VELVARIA.Core.DataAccess
 							from subVat in VAtT.DefaultIfEmpty()
 							join Exc in rates.Where(xE => xE.TypeID == RateType.ExciseTax) on g.ID equals Exc.GoodsID into ExcT
 							from subExc in ExcT.DefaultIfEmpty()
-							where (g.FirmID == firmID || g.FirmID == 0) && g.ArchiveDate == null && g.Status != 3
+							where (g.FirmID == firmID || g.FirmID == 0) && g.ArchiveDate == null && g.Status != GoodsStatus.Temp
 							
 							select new Models.Goods
 							{
@@ -834,7 +834,7 @@ namespace VELVARIA.Core.DataAccess
                 // archived goods.
                 if (creteNoSynchroGoodsIfNotExist)
                 {
-                    retGoods.Status = 1;
+                    retGoods.Status = (int)Models.Status.Archived;
                     retGoods.ArchiveDate = DateTime.Now;
                 }
 
@@ -950,7 +950,7 @@ namespace VELVARIA.Core.DataAccess
 				throw new InvalidOperationException("Спроба відправки до архіву системного товару");
 			}
 			good.ArchiveDate = DateTime.Now;
-			good.Status = 1;
+			good.Status = (int)Models.Status.Archived;
 			UpdateRecord(good);
 			// Prices are closed with the same timestamp as the goods archive date.
 			priceEngine.SendToArchive(good.ID, good.ArchiveDate.Value);

@@ -25,7 +25,8 @@ namespace VELVARIA.Core.DataAccess
                             inner join rate rt on rr.RateID  = rt.id
                             where rc.status in ( {0} , {1})  
                             AND rc.ShiftID = @ShiftID
-                            group by rt.TypeID, rt.Letter, rt.Amount ", 1, 3);
+                            group by rt.TypeID, rt.Letter, rt.Amount ",
+                            (int)DocumentStatus.Fiscalised, (int)DocumentStatus.Canceled);
                     sqlCommand.SetParamValue("ShiftID", shiftID);
                     // The result list is fully built here, so it stays usable after the connection
                     // is disposed.

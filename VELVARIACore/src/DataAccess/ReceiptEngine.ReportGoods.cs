@@ -81,7 +81,7 @@ namespace VELVARIA.Core.DataAccess
                                               .WhereIf(user != null && user.ID != string.Empty, r => r.AdditionalInfo.UserID == user.ID)
                                                .WhereIf(rroModel != null && rroModel.ID != 0, r => r.AdditionalInfo.RroID == rroModel.ID)
                                                .WhereIf(businessUnit != null && businessUnit.ID != 0, r => r.AdditionalInfo.BusinessUnitId == businessUnit.ID)
-                                               .WhereIf(paymentStatus != 0, r => r.PaymentStatus == paymentStatus || (paymentStatus == PaymentStatus.PayedWithCash && r.PaymentStatus == PaymentStatus.PayedWithoutChange))
+                                               .WhereIf(paymentStatus != PaymentStatus.Undefined, r => r.PaymentStatus == paymentStatus || (paymentStatus == PaymentStatus.PayedWithCash && r.PaymentStatus == PaymentStatus.PayedWithoutChange))
                                                .WhereIf(!string.IsNullOrWhiteSpace(findCheckNumber), r => r.Ordernum.ToString().Contains(findCheckNumber)
                                                ).ToList();
                     // Every receipt is passed to FillReceipt on the still-open connection.

@@ -828,7 +828,10 @@ namespace VELVARIA.Core.DataAccess
                 // any other positive value to the partial-payment document, the PartPaymentType
                 // numbers MapReceiptToLANLARELCheck writes. The receipt sum becomes the part-payment
                 // sum when one is given.
-                receipt.PaymentOrder = check.PartPayType == 1 ? PaymentOrder.PartPayPrepayment : check.PartPayType == 2 ? PaymentOrder.PartPayAfterpayment : PaymentOrder.PartPayPartial;
+                receipt.PaymentOrder = check.PartPayType == (uint)PartPaymentType.PartPayPrepayment
+                    ? PaymentOrder.PartPayPrepayment
+                    : check.PartPayType == (uint)PartPaymentType.PartPayAfterpayment
+                        ? PaymentOrder.PartPayAfterpayment : PaymentOrder.PartPayPartial;
                 receipt.PartPaySum = check.PartPaySum;
                 receipt.PartPayOrdPrePayNum = check.PartPayOrdPrePayNum;
                 receipt.Sum = check.PartPaySum ?? receipt.Sum;
@@ -1781,7 +1784,7 @@ namespace VELVARIA.Core.DataAccess
                     // With no send flag set, data still needs sending unless the session's last
                     // document by number is the end-of-offline receipt (103). A session with no
                     // receipts reads as 0 and so also needs sending.
-                    return sqq.ExecuteScalar<int>() != 103;
+                    return sqq.ExecuteScalar<int>() != (int)LANLARELCheckDocumentType.OfflineEnd;
                 }
             }
         }

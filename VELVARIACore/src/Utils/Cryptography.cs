@@ -14,10 +14,10 @@ namespace VELVARIA.Core.Utils
 
         public Digest()
         {
-            A = (uint)1732584193;
-            B = (uint)4023233417;
-            C = (uint)2562383102;
-            D = (uint)271733878;
+            A = (uint)MD5InitializerConstant.A;
+            B = (uint)MD5InitializerConstant.B;
+            C = (uint)MD5InitializerConstant.C;
+            D = (uint)MD5InitializerConstant.D;
         }
 
         /// <summary>

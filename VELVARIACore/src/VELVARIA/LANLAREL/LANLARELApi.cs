@@ -2172,9 +2172,9 @@ namespace VELVARIA.LANLAREL
                                 DateTime.TryParse(cur.Closed, out var dtClose);
 
                                 // Відкидаємо частки секунди
-                                dtOpen = dtOpen.AddTicks(-dtOpen.Ticks % 10000000);
-                                dtClose = dtClose.AddTicks(-dtClose.Ticks % 10000000);
-                                OrderDate = OrderDate.AddTicks(-OrderDate.Ticks % 10000000);
+                                dtOpen = dtOpen.AddTicks(-dtOpen.Ticks % TimeSpan.TicksPerSecond);
+                                dtClose = dtClose.AddTicks(-dtClose.Ticks % TimeSpan.TicksPerSecond);
+                                OrderDate = OrderDate.AddTicks(-OrderDate.Ticks % TimeSpan.TicksPerSecond);
                                 // A shift matches by its server shift id when one is given.
                                 // Otherwise it matches when it opened at or before the receipt
                                 // time and is still open or closed at or after it.

@@ -604,20 +604,20 @@ namespace VELVARIA.LANLAREL
                         // The header DOCTYPE codes are 100 for shift open, 101 for shift close,
                         // 102 for offline begin and 103 for offline end. Sales use 0 plus
                         // DOCSUBTYPE.
-                        writer.WriteElement("DOCTYPE", 100);
+                        writer.WriteElement("DOCTYPE", (int)LANLARELCheckDocumentType.OpenShift);
                         break;
                     case LANLARELCheckDocumentType.CloseShift:
-                        writer.WriteElement("DOCTYPE", 101);
+                        writer.WriteElement("DOCTYPE", (int)LANLARELCheckDocumentType.CloseShift);
                         break;
                     case LANLARELCheckDocumentType.SaleGoods:
-                        writer.WriteElement("DOCTYPE", 0);
+                        writer.WriteElement("DOCTYPE", (int)LANLARELCheckDocumentType.SaleGoods);
                         writer.WriteElement("DOCSUBTYPE", (int)DocSubType);
                         break;
                     case LANLARELCheckDocumentType.OfflineBegin:
-                        writer.WriteElement("DOCTYPE", 102);
+                        writer.WriteElement("DOCTYPE", (int)LANLARELCheckDocumentType.OfflineBegin);
                         break;
                     case LANLARELCheckDocumentType.OfflineEnd:
-                        writer.WriteElement("DOCTYPE", 103);
+                        writer.WriteElement("DOCTYPE", (int)LANLARELCheckDocumentType.OfflineEnd);
                         break;
                 }
 
@@ -741,7 +741,7 @@ namespace VELVARIA.LANLAREL
                             writer.WriteElementD2NN("REMAINS", pay.Remainder);
                             // PAYSYS details are written only for pay form code 1 when the payment
                             // went through a terminal.
-                            if (pay.PayFormCode == 1 && pay.PayedWithTerminal)
+                            if (pay.PayFormCode == (int)PaymentType.Card && pay.PayedWithTerminal)
                             {
                                 writer.WriteStartElement("PAYSYS");
                                 writer.WriteStartElement("ROW");

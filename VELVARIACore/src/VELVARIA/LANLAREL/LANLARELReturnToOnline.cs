@@ -100,7 +100,8 @@ namespace VELVARIA.LANLAREL
           // A batch holding only the unsent "offline begin" document before a Z-report is not sent
           // by itself; only the Z-report is signed and the loop runs again. NextLocalNumForSend is
           // left unchanged here.
-          if (_Lst.Count == 1 && _ZRepUid != null && _Lst.First().DocClass == 0 &&
+          if (_Lst.Count == 1 && _ZRepUid != null &&
+              _Lst.First().DocClass == LANLARELDocumentClass.Check &&
               _Lst.First().CheckDocType == LANLARELCheckDocumentType.OfflineBegin)
           {
             ProcessZRep(rroNumFiscal);
