@@ -289,7 +289,7 @@ namespace VELVARIA.Core.DataAccess
 		{
             // Price rows for unit 0 are shared. Other units' prices are shown only if the user is
             // allowed to use that unit.
-            var allowedBusinessUnits = businessUnitUserEngine.GetAllowedUsers(userID);
+            var allowedBusinessUnits = businessUnitUserEngine.GetAllowedBusinessUnitIDs(userID);
             var goodsList = new List<Goods>();
 			using (var db = DBConnect.GetConnection())
 			{
@@ -531,13 +531,13 @@ namespace VELVARIA.Core.DataAccess
 		/// <returns></returns>
 		public string GetUnitCodeByID(long? unitID)
 		{
-			string goodName = string.Empty;
+			string unitCode = string.Empty;
 
 			using (var db = DBConnect.GetConnection())
 			{
-				goodName = db.Table<UnitType>().Where(u => u.ID == unitID).Select(u => u?.ShortName).FirstOrDefault();
+				unitCode = db.Table<UnitType>().Where(u => u.ID == unitID).Select(u => u?.ShortName).FirstOrDefault();
 			}
-			return goodName;
+			return unitCode;
 		}
 
 		// -----------------------------------------------------------------------------
@@ -702,22 +702,21 @@ namespace VELVARIA.Core.DataAccess
                                 }
                                 else
                                 {
-                                    var exist = false;
+                                    var hasUnmatchedRate = false;
 
                                     foreach (var gr in grList)
                                     {
-                                        var frnd = LANLARELGood.Rates.Any(r => r.ID == gr.RateID);
-                                        if (!frnd)
+                                        var isOffered = LANLARELGood.Rates.Any(r => r.ID == gr.RateID);
+                                        if (!isOffered)
                                         {
-                                            // Here "exist" means that a stored rate has no match
-                                            // among the offered rates. This goods is then
-                                            // rejected.
-                                            exist = true;
+                                            // A stored rate has no match among the offered
+                                            // rates, so this goods is rejected.
+                                            hasUnmatchedRate = true;
                                             break;
                                         }
                                     }
 
-                                    if (!exist)
+                                    if (!hasUnmatchedRate)
                                     {
                                         retGoods = gd;
                                         break;

@@ -30,14 +30,14 @@ namespace VELVARIA.Core.DataAccess
         {
             try
             {
-                IEnumerable<long> allowedBusinessUnits = businessUnitUserEngine.GetAllowedUsers(userID);
+                IEnumerable<long> allowedBusinessUnits = businessUnitUserEngine.GetAllowedBusinessUnitIDs(userID);
                 List<Price> prices;
                 using (var dbConnection = DBConnect.GetConnection())
                 {
-                    var sql = dbConnection.Table<Price>().Where(p => p.GoodsID == goodID && (p.BusinessUnitID == 0 || allowedBusinessUnits.Contains(p.BusinessUnitID)));
+                    var query = dbConnection.Table<Price>().Where(p => p.GoodsID == goodID && (p.BusinessUnitID == 0 || allowedBusinessUnits.Contains(p.BusinessUnitID)));
                     if (noHist)
-                        sql = sql.Where(p => p.EndDate == null);
-                    prices = sql.ToList();
+                        query = query.Where(p => p.EndDate == null);
+                    prices = query.ToList();
                 }
 
                 return prices;

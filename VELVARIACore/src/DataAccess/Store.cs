@@ -157,19 +157,19 @@ namespace VELVARIA.Core.DataAccess
             bool ret = true;
             Task.Run(async () =>
             {
-                var task = DBConnect.GetConnectionAsync();
+                var conn = DBConnect.GetConnectionAsync();
                 try
                 {
                     // Foreign keys are turned off so receipts and reports can be moved to the new
                     // shift ID without checks against the shift table.
-                    await task.ExecuteAsync("PRAGMA foreign_keys = OFF");
-                    await task.ExecuteAsync(@"
+                    await conn.ExecuteAsync("PRAGMA foreign_keys = OFF");
+                    await conn.ExecuteAsync(@"
 					      update Receipt
 					      set
 					      ShiftID = ?
 					      where ShiftID = ? ", newShiftID, oldShiftID);
 
-                    await task.ExecuteAsync(@"
+                    await conn.ExecuteAsync(@"
 					      update Report
 					      set
 					      ShiftID = ?
@@ -178,7 +178,7 @@ namespace VELVARIA.Core.DataAccess
                     // The old shift is closed only if it is still open. It gets a zero-length span
                     // with the end time equal to the start, so it is no longer treated as the open
                     // shift.
-                    await task.ExecuteAsync(@"
+                    await conn.ExecuteAsync(@"
 					      update Shift
 					      set
 					      DateEnd = DateBeg
@@ -194,7 +194,7 @@ namespace VELVARIA.Core.DataAccess
                 {
                     // Foreign keys are turned back on in finally, so a failed move does not leave
                     // the connection without them.
-                    await task.ExecuteAsync("PRAGMA foreign_keys = ON");
+                    await conn.ExecuteAsync("PRAGMA foreign_keys = ON");
                 }
             }).Wait();
             return ret;
@@ -255,10 +255,10 @@ namespace VELVARIA.Core.DataAccess
          {
              try
              {
-                 var task = DBConnect.GetConnectionAsync();
+                 var conn = DBConnect.GetConnectionAsync();
                  if (shiftID != Guid.Empty)
                  {
-                     Receipt r = (await task.QueryAsync<Receipt>(@"SELECT ID  FROM Receipt  WHERE ShiftID = ? and DOCTYPE=100", shiftID)).FirstOrDefault();
+                     Receipt r = (await conn.QueryAsync<Receipt>(@"SELECT ID  FROM Receipt  WHERE ShiftID = ? and DOCTYPE=100", shiftID)).FirstOrDefault();
                      if (r != null && r.ID != Guid.Empty)
                          isFindOpenedShift = true;
                  }
@@ -329,7 +329,7 @@ namespace VELVARIA.Core.DataAccess
         /// <summary>
         /// Create a new shift and add in to database
         /// </summary>
-        /// <param name="dsfshiftId"></param>
+        /// <param name="shiftId"></param>
         /// <param name="shiftLANLARELNumber"></param>
         /// <param name="taxItem"></param>
         /// <param name="rro"></param>
@@ -337,7 +337,7 @@ namespace VELVARIA.Core.DataAccess
         /// <param name="operName"></param>
         /// <param name="userId"></param>
         /// <returns></returns>
-        public static DBShift CreateShift(Guid dsfshiftId, string shiftLANLARELNumber, TaxObjectItem taxItem, TransactionsRegistrarItem rro, string operDRFO, string operName, string userId)
+        public static DBShift CreateShift(Guid shiftId, string shiftLANLARELNumber, TaxObjectItem taxItem, TransactionsRegistrarItem rro, string operDRFO, string operName, string userId)
         {
             var shift = new DBShift()
             {
@@ -1343,7 +1343,7 @@ namespace VELVARIA.Core.DataAccess
             var strStt = JsonConvert.SerializeObject(state);
             Task.Run(async () =>
             {
-                var task = DBConnect.GetConnectionAsync();
+                var conn = DBConnect.GetConnectionAsync();
                 var offSesId = IsRROInfoOfflSessionPresent(rroID);
                 // An existing session row for this register is overwritten in place, including its
                 // ID, so each register keeps at most one row. When the server sends no session ID,
@@ -1354,7 +1354,7 @@ namespace VELVARIA.Core.DataAccess
                     {
                         Logger.LogInfo($"Отримано новий OfflineSessionId = {state.OfflineSessionId} та OfflineSeed = {state.OfflineSeed}");
                     }
-                    await task.ExecuteAsync(@"update OFFLINE_SESSION_INFO
+                    await conn.ExecuteAsync(@"update OFFLINE_SESSION_INFO
                          set NEXTLOCALNUM = ?,
                          SEED = ?,
                          NEXTOFFLINELOCALNUM = ?,
@@ -1373,9 +1373,9 @@ namespace VELVARIA.Core.DataAccess
                         // cannot clash with a row left under another register.
                         if (state.OfflineSessionId != null)
                         {
-                            await task.ExecuteAsync(@"delete from OFFLINE_SESSION_INFO where ID = ?", state.OfflineSessionId);
+                            await conn.ExecuteAsync(@"delete from OFFLINE_SESSION_INFO where ID = ?", state.OfflineSessionId);
                         }
-                        await task.ExecuteAsync(@"
+                        await conn.ExecuteAsync(@"
                             insert into OFFLINE_SESSION_INFO (ID, RROID,SEED, NEXTLOCALNUM, NEXTOFFLINELOCALNUM, DURATION, MONTHLYDURATION, RROSTATE)
                             values (?, ?, ?, ?, ?, ?, ?, ?)",
                             state.OfflineSessionId == null ? DateTime.Now.Ticks : state.OfflineSessionId,
@@ -1935,21 +1935,21 @@ namespace VELVARIA.Core.DataAccess
                             ipn = String.Empty;
                         }
 
-                        var ti_Tin = DataHelper.GetFirmIDByTin(tlm.Tin);
+                        var firmID = DataHelper.GetFirmIDByTin(tlm.Tin);
                         // A tin that maps to firm ID 0 is logged and skipped, so its outlet and
                         // registers are not synced either.
-                        if (ti_Tin == 0)
+                        if (firmID == 0)
                         {
                             Logger.LogError("Невірний номер Tin");
                             continue;
                         }
-                        var firm = connection.Table<Firm>().FirstOrDefault(f => f.ID == ti_Tin);
+                        var firm = connection.Table<Firm>().FirstOrDefault(f => f.ID == firmID);
                         if (firm == null)
                         {
                             //temp save firm
                             firm = new Firm()
                             {
-                                ID = ti_Tin,
+                                ID = firmID,
                                 Name = tlm.OrgName,
                                 NameShort = tlm.OrgName,
                                 EDRPOU = tlm.Tin,
@@ -1981,7 +1981,7 @@ namespace VELVARIA.Core.DataAccess
                                 Address = tlm.Address,
                                 FullName = tlm.Name,
                                 Name = tlm.Name,
-                                FirmID = ti_Tin
+                                FirmID = firmID
                             };
                             connection.Insert(bsUnt);
                         }

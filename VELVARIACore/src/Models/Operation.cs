@@ -379,9 +379,9 @@ namespace VELVARIA.Core.Models {
                 // When the discount exceeds the line amount it is converted to a percent of Sum
                 // and reapplied to the raw amount, scaling it down to fit.
                 if (pri < 0) {
-                    var disSum = CalcHelper.CalcPercentsFromSum(this.Sum, this.DiscountSum.Value);
+                    var discountPercent = CalcHelper.CalcPercentsFromSum(this.Sum, this.DiscountSum.Value);
 
-                    this.DiscountSum = CalcHelper.CalcSumFromPercents(raw, disSum);
+                    this.DiscountSum = CalcHelper.CalcSumFromPercents(raw, discountPercent);
 
                     pri = raw - this.DiscountSum;
                 }

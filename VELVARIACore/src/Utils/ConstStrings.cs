@@ -89,7 +89,7 @@ namespace VELVARIA.Core.Utils
         /// </summary>
         public const string AbortOprPRROIsUsingAnotherProcess = "Неможливо виконати операцію, ПРРО зайнято іншим процесом";
 
-        public const string ShiftClosedOtherDeviсe = "Зміна була закрита на іншому пристрої.\nДля продовження роботи необхідно відкрити нову зміну";
+        public const string ShiftClosedOtherDevice = "Зміна була закрита на іншому пристрої.\nДля продовження роботи необхідно відкрити нову зміну";
 
         /// <summary>
         /// Section names for showing a receipt, not user messages. Code that matches sections
@@ -103,7 +103,7 @@ namespace VELVARIA.Core.Utils
 
         public const string ReceiptDocToDispFooterEnd = "EndReceipt";
 
-        public const string ShiftIsClosedDeviсe = "Поточну зміну на ПРРО уже було закрито. Для продовження роботи необхідно відкрити зміну";
+        public const string ShiftIsClosedDevice = "Поточну зміну на ПРРО уже було закрито. Для продовження роботи необхідно відкрити зміну";
 
         public const string SearchReturnReceiptError = "Чек повернення не знайдено на сервері ДПС";
 

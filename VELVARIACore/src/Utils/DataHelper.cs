@@ -131,7 +131,7 @@ namespace VELVARIA.Core.Utils
             // Byte order from least to most significant as the Guid's text form shows it, because
             // ToByteArray stores the first three fields little-endian. The text value goes up by
             // one, e.g. ...-0000000000ff becomes ...-000000000100.
-            int[] bugBuf = new int[16] { 15, 14, 13, 12, 11, 10, 9, 8, 6, 7, 4, 5, 0, 1, 2, 3 };
+            int[] byteOrder = new int[16] { 15, 14, 13, 12, 11, 10, 9, 8, 6, 7, 4, 5, 0, 1, 2, 3 };
 
             // Выполняем прибавление единицы с переносом в следующий байт
             // byte.MaxValue == 255
@@ -139,13 +139,13 @@ namespace VELVARIA.Core.Utils
             {
                 // 0xFF rolls to 0 and the carry moves on. An all-0xFF Guid leaves the loop and
                 // throws.
-                if (gbytes[bugBuf[i]] == byte.MaxValue)
+                if (gbytes[byteOrder[i]] == byte.MaxValue)
                 {
-                    gbytes[bugBuf[i]] = 0;
+                    gbytes[byteOrder[i]] = 0;
                     continue;
                 }
 
-                gbytes[bugBuf[i]]++;
+                gbytes[byteOrder[i]]++;
                 return new Guid(gbytes);
             }
 

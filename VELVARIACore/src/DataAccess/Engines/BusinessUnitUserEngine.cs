@@ -57,7 +57,7 @@ namespace VELVARIA.Core.DataAccess.Engines
         /// <summary>
         /// Отримати список дозволених компаній-юзерів
         /// </summary>
-        public IEnumerable<long> GetAllowedUsers(string userID)
+        public IEnumerable<long> GetAllowedBusinessUnitIDs(string userID)
         {
             using (var connection = DBConnect.GetConnection())
             {

@@ -57,11 +57,11 @@ namespace VELVARIA.Core.DataAccess.Engines
                                 " WHERE type = 'table' AND name = ?;";
                 c.Bind(name);
 
-                var nums = c.ExecuteQueryScalars<string>();
+                var names = c.ExecuteQueryScalars<string>();
 
-                foreach (string num in nums)
+                foreach (string tableName in names)
                 {
-                    if (name.Equals(num))
+                    if (name.Equals(tableName))
                         return true;
                 }
             }
@@ -162,11 +162,11 @@ namespace VELVARIA.Core.DataAccess.Engines
             }
         }
 
-        public DKPPType GetDKPPType(long? unitID)
+        public DKPPType GetDKPPType(long? dkppTypeID)
         {
             // Null and zero both mean no DKPP type is assigned, so the database is not queried for
             // them.
-            if (!unitID.HasValue || unitID.Value == 0)
+            if (!dkppTypeID.HasValue || dkppTypeID.Value == 0)
             {
                 return null;
             }
@@ -175,7 +175,7 @@ namespace VELVARIA.Core.DataAccess.Engines
 
             using (var connection = DBConnect.GetConnection())
             {
-                returnedValue = connection.Table<DKPPType>().Where(u => u.ID == unitID).FirstOrDefault();
+                returnedValue = connection.Table<DKPPType>().Where(u => u.ID == dkppTypeID).FirstOrDefault();
             }
 
             return returnedValue;

@@ -59,17 +59,17 @@ namespace VELVARIA.Core.DataAccess.Engines
 
                 // Prefers a rate that is not archived; with none, falls back to the first of the
                 // list sorted by ArchiveDate descending.
-                Rate intrate = ratelist.FirstOrDefault(r => r.ArchiveDate == null);
-                if(intrate == null)
+                Rate matchedRate = ratelist.FirstOrDefault(r => r.ArchiveDate == null);
+                if(matchedRate == null)
                 {
-                    intrate = ratelist.FirstOrDefault();
+                    matchedRate = ratelist.FirstOrDefault();
                 }
 
                 // With no match, the rate comes back with its ID unchanged, and the same instance
                 // passed in is returned.
-                if(intrate != null)
+                if(matchedRate != null)
                 {
-                    rate.ID = intrate.ID;
+                    rate.ID = matchedRate.ID;
                 }
             }
             return rate;

@@ -55,18 +55,18 @@ namespace VELVARIA.Core.DataAccess.Engines
                     group by DOCSUBTYPE"
                 };
                 cmd.SetParamValue("SHIFTID", shiftID);
-                foreach (LANLARELChecTaxZ cheсkReceptR in cmd.ExecuteQuery<LANLARELChecTaxZ>())
+                foreach (LANLARELChecTaxZ serviceRow in cmd.ExecuteQuery<LANLARELChecTaxZ>())
                 {
-                    LANLARELCheckDocumentSubType subType = (LANLARELCheckDocumentSubType)cheсkReceptR.DOCSUBTYPE;
+                    LANLARELCheckDocumentSubType subType = (LANLARELCheckDocumentSubType)serviceRow.DOCSUBTYPE;
                     if (subType == LANLARELCheckDocumentSubType.ServiceDeposit)
                     {
                         // A group whose SUM is null is reported as 0, not null, because a row for
                         // the subtype exists.
-                        serviceInput = cheсkReceptR.TOTALSUM ?? 0;
+                        serviceInput = serviceRow.TOTALSUM ?? 0;
                     }
                     else if (subType == LANLARELCheckDocumentSubType.ServiceIssue)
                     {
-                        serviceOutput = cheсkReceptR.TOTALSUM ?? 0;
+                        serviceOutput = serviceRow.TOTALSUM ?? 0;
                     }
                 }
             }
@@ -212,7 +212,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                 };
                 cmd.SetParamValue("SHIFTID", shiftId);
                 // Never set to true, so SourceSum always takes the accumulated Turnover and
-                // OLDSOURCESUM (temp2) is not used.
+                // OLDSOURCESUM (oldSourceSum) is not used.
                 bool isFirstCheck = false;
                 foreach (LANLARELChecTaxZ che in cmd.ExecuteQuery<LANLARELChecTaxZ>())
                 {
@@ -226,9 +226,9 @@ namespace VELVARIA.Core.DataAccess.Engines
                     // InvalidOperationException.
                     if (sumTaxPure != null || turnoverAmount != null)
                     {
-                        var temp0 = che.DISCOUNTSUM ?? 0;
-                        var temp1 = che.REMOVEDTAXES ?? 0;
-                        var temp2 = che.OLDSOURCESUM ?? 0;
+                        var discountSum = che.DISCOUNTSUM ?? 0;
+                        var removedTaxes = che.REMOVEDTAXES ?? 0;
+                        var oldSourceSum = che.OLDSOURCESUM ?? 0;
                         // Rate identity relies on Rate.Equals, since the Rate built from the row
                         // is a new object each time.
                         var findRate = report.RateSummaries.Where(r => r.ReceiptType == docSubType && r.Rate.Equals(rate)).FirstOrDefault();
@@ -242,7 +242,7 @@ namespace VELVARIA.Core.DataAccess.Engines
                         // what lets the sums below accumulate.
                         if (findRate.DiscountSum == null)
                         {
-                            if (temp0 > 0 || temp0 < 0)
+                            if (discountSum > 0 || discountSum < 0)
                             {
                                 findRate.DiscountSum = 0;
                             }
@@ -251,15 +251,15 @@ namespace VELVARIA.Core.DataAccess.Engines
                         {
                             // Only a positive removed-taxes value starts the sum; a negative one
                             // on an entry still null is dropped.
-                            if (temp1 > 0) findRate.RemovedTaxes = 0;
+                            if (removedTaxes > 0) findRate.RemovedTaxes = 0;
                         }
                         findRate.Sum += sumTaxPure.Value;
                         findRate.Turnover += turnoverAmount.Value;
-                        findRate.DiscountSum += temp0;
-                        findRate.RemovedTaxes += temp1;
+                        findRate.DiscountSum += discountSum;
+                        findRate.RemovedTaxes += removedTaxes;
 
                         if (isFirstCheck)
-                            findRate.SourceSum = (findRate.SourceSum ?? 0) + temp2;
+                            findRate.SourceSum = (findRate.SourceSum ?? 0) + oldSourceSum;
                         else
                             findRate.SourceSum = findRate.Turnover;
 

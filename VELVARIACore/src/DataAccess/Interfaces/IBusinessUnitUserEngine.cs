@@ -13,7 +13,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
         /// <summary>
         /// Returns ids of the business units the given user may work with.
         /// </summary>
-        IEnumerable<long> GetAllowedUsers(string userID);
+        IEnumerable<long> GetAllowedBusinessUnitIDs(string userID);
 
         void InsertRecord(BusinessUnitUser record);
 

@@ -14,7 +14,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
         DKPPType GetRecord(long ID);
         List<DKPPType> GetDKPPTypeByName(string name);
         DKPPType GetDKPPTypeByNum(string num);
-        DKPPType GetDKPPType(long? unitID);
+        DKPPType GetDKPPType(long? dkppTypeID);
         bool TableExists(string name = "DKPPTYPE");
     }
 }

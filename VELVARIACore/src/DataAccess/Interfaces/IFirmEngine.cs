@@ -19,7 +19,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
         void DeleteRecord(Firm record);
         void UpdateRecord(Firm record);
 
-        MailSettings GetMailSettings(long buID);
+        MailSettings GetMailSettings(long firmId);
         MailSettings GetMailSettingsByReceiptID(Guid receiptID);
         void SaveMailSettings(MailSettings mailSettings);
     }

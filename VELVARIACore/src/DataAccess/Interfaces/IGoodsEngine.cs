@@ -28,7 +28,7 @@ namespace VELVARIA.Core.DataAccess.Interfaces
 
         List<Rate> GetRatesByGoodsID(Guid ID);
         Price GetActualPriceByGoodsID(Guid goodsID, long businesUnitId);
-        UKTZED GetUKTZEDByID(long goodsID);
+        UKTZED GetUKTZEDByID(long uktzedID);
 
         List<UnitType> GetUnitTypes();
         UnitType GetUnitType(long? unitID);

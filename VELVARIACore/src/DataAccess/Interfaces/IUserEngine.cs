@@ -15,9 +15,9 @@ namespace VELVARIA.Core.DataAccess.Interfaces
         User GetUsersByID(string id);
         User GetUserByID(string UseriD, string subjectKeyId, int CertType);
         /// <summary>
-        /// The parameter is named comment though the method searches by DRFO.
+        /// Returns the first user with the given DRFO.
         /// </summary>
-        User GetUsersByDRFO(string comment);
+        User GetUsersByDRFO(string drfo);
         List<User> GetUserByName(string name);
         void SetUserChiefCashier(string subjectKeyID, bool isChiefCashier);
         Version GetCurrentVersion();

@@ -343,11 +343,11 @@ namespace VELVARIA.LANLAREL
                 // assigned while the row lists stay empty.
                 var zOrderDate = DateTime.ParseExact(XmlUtils.GetXmlNodeVal(zDoc, @"/ZREP/ZREPHEAD/ORDERDATE"), @"ddMMyyyy", CultureInfo.InvariantCulture);
                 var zDateString = zOrderDate.ToString(@"dd-MM-yyyy", CultureInfo.InvariantCulture);
-                var zAction = @" ";
+                var zSeparator = @" ";
                 var zTime = DateTime.ParseExact(zOrderTime, @"HHmmss", CultureInfo.InvariantCulture);
                 // The date and time are rebuilt as "dd-MM-yyyy HH:mm:ss" and parsed back in that
                 // exact form, whatever the machine's culture.
-                var zDateTimeString = zDateString + zAction + zTime.ToString(@"HH:mm:ss", CultureInfo.InvariantCulture);
+                var zDateTimeString = zDateString + zSeparator + zTime.ToString(@"HH:mm:ss", CultureInfo.InvariantCulture);
                 if (DateTime.TryParseExact(zDateTimeString, @"dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var zOrderTimeAb))
                 {
                     OrderDate = zOrderTimeAb;
@@ -375,10 +375,10 @@ namespace VELVARIA.LANLAREL
                 // That makes MapToZReport always treat the sales block as present. Sums are parsed
                 // as double with an invariant '.' separator and then cast, so "12.50" becomes
                 // 12.5m.
-                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblTotalSum3))
+                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblSumReal))
                 {
-                    ZFormPay.SumReal = (decimal?)zDblTotalSum3;
-                    ZFormSumReal.TotalSumReal = (decimal)zDblTotalSum3;
+                    ZFormPay.SumReal = (decimal?)zDblSumReal;
+                    ZFormSumReal.TotalSumReal = (decimal)zDblSumReal;
                 }
                 zPath = @"/ZREP/ZREPREALIZ/ORDERSCNT";
                 if (int.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), out var zIntOrderCount))
@@ -391,30 +391,30 @@ namespace VELVARIA.LANLAREL
                 zPath = @"/ZREP/ZREPRETURN/SUM";
                 // Likewise a missing return SUM yields SumRet = 0, never null, once the document
                 // loads.
-                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblTotalSum4))
+                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblSumRet))
                 {
-                    ZFormSumReturn.TotalSumRet = (decimal)zDblTotalSum4;
-                    ZFormPay.SumRet = (decimal?)zDblTotalSum4;
+                    ZFormSumReturn.TotalSumRet = (decimal)zDblSumRet;
+                    ZFormPay.SumRet = (decimal?)zDblSumRet;
                 }
                 zPath = @"/ZREP/ZREPRETURN/ORDERSCNT";
                 // ORDERSCNT is read with the current culture and no explicit style. A missing
                 // element gives 0.
-                if (int.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), out var zIntOrderCount2))
+                if (int.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), out var zIntOrderExpCount))
                 {
-                    OrderExpCount = zIntOrderCount2;
+                    OrderExpCount = zIntOrderExpCount;
                 }
 
                 // ZREPBODY
                 zPath = @"/ZREP/ZREPBODY/SERVICEINPUT";
                 // Service amounts default to 0 when absent, so after a load they are never null.
-                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblTotalSum5))
+                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblServiceInput))
                 {
-                    ServiceInput = (decimal?)zDblTotalSum5;
+                    ServiceInput = (decimal?)zDblServiceInput;
                 }
                 zPath = @"/ZREP/ZREPBODY/SERVICEOUTPUT";
-                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblTotalSum6))
+                if (double.TryParse((zDoc.SelectSingleNode(zPath)?.FirstChild?.Value ?? @"0"), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var zDblServiceOutput))
                 {
-                    ServiceOutput = (decimal?)zDblTotalSum6;
+                    ServiceOutput = (decimal?)zDblServiceOutput;
                 }
 
                 #region Section ZReport pay\sum [REAL]
@@ -581,9 +581,9 @@ namespace VELVARIA.LANLAREL
 
                 // CalculateTaxes fills zTotal for the shift. It is used only as the source for
                 // ReassignTurnover below and is not returned.
-                var taxes = ServiceLocator.Get<IReportEngine>();
+                var reportEngine = ServiceLocator.Get<IReportEngine>();
                 var zTotal = new Report();
-                taxes.CalculateTaxes(ShiftId, zTotal);
+                reportEngine.CalculateTaxes(ShiftId, zTotal);
 
                 // After FillFromXml, SumReal is 0 rather than null, so this block runs even for a
                 // report with no sales.

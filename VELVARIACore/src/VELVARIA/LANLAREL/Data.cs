@@ -125,12 +125,12 @@ namespace VELVARIA.LANLAREL
             if (ticketMain == null)
                 return;
 
-            foreach (System.Xml.XmlNode nodes in ticketRows)
+            foreach (System.Xml.XmlNode row in ticketRows)
             {
-                if (nodes.ChildNodes == null) continue;
+                if (row.ChildNodes == null) continue;
                 // A ROW without ERRORCODE or ERRORTEXT keeps code 0 or null text for that entry.
                 var rowTicketRows = new LANLARELTicketRows();
-                foreach (System.Xml.XmlNode node in nodes.ChildNodes)
+                foreach (System.Xml.XmlNode node in row.ChildNodes)
                 {
                     // Only element children of a ROW are matched, as for the top-level fields.
                     if (node.NodeType != System.Xml.XmlNodeType.Element) continue;

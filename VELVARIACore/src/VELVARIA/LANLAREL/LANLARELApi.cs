@@ -565,19 +565,19 @@ namespace VELVARIA.LANLAREL
                 {
                     _strLastError = "Помилка запиту доступних господарських одиниць" + ex.Message;
                 }
-                var isFromFile = false;
+                var isFromCache = false;
                 // When the request fails, the list saved for this user earlier is used, so login
                 // works without the server.
                 if (info == null)
                 {
-                    if (GetUserParam(CurrentUserID, GetUserCashDataKey(true, "TaxObjectItems_"), out var existCrc))
+                    if (GetUserParam(CurrentUserID, GetUserCashDataKey(true, "TaxObjectItems_"), out var cachedObjectsJson))
                     {
-                        if (!string.IsNullOrEmpty(existCrc))
+                        if (!string.IsNullOrEmpty(cachedObjectsJson))
                         {
                             try
                             {
-                                info = JsonConvert.DeserializeObject<CmdObjectsResp>(existCrc);
-                                isFromFile = true;
+                                info = JsonConvert.DeserializeObject<CmdObjectsResp>(cachedObjectsJson);
+                                isFromCache = true;
                             }
                             catch(Exception ex)
                             {
@@ -590,7 +590,7 @@ namespace VELVARIA.LANLAREL
                 if (info != null)
                 {
                     // В базе может не быть пользователя подключенного. При этом мы точно знаем, что подключился и теперь в него запишем
-                    if (!isFromFile)
+                    if (!isFromCache)
                     {
                         SetUserParam(CurrentUserID, GetUserCashDataKey(true, "TaxObjectItems_"), JsonConvert.SerializeObject(info));
                     }
@@ -903,11 +903,11 @@ namespace VELVARIA.LANLAREL
                 if (rroState?.ShiftState == ShiftState.Opened)
                 {
                     ServiceLocator.Get<IReceiptEngine>();
-                    _ = shiftID = Store.GetLastShiftId(FiscalNumberRRO, out bool bIsReceavedOpenStt, false);
+                    _ = shiftID = Store.GetLastShiftId(FiscalNumberRRO, out bool isShiftClosed, false);
 
                     // An already open shift is joined only when a local shift id exists and the
                     // open-state flag from GetLastShiftId is false.
-                    if (shiftID != Guid.Empty && !bIsReceavedOpenStt)
+                    if (shiftID != Guid.Empty && !isShiftClosed)
                     {
                         CurrentRegister.RROState.OfflineSessionId = rroState.OfflineSessionId;
                         CurrentRegister.RROState.OfflineSeed = rroState.OfflineSeed;
@@ -1054,7 +1054,7 @@ namespace VELVARIA.LANLAREL
             IShiftEngine shiftEngine = ServiceLocator.Get<IShiftEngine>();
             sidg = (Guid) shiftID;
             zrep = Store.GetZReport((Guid) shiftID);
-            bool clshFndSrv = false;
+            bool retriedAfterMissingZRep = false;
             // The loop runs at most twice. The retry happens only when closing the shift fails
             // because the server expects a Z report last.
             do{
@@ -1184,13 +1184,13 @@ namespace VELVARIA.LANLAREL
                 }
                 catch (Exception ex)
                 {
-                    if (ex.Message.Contains("LastDocumentMustBeZRep") && !clshFndSrv) {
+                    if (ex.Message.Contains("LastDocumentMustBeZRep") && !retriedAfterMissingZRep) {
                         // Clearing zrep makes the second pass build and send a fresh Z report
                         // before trying the close again.
                         zrep = null;
                         // The flag stops further retries, and it also keeps the loop going for
                         // that one retry.
-                        clshFndSrv = true; //Повторна спроба виконується лише один раз
+                        retriedAfterMissingZRep = true; //Повторна спроба виконується лише один раз
                     }
                     else
                     {
@@ -1198,7 +1198,7 @@ namespace VELVARIA.LANLAREL
                         return false;
                     }
                 } 
-            } while (clshFndSrv);
+            } while (retriedAfterMissingZRep);
 
             // The close-shift ticket here comes from the final successful pass, because every
             // failure path has already returned.
@@ -1297,7 +1297,7 @@ namespace VELVARIA.LANLAREL
             else
                 check.TestMode = CheckIsTestingShiftMode(check.ShiftId);
 
-            byte[] sign = check.WriteByteArray();
+            byte[] unsignedXml = check.WriteByteArray();
 
             var dbRcp = ServiceLocator.Get<IReceiptEngine>();
             Receipt repRcp = dbRcp.GetRecord(check.DBId);
@@ -1305,7 +1305,7 @@ namespace VELVARIA.LANLAREL
             // even if the send fails. The offline-begin document is left out.
             if (repRcp != null && check.DocType != LANLARELCheckDocumentType.OfflineBegin)
             {
-                repRcp.XMLBlob = sign;
+                repRcp.XMLBlob = unsignedXml;
                 dbRcp.UpdateRecord(repRcp);
             }
 
@@ -1314,7 +1314,7 @@ namespace VELVARIA.LANLAREL
                 byte[] responseBytes;
                 using (LANLARELWebClient webClient = new LANLARELWebClient())
                 {
-                    webClient.PostXml<LANLARELCheck>(check, sign, out responseBytes, out byte[] sendXml);
+                    webClient.PostXml<LANLARELCheck>(check, unsignedXml, out responseBytes, out byte[] sendXml);
                 }
 
                 // A null response is treated the same as explicit offline mode: the document is
@@ -1436,12 +1436,12 @@ namespace VELVARIA.LANLAREL
             LANLARELTicket ticket = new LANLARELTicket();
             try
             {
-                byte[] sign = zRep.WriteByteArray();
+                byte[] unsignedXml = zRep.WriteByteArray();
 
                 byte[] responseBytes = null;
                 using (LANLARELWebClient webClient = new LANLARELWebClient())
                 {
-                    webClient.PostXml<Report>(zRep, sign, out responseBytes, out byte[] sendXml);
+                    webClient.PostXml<Report>(zRep, unsignedXml, out responseBytes, out byte[] sendXml);
                 }
 
                 if (CurrentRegister.OfflineMode || responseBytes == null)  // Offline
@@ -1552,14 +1552,14 @@ namespace VELVARIA.LANLAREL
             }
 
             dtZrep = default;
-            XmlNode children = docZRepXml.SelectSingleNode("/ZREP/ZREPHEAD");
-            if (children == null)
+            XmlNode zRepHead = docZRepXml.SelectSingleNode("/ZREP/ZREPHEAD");
+            if (zRepHead == null)
                 return;
 
             string orderDate = null;
             string suborderTime = null;
 
-            foreach (XmlNode xmlNode in children.ChildNodes)
+            foreach (XmlNode xmlNode in zRepHead.ChildNodes)
             {
                 if (xmlNode.NodeType == XmlNodeType.Element)
                 {
@@ -1965,11 +1965,11 @@ namespace VELVARIA.LANLAREL
         /// </summary>
         private static bool DownloadParent(Receipt localRcp, long rroFiscalNum, IReceiptEngine receiptEngine)
         {
-            var childReceipt = localRcp.ParentReceiptID;
+            var parentReceiptID = localRcp.ParentReceiptID;
             var hasParent = false;
-            if (childReceipt != null)
+            if (parentReceiptID != null)
             {
-                hasParent = receiptEngine.GetRecord((Guid)childReceipt) != null;
+                hasParent = receiptEngine.GetRecord((Guid)parentReceiptID) != null;
             }
             if (hasParent)
             {
@@ -1993,7 +1993,7 @@ namespace VELVARIA.LANLAREL
             var lDtTo = dtTo;
             CmdRROShiftsByPeriodResp rROShiftsByPeriodResp = new CmdRROShiftsByPeriodResp();
             CmdRROShiftsByPeriodResp info = null;
-            Action doo = () =>
+            Action queryShiftsForPeriod = () =>
                     {
                         try
                         {
@@ -2021,7 +2021,7 @@ namespace VELVARIA.LANLAREL
             {
                 lDdtFrom = period.StartPeriod;
                 lDtTo = period.EndPeriod;
-                doo();
+                queryShiftsForPeriod();
                 if (info != null && info.Shifts.Any())
                 {
                     if (rROShiftsByPeriodResp.Shifts == null)
@@ -2512,7 +2512,7 @@ namespace VELVARIA.LANLAREL
             long orderNum = 0;
             string totalSum = null;
             string prevDocHash = null;
-            long bffr = 0;
+            long localOfflineNum = 0;
             var status = CurrentRegister.RROState;
             TransactionsRegistrarItem rro = CurrentRegister.RRO;
 
@@ -2526,7 +2526,7 @@ namespace VELVARIA.LANLAREL
                 // sequence number. This keeps the number stable when the document is rebuilt.
                 if ((check.OrderTaxNum?.Length ?? 0) > 0)
                 {
-                    bffr = ParseLocalOfflineNum(check.OrderTaxNum);
+                    localOfflineNum = ParseLocalOfflineNum(check.OrderTaxNum);
                 }
                 // Service documents (offline begin/end, open/close shift) and storno receipts
                 // carry no sum, so null goes into the control number instead of "0.00".
@@ -2552,7 +2552,7 @@ namespace VELVARIA.LANLAREL
 
                 if ((repDoc.OrderTaxNum?.Length ?? 0) > 0)
                 {
-                    bffr = ParseLocalOfflineNum(repDoc.OrderTaxNum);
+                    localOfflineNum = ParseLocalOfflineNum(repDoc.OrderTaxNum);
                 }
             }
             else
@@ -2570,7 +2570,7 @@ namespace VELVARIA.LANLAREL
             // example, session 42, offline number 3 and control number 123456 give "42.3.123456".
             // When the document already has such a number, its middle part is kept; otherwise the
             // current offline counter is used.
-            return $"{status.OfflineSessionId}.{(bffr > 0 ? bffr : GetNextOfflineCheckNum())}.{frcCrc32}";
+            return $"{status.OfflineSessionId}.{(localOfflineNum > 0 ? localOfflineNum : GetNextOfflineCheckNum())}.{frcCrc32}";
         }
 
         /// <summary>

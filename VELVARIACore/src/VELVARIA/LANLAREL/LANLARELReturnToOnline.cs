@@ -451,7 +451,7 @@ namespace VELVARIA.LANLAREL
     /// Ends the offline session without sending stored documents. They are marked sent with their
     /// XML removed, any shift opened in the session is closed, and the local state is reset.
     /// </summary>
-    public static bool ForceFinalizeOfflineProc(CmdCashRegisterStateResp stt = null, bool forсeCloseNoOpenOffline = false)
+    public static bool ForceFinalizeOfflineProc(CmdCashRegisterStateResp stt = null, bool forceCloseNoOpenOffline = false)
     { 
       try
       {
@@ -476,11 +476,11 @@ namespace VELVARIA.LANLAREL
 
         // The "offline end" document is sent only if the server has counted offline documents or a
         // forced close is asked for. Send errors are only logged.
-        if ((stt?.OfflineNextLocalNum > 1) || forсeCloseNoOpenOffline)
+        if ((stt?.OfflineNextLocalNum > 1) || forceCloseNoOpenOffline)
         {
           try
           {
-            // If stt is null and only forсeCloseNoOpenOffline is set, this throws. That error is
+            // If stt is null and only forceCloseNoOpenOffline is set, this throws. That error is
             // caught and logged below.
             SendDocForEndOffline(DateTime.Now, stt.NextLocalNum);
           }

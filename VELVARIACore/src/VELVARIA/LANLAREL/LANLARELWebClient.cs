@@ -202,7 +202,7 @@ namespace VELVARIA.LANLAREL
             {
                 signData = UploadData(Cfg.App.ApiCmd + string.Format("?randomseed={0}", DateTime.Now.Ticks), sendDataBytes);
             }
-            catch (WebException we) when (IsCatсhWebExceptionProtocolError(we))
+            catch (WebException we) when (IsCatchWebExceptionProtocolError(we))
             {
                 HttpStatusCode? httpStatus = (we.Response as HttpWebResponse)?.StatusCode;
 
@@ -387,7 +387,7 @@ namespace VELVARIA.LANLAREL
             {
                 signData = UploadData(Cfg.App.ApiCmd + string.Format("?randomseed={0}", DateTime.Now.Ticks), sendDataBytes);
             }
-            catch (WebException we) when (IsCatсhWebExceptionProtocolError(we))
+            catch (WebException we) when (IsCatchWebExceptionProtocolError(we))
             {
                 HttpStatusCode? httpStatus = (we.Response as HttpWebResponse)?.StatusCode;
 
@@ -494,16 +494,16 @@ namespace VELVARIA.LANLAREL
 
             if (signData != null)
             {
-                byte[] keyId = LANLARELApi.UnSignData(signData);
-                if (keyId != null)
-                    signData = keyId;
+                byte[] unsignedData = LANLARELApi.UnSignData(signData);
+                if (unsignedData != null)
+                    signData = unsignedData;
                 rcvData = signData;
             }
             else
                 rcvData = null;
         }
 
-        private bool IsCatсhWebExceptionProtocolError(WebException we)
+        private bool IsCatchWebExceptionProtocolError(WebException we)
         {
             return we.Status == WebExceptionStatus.ProtocolError &&
                 ((HttpWebResponse)we.Response).StatusCode != HttpStatusCode.InternalServerError &&
@@ -549,10 +549,10 @@ namespace VELVARIA.LANLAREL
             Headers[HttpRequestHeader.ContentType] = "application/octet-stream";
             Headers[HttpRequestHeader.ContentEncoding] = "gzip";
 
-            byte[] signData1 = GZipData(signData);
+            byte[] gzippedData = GZipData(signData);
             try
             {
-                rcvData = UploadData(Cfg.App.ApiDoc + string.Format("?randomseed={0}", DateTime.Now.Ticks), signData1);
+                rcvData = UploadData(Cfg.App.ApiDoc + string.Format("?randomseed={0}", DateTime.Now.Ticks), gzippedData);
                 rcvData = LANLARELApi.UnSignData(rcvData);
             }
             catch (WebException we)
@@ -606,7 +606,7 @@ namespace VELVARIA.LANLAREL
                 rcvData = UploadData(Cfg.App.ApiDoc + string.Format("?randomseed={0}", DateTime.Now.Ticks), sendData);
                 rcvData = LANLARELApi.UnSignData(rcvData);                
             }
-            catch (WebException we) when (IsCatсhWebExceptionProtocolError(we))
+            catch (WebException we) when (IsCatchWebExceptionProtocolError(we))
             {
                 string postData = string.Empty;
                 if (oldData != null)

@@ -94,12 +94,12 @@ namespace VELVARIA.Core.Infrastructure.Parser.Terminal
 
 
 
-		private void ExtractValuesFromLine(string[] entries, (string polynomKey, int position)[] valuesMap)
+		private void ExtractValuesFromLine(string[] entries, (string key, int position)[] valuesMap)
 		{
 			foreach (var value in valuesMap)
 			{
 				int pos = value.position;
-				string key = value.polynomKey;
+				string key = value.key;
 
 				if (entries.Length >= pos + 1 && !terminalParams.ContainsKey(key))
 				{

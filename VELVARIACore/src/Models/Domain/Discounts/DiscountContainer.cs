@@ -28,18 +28,18 @@ namespace VELVARIA.Core.Models.Domain.Discounts
 			if (sale.DiscountSum.HasValue)
 				discounts.Add(DiscountPart.Discount, sale.DiscountSum.Value);
 
-			bool notIncludePartPayAddSums;
+			bool includePartPayAddSums;
 			// For a part-payment receipt, the left-to-pay and already-paid sums are not counted as
 			// discount components.
 			if ((sale.IsPartPayReceipt() ?? false))
-				notIncludePartPayAddSums = false;
+				includePartPayAddSums = false;
 			else
-				notIncludePartPayAddSums = true;
+				includePartPayAddSums = true;
 			
-			if (sale.LeftToPay.HasValue && notIncludePartPayAddSums)
+			if (sale.LeftToPay.HasValue && includePartPayAddSums)
 				discounts.Add(DiscountPart.LeftToPay, sale.LeftToPay.Value);
 
-			if (sale.AlreadyPayed.HasValue && notIncludePartPayAddSums)
+			if (sale.AlreadyPayed.HasValue && includePartPayAddSums)
 				discounts.Add(DiscountPart.AlreadyPayed, sale.AlreadyPayed.Value);
 
 			// Type and percent are kept only when there is at least one component; otherwise type
