@@ -114,7 +114,7 @@ namespace VELVARIA
                     }
                     if (System.Windows.Application.Current?.MainWindow != null)
                     {
-                        (m as MainWindow).InitializeUserInformation();
+                        m.InitializeUserInformation();
                         m.Show();
                     }
                 }

@@ -611,7 +611,7 @@ namespace VELVARIA.Crypt
                         {
                             retCode = TSPResponseCache.Get(userId, InBuf, CertBuf, requiredOCSPTSP, -1, TSPResponseCache.TSPMethod.Content, out content, out useOCSP_TSP);
                             if (retCode != 0 && useOCSP_TSP)
-                                return LogError((int)retCode, "помилка отримання позначки часу документа");
+                                return LogError(retCode, "помилка отримання позначки часу документа");
                             if (!useOCSP_TSP)
                                 content = null;
                         }
@@ -632,12 +632,12 @@ namespace VELVARIA.Crypt
                                 // null output buffer, only reports the needed size in outBufLen.
                                 // The second call fills a buffer of that size.
                                 retCode = UCLCTX_CreateContainer(InBuf, InBuf.Length, CertBuf, CertBuf.Length, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, Pwd, null, ref outBufLen, ref cadesInfo);
-                                retCode = (int)TranslateError(retCode);
+                                retCode = TranslateError(retCode);
                                 if (retCode == 0)
                                 {
                                     OutBuf = new Byte[outBufLen];
                                     retCode = UCLCTX_CreateContainer(InBuf, InBuf.Length, CertBuf, CertBuf.Length, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, Pwd, OutBuf, ref outBufLen, ref cadesInfo);
-                                    retCode = (int)TranslateError(retCode);
+                                    retCode = TranslateError(retCode);
                                 }
                             }
                         }
@@ -676,7 +676,7 @@ namespace VELVARIA.Crypt
                                         Marshal.Copy(cadesInfos.infos[0].content.data, inData, 0, inData.Length);
                                         retCode = TSPResponseCache.Get(userId, inData, CertBuf, requiredOCSPTSP, -1, TSPResponseCache.TSPMethod.Content, out content, out useOCSP_TSP);
                                         if (retCode != 0 && useOCSP_TSP)
-                                            return LogError((int)retCode, "помилка отримання позначки часу документа");
+                                            return LogError(retCode, "помилка отримання позначки часу документа");
                                     }
                             }
 
@@ -694,11 +694,11 @@ namespace VELVARIA.Crypt
                                     cadesInfo.contentTS.data = new IntPtr(tsp);
                                     cadesInfo.contentTS.datalen = content.Length;
                                 }
-                                retCode = (int)TranslateError(UCLCTX_AddSignature(InBuf, InBuf.Length, CertBuf, CertBuf.Length, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, Pwd, null, ref outBufLen, ref cadesInfo));
+                                retCode = TranslateError(UCLCTX_AddSignature(InBuf, InBuf.Length, CertBuf, CertBuf.Length, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, Pwd, null, ref outBufLen, ref cadesInfo));
                                 if (retCode == 0)
                                 {
                                     OutBuf = new Byte[outBufLen];
-                                    retCode = (int)TranslateError(UCLCTX_AddSignature(InBuf, InBuf.Length, CertBuf, CertBuf.Length, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, Pwd, OutBuf, ref outBufLen, ref cadesInfo));
+                                    retCode = TranslateError(UCLCTX_AddSignature(InBuf, InBuf.Length, CertBuf, CertBuf.Length, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, Pwd, OutBuf, ref outBufLen, ref cadesInfo));
                                 }
                                 if (retCode != 0)
                                     LogError(retCode, "помилка додавання CADES підпису");
@@ -708,11 +708,11 @@ namespace VELVARIA.Crypt
                 }
 				else
 				{
-					retCode = (int)TranslateError(_UCLD.UCLD_Sign_MakeP(_UniLib, _NmrDefaultCryptLib, InBuf, InBuf.Length, null, ref outBufLen, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, CertBuf, CertBuf.Length, Pwd));
+					retCode = TranslateError(_UCLD.UCLD_Sign_MakeP(_UniLib, _NmrDefaultCryptLib, InBuf, InBuf.Length, null, ref outBufLen, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, CertBuf, CertBuf.Length, Pwd));
 					if (retCode == 0)
 					{
 						OutBuf = new Byte[outBufLen];
-						retCode = (int)TranslateError(_UCLD.UCLD_Sign_MakeP(_UniLib, _NmrDefaultCryptLib, InBuf, InBuf.Length, OutBuf, ref outBufLen, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, CertBuf, CertBuf.Length, Pwd));
+						retCode = TranslateError(_UCLD.UCLD_Sign_MakeP(_UniLib, _NmrDefaultCryptLib, InBuf, InBuf.Length, OutBuf, ref outBufLen, SKBuf, SKBuf != null ? SKBuf.Length : keyTag, CertBuf, CertBuf.Length, Pwd));
 					}
 					else
 					{

@@ -102,8 +102,7 @@ namespace VELVARIA.Timers
                     {
                         // With no register or RRO, NumFiscal is 0 and the lost-operation check is
                         // skipped.
-                        long? resutn = LANLARELApi.CurrentRegister?.RRO?.NumFiscal;
-                        var NumFiscal = resutn ?? 0;
+                        var NumFiscal = LANLARELApi.CurrentRegister?.RRO?.NumFiscal ?? 0;
                         // Сначала проверяем, нет ли непереданных операций по смене
                         if (NumFiscal != 0 && !LANLARELApi.CurrentRegister.OfflineMode)
                         {

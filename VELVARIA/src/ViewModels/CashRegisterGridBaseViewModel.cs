@@ -463,7 +463,7 @@ namespace VELVARIA.ViewModels
 		private void ViewGoods(object unit)
 		{
 			Goods goods = (unit as ReceiptPositionViewModel).Unit;
-			EditGoodsViewModel viewGoods = new EditGoodsViewModel(goods.ID, (Guid)goods.GoodsGroupID);
+			EditGoodsViewModel viewGoods = new EditGoodsViewModel(goods.ID, goods.GoodsGroupID);
 			viewGoods.ViewOnly = true;
 			dialogService.ShowDialog("", viewGoods);
 		}

@@ -211,11 +211,11 @@ namespace VELVARIA.ViewModels
                 case CashRegisterDocType.None:
                 case CashRegisterDocType.Sales:
                     {
-                        return new ReceiptGridViewModel(storage, (ICashRegisterNavigator)this);
+                        return new ReceiptGridViewModel(storage, this);
                     }
                 case CashRegisterDocType.Return:
                     {
-                        return new ReturnReceiptGridViewModel(storage, (ICashRegisterNavigator)this);
+                        return new ReturnReceiptGridViewModel(storage, this);
                     }
                 default:
                     throw new ArgumentException("Недопустиме значення параметра");

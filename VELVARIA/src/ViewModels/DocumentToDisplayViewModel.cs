@@ -74,9 +74,7 @@ namespace VELVARIA.ViewModels
 
         private object ControlToPrint()
         {
-            var doc = new UCDocumentToDisplay();
-
-            return doc;
+            return new UCDocumentToDisplay();
 
         }
 

@@ -57,13 +57,11 @@ namespace VELVARIA.ViewModels {
         }
 
         public static IEnumerable<RateViewModel> GetRatesList(IEnumerable<ReceiptRate> rates) {
-            IEnumerable<RateViewModel> rates1 = rates.Select(r => new RateViewModel(r));
-            return GetOrderedRates(rates1);
+            return GetOrderedRates(rates.Select(r => new RateViewModel(r)));
         }
 
         public static IEnumerable<RateViewModel> GetRatesList(IEnumerable<Rate> rates) {
-            IEnumerable<RateViewModel> rates1 = rates.Select(r => new RateViewModel(r));
-            return GetOrderedRates(rates1);
+            return GetOrderedRates(rates.Select(r => new RateViewModel(r)));
         }
 
         /// <summary>

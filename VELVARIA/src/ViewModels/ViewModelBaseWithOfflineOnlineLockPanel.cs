@@ -295,7 +295,7 @@ namespace VELVARIA.ViewModels
 
             // The monthly offline total starts from the minutes stored in the register state, or 0
             // when there is no state.
-            TimeSpan tempTimeSpan = TimeSpan.FromMinutes(data?.OfflineSessionsMonthlyDuration ?? (int)0);
+            TimeSpan tempTimeSpan = TimeSpan.FromMinutes(data?.OfflineSessionsMonthlyDuration ?? 0);
 
             if (data != null && data.OfflineSupported)
             {
@@ -368,7 +368,7 @@ namespace VELVARIA.ViewModels
                 TimerUsing168Hours = FormStrFromTime(tempTimeSpan);
                 // The next local number is one past the count of offline receipts already made.
                 // For example, 5 means 4 receipts. A missing or 0 value gives 0.
-                CntOfflineCheck = ((long)(data.OfflineNextLocalNum ?? 0)) == 0 ? 0L : (long)(data.OfflineNextLocalNum ?? 0) - 1;
+                CntOfflineCheck = (data.OfflineNextLocalNum ?? 0) == 0 ? 0L : (data.OfflineNextLocalNum ?? 0) - 1;
                 // The usage line is filled only while offline or locked, and is copied to the main
                 // window view model as well.
                 OfflineUsingTimerStr = MainHelper.Instance.MainWindowViewModel.OfflineUsingTimerStr = (MainHelper.Instance.MainWindowViewModel.IsLockMode || MainHelper.Instance.MainWindowViewModel.IsOffline) ? "Використано " + TimerUsing36Hours + "/36 год, " + TimerUsing168Hours + "/168 год " : String.Empty;

@@ -268,8 +268,7 @@ namespace VELVARIA.Helpers.Behaviours
             int caretIndex = textBox.CaretIndex;
             if (realtext.Length < caretIndex)
                 caretIndex = realtext.Length;
-            string newtext = realtext.Insert(caretIndex, input);
-            return newtext;
+            return realtext.Insert(caretIndex, input);
         }
 
         void BeforeAcceptInput()

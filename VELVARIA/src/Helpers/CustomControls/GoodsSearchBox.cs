@@ -133,7 +133,7 @@ namespace VELVARIA.Helpers.CustomControls
             string text = $"{goods.FirmID}{goods.Name}{goods.Status}";
             goods.VendorCode = (goods.VendorCodeToSearch = DataHelper.GetCrc32IDFromString(text).ToString());
             string guidsource = goods.VendorCode + text;
-            ((ModelWithGUID)goods).ID = TextUtil.GetGuidFromString(guidsource);
+            goods.ID = TextUtil.GetGuidFromString(guidsource);
             SearchableGoodsViewModel selectedItem = new SearchableGoodsViewModel(goods);
             SelectedItem = selectedItem;
             ConfirmSelection(withoutPrice: true);
@@ -285,8 +285,7 @@ namespace VELVARIA.Helpers.CustomControls
                 bool AccountInString = false;
                 if (_foundedList.SelectedItem == null && _foundedList.Items.Count == 1)
                 {
-                    int selectedIndex2 = _foundedList.SelectedIndex;
-                    if (-1 == selectedIndex2)
+                    if (-1 == _foundedList.SelectedIndex)
                     {
                         AccountInString = true;
                         _foundedList.SelectedIndex = 0;

@@ -51,8 +51,7 @@ namespace VELVARIA.UC.Common
         private byte[] ReceiptToJpeg()
         {
             // Генеруємо зображення чеку
-            byte[] imageToSend = UIElementExtension.GetJpgImage(this, 1.0, 100);
-            return imageToSend;
+            return UIElementExtension.GetJpgImage(this, 1.0, 100);
         }
 
         /// <summary>
@@ -61,8 +60,7 @@ namespace VELVARIA.UC.Common
         private object ControlToPrint()
         {
 
-            UCDocumentToDisplay printEl = new UCDocumentToDisplay();
-            return printEl;
+            return new UCDocumentToDisplay();
         }
 
         private byte[] ReceiptToPdf()

@@ -503,7 +503,7 @@ namespace VELVARIA.UC.GoodsControls
                 {
                     if (goodsItem.GoodsGroupID != null && goodsItem.GoodsGroupID != Guid.Empty)
                     {
-                        var grp = goodsGroupEngine.GetRecord((Guid)goodsItem.GoodsGroupID);
+                        var grp = goodsGroupEngine.GetRecord(goodsItem.GoodsGroupID);
                         if (grp != null)
                         {
                             RefreshGrid();
@@ -1008,7 +1008,7 @@ namespace VELVARIA.UC.GoodsControls
             Guid goodsId = Guid.Empty;
             if(goods != null)
             {
-                goodsId= (goods as Goods).ID;
+                goodsId= goods.ID;
             }
             var vmdAdd = new EditGoodsViewModel(goodsId, grpID);
             // System goods open read-only.

@@ -433,7 +433,7 @@ public class DocumentGridController<T> : GridController<T> where T : IDocumentVi
         public System.Windows.Input.ICommand ImageExecuteCommand { get; }
         protected async void ImageExecute(ImageAction action)
         {
-            IDocumentViewModel viewModel = (IDocumentViewModel)CurrentRecord;
+            IDocumentViewModel viewModel = CurrentRecord;
             switch (action)
             {
                 case ImageAction.Print:

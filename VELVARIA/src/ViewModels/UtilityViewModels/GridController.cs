@@ -64,7 +64,7 @@ namespace VELVARIA.ViewModels.UtilityViewModels
             // fails when Columns is read below.
             this.storage = storage.GetStorageVal(gridID.ToString(), false, (GridStorage)null);
 
-            Columns = new ObservableCollection<ColumnSettingViewModel>(((GridStorage)this.storage).Columns.Select(c =>
+            Columns = new ObservableCollection<ColumnSettingViewModel>(this.storage.Columns.Select(c =>
             {
                 return new ColumnSettingViewModel(c);
             }));
@@ -95,7 +95,7 @@ namespace VELVARIA.ViewModels.UtilityViewModels
                 // A period saved earlier is reused. Otherwise it defaults to the whole current
                 // month; for February 2024 that is the 1st to the 29th, with both dates at
                 // midnight.
-                if (((GridStorage)this.storage).PeriodIsSet)    // Якщо вже хтось задав період
+                if (this.storage.PeriodIsSet)    // Якщо вже хтось задав період
                 {
                     startPeriod = this.storage.StartPeriod.Value;
                     endPeriod = this.storage.EndPeriod.Value;
@@ -107,8 +107,8 @@ namespace VELVARIA.ViewModels.UtilityViewModels
 
                     DateTime date;
 
-                    ((GridStorage)this.storage).StartPeriod = date = startPeriod = new DateTime(year, month, 1);
-                    ((GridStorage)this.storage).EndPeriod = endPeriod = new DateTime(year, month, DateTime.DaysInMonth(year, month));
+                    this.storage.StartPeriod = date = startPeriod = new DateTime(year, month, 1);
+                    this.storage.EndPeriod = endPeriod = new DateTime(year, month, DateTime.DaysInMonth(year, month));
                 }
             }
 
@@ -323,8 +323,8 @@ namespace VELVARIA.ViewModels.UtilityViewModels
 
         private void Columns_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            (storage as GridStorage).Columns.Clear();
-            (storage as GridStorage).Columns.AddRange(columns.Select(c => c.Model));
+            storage.Columns.Clear();
+            storage.Columns.AddRange(columns.Select(c => c.Model));
         }
     }
 }
