@@ -109,9 +109,9 @@ namespace VELVARIA.Crypt
         public static int HasFail(int vr)
         {
             return
-                (vr & 0x00000004) |
-                (vr & 0x00000040) |
-                (vr & 0x00000400) |
+                (vr & UACADESConst.vrContentSignatureFail) |
+                (vr & UACADESConst.vrContentTSFail) |
+                (vr & UACADESConst.vrSignatureTSFail) |
                 (vr & 0x00004000)
                 ;
 
@@ -119,9 +119,9 @@ namespace VELVARIA.Crypt
         public static int HasError(int vr)
         {
             return
-                (vr & 0x00000008) |
-                (vr & 0x00000080) |
-                (vr & 0x00000800) |
+                (vr & UACADESConst.vrContentSignatureError) |
+                (vr & UACADESConst.vrContentTSError) |
+                (vr & UACADESConst.vrSignatureTSError) |
                 (vr & 0x00008000)
                 ;
         }
@@ -130,15 +130,15 @@ namespace VELVARIA.Crypt
             var errorTest = HasError(vr);
             if (errorTest != 0)
             {
-                if ((errorTest & 0x00000008) != 0)
+                if ((errorTest & UACADESConst.vrContentSignatureError) != 0)
                 {
                     return CryptErrors.CRYPT_BAD_SIGN;
                 }
-                if ((errorTest & 0x00000080) != 0)
+                if ((errorTest & UACADESConst.vrContentTSError) != 0)
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
-                if ((errorTest & 0x00000800) != 0)
+                if ((errorTest & UACADESConst.vrSignatureTSError) != 0)
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
@@ -150,15 +150,15 @@ namespace VELVARIA.Crypt
             var failTest = HasFail(vr);
             if (failTest != 0)
             {
-                if ((failTest & 0x00000004) != 0)
+                if ((failTest & UACADESConst.vrContentSignatureFail) != 0)
                 {
                     return CryptErrors.CRYPT_BAD_SIGN;
                 }
-                if ((failTest & 0x00000040) != 0)
+                if ((failTest & UACADESConst.vrContentTSFail) != 0)
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
-                if ((failTest & 0x00000400) != 0)
+                if ((failTest & UACADESConst.vrSignatureTSFail) != 0)
                 {
                     return CryptErrors.USC_TS_DIFHASH;
                 }
@@ -167,7 +167,7 @@ namespace VELVARIA.Crypt
                     return CryptErrors.USC_TS_DIFHASH;
                 }
             }
-            if ((vr & 0x00000001) == 0)
+            if ((vr & UACADESConst.vrContentSignatureOk) == 0)
             {
                 return CryptErrors.CRYPT_BAD_SIGN;
             }
@@ -302,7 +302,8 @@ namespace VELVARIA.Crypt
             if (retu == 0)
             {
                 info.Status = (OcspCertStatus)chkcertInfo.CertStatus;
-                if (chkcertInfo.RevocationDate > new DateTime(1970, 1, 2) && info.Status == 0)
+                if (chkcertInfo.RevocationDate > new DateTime(1970, 1, 2) &&
+                    info.Status == OcspCertStatus.Ok)
                 {
                     //Завжди треба перевіряти RevocationDate 
                     //Status буває не встановлений через реалізацію шару OCSP
@@ -326,7 +327,8 @@ namespace VELVARIA.Crypt
             if (retu == 0)
             {
                 info.Status = (OcspCertStatus)chkcertInfo.CertStatus;
-                if (chkcertInfo.RevocationDate > new DateTime(1970, 1, 2) && info.Status == 0)
+                if (chkcertInfo.RevocationDate > new DateTime(1970, 1, 2) &&
+                    info.Status == OcspCertStatus.Ok)
                 {
                     //Завжди треба перевіряти RevocationDate 
                     //Status буває не встановлений через реалізацію шару OCSP

@@ -26,7 +26,7 @@ namespace VELVARIA.ViewModels
         /// Goods with this status have no fixed price, so the line shows a price input until a
         /// discount is entered.
         /// </summary>
-        private const int WaitingForPriceStatus = 3;
+        private const int WaitingForPriceStatus = GoodsStatus.Temp;
 
 		private decimal discountToEnter;
         public bool IsTheMostPopularPosition;

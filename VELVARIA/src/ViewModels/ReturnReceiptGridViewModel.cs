@@ -358,8 +358,11 @@ namespace VELVARIA.ViewModels
         var currentShiftReceipts = receiptEngine.GetReceiptsByShift(shiftId.Value);
         if (currentShiftReceipts != null && currentShiftReceipts.Count() > 0)
         {
-          // Only registered receipts with DocType 0 and DocSubType 0 are listed.
-          receipts.AddRange(currentShiftReceipts.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Fiscalised && r.DocSubType == 0));
+          // Only registered receipts with DocType SaleGoods and DocSubType CheckGoods are listed.
+          receipts.AddRange(currentShiftReceipts.Where(r =>
+              r.DocType == LANLARELCheckDocumentType.SaleGoods &&
+              r.Status == DocumentStatus.Fiscalised &&
+              r.DocSubType == LANLARELCheckDocumentSubType.CheckGoods));
         }
       }
 
@@ -374,7 +377,10 @@ namespace VELVARIA.ViewModels
           var recipetsByLastzShift = receiptEngine.GetReceiptsByShift(lastShiftIdByZReport.Value);
           if (recipetsByLastzShift != null && recipetsByLastzShift.Count() > 0)
           {
-            receipts.AddRange(recipetsByLastzShift.Where(r => r.DocType == 0 && r.Status == DocumentStatus.Fiscalised && r.DocSubType == 0));
+            receipts.AddRange(recipetsByLastzShift.Where(r =>
+                r.DocType == LANLARELCheckDocumentType.SaleGoods &&
+                r.Status == DocumentStatus.Fiscalised &&
+                r.DocSubType == LANLARELCheckDocumentSubType.CheckGoods));
           }
         }
       }

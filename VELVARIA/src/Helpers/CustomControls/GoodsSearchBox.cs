@@ -123,7 +123,7 @@ namespace VELVARIA.Helpers.CustomControls
             IUnitTypeEngine unitTypeEngine = ServiceLocator.Get<IUnitTypeEngine>();
             Goods goods = new Goods();
             goods.FirmID = LANLARELApi.CurrentRegister.FirmId;
-            goods.Status = 3;
+            goods.Status = GoodsStatus.Temp;
             goods.Name = ActualText;
             goods.TypeID = 1L;
             goods.GoodsGroupID = new Guid("63862ca9-d6aa-4101-99f9-20047c54fb69");
