@@ -198,16 +198,16 @@ namespace VELVARIA.Crypt {
 			if (err == 0)
 				return err;
 
-			int kerer = 0;
+			int lastCspError = 0;
 			if (UCErrors_GetLastCSPError != null) {
-				kerer = UCErrors_GetLastCSPError();
+				lastCspError = UCErrors_GetLastCSPError();
 			}
 
 			// Only the PIN-invalid logic code is refined; the token error is taken from the last
 			// CSP error with the E_TOKEN_MASK bit cleared, e.g. 0x100A0 becomes 0xA0. Token errors
 			// not listed keep the original code.
 			if (err == (int)UA_LOGIC_Retcodes.LOGIC_E_PIN_INVALID) {
-				var lastDongleRetCode = kerer & ~E_TOKEN_MASK;
+				var lastDongleRetCode = lastCspError & ~E_TOKEN_MASK;
 				if ( lastDongleRetCode != 0) {
 					switch ((CryptTokenErrors)lastDongleRetCode) {
 						case CryptTokenErrors.CKR_DEVICE_MEMORY:

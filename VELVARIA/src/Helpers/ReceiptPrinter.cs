@@ -59,13 +59,13 @@ namespace VELVARIA.Helpers
 
                 // Read before the ticket is replaced by the queue's user ticket, so a copy count
                 // above 1 from the dialog survives the swap.
-                var opa = printDialog.PrintTicket.CopyCount;
+                var copyCount = printDialog.PrintTicket.CopyCount;
 
                 printDialog.PrintTicket = printDialog.PrintQueue.UserPrintTicket;
                 Logger.LogDebug($"Друк чека. Кількість копій (встановлено за замовчуванням) =" + printDialog.PrintTicket);
-                if (opa > 1)
+                if (copyCount > 1)
                 {
-                    printDialog.PrintTicket.CopyCount = opa;
+                    printDialog.PrintTicket.CopyCount = copyCount;
 
                     Logger.LogDebug($"Друк чека. Кількість копій (встановлено користувачем) =" + printDialog.PrintTicket.CopyCount);
                 }

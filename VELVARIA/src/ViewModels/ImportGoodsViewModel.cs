@@ -386,8 +386,8 @@ namespace VELVARIA.ViewModels
             errorNumber = 0;
             // Fixed group used as the "Інше" fallback, pre-seeded into the cache so rows with an
             // empty group never create a new one.
-            GoodsGroup kitsGroup = goodsGroupEngine.GetRecord(new Guid("63862ca9-d6aa-4101-99f9-20047c54fb69"));
-            groupDictionary["Інше"] = kitsGroup;
+            GoodsGroup otherGroup = goodsGroupEngine.GetRecord(new Guid("63862ca9-d6aa-4101-99f9-20047c54fb69"));
+            groupDictionary["Інше"] = otherGroup;
 
             acciz_list = rateEngine.GetRateByType(RateType.ExciseTax, LANLARELApi.CurrentRegister.FirmId);
             pdv_list = rateEngine.GetRateByType(RateType.VAT, LANLARELApi.CurrentRegister.FirmId);
@@ -798,23 +798,22 @@ namespace VELVARIA.ViewModels
             g2.MakeSearchable();
 
             Rate vat_rate = null;
-            Rate pensionRate = null;
+            Rate exciseRate = null;
             
 
             if (!string.IsNullOrWhiteSpace(vatRateText) && !HandleRate(vatRateAmount, RateType.VAT, vat_letter, g2, out vat_rate, out var vatErrorMessage, vatRateText))
             {
                 return vatErrorMessage;
             }
-            // The excise rate is stored in pensionRate, and it is the value the 5% service check
-            // below uses.
-            if (!string.IsNullOrWhiteSpace(exciseRateText) && !HandleRate(exciseRateAmount, RateType.ExciseTax, acciz_letter, g2, out pensionRate, out var accizErrorMessage))
+            // exciseRate is the value the 5% service check below uses.
+            if (!string.IsNullOrWhiteSpace(exciseRateText) && !HandleRate(exciseRateAmount, RateType.ExciseTax, acciz_letter, g2, out exciseRate, out var accizErrorMessage))
             {
                 return accizErrorMessage;
             }
 
             // specialId (5) is compared with the excise rate's percentage, so a service row (type
             // 2) with 5% excise is rejected.
-            if (pensionRate != null && pensionRate.Amount == specialId && type == 2)
+            if (exciseRate != null && exciseRate.Amount == specialId && type == 2)
             {
                 return FormatLine(lineId, "Для номенклатури з типом \"Послуга\" не зазначається ставка акцизного податку 5%");
             }
@@ -828,17 +827,17 @@ namespace VELVARIA.ViewModels
                 return FormatLine(lineId, "Для номенклатури з типом \"Товар\" зазначено код ДКПП");
             }
 
-            Rate[] rates = { vat_rate, pensionRate };
+            Rate[] rates = { vat_rate, exciseRate };
             foreach(Rate r in rates)
             {
                 if (r != null)
                 {
-                    GoodsRate cat = new GoodsRate()
+                    GoodsRate goodsRate = new GoodsRate()
                     {
                         GoodsID = g2.ID,
                         RateID = r.ID
                     };
-                    buffer_rate.Add(cat);
+                    buffer_rate.Add(goodsRate);
                 }
 
             }

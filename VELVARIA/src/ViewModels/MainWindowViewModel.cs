@@ -287,8 +287,8 @@ namespace VELVARIA.ViewModels
              * 0 - Офлайн - Сіра , 1 - Онлайн - Зелена , 2 - Блок - Червона
              */
             IsShowOfflinePanel = isVisible;
-            var typeName = typePanel == 1 ? Colors.Green : typePanel == 0 ? Colors.Gray : Colors.Red;
-            this.OfflinePanelBackground = new SolidColorBrush(typeName);
+            var panelColor = typePanel == 1 ? Colors.Green : typePanel == 0 ? Colors.Gray : Colors.Red;
+            this.OfflinePanelBackground = new SolidColorBrush(panelColor);
             var str = typePanel == 1 ? "Увага. Онлайн режим поновлено." : typePanel == 0 ? "Увага. Відсутній зв'язок з ФСКО. Програму переведено в режим «офлайн»." : "Увага! Перевищено офлайновий час. Здійснено перехід в режим «Заблоковано». Неможливе здійснення розрахункових операцій";
             OfflinePanelMessage = str;
             // The timer figures are refreshed only when a register is selected. Otherwise the

@@ -184,8 +184,8 @@ namespace VELVARIA.ViewModels
                 {
                     try
                     {
-                        IReceiptEngine rements = VELVARIA.Core.Infrastructure.ServiceLocator.Get<IReceiptEngine>();
-                        _receipt = rements.GetRecord(Operation.DocID);
+                        IReceiptEngine receiptEngine = VELVARIA.Core.Infrastructure.ServiceLocator.Get<IReceiptEngine>();
+                        _receipt = receiptEngine.GetRecord(Operation.DocID);
                     }
                     catch (Exception ex)
                     {

@@ -503,7 +503,7 @@ namespace VELVARIA.ViewModels
         {
           // Handlers are added without being removed first, so calling this again on the same list
           // makes a handler run more than once for each change.
-          pos.OnPositionPropertyChanged += ParentPos_IsActiveReturnChaged1;
+          pos.OnPositionPropertyChanged += Position_PropertyChanged;
         }
       }
     }
@@ -511,7 +511,7 @@ namespace VELVARIA.ViewModels
     /// <summary>
     /// Обработчик вызываемый при изменении значений у позиции.
     /// </summary>
-    private void ParentPos_IsActiveReturnChaged1(string vendorCode)
+    private void Position_PropertyChanged(string vendorCode)
     {
       // Copies each return position's state onto the parent position with the same vendor code.
       // The handler is detached during the copy so that setting the parent's properties does not
@@ -521,14 +521,14 @@ namespace VELVARIA.ViewModels
         var parentPos = ReceiptVM.ParentReceipt!.Positions.Where(p => p.VendorCode == retPos.VendorCode).FirstOrDefault();
         if (parentPos != null)
         {
-          parentPos.OnPositionPropertyChanged -= ParentPos_IsActiveReturnChaged1;
+          parentPos.OnPositionPropertyChanged -= Position_PropertyChanged;
 
           parentPos.IsActiveReturnPosition = retPos.IsActiveReturnPosition;
           parentPos.Comment = retPos.Comment;
           parentPos.ExciseStamps = retPos.ExciseStamps;
           parentPos.QuantityString = retPos.QuantityString;
 
-          parentPos.OnPositionPropertyChanged += ParentPos_IsActiveReturnChaged1;
+          parentPos.OnPositionPropertyChanged += Position_PropertyChanged;
         }
       }
       // The refund receipt's positions are rebuilt from the updated parent after each change.

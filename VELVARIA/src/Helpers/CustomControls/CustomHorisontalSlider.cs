@@ -125,20 +125,20 @@ namespace VELVARIA.Helpers.CustomControls
         private void RightTexBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             var element = sender as TextBox;
-            SetSetChangedValueToElement(element, rightTexBox, rightSlider, RightSliderMaxValue);
+            SetChangedValueToElement(element, rightTexBox, rightSlider, RightSliderMaxValue);
         }
 
         private void LeftTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             var element = sender as TextBox;
-            SetSetChangedValueToElement(element, leftTextBox, leftSlider, LeftSliderMaxValue);
+            SetChangedValueToElement(element, leftTextBox, leftSlider, LeftSliderMaxValue);
         }
         /// <summary>
         /// Shared by both text boxes: validates the text, clamps it to 0..maxValue, writes the
         /// clamped text back, and moves the slider; on any failure it shows an error and restores
         /// the text from the slider.
         /// </summary>
-        private void SetSetChangedValueToElement(TextBox element,TextBox textBox,Slider slider,double maxValue)
+        private void SetChangedValueToElement(TextBox element,TextBox textBox,Slider slider,double maxValue)
         {
             try
             {

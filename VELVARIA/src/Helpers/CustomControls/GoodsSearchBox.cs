@@ -282,16 +282,16 @@ namespace VELVARIA.Helpers.CustomControls
             if (isFinishBarcodeScanerPut)
             {
                 IsDropDownOpen = await FilterValues();
-                bool AccountInString = false;
+                bool commitsOnSelectionChanged = false;
                 if (_foundedList.SelectedItem == null && _foundedList.Items.Count == 1)
                 {
                     if (-1 == _foundedList.SelectedIndex)
                     {
-                        AccountInString = true;
+                        commitsOnSelectionChanged = true;
                         _foundedList.SelectedIndex = 0;
                     }
                 }
-                if (!AccountInString)
+                if (!commitsOnSelectionChanged)
                 {
                     ConfirmSelection();
                 }

@@ -475,13 +475,13 @@ namespace VELVARIA.UC.GoodsControls
             // exist are ticked again by ID. This lets the user see which ones remained.
             if (hasDeleteWarning)
             {
-                foreach (var reed in Records.SourceCollection as List<GroupViewModel>)
+                foreach (var groupRow in Records.SourceCollection as List<GroupViewModel>)
                 {
                     foreach (var gr in hasCheckGroup)
                     {
-                        if (reed.GroupObj.ID == gr.GroupObj.ID)
+                        if (groupRow.GroupObj.ID == gr.GroupObj.ID)
                         {
-                            reed.IsSelected = true;
+                            groupRow.IsSelected = true;
                         }
                     }
                     

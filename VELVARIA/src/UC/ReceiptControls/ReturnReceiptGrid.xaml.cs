@@ -88,15 +88,15 @@ namespace VELVARIA.UC.ReceiptControls
                         rcp = LANLARELApi.GetReceiptByFiscalNum(rct.FiscalNumberReceipt, fnRRT);
                         if (rcp != null)
                         {
-                            var shIdToTest = LANLARELApi.CheckIsTestingShiftMode(rcp.ShiftID.Value);
-                            var shTocurrentTest = LANLARELApi.CheckIsTestingShiftMode(LANLARELApi.CurrentRegister.DbShiftId);
+                            var receiptShiftIsTest = LANLARELApi.CheckIsTestingShiftMode(rcp.ShiftID.Value);
+                            var currentShiftIsTest = LANLARELApi.CheckIsTestingShiftMode(LANLARELApi.CurrentRegister.DbShiftId);
 
                             // A receipt from a testing shift and one from a normal shift differ in
                             // mode; the user is warned and the receipt is not loaded.
-                            if (shIdToTest != shTocurrentTest)
+                            if (receiptShiftIsTest != currentShiftIsTest)
                             {
-                                var tested = shIdToTest ? "має ознаку «тестовий»" : "не має ознаку «тестовий»";
-                                var mustAlert = !shTocurrentTest ? "Завантаження можливе тільки у тестовому режимі ПРРО" : "Завантаження у тестовому режимі ПРРО неможливе";
+                                var tested = receiptShiftIsTest ? "має ознаку «тестовий»" : "не має ознаку «тестовий»";
+                                var mustAlert = !currentShiftIsTest ? "Завантаження можливе тільки у тестовому режимі ПРРО" : "Завантаження у тестовому режимі ПРРО неможливе";
                                 LANLARELMessageBox.ShowOK($"Чек з ФН {fnRcp} {tested}.\n{mustAlert}");
                                 return;
                             }

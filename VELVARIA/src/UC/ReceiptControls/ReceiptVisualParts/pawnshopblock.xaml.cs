@@ -21,20 +21,20 @@ namespace VELVARIA.UC.ReceiptControls.ReceiptVisualParts
         /// </summary>
         public static readonly DependencyProperty PositionsProperty =
             DependencyProperty.Register("Positions", typeof(ObservableCollection<ReceiptPositionViewModel>), typeof(PawnshopBlock),
-                new PropertyMetadata(null, changed));
+                new PropertyMetadata(null, OnPositionsChanged));
 
         /// <summary>
         /// Defaults to zero and is shown with two decimals.
         /// </summary>
         public static readonly DependencyProperty SumProperty =
             DependencyProperty.Register("Sum", typeof(decimal), typeof(PawnshopBlock),
-                new PropertyMetadata(decimal.Zero, changed2));
+                new PropertyMetadata(decimal.Zero, OnSumChanged));
 
-        private static void changed2(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnSumChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
         }
 
-        private static void changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnPositionsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
         }
 
