@@ -905,8 +905,8 @@ namespace VELVARIA.LANLAREL
                     ServiceLocator.Get<IReceiptEngine>();
                     _ = shiftID = Store.GetLastShiftId(FiscalNumberRRO, out bool isShiftClosed, false);
 
-                    // An already open shift is joined only when a local shift id exists and the
-                    // open-state flag from GetLastShiftId is false.
+                    // An already open shift is joined only when a local shift id exists and
+                    // GetLastShiftId does not report it closed.
                     if (shiftID != Guid.Empty && !isShiftClosed)
                     {
                         CurrentRegister.RROState.OfflineSessionId = rroState.OfflineSessionId;
