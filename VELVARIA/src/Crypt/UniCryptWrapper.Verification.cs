@@ -106,25 +106,10 @@ namespace VELVARIA.Crypt
             return 0;
         }
 
-        public static int HasFail(int vr)
-        {
-            return
-                (vr & UACADESConst.vrContentSignatureFail) |
-                (vr & UACADESConst.vrContentTSFail) |
-                (vr & UACADESConst.vrSignatureTSFail) |
-                (vr & 0x00004000)
-                ;
+        public static int HasFail(int vr) => UACADESConst.HasFail(vr);
 
-        }
-        public static int HasError(int vr)
-        {
-            return
-                (vr & UACADESConst.vrContentSignatureError) |
-                (vr & UACADESConst.vrContentTSError) |
-                (vr & UACADESConst.vrSignatureTSError) |
-                (vr & 0x00008000)
-                ;
-        }
+        public static int HasError(int vr) => UACADESConst.HasError(vr);
+
         public static CryptErrors VrToCryptError(int vr)
         {
             var errorTest = HasError(vr);
