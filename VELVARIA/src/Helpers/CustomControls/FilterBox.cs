@@ -263,11 +263,7 @@ namespace VELVARIA.Helpers.CustomControls
             // is shown and raised below.
             if (isEmpty && FilterSource.Any(i => i.AllItemsFilterOption))
             {
-                var allItem = FilterSource.Where(i => i.AllItemsFilterOption).FirstOrDefault();
-                if (allItem != null)
-                {
-                    allItem.Activate = true;
-                }
+                FilterSource.First(i => i.AllItemsFilterOption).Activate = true;
             }
             else
             {
