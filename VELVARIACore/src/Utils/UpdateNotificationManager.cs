@@ -88,24 +88,16 @@ namespace VELVARIA.Core.Utils
                 return result;
             }
 
-            var certificateValidationCallback = new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
-            try
+            // The validation callback is set on this request only, so other requests keep the
+            // default validation.
+            var webRequest = (HttpWebRequest)WebRequest.Create(UpdateServerPath);
+            webRequest.ServerCertificateValidationCallback = ValidateRemoteCertificate;
+            webRequest.Method = "GET";
+            webRequest.Timeout = Timeout;
+            using (var stream = webRequest.GetResponse().GetResponseStream())
+            using (var streamReader = new StreamReader(stream))
             {
-                // The validation callback is set on this request only, so other requests keep the
-                // default validation.
-                var webRequest = (HttpWebRequest)WebRequest.Create(UpdateServerPath);
-                webRequest.ServerCertificateValidationCallback = certificateValidationCallback;
-                webRequest.Method = "GET";
-                webRequest.Timeout = Timeout;
-                using (var stream = webRequest.GetResponse().GetResponseStream())
-                using (var streamReader = new StreamReader(stream))
-                {
-                    result = streamReader.ReadToEnd();
-                }
-            }
-            finally
-            {
-                ServicePointManager.ServerCertificateValidationCallback -= certificateValidationCallback;
+                result = streamReader.ReadToEnd();
             }
 
             return result;
