@@ -11,7 +11,6 @@ namespace VELVARIA.Core.Utils
         {
             _Actions = new List<Action>();
             _RunWorkEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
-            _FinishWorkEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
             _Stop = true;
             _Worker = new Thread(new ParameterizedThreadStart(WorkerProc));
             // Apartment state must be set before the thread starts; actions here can use STA-only
@@ -23,7 +22,6 @@ namespace VELVARIA.Core.Utils
         private readonly List<Action> _Actions;
         private readonly Thread _Worker;
         private EventWaitHandle _RunWorkEvent;
-        private EventWaitHandle _FinishWorkEvent;
 
         private bool _Stop;
 
@@ -95,16 +93,9 @@ namespace VELVARIA.Core.Utils
                     }
                     catch (Exception ex)
                     {
-                        // A throwing action is logged and still signals completion, so its caller
-                        // does not hang.
+                        // A throwing action is logged; RunAction's wrapper has already signalled
+                        // its caller, so the caller does not hang.
                         Logger.LogException(ex);
-                    }
-                    finally
-                    {
-                        // Signalled only for a real action, so the final empty pass does not
-                        // release a waiting caller.
-                        if (actexist)
-                            _FinishWorkEvent.Set();
                     }
                 } while (actexist);
             } while (!_Stop);
