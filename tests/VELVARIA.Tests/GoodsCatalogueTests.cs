@@ -54,6 +54,29 @@ namespace VELVARIA.Tests
         }
 
         [Fact]
+        public void SyncedGoodsMatchBothRatesOnOneCandidate()
+        {
+            TestDb.Create();
+            ServiceLocator.Initialize();
+            var goodsEngine = ServiceLocator.Get<IGoodsEngine>();
+            var vat = ServiceLocator.Get<IRateEngine>().GetRateByType(RateType.VAT, 7);
+            var excise = new Rate { ID = 901, TypeID = RateType.ExciseTax, Amount = 5, Letter = "Д" };
+            ServiceLocator.Get<IRateEngine>().InsertRecord(excise);
+            var unitID = ServiceLocator.Get<IUnitTypeEngine>().GetUnitType("2009").ID;
+            var vatOnly = new Goods { ID = Guid.NewGuid(), FirmID = 7, Name = "Пиво", VendorCode = "B-1", TypeID = 1, UnitTypeID = unitID };
+            vatOnly.AddRate(vat.Single(r => r.Amount == 20));
+            var exciseOnly = new Goods { ID = Guid.NewGuid(), FirmID = 7, Name = "Пиво", VendorCode = "B-1", TypeID = 1, UnitTypeID = unitID, ArchiveDate = DateTime.Now };
+            exciseOnly.AddRate(vat.Single(r => r.Amount == 7));
+            exciseOnly.AddRate(excise);
+            goodsEngine.SaveRecord(vatOnly);
+            goodsEngine.SaveRecord(exciseOnly);
+
+            // Neither candidate has 20% VAT together with the excise, so the excise one is not taken.
+            var found = goodsEngine.GetOrAddGoodsByPrm(new LANLARELGoods { FirmID = 7, Name = "Пиво", VendorCode = "B-1", UnitCode = "2009", TaxVal = 20, IsExcise = true });
+            Assert.NotEqual(exciseOnly.ID, found?.ID);
+        }
+
+        [Fact]
         public void GoodSavedAsTheCardDoesIsFoundAndSoldAtItsPriceAndRate()
         {
             TestDb.Create();

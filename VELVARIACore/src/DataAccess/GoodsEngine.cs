@@ -728,15 +728,11 @@ namespace VELVARIA.Core.DataAccess
                     }
                     else // Чекаємо поки задовольнить рейтам або за рейтами по ПДВ і акцизі
                     {
-                        // These flags are declared outside the loop and are never reset. A VAT
-                        // match on one goods can therefore stay set and, together with the excise
-                        // check, cause a later goods in the list to be returned.
-                        bool fVat = false;
-                        bool fExc = false;
-
-
                         foreach (var gd in goods)
                         {
+                            // The flags are per goods, so both rates must match on one candidate.
+                            bool fVat = false;
+                            bool fExc = false;
 
                             if (LANLARELGood.TaxVal != null)
                             {
