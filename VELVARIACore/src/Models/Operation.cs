@@ -153,14 +153,13 @@ namespace VELVARIA.Core.Models {
         public Decimal? CustomDiscountAmount {
             get => customDiscount;
             set {
-                // Setting the same amount as the price-list discount clears the custom discount,
+                // Setting the same amount as the price-list discount clears the custom amount,
                 // so ActualDiscountAmount falls back to the goods discount instead of storing a
-                // duplicate.
+                // duplicate; the discount type stays, so RecalcSum still applies it.
                 if (value != null) {
                     //Если устанавливается знижка из прайс-листа,
                     //сбрасываем установленную для операции ранее знижку
                     if (this.CurGood?.Discount?.Amount == value) {
-                        this.CustomDiscountType = null;
                         value = null;
                     }                    
                 }
