@@ -55,10 +55,7 @@ namespace VELVARIA.Core.DataAccess
 
             List<Firm> records = new List<Firm>();
 
-            SQLiteConnection con;
-
-            // This connection is not wrapped in using, so it is not disposed here.
-            con = DBConnect.GetConnection();
+            using SQLiteConnection con = DBConnect.GetConnection();
             string sql = @"SELECT DISTINCT F.* FROM FIRM F
                             JOIN BusinessUnit BU on F.ID = BU.FirmID
                             JOIN RRO R on BU.ID = R.BusinessUnitID
@@ -77,7 +74,8 @@ namespace VELVARIA.Core.DataAccess
             Firm firm = null;
             try
             {
-                firm = DBConnect.GetConnection().Query<Firm>(@"SELECT DISTINCT F.* FROM FIRM F
+                using (var con = DBConnect.GetConnection())
+                    firm = con.Query<Firm>(@"SELECT DISTINCT F.* FROM FIRM F
                             JOIN BusinessUnit BU on F.ID = BU.FirmID
                             JOIN RRO R on BU.ID = R.BusinessUnitID
                             WHERE r.ID=? ", rroID).FirstOrDefault();
