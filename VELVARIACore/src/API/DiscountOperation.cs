@@ -32,10 +32,9 @@ namespace VELVARIA.Core.API
         public DiscountType Type => discount.Type;
         public decimal Amount => discount.Amount;
         /// <summary>
-        /// Taken from the first operation only, so with several goods sharing one discount this is
-        /// that first good's discount sum.
+        /// Summed over the price lines that share this discount.
         /// </summary>
-        public decimal Sum => operation.DiscountSum.GetValueOrDefault();
+        public decimal Sum => priceOperations.Sum(p => p.DiscountSum);
         public string PrivilegeNumber { get; set; }
         public OperationType OperationType => OperationType.Discount;
 
