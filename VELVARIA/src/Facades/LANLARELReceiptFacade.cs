@@ -120,9 +120,9 @@ namespace VELVARIA.Facades
 			if (!result)
 				return result;
 
-			// Assumes a current cash register exists; a null register here throws after the
-			// receipt is already Fiscalised.
-			manager.CurrentCashRegister.HandleSoldReceipt(receipt);
+			// Without a current cash register the sale still counts as sent, as a cancellation
+			// does, and the balance is not touched.
+			manager.CurrentCashRegister?.HandleSoldReceipt(receipt);
 			return result;
 		}
 
@@ -138,11 +138,11 @@ namespace VELVARIA.Facades
 				return result;
 
 			var rro = manager.CurrentCashRegister;
-			rro.HandlesServiceReceipt(receipt);
+			rro?.HandlesServiceReceipt(receipt);
 
 			// The receipt stores the register balance after this operation, so it must run after
-			// HandlesServiceReceipt.
-			receipt.Model.SumOnCashRegister = rro.CashAmount;
+			// HandlesServiceReceipt; without a current cash register it keeps the stored one.
+			receipt.Model.SumOnCashRegister = rro?.CashAmount ?? receipt.Model.SumOnCashRegister;
 			receipt.UpdateModel();
 
 			if (!noShowReceipt)
