@@ -24,26 +24,26 @@ namespace VELVARIA.Helpers.Behaviours
 
         public WeakTimer(TimerCallback callback, object state, int dueTime, int period)
         {
-            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
             this.weakCallback = new WeakReference<TimerCallback>(callback);
+            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
         }
 
         public WeakTimer(TimerCallback callback, object state, TimeSpan dueTime, TimeSpan period)
         {
-            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
             this.weakCallback = new WeakReference<TimerCallback>(callback);
+            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
         }
 
         public WeakTimer(TimerCallback callback, object state, uint dueTime, uint period)
         {
-            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
             this.weakCallback = new WeakReference<TimerCallback>(callback);
+            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
         }
 
         public WeakTimer(TimerCallback callback, object state, long dueTime, long period)
         {
-            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
             this.weakCallback = new WeakReference<TimerCallback>(callback);
+            this.timer = new Timer(this.OnTimerCallback, state, dueTime, period);
         }
 
         /// <summary>
