@@ -45,8 +45,8 @@ namespace VELVARIA.ViewModels.ReceiptViewModels
                     {
                         MoveSum(PaymentType.Card);
                         OnPropertyChanged(nameof(CardSum));
-                        RecalcRemainder();
                     }
+                    RecalcRemainder();
 
                     // Clearing cash while the customer had handed over money resets the
                     // handed-over amount to the new cash sum, which is 0.
