@@ -558,96 +558,101 @@ namespace VELVARIA.Crypt
             }
 
             infoWrap.comBuf = new UARecordP();
-            // This unmanaged scratch block is freed only at the end of the method; the early error
-            // returns below leave it allocated.
+            // This unmanaged scratch block is freed in finally, so the early error returns below
+            // release it too.
             infoWrap.comBuf.data = Marshal.AllocHGlobal(count * signedData.Length);
             infoWrap.comBuf.datalen = count * signedData.Length;
 
-            infoWrap.infos = new UACADESInfo[count];
-            res = UCLCTX_GetContainerInfos(signedData, signedData.Length, infoWrap.infos, ref count, infoWrap.comBuf);
-            if (res != CRYPT_OK) return res;
-
-            outData = signedData;
-            cpIntf.GetTSPSERVERData(NmrDefaultCryptLib, ref tspHost, ref tspPort);
-            for (int i = 0; i < infoWrap.infos.Length; i++)
+            try
             {
-                var info = infoWrap.infos[i];
+                infoWrap.infos = new UACADESInfo[count];
+                res = UCLCTX_GetContainerInfos(signedData, signedData.Length, infoWrap.infos, ref count, infoWrap.comBuf);
+                if (res != CRYPT_OK) return res;
+
+                outData = signedData;
+                cpIntf.GetTSPSERVERData(NmrDefaultCryptLib, ref tspHost, ref tspPort);
+                for (int i = 0; i < infoWrap.infos.Length; i++)
+                {
+                    var info = infoWrap.infos[i];
 
                 
-                // Only signers that have a certificate and no signature timestamp yet are stamped,
-                // so calling this again does not stamp twice.
-                if (info.signerCert.datalen != 0 && info.signatureTS.datalen == 0)
-                {
-                    byte[] signerCert = new byte[info.signerCert.datalen];
-                    Marshal.Copy(info.signerCert.data, signerCert, 0, info.signerCert.datalen);
-
-                    UACertInfo certInfo;
-                    res = UCL_Cert_GetStructB(signerCert, out certInfo);
-                    if (res != CRYPT_OK) return res;
-
-                    // Only the organisation's own signers are stamped: EDRPOU is compared, or DRFO
-                    // when the certificate has no EDRPOU.
-                    if ((string.IsNullOrEmpty(certInfo.EDRPOU) ? certInfo.DRFO : certInfo.EDRPOU) != orgEdrpou)
-                        continue;                                       
-
-                    // tspHost and tspPort are shared across the loop, so a signer without its own
-                    // timestamping address reuses the previous signer's server.
-                    if (signerCert != null)
+                    // Only signers that have a certificate and no signature timestamp yet are stamped,
+                    // so calling this again does not stamp twice.
+                    if (info.signerCert.datalen != 0 && info.signatureTS.datalen == 0)
                     {
-                        UAExtCertInfo priorityCert = new UAExtCertInfo();
-                        if (_UCLD.UCLD_Cert_GetExtStructB(_UniLib, _NmrDefaultCryptLib, signerCert, signerCert.Length,
-                                ref priorityCert) == CRYPT_OK && !string.IsNullOrEmpty(priorityCert.accessTimeStamping))
-                        { 
-                            string url = priorityCert.accessTimeStamping.TrimEnd('/');
-                            if (url.EndsWith("ua"))
-                                url = url + "/services/tsp";
+                        byte[] signerCert = new byte[info.signerCert.datalen];
+                        Marshal.Copy(info.signerCert.data, signerCert, 0, info.signerCert.datalen);
+
+                        UACertInfo certInfo;
+                        res = UCL_Cert_GetStructB(signerCert, out certInfo);
+                        if (res != CRYPT_OK) return res;
+
+                        // Only the organisation's own signers are stamped: EDRPOU is compared, or DRFO
+                        // when the certificate has no EDRPOU.
+                        if ((string.IsNullOrEmpty(certInfo.EDRPOU) ? certInfo.DRFO : certInfo.EDRPOU) != orgEdrpou)
+                            continue;                                       
+
+                        // tspHost and tspPort are shared across the loop, so a signer without its own
+                        // timestamping address reuses the previous signer's server.
+                        if (signerCert != null)
+                        {
+                            UAExtCertInfo priorityCert = new UAExtCertInfo();
+                            if (_UCLD.UCLD_Cert_GetExtStructB(_UniLib, _NmrDefaultCryptLib, signerCert, signerCert.Length,
+                                    ref priorityCert) == CRYPT_OK && !string.IsNullOrEmpty(priorityCert.accessTimeStamping))
+                            { 
+                                string url = priorityCert.accessTimeStamping.TrimEnd('/');
+                                if (url.EndsWith("ua"))
+                                    url = url + "/services/tsp";
 
 
-                            Uri uri = new Uri(url);
-                            tspHost = uri.Host + uri.AbsolutePath;
-                            if (tspHost.EndsWith("/"))
-                                tspHost = tspHost.Substring(0, tspHost.Length - 1);
-                            if (uri.IsDefaultPort)
-                                tspPort = 80;
-                            else
-                                tspPort = (ushort)uri.Port;
+                                Uri uri = new Uri(url);
+                                tspHost = uri.Host + uri.AbsolutePath;
+                                if (tspHost.EndsWith("/"))
+                                    tspHost = tspHost.Substring(0, tspHost.Length - 1);
+                                if (uri.IsDefaultPort)
+                                    tspPort = 80;
+                                else
+                                    tspPort = (ushort)uri.Port;
+                            }
                         }
-                    }
 
-                    if (info.signature.data == IntPtr.Zero || info.signature.datalen == 0)
-                        return 1;
+                        if (info.signature.data == IntPtr.Zero || info.signature.datalen == 0)
+                            return 1;
 
-                    byte[] signData = new byte[info.signature.datalen];
-                    Marshal.Copy(info.signature.data, signData, 0, signData.Length);
+                        byte[] signData = new byte[info.signature.datalen];
+                        Marshal.Copy(info.signature.data, signData, 0, signData.Length);
 
-                    int g_tspConnCode;
-                    byte[] tsData;
-                    // The timestamp is requested over the signature value itself, not the content.
-                    res = RequestTimestamp(userId, signData, signerCert, out tsData, out g_tspConnCode, tspHost, tspPort, timeout);
-                    if (res != CRYPT_OK)
-                        return res;
+                        int g_tspConnCode;
+                        byte[] tsData;
+                        // The timestamp is requested over the signature value itself, not the content.
+                        res = RequestTimestamp(userId, signData, signerCert, out tsData, out g_tspConnCode, tspHost, tspPort, timeout);
+                        if (res != CRYPT_OK)
+                            return res;
 
-                    int bufSize = 0;
+                        int bufSize = 0;
 
-                    // Each timestamp is added to the latest outData, so signature index i stays
-                    // valid because adding timestamps does not reorder signers.
-                    res = UCLCTX_AddTimestampExt(outData, outData.Length, i, tsData, tsData.Length, null, ref bufSize);
-                    if (res != CRYPT_OK) return res;
+                        // Each timestamp is added to the latest outData, so signature index i stays
+                        // valid because adding timestamps does not reorder signers.
+                        res = UCLCTX_AddTimestampExt(outData, outData.Length, i, tsData, tsData.Length, null, ref bufSize);
+                        if (res != CRYPT_OK) return res;
 
-                    signedData = new byte[bufSize];
-                    res = UCLCTX_AddTimestampExt(outData, outData.Length, i, tsData, tsData.Length, signedData,
-                        ref bufSize);
-                    if (res != CRYPT_OK) return res;
+                        signedData = new byte[bufSize];
+                        res = UCLCTX_AddTimestampExt(outData, outData.Length, i, tsData, tsData.Length, signedData,
+                            ref bufSize);
+                        if (res != CRYPT_OK) return res;
 
-                    if (signedData.Length != bufSize)
-                        Array.Resize(ref signedData, bufSize);
+                        if (signedData.Length != bufSize)
+                            Array.Resize(ref signedData, bufSize);
 
-                    outData = signedData;
-                }                
+                        outData = signedData;
+                    }                
+                }
             }
-
-            if (infoWrap.comBuf.data != IntPtr.Zero)
-                Marshal.FreeHGlobal(infoWrap.comBuf.data);
+            finally
+            {
+                if (infoWrap.comBuf.data != IntPtr.Zero)
+                    Marshal.FreeHGlobal(infoWrap.comBuf.data);
+            }
 
             return res;
         }
@@ -679,34 +684,39 @@ namespace VELVARIA.Crypt
             infoWrap.comBuf.data = Marshal.AllocHGlobal(count * signedData.Length);
             infoWrap.comBuf.datalen = count * signedData.Length;
 
-            infoWrap.infos = new UACADESInfo[count];
-            res = UCLCTX_GetContainerInfos(signedData, signedData.Length, infoWrap.infos, ref count, infoWrap.comBuf);
-            if (res != CRYPT_OK) return res;
-
-            // certs has one entry per signer, with null where a signer has no certificate.
-            for (int i = 0; i < infoWrap.infos.Length; i++)
+            try
             {
-                var info = infoWrap.infos[i];
+                infoWrap.infos = new UACADESInfo[count];
+                res = UCLCTX_GetContainerInfos(signedData, signedData.Length, infoWrap.infos, ref count, infoWrap.comBuf);
+                if (res != CRYPT_OK) return res;
 
-                if (certs == null) certs = new List<byte[]>();
-
-                if (info.signerCert.datalen != 0)
+                // certs has one entry per signer, with null where a signer has no certificate.
+                for (int i = 0; i < infoWrap.infos.Length; i++)
                 {
+                    var info = infoWrap.infos[i];
 
-                    byte[] signerCert = new byte[info.signerCert.datalen];
-                    Marshal.Copy(info.signerCert.data, signerCert, 0, info.signerCert.datalen);
+                    if (certs == null) certs = new List<byte[]>();
 
-                    certs.Add(signerCert);
+                    if (info.signerCert.datalen != 0)
+                    {
+
+                        byte[] signerCert = new byte[info.signerCert.datalen];
+                        Marshal.Copy(info.signerCert.data, signerCert, 0, info.signerCert.datalen);
+
+                        certs.Add(signerCert);
+                    }
+                    else
+                    {
+                        certs.Add(null);
+                    }
+
                 }
-                else
-                {
-                    certs.Add(null);
-                }
-
             }
-
-            if (infoWrap.comBuf.data != IntPtr.Zero)
-                Marshal.FreeHGlobal(infoWrap.comBuf.data);
+            finally
+            {
+                if (infoWrap.comBuf.data != IntPtr.Zero)
+                    Marshal.FreeHGlobal(infoWrap.comBuf.data);
+            }
 
             return res;
         }
