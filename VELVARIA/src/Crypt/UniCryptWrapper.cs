@@ -478,8 +478,8 @@ namespace VELVARIA.Crypt {
 			lock (_locker)
 			{
 				// Reference-counted init: only the first caller (counter becomes 1) does the load
-				// below; later callers return true immediately without waiting for that load to
-				// finish.
+				// below, and a failed load gives the count back; later callers return true
+				// immediately without waiting for that load to finish.
 				if (++isUniCryptInited != 1)
 				{
 					return true;
@@ -500,6 +500,7 @@ namespace VELVARIA.Crypt {
 
 			if (!File.Exists(file_name))
 			{
+				lock (_locker) isUniCryptInited--;
 				return false;
 			}
 
@@ -524,12 +525,14 @@ namespace VELVARIA.Crypt {
 				// comes back as Win32Exception and is logged here.
 				if (!InitFunc(libCryptFile))
 				{
+					lock (_locker) isUniCryptInited--;
 					return false;
 				}
 			}
 			catch (Win32Exception ex)
 			{
 				Logger.LogError($"Помилка завантаження бібліотеки: {libCryptFile}, {ex.Message}");
+				lock (_locker) isUniCryptInited--;
 				return false;
 			}
 
