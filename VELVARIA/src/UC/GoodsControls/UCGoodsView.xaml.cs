@@ -590,7 +590,7 @@ namespace VELVARIA.UC.GoodsControls
             Guid goodsId = Guid.Empty;
             if(gds != null)
             {
-                goodsId= (gds as Goods).ID;
+                goodsId= (gds as GoodsViewModel).GoodsInfo.ID;
             }
 
             var vmdAdd = new EditGoodsViewModel(goodsId, grpID)
