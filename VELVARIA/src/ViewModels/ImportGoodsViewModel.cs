@@ -263,9 +263,6 @@ namespace VELVARIA.ViewModels
                 {
                     return false;
                 }
-                // Existing goods are deleted before the file is even read, so a file that later
-                // fails to read still leaves the catalogue empty.
-                goodsEngine.DeleteAllGoodsByFirm(LANLARELApi.CurrentRegister.FirmId);
             }
 
             progressModel = new UCProgressImportExport(this, "Зачекайте, триває процес імпорту номенклатури");
@@ -418,6 +415,12 @@ namespace VELVARIA.ViewModels
             if (logicalRowsCount < 2)
             {
                 throw new BaseMessageException("Відсутні дані для імпорту");
+            }
+            // Existing goods are deleted only once the file is read and has data rows, and before
+            // the rows, whose vendor codes must not be in the catalogue, are checked.
+            if (IsDelAllBefImportType)
+            {
+                goodsEngine.DeleteAllGoodsByFirm(LANLARELApi.CurrentRegister.FirmId);
             }
             MainHelper.Instance.Post(delegate
             {
