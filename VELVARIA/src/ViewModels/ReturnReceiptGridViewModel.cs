@@ -272,9 +272,6 @@ namespace VELVARIA.ViewModels
         FillReceipt();
         ReceiptVM.FillReturnPositionsFromReceipt(ReceiptVM.ParentReceipt!);
         navigator.Refresh();
-        // FillReceipt replaced ReturnPositions, so the change handlers are attached again to the
-        // new list.
-        SetPositionsActiveEvent();
 
         ReceiptEdit();
         SelectAllPositionText = "Обрати всі позиції чеку";
@@ -573,6 +570,8 @@ namespace VELVARIA.ViewModels
          });
       });
       ReturnPositions = receipt.ParentReceipt!.Positions.ToList();
+      // The change handlers are attached to the new list, whichever command filled it.
+      SetPositionsActiveEvent();
       // As the sale grid's "До оплати": the return panel takes the parent's payment method.
       ReceiptStart();
       navigator.Refresh();
@@ -598,6 +597,14 @@ namespace VELVARIA.ViewModels
       if (receiptResult.HasError)
       {
         LANLARELMessageBox.ShowOK(receiptResult.Error);
+        return;
+      }
+      // As in SelectThisReceipt, a sale is refunded only in the same mode as the opened shift.
+      if (receiptResult.Value.TestMode != MainHelper.Instance.OpenedShift!.TestMode)
+      {
+        string currentShiftMode = receiptResult.Value.TestMode.Value ? "тестовому режимі" : "фіскальному режимі";
+        string openedShiftMode = MainHelper.Instance.OpenedShift.TestMode ? "тестовому режимі" : "фіскальному режимі";
+        LANLARELMessageBox.ShowOK("Чек зареєстровано у " + currentShiftMode + ". Повернення у " + openedShiftMode + " каси не можливе.");
         return;
       }
       var receiptVM = receiptResult.Value;
