@@ -676,7 +676,10 @@ namespace VELVARIA.Crypt
                                         Marshal.Copy(cadesInfos.infos[0].content.data, inData, 0, inData.Length);
                                         retCode = TSPResponseCache.Get(userId, inData, CertBuf, requiredOCSPTSP, -1, TSPResponseCache.TSPMethod.Content, out content, out useOCSP_TSP);
                                         if (retCode != 0 && useOCSP_TSP)
+                                        {
+                                            Marshal.FreeHGlobal(cadesInfos.comBuf.data);
                                             return LogError(retCode, "помилка отримання позначки часу документа");
+                                        }
                                     }
                             }
 
