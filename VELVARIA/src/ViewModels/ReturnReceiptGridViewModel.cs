@@ -255,13 +255,8 @@ namespace VELVARIA.ViewModels
           LANLARELMessageBox.ShowOK(receiptResult.Error);
           return;
         }
-        // A sale is refunded only in the same mode as the opened shift: a test receipt cannot be
-        // refunded in a fiscal shift, nor the other way round.
-        if (receiptResult.Value.TestMode != MainHelper.Instance.OpenedShift!.TestMode)
+        if (!IsInOpenedShiftMode(receiptResult.Value))
         {
-          string currentShiftMode = receiptResult.Value.TestMode.Value ? "тестовому режимі" : "фіскальному режимі";
-          string openedShiftMode = MainHelper.Instance.OpenedShift.TestMode ? "тестовому режимі" : "фіскальному режимі";
-          LANLARELMessageBox.ShowOK("Чек зареєстровано у " + currentShiftMode + ". Повернення у " + openedShiftMode + " каси не можливе.");
           return;
         }
         var receiptViewModel = receiptResult.Value;
@@ -276,6 +271,22 @@ namespace VELVARIA.ViewModels
         ReceiptEdit();
         SelectAllPositionText = "Обрати всі позиції чеку";
       }
+    }
+
+    /// <summary>
+    /// A sale is refunded only in the same mode as the opened shift: a test receipt cannot be
+    /// refunded in a fiscal shift, nor the other way round. Otherwise the cashier is told why.
+    /// </summary>
+    private bool IsInOpenedShiftMode(ReceiptViewModel sale)
+    {
+      if (sale.TestMode != MainHelper.Instance.OpenedShift!.TestMode)
+      {
+        string currentShiftMode = sale.TestMode.Value ? "тестовому режимі" : "фіскальному режимі";
+        string openedShiftMode = MainHelper.Instance.OpenedShift.TestMode ? "тестовому режимі" : "фіскальному режимі";
+        LANLARELMessageBox.ShowOK("Чек зареєстровано у " + currentShiftMode + ". Повернення у " + openedShiftMode + " каси не можливе.");
+        return false;
+      }
+      return true;
     }
 
     /// <summary>
@@ -599,12 +610,8 @@ namespace VELVARIA.ViewModels
         LANLARELMessageBox.ShowOK(receiptResult.Error);
         return;
       }
-      // As in SelectThisReceipt, a sale is refunded only in the same mode as the opened shift.
-      if (receiptResult.Value.TestMode != MainHelper.Instance.OpenedShift!.TestMode)
+      if (!IsInOpenedShiftMode(receiptResult.Value))
       {
-        string currentShiftMode = receiptResult.Value.TestMode.Value ? "тестовому режимі" : "фіскальному режимі";
-        string openedShiftMode = MainHelper.Instance.OpenedShift.TestMode ? "тестовому режимі" : "фіскальному режимі";
-        LANLARELMessageBox.ShowOK("Чек зареєстровано у " + currentShiftMode + ". Повернення у " + openedShiftMode + " каси не можливе.");
         return;
       }
       var receiptVM = receiptResult.Value;
